@@ -1,0 +1,125 @@
+using System;
+
+namespace IxlaLix.Tactics.Progression
+{
+    /// <summary>
+    /// Stable ordinal identifier for one preserved owned-unit instance.
+    /// </summary>
+    public readonly struct OwnedUnitId : IEquatable<OwnedUnitId>
+    {
+        /// <summary>
+        /// Null only in default(OwnedUnitId), which is the case IsValid reports. The constructor
+        /// rejects null, empty and whitespace text.
+        /// </summary>
+        private readonly string value;
+
+        /// <summary>
+        /// Stable identifier text.
+        /// </summary>
+        public string Value => this.value;
+
+        /// <summary>
+        /// Whether this identifier contains valid non-whitespace identity text.
+        /// </summary>
+        public bool IsValid => this.value != null;
+
+        /// <summary>
+        /// Creates an owned-unit identifier.
+        /// </summary>
+        public OwnedUnitId(string value)
+        {
+            if (value == null)
+            {
+                throw new ArgumentNullException(nameof(value));
+            }
+
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                throw new ArgumentException(
+                    "Owned unit ID cannot be empty or whitespace-only.",
+                    nameof(value));
+            }
+
+            this.value = value;
+        }
+
+        /// <summary>
+        /// Uses stable ordinal string equality.
+        /// </summary>
+        public bool Equals(OwnedUnitId other)
+        {
+            // Exact UTF-16 comparison with no case or culture folding. Two default ids compare
+            // equal.
+            return StringComparer.Ordinal.Equals(this.value, other.value);
+        }
+
+        /// <summary>
+        /// Whether another object is an equal identifier.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            return obj is OwnedUnitId id && this.Equals(id);
+        }
+
+        /// <summary>
+        /// Deterministic ordinal hash.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            // Must stay consistent with Equals, since OwnedRoster keys a dictionary on this type.
+            return StableOrdinalHash(this.value);
+        }
+
+        /// <summary>
+        /// Stable identifier string for diagnostics and stored references.
+        /// </summary>
+        public override string ToString()
+        {
+            // A default id prints "<invalid>" instead of returning null.
+            return this.value ?? "<invalid>";
+        }
+
+        /// <summary>
+        /// Ordinal owned-unit identifier equality.
+        /// </summary>
+        public static bool operator ==(OwnedUnitId left, OwnedUnitId right)
+        {
+            return left.Equals(right);
+        }
+
+        /// <summary>
+        /// Ordinal owned-unit identifier inequality.
+        /// </summary>
+        public static bool operator !=(OwnedUnitId left, OwnedUnitId right)
+        {
+            return !left.Equals(right);
+        }
+
+        /// <summary>
+        /// 32-bit FNV-1a over UTF-16 code units. Unlike string.GetHashCode, the result does not
+        /// change between process runs.
+        /// </summary>
+        private static int StableOrdinalHash(string text)
+        {
+            if (text == null)
+            {
+                // Null comes only from default ids, which all share this hash.
+                return 0;
+            }
+
+            // The multiply is meant to wrap modulo 2^32.
+            unchecked
+            {
+                uint hash = 2166136261u;
+                for (int index = 0; index < text.Length; index++)
+                {
+                    hash ^= text[index];
+                    hash *= 16777619u;
+                }
+
+                // Reinterprets the bits, so results above int.MaxValue come out negative.
+                return (int)hash;
+            }
+        }
+    }
+}
