@@ -188,14 +188,14 @@ namespace IxlaLix.Tactics.Combat
             int? maximumAbsoluteTargetHeightDifference,
             EffectSpec effect,
             int enemyPriority,
-            HealingSuppressionSpec healingSuppression,
-            bool removesHealingSuppression,
-            InitiativeModifierSpec initiativeModifier,
-            RootSpec root,
-            PeriodicStatusSpec periodicStatus,
-            bool requiresCasting,
-            SilenceSpec silence,
-            SleepSpec sleep)
+            HealingSuppressionSpec healingSuppression = null,
+            bool removesHealingSuppression = false,
+            InitiativeModifierSpec initiativeModifier = null,
+            RootSpec root = null,
+            PeriodicStatusSpec periodicStatus = null,
+            bool requiresCasting = false,
+            SilenceSpec silence = null,
+            SleepSpec sleep = null)
         {
             // Checks run in order and the first failure throws, so input that breaks several rules
             // reports only the earliest one.

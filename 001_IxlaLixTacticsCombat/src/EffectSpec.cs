@@ -13,7 +13,7 @@ namespace IxlaLix.Tactics.Combat
 
         public EffectSpec(AbilityEffectKind kind, int power)
         {
-            if (kind != AbilityEffectKind.Damage &&
+            if (kind != AbilityEffectKind.PhysicalDamage &&
                 kind != AbilityEffectKind.MagicDamage &&
                 kind != AbilityEffectKind.Heal)
             {

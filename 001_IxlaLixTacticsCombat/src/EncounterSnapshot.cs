@@ -117,7 +117,7 @@ namespace IxlaLix.Tactics.Combat
                 ability.MaximumRange != 1 ||
                 ability.TargetRelation != AbilityTargetRelation.Enemy ||
                 ability.MaximumAbsoluteTargetHeightDifference.HasValue ||
-                ability.Effect.Kind != AbilityEffectKind.Damage ||
+                ability.Effect.Kind != AbilityEffectKind.PhysicalDamage ||
                 ability.Effect.Power != 0 ||
                 ability.HealingSuppression != null ||
                 ability.RemovesHealingSuppression ||

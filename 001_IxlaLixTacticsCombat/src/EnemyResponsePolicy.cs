@@ -332,7 +332,7 @@ namespace IxlaLix.Tactics.Combat
 
         private static bool IsOffensive(AbilityEffectKind kind)
         {
-            return kind == AbilityEffectKind.Damage ||
+            return kind == AbilityEffectKind.PhysicalDamage ||
                 kind == AbilityEffectKind.MagicDamage;
         }
 

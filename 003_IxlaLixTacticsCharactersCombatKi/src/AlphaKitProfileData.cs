@@ -30,9 +30,9 @@ internal static class AlphaKitProfileData
     /// </summary>
     internal static readonly IReadOnlyList<AbilitySpec> LegacyAbilities = Array.AsReadOnly(
     [
-        new AbilitySpec("AlphaPhysicalShot", 2, 2, 3, AbilityTargetRelation.Enemy, 1, new EffectSpec(AbilityEffectKind.Damage, 0), 10),
-        new AbilitySpec("BasicAttack", 0, 1, 1, AbilityTargetRelation.Enemy, null, new EffectSpec(AbilityEffectKind.Damage, 0), 0),
-        new AbilitySpec("Heal", 3, 0, 3, AbilityTargetRelation.Ally, 1, new EffectSpec(AbilityEffectKind.Heal, 2), 0),
+        new AbilitySpec("AlphaPhysicalShot", 2, 2, 3, AbilityTargetRelation.Enemy, 1, new EffectSpec(AbilityEffectKind.PhysicalDamage, 0), 10),
+        new AbilitySpec("BasicAttack", 0, 1, 1, AbilityTargetRelation.Enemy, null, new EffectSpec(AbilityEffectKind.PhysicalDamage, 0), 0),
+        new AbilitySpec("Heal", 3, 0, 3, AbilityTargetRelation.AllyIncludingSelf, 1, new EffectSpec(AbilityEffectKind.Heal, 2), 0),
         new AbilitySpec("MagicBolt", 3, 1, 3, AbilityTargetRelation.Enemy, 1, new EffectSpec(AbilityEffectKind.MagicDamage, 2), 10)
     ]);
 

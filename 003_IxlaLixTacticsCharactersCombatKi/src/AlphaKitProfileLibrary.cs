@@ -169,12 +169,12 @@ namespace IxlaLix.Tactics.Characters.CombatKits
                     throw new ArgumentException("Definition/revision is outside this exact profile.");
                 }
                 int level = levels.GetLevelForTotalExperience(input.TotalXp);
-                // Projection always uses AscensionRank.None, which is why AscensionRank on the
+                // Projection always uses AscensionRank.A0, which is why AscensionRank on the
                 // witness is fixed at 0.
                 CombatStats stats = CombatStatProjection.Project(
                     UsesBalance ? AlphaBattleBalance.GrowthFor(definition.Id, definition.Revision, definition.SourceSha256) : definition.Growth,
                     level,
-                    AscensionRank.None,
+                    AscensionRank.A0,
                     modifiers);
                 // Equipment is applied before the kit passive, so the passive works on the
                 // equipped stats; swapping the two steps changes the result.

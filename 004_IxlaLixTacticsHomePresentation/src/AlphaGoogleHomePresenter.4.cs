@@ -38,7 +38,7 @@ namespace IxlaLix.Tactics.Home.Presentation
         var level = M3InitialLevelProgression.Create().GetLevelForTotalExperience(owned.Xp);
         // Base stats come from the level reached by the unit's total XP, with ascension fixed at
         // zero.
-        var current = CombatStatProjection.Project(AlphaBattleBalance.GrowthFor(definition.Id, definition.Revision, definition.SourceSha256), level, AscensionRank.Zero, M3InitialAscensionModifiers.Create());
+        var current = CombatStatProjection.Project(AlphaBattleBalance.GrowthFor(definition.Id, definition.Revision, definition.SourceSha256), level, AscensionRank.A0, M3InitialAscensionModifiers.Create());
         // The current loadout counts only available items equipped on this unit. Example: an
         // unavailable item still marked as equipped is left out of the "before" column.
         var currentItems = equipmentInventory.Items.Where(x => x.Available && x.EquippedUnitId == equipmentUnitId).Select(x => x.Item).ToArray();

@@ -403,7 +403,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                         int level = M3InitialLevelProgression.Create().GetLevelForTotalExperience(owned.Xp);
                         // Base stats come from the growth table at the level derived from total
                         // XP, at base ascension.
-                        CombatStats baseStats = CombatStatProjection.Project(AlphaBattleBalance.GrowthFor(baseDefinition.Id, baseDefinition.Revision, baseDefinition.SourceSha256), level, AscensionRank.Base, M3InitialAscensionModifiers.Create());
+                        CombatStats baseStats = CombatStatProjection.Project(AlphaBattleBalance.GrowthFor(baseDefinition.Id, baseDefinition.Revision, baseDefinition.SourceSha256), level, AscensionRank.A0, M3InitialAscensionModifiers.Create());
                         AlphaCharacterKitDefinition kit = AlphaCharacterKitCatalog.All.SingleOrDefault(candidate => candidate.DefinitionId == owned.DefinitionId && candidate.DefinitionRevision == owned.DefinitionRevision);
                         // Equipment is applied only when the equipment inventory belongs to this
                         // page's account. Otherwise the unit is shown unequipped.
@@ -492,7 +492,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                     throw new InvalidOperationException("Unverified collection metadata.");
                 }
                 int level = M3InitialLevelProgression.Create().GetLevelForTotalExperience(owned.Xp);
-                CombatStats baseStats = CombatStatProjection.Project(AlphaBattleBalance.GrowthFor(baseDefinition.Id, baseDefinition.Revision, baseDefinition.SourceSha256), level, AscensionRank.Base, M3InitialAscensionModifiers.Create());
+                CombatStats baseStats = CombatStatProjection.Project(AlphaBattleBalance.GrowthFor(baseDefinition.Id, baseDefinition.Revision, baseDefinition.SourceSha256), level, AscensionRank.A0, M3InitialAscensionModifiers.Create());
                 AlphaCharacterKitDefinition kit = AlphaCharacterKitCatalog.All.SingleOrDefault(candidate => candidate.DefinitionId == owned.DefinitionId && candidate.DefinitionRevision == owned.DefinitionRevision);
                 AlphaEquipmentItem[] equipped = equipmentInventory?.AccountId == page.AccountId ? equipmentInventory.Items.Where(item => item.Available && item.EquippedUnitId == owned.InstanceId).Select(item => item.Item).ToArray() : Array.Empty<AlphaEquipmentItem>();
                 CombatStats effective = AlphaBattleBalance.ResolveEquipment(baseStats, equipped);

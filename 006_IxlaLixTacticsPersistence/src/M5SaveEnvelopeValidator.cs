@@ -127,7 +127,7 @@ namespace IxlaLix.Tactics.Persistence
         }
 
         /// <summary>
-        /// The literals here must equal M7SummonGrantDefinition.Algorithm, BannerId and
+        /// The literals here must equal M7SummonPolicy.AlgorithmId, BannerId and
         /// BannerRevision, because Canonicalize passes this default through CanonicalM7 for schemas
         /// below 3 and any mismatch would make every such save throw. The pity count stays 0, which
         /// a zero sequence requires.
@@ -162,7 +162,7 @@ namespace IxlaLix.Tactics.Persistence
         private static M7SummonStateDto CanonicalM7(M7SummonStateDto source)
         {
             if (source == null) throw new ArgumentException("Required m7 state is absent.");
-            if (source.algorithmId != IxlaLix.Tactics.Characters.M7SummonGrantDefinition.Algorithm ||
+            if (source.algorithmId != IxlaLix.Tactics.Summon.M7SummonPolicy.AlgorithmId ||
                 source.lastSummonSequence < 0)
                 throw new ArgumentException("M7 algorithm or sequence is invalid.");
             if (source.seedHex == null ||
@@ -176,8 +176,8 @@ namespace IxlaLix.Tactics.Persistence
             if (source.bannerPity == null || source.bannerPity.Length != 1 || source.bannerPity[0] == null)
                 throw new ArgumentException("M7 bannerPity requires exactly one approved banner.");
             M7BannerPityDto pity = source.bannerPity[0];
-            if (pity.bannerId != IxlaLix.Tactics.Characters.M7SummonGrantDefinition.BannerId ||
-                pity.revision != IxlaLix.Tactics.Characters.M7SummonGrantDefinition.BannerRevision ||
+            if (pity.bannerId != IxlaLix.Tactics.Summon.M7SummonPolicy.BannerId ||
+                pity.revision != IxlaLix.Tactics.Summon.M7SummonPolicy.BannerRevision ||
                 pity.consecutiveWithoutFourStar < 0 || pity.consecutiveWithoutFourStar > 9 ||
                 (source.lastSummonSequence == 0 && pity.consecutiveWithoutFourStar != 0))
                 throw new ArgumentException("M7 bannerPity identity, revision or count is invalid.");
@@ -192,10 +192,10 @@ namespace IxlaLix.Tactics.Persistence
                 // Constructed only for its validation, and the value is discarded. The same holds
                 // for the other bare constructor calls.
                 new CharacterDefinitionId(record.characterDefinitionId);
-                // Resonance IDs must be unique, with balances from 0 to ResonanceBalanceMaximum.
+                // Resonance IDs must be unique, with balances from 0 to M7SummonPolicy.ResonanceCap.
                 if (!ids.Add(record.characterDefinitionId) || record.balance < 0 ||
-                    record.balance > IxlaLix.Tactics.Characters.M7SummonGrantDefinition
-                        .ResonanceBalanceMaximum)
+                    record.balance > IxlaLix.Tactics.Summon.M7SummonPolicy
+                        .ResonanceCap)
                     throw new ArgumentException("M7 resonance ID is duplicated or balance exceeds its approved capacity.");
                 converted[i] = new M7ResonanceDto
                 {
@@ -221,10 +221,10 @@ namespace IxlaLix.Tactics.Persistence
                 // stored pity count. Both fingerprints are 64 lowercase hex characters.
                 if (receipt == null ||
                     receipt.sequence != source.lastSummonSequence || receipt.operationId !=
-                    IxlaLix.Tactics.Characters.M7SummonGrantDefinition.OperationIdFor(receipt.sequence) ||
+                    IxlaLix.Tactics.Summon.SummonDeterministicRng.OperationId(receipt.sequence) ||
                     receipt.bannerId != pity.bannerId || receipt.bannerRevision != pity.revision ||
                     receipt.algorithmId != source.algorithmId || receipt.cost !=
-                    IxlaLix.Tactics.Characters.M7SummonGrantDefinition.Cost ||
+                    IxlaLix.Tactics.Summon.M7SummonPolicy.SummonCost ||
                     receipt.pityBefore < 0 || receipt.pityBefore > 9 ||
                     receipt.pityAfter != pity.consecutiveWithoutFourStar ||
                     !IsLowerHex(receipt.baseFingerprint, 64) || !IsLowerHex(receipt.afterFingerprint, 64))
@@ -234,20 +234,20 @@ namespace IxlaLix.Tactics.Persistence
                 // An acquisition names a new owned unit and adds no resonance. A conversion has an
                 // empty, non-null newOwnedUnitId and adds one of the two conversion bonuses, with
                 // resonanceAfter between that bonus and the maximum.
-                if (receipt.outcomeKind == (int)IxlaLix.Tactics.Summon.SummonOutcomeKind.Acquisition)
+                if (receipt.outcomeKind == (int)IxlaLix.Tactics.Summon.SummonOutcomeKind.NewOwnedUnit)
                 {
                     new OwnedUnitId(receipt.newOwnedUnitId);
                     if (receipt.resonanceAdded != 0 || receipt.resonanceAfter != 0)
                         throw new ArgumentException("M7 acquisition receipt cannot also convert Resonance.");
                 }
-                else if (receipt.outcomeKind == (int)IxlaLix.Tactics.Summon.SummonOutcomeKind.CategoryGrowthConversion)
+                else if (receipt.outcomeKind == (int)IxlaLix.Tactics.Summon.SummonOutcomeKind.ResonanceConversion)
                 {
                     if (receipt.newOwnedUnitId != string.Empty ||
-                        (receipt.resonanceAdded != IxlaLix.Tactics.Summon.ResonanceConversionRule.Star1ToStar2Bonus &&
-                         receipt.resonanceAdded != IxlaLix.Tactics.Summon.ResonanceConversionRule.Star2ToStar3Bonus) ||
+                        (receipt.resonanceAdded != IxlaLix.Tactics.Summon.M7SummonPolicy.DuplicateResonance(NativeRarity.ThreeStar) &&
+                         receipt.resonanceAdded != IxlaLix.Tactics.Summon.M7SummonPolicy.DuplicateResonance(NativeRarity.FourStar)) ||
                         receipt.resonanceAfter < receipt.resonanceAdded ||
                         receipt.resonanceAfter >
-                        IxlaLix.Tactics.Characters.M7SummonGrantDefinition.ResonanceBalanceMaximum)
+                        IxlaLix.Tactics.Summon.M7SummonPolicy.ResonanceCap)
                         throw new ArgumentException("M7 conversion receipt has an invalid shape.");
                 }
                 else throw new ArgumentException("M7 receipt outcome kind is unsupported.");
@@ -257,7 +257,7 @@ namespace IxlaLix.Tactics.Persistence
                     receipt.bannerId, receipt.bannerRevision, receipt.algorithmId, new CharacterDefinitionId(receipt.outcomeDefinitionId),
                     receipt.cost, receipt.pityBefore, receipt.pityAfter,
                     (IxlaLix.Tactics.Summon.SummonOutcomeKind)receipt.outcomeKind,
-                    receipt.outcomeKind == (int)IxlaLix.Tactics.Summon.SummonOutcomeKind.Acquisition
+                    receipt.outcomeKind == (int)IxlaLix.Tactics.Summon.SummonOutcomeKind.NewOwnedUnit
                         ? new OwnedUnitId(receipt.newOwnedUnitId) : default(OwnedUnitId),
                     receipt.resonanceAdded, receipt.resonanceAfter, receipt.baseFingerprint, receipt.afterFingerprint);
                 // A missing new unit ID is written as an empty string, which the conversion check
@@ -268,12 +268,12 @@ namespace IxlaLix.Tactics.Persistence
                     sequence = approved.Sequence,
                     bannerId = approved.BannerId,
                     bannerRevision = approved.BannerRevision,
-                    algorithmId = approved.Algorithm,
-                    outcomeDefinitionId = approved.OutcomeCharacterDefinitionId.Value,
+                    algorithmId = approved.AlgorithmId,
+                    outcomeDefinitionId = approved.OutcomeDefinitionId.Value,
                     cost = approved.Cost,
                     pityBefore = approved.PityBefore,
                     pityAfter = approved.PityAfter,
-                    outcomeKind = (int)approved.Kind,
+                    outcomeKind = (int)approved.OutcomeKind,
                     newOwnedUnitId = approved.NewOwnedUnitId.Value ?? string.Empty,
                     resonanceAdded = approved.ResonanceAdded,
                     resonanceAfter = approved.ResonanceAfter,
@@ -477,7 +477,7 @@ namespace IxlaLix.Tactics.Persistence
         /// </summary>
         private static StageTeamKey? ReadProvenance(string value)
         {
-            return string.IsNullOrEmpty(value) ? null : (StageTeamKey?)new StageTeamKey(StageTeamSourceKind.ExpeditionStage, value);
+            return string.IsNullOrEmpty(value) ? null : (StageTeamKey?)new StageTeamKey(StageTeamSourceKind.Activity, value);
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace IxlaLix.Tactics.Persistence
             {
                 var dto = canonical.ownedEquipment[i];
                 var definitionId = new EquipmentDefinitionId(dto.equipmentDefinitionId);
-                if (!canonicalSeed.EquipmentCatalog.TryGet(definitionId, ref equipmentDefinition))
+                if (!canonicalSeed.EquipmentCatalog.TryGet(definitionId, out equipmentDefinition))
                     throw new ArgumentException("Saved equipment definition '" + dto.equipmentDefinitionId + "' is missing from canonical content.");
                 var affixes = new EquipmentStatModifier[dto.generatedAffixes.Length];
                 for (int a = 0; a < affixes.Length; a++) affixes[a] = new EquipmentStatModifier((EquipmentStat)dto.generatedAffixes[a].stat, dto.generatedAffixes[a].value);
@@ -219,20 +219,20 @@ namespace IxlaLix.Tactics.Persistence
             if (receipt == null) return;
             CharacterDefinition definition;
             if (!definitions.TryGetValue(receipt.OutcomeDefinitionId, out definition)) throw new ArgumentException("Saved M7 outcome definition is missing from canonical content.");
-            bool r5 = definition.NativeRarity == NativeRarity.FiveStar;
-            // Only four- and five-star outcomes are accepted. A five-star result must reset pity
-            // to 0, and a four-star result must raise it by exactly one (PityBefore 3 gives
-            // PityAfter 4). A receipt with PityBefore 9 must be five-star.
-            if ((!r5 && definition.NativeRarity != NativeRarity.FourStar) || (receipt.PityBefore == 9 && !r5) || receipt.PityAfter != (r5 ? 0 : receipt.PityBefore + 1)) throw new ArgumentException("Saved M7 receipt rarity/pity transition is invalid.");
-            if (receipt.OutcomeKind == SummonOutcomeKind.Duplicate && receipt.ResonanceAdded != M7SummonPolicy.DuplicateResonance(definition.NativeRarity)) throw new ArgumentException("Saved M7 receipt conversion amount disagrees with the canonical rarity.");
+            bool r5 = definition.NativeRarity == NativeRarity.FourStar;
+            // Only three- and four-star outcomes are accepted. A four-star result must reset pity
+            // to 0, and a three-star result must raise it by exactly one (PityBefore 3 gives
+            // PityAfter 4). A receipt with PityBefore 9 must be four-star.
+            if ((!r5 && definition.NativeRarity != NativeRarity.ThreeStar) || (receipt.PityBefore == 9 && !r5) || receipt.PityAfter != (r5 ? 0 : receipt.PityBefore + 1)) throw new ArgumentException("Saved M7 receipt rarity/pity transition is invalid.");
+            if (receipt.OutcomeKind == SummonOutcomeKind.ResonanceConversion && receipt.ResonanceAdded != M7SummonPolicy.DuplicateResonance(definition.NativeRarity)) throw new ArgumentException("Saved M7 receipt conversion amount disagrees with the canonical rarity.");
             // The acquired unit id must equal the one derived from the envelope's profile id and
             // the receipt's operation id, so a receipt carried over from another profile or
             // operation is rejected.
-            if (receipt.OutcomeKind == SummonOutcomeKind.Acquisition && receipt.NewOwnedUnitId != SummonDeterministicRng.DeriveOwnedUnitId(envelope.profileId, receipt.OperationId)) throw new ArgumentException("Saved M7 acquisition identity does not match its profile and operation.");
+            if (receipt.OutcomeKind == SummonOutcomeKind.NewOwnedUnit && receipt.NewOwnedUnitId != SummonDeterministicRng.DeriveOwnedUnitId(envelope.profileId, receipt.OperationId)) throw new ArgumentException("Saved M7 acquisition identity does not match its profile and operation.");
             // A duplicate needs the character to be owned already. Its current resonance may
             // exceed the receipt's ResonanceAfter but must not be below it.
-            if (receipt.OutcomeKind == SummonOutcomeKind.Duplicate) { if (session.Roster.GetByCharacterDefinitionId(receipt.OutcomeDefinitionId).Count == 0 || session.M7State.GetResonance(receipt.OutcomeDefinitionId) < receipt.ResonanceAfter) throw new ArgumentException("Saved M7 conversion receipt does not resolve to prior ownership and its retained Resonance."); }
-            if (receipt.OutcomeKind == SummonOutcomeKind.Acquisition) { OwnedUnit unit; if (!session.Roster.TryGet(receipt.NewOwnedUnitId, out unit) || unit.CharacterDefinitionId != receipt.OutcomeDefinitionId) throw new ArgumentException("Saved M7 acquisition receipt does not resolve to its owned unit."); }
+            if (receipt.OutcomeKind == SummonOutcomeKind.ResonanceConversion) { if (session.Roster.GetByCharacterDefinitionId(receipt.OutcomeDefinitionId).Count == 0 || session.M7State.GetResonance(receipt.OutcomeDefinitionId) < receipt.ResonanceAfter) throw new ArgumentException("Saved M7 conversion receipt does not resolve to prior ownership and its retained Resonance."); }
+            if (receipt.OutcomeKind == SummonOutcomeKind.NewOwnedUnit) { OwnedUnit unit; if (!session.Roster.TryGet(receipt.NewOwnedUnitId, out unit) || unit.CharacterDefinitionId != receipt.OutcomeDefinitionId) throw new ArgumentException("Saved M7 acquisition receipt does not resolve to its owned unit."); }
         }
 
         /// <summary>

@@ -104,10 +104,10 @@ public sealed class SummonContentCatalogAsset : ScriptableObject
             if (!byId.ContainsKey(id)) throw new InvalidOperationException($"The M7 available catalog is missing approved character '{id}'.");
         // Arguments: name, family, element, rarity, kit Id, then level-one MaxHP, MaxMP,
         // PhysicalAttack, MagicAttack, PhysicalDefense, MagicDefense, AGI, Movement.
-        ValidateCharacter(byId[OrderedIds[0]], "Caster Support", CharacterFamily.Support, CharacterElement.Fire, NativeRarity.Rare, "unit.m2.caster-support", 14, 9, 3, 6, 1, 2, 12, 4);
-        ValidateCharacter(byId[OrderedIds[1]], "Player Melee", CharacterFamily.Melee, CharacterElement.Neutral, NativeRarity.Rare, "unit.m2.player-melee", 18, 0, 6, 0, 2, 1, 10, 4);
-        ValidateCharacter(byId[OrderedIds[2]], "Lysara — Dawn Keeper", CharacterFamily.Support, CharacterElement.Light, NativeRarity.Epic, "unit.m2.caster-support", 16, 10, 3, 7, 1, 2, 12, 4);
-        ValidateCharacter(byId[OrderedIds[3]], "Aerin — Wind Vanguard", CharacterFamily.Melee, CharacterElement.Wind, NativeRarity.Rare, "unit.m2.player-melee", 17, 0, 6, 0, 1, 2, 11, 4);
+        ValidateCharacter(byId[OrderedIds[0]], "Caster Support", CharacterFamily.Healer, CharacterElement.Fire, NativeRarity.ThreeStar, "unit.m2.caster-support", 14, 9, 3, 6, 1, 2, 12, 4);
+        ValidateCharacter(byId[OrderedIds[1]], "Player Melee", CharacterFamily.Warrior, CharacterElement.Water, NativeRarity.ThreeStar, "unit.m2.player-melee", 18, 0, 6, 0, 2, 1, 10, 4);
+        ValidateCharacter(byId[OrderedIds[2]], "Lysara — Dawn Keeper", CharacterFamily.Healer, CharacterElement.Light, NativeRarity.FourStar, "unit.m2.caster-support", 16, 10, 3, 7, 1, 2, 12, 4);
+        ValidateCharacter(byId[OrderedIds[3]], "Aerin — Wind Vanguard", CharacterFamily.Warrior, CharacterElement.Wind, NativeRarity.ThreeStar, "unit.m2.player-melee", 17, 0, 6, 0, 1, 2, 11, 4);
         // Kit sharing is checked by asset reference, not by kit Id.
         if (byId[OrderedIds[0]].CombatKit != byId[OrderedIds[2]].CombatKit ||
             byId[OrderedIds[1]].CombatKit != byId[OrderedIds[3]].CombatKit)

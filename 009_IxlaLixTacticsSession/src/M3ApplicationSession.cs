@@ -483,8 +483,8 @@ public sealed class M3ApplicationSession
             if (status != SessionMutationStatus.Ready)
             {
                 return EquipmentChangeResult.Reject(equipmentState, status == SessionMutationStatus.StaleSession
-                    ? EquipmentChangeRejectionReason.StaleSessionSnapshot
-                    : EquipmentChangeRejectionReason.ActiveBattle);
+                    ? EquipmentChangeRejectionReason.StaleSession
+                    : EquipmentChangeRejectionReason.MutationBlocked);
             }
 
             var result = EquipmentTransactions.Equip(equipmentState, Roster, targetUnitId, targetEquipmentId, EquipmentCatalog);
@@ -506,8 +506,8 @@ public sealed class M3ApplicationSession
             if (status != SessionMutationStatus.Ready)
             {
                 return EquipmentChangeResult.Reject(equipmentState, status == SessionMutationStatus.StaleSession
-                    ? EquipmentChangeRejectionReason.StaleSessionSnapshot
-                    : EquipmentChangeRejectionReason.ActiveBattle);
+                    ? EquipmentChangeRejectionReason.StaleSession
+                    : EquipmentChangeRejectionReason.MutationBlocked);
             }
 
             var result = EquipmentTransactions.Unequip(equipmentState, targetUnitId, slot);
@@ -527,8 +527,8 @@ public sealed class M3ApplicationSession
             if (status != SessionMutationStatus.Ready)
             {
                 return EquipmentAcquisitionResult.Reject(equipmentState, status == SessionMutationStatus.StaleSession
-                    ? EquipmentAcquisitionRejectionReason.StaleSessionSnapshot
-                    : EquipmentAcquisitionRejectionReason.ActiveBattle);
+                    ? EquipmentAcquisitionRejectionReason.StaleSession
+                    : EquipmentAcquisitionRejectionReason.MutationBlocked);
             }
 
             var result = EquipmentInventoryTransactions.Accept(equipmentState, EquipmentCatalog, equipment);

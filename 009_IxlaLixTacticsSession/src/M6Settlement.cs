@@ -151,7 +151,7 @@ namespace IxlaLix.Tactics.Session
             }
             // Availability is judged against progress before this settlement.
             if (activities.GetAvailability(activity.Id, state.ActivityProgress) ==
-                ActivityAvailability.LockedPrerequisites)
+                ActivityAvailability.Locked)
             {
                 throw new InvalidOperationException(
                     "A locked activity cannot settle a reward.");
@@ -262,7 +262,7 @@ namespace IxlaLix.Tactics.Session
             {
                 if (activities.GetAvailability(
                         definition.Id, state.ActivityProgress) ==
-                        ActivityAvailability.LockedPrerequisites &&
+                        ActivityAvailability.Locked &&
                     activities.GetAvailability(definition.Id, afterProgress) ==
                         ActivityAvailability.Available)
                 {

@@ -371,7 +371,7 @@ namespace IxlaLix.Tactics.Bootstrap
             LevelProgressionTable table = M3InitialLevelProgression.Create();
             // These fixtures exist only in a transient roster built here. Their IDs run from
             // "owned.qa5.fixture.0" to "owned.qa5.fixture.4", and each is created with 0 and
-            // AscensionRank.None.
+            // AscensionRank.A0.
             OwnedUnit[] fixtures = new OwnedUnit[5];
             for (int index = 0; index < fixtures.Length; index++)
             {
@@ -380,7 +380,7 @@ namespace IxlaLix.Tactics.Bootstrap
                         CultureInfo.InvariantCulture)),
                     ordered[index],
                     0,
-                    AscensionRank.None,
+                    AscensionRank.A0,
                     table);
             }
             OwnedEncounterComposition composition = OwnedEncounterComposer.Compose(

@@ -111,7 +111,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     resourceCost: 3,
                     targeting: AbilityTargetRelation.Enemy,
                     validRoles: null,
-                    effect: new(AbilityEffectKind.Damage, 0),
+                    effect: new(AbilityEffectKind.PhysicalDamage, 0),
                     criticalBonus: 0,
                     healingSuppression: null,
                     isUltimate: false,
@@ -123,7 +123,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     resourceCost: 3,
                     targeting: AbilityTargetRelation.Enemy,
                     validRoles: null,
-                    effect: new(AbilityEffectKind.Damage, 0),
+                    effect: new(AbilityEffectKind.PhysicalDamage, 0),
                     criticalBonus: 0,
                     healingSuppression: null,
                     isUltimate: false,
@@ -135,7 +135,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     resourceCost: 3,
                     targeting: AbilityTargetRelation.Enemy,
                     validRoles: null,
-                    effect: new(AbilityEffectKind.Damage, 0),
+                    effect: new(AbilityEffectKind.PhysicalDamage, 0),
                     criticalBonus: 0,
                     healingSuppression: null,
                     isUltimate: false,
@@ -147,15 +147,15 @@ namespace IxlaLix.Tactics.Bootstrap
                     minRange: 0,
                     maxRange: 0,
                     resourceCost: 3,
-                    targeting: AbilityTargetRelation.Ally,
+                    targeting: AbilityTargetRelation.AllyIncludingSelf,
                     validRoles: null,
-                    effect: new(AbilityEffectKind.Healing, 0),
+                    effect: new(AbilityEffectKind.Heal, 0),
                     criticalBonus: 0,
                     healingSuppression: null,
                     isUltimate: false,
                     initiativeModifier: null,
                     rootModifier: null,
-                    periodicStatusModifier: new(PeriodicStatusKind.Regeneration)),
+                    periodicStatusModifier: new(PeriodicStatusKind.Regen)),
                 new(
                     "qa.cd03e.root-strike",
                     minRange: 0,
@@ -163,7 +163,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     resourceCost: 3,
                     targeting: AbilityTargetRelation.Enemy,
                     validRoles: null,
-                    effect: new(AbilityEffectKind.Damage, 0),
+                    effect: new(AbilityEffectKind.PhysicalDamage, 0),
                     criticalBonus: 0,
                     healingSuppression: null,
                     isUltimate: false,
@@ -174,7 +174,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // Only the PlayerTwo unit with the ordinally lowest ID gets root-strike. With no
             // PlayerTwo units this is null and no opponent gets it.
             var qaOpponentId = snapshot.Units
-                .Where(unit => unit.Team == CombatTeam.PlayerTwo)
+                .Where(unit => unit.Team == CombatTeam.Enemy)
                 .OrderBy(unit => unit.Id, StringComparer.Ordinal)
                 .FirstOrDefault()?.Id;
             var units = new List<EncounterUnitSnapshot>(snapshot.Units.Count);
@@ -182,7 +182,7 @@ namespace IxlaLix.Tactics.Bootstrap
             {
                 // Every PlayerOne unit gets all five diagnostic abilities. Other units keep their
                 // authored list unchanged.
-                IEnumerable<string> abilityIds = unit.Team == CombatTeam.PlayerOne
+                IEnumerable<string> abilityIds = unit.Team == CombatTeam.Player
                     ? unit.AbilityIds.Concat(statusAbilityIds)
                     : StringComparer.Ordinal.Equals(unit.Id, qaOpponentId)
                         ? unit.AbilityIds.Concat(new[] { "qa.cd03e.root-strike" })
@@ -199,7 +199,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // Elements alternate per team in ordinal ID order. For PlayerOne units "a", "b", "c"
             // this gives Flame, Earth, Flame; for PlayerTwo units "x", "y" it gives Water, Flame.
             // Units on any other team get no entry.
-            foreach (var team in new[] { CombatTeam.PlayerOne, CombatTeam.PlayerTwo })
+            foreach (var team in new[] { CombatTeam.Player, CombatTeam.Enemy })
             {
                 // The index restarts for each team, so each team's first unit always gets its
                 // team's first element.
@@ -207,7 +207,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 foreach (var unit in snapshot.Units.Where(unit => unit.Team == team)
                              .OrderBy(unit => unit.Id, StringComparer.Ordinal))
                 {
-                    var element = team == CombatTeam.PlayerOne
+                    var element = team == CombatTeam.Player
                         ? index % 2 == 0 ? CombatElement.Flame : CombatElement.Earth
                         : index % 2 == 0 ? CombatElement.Water : CombatElement.Flame;
                     elements.Add(new(unit.Id, element));

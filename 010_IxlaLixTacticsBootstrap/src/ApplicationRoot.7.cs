@@ -54,7 +54,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 // Stats are projected at level 1 with no ascension. A default choice therefore
                 // shows base values, never an owned unit's progress.
                 var stats = CombatStatProjection.Project(
-                    definition.Growth, 1, AscensionRank.None, modifiers);
+                    definition.Growth, 1, AscensionRank.A0, modifiers);
                 MaxHP = stats.MaxHP;
                 MaxMP = stats.MaxMP;
                 PhysicalAttack = stats.PhysicalAttack;

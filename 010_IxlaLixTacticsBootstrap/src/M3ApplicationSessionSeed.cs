@@ -256,7 +256,7 @@ public sealed class M3ApplicationSessionSeed : ScriptableObject
                 // element. The family, rarity and kit id must also match.
                 if (!expectedGuardianElements.TryGetValue(definition.Id.Value, out var element) ||
                     definition.Element != element || definition.Family != CharacterFamily.Guardian ||
-                    definition.NativeRarity != NativeRarity.Legendary ||
+                    definition.NativeRarity != NativeRarity.FiveStar ||
                     asset.CombatKit is null ||
                     !StringComparer.Ordinal.Equals(
                         definition.CombatKitId, "unit.legendary.guardian"))

@@ -1,4 +1,5 @@
 using System;
+using IxlaLix.Tactics.Combat;
 using System.Collections.Generic;
 
 namespace IxlaLix.Tactics.Characters.Composition

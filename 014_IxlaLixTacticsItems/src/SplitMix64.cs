@@ -1,3 +1,4 @@
+using System;
 namespace IxlaLix.Tactics.Items;
 
 /// <summary>Injected stdlib-only SplitMix64 stream safe for value/log replay; never static/global ambient state.</summary>

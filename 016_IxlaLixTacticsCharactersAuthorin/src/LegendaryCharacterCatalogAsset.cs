@@ -49,8 +49,8 @@ namespace IxlaLix.Tactics.Characters.Authoring
                 if (!StringComparer.Ordinal.Equals(definition.Id.Value,
                         "character.legendary.oracle." + wordings[index])
                     || definition.Element != elements[index]
-                    || definition.Family != CharacterFamily.Oracle
-                    || definition.NativeRarity != NativeRarity.Legendary
+                    || definition.Family != CharacterFamily.Healer
+                    || definition.NativeRarity != NativeRarity.FiveStar
                     || !StringComparer.Ordinal.Equals(definition.CombatKitId,
                         "unit.alpha.high-priest"))
                 {

@@ -23,7 +23,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
         {
             choice = default(Choice);
             if (state == null || state.IsCompleted || !state.TryGetUnit(state.ActiveUnitId, out CombatUnit actor) ||
-                !actor.IsAlive || actor.Team != CombatTeam.Left) return false;
+                !actor.IsAlive || actor.Team != CombatTeam.Player) return false;
             var enemies = state.Units.Where(u => u.IsAlive && u.Team != actor.Team).OrderBy(u => Distance(actor.Coordinate,u.Coordinate)).ThenBy(u=>u.Id,StringComparer.Ordinal).ToArray();
             Facing facing;
             if (enemies.Length == 0) facing = actor.Facing;
@@ -62,7 +62,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             foreach (AbilitySpec ability in actor.AbilityIds.Select(id => state.AbilityCatalog.TryGet(id, out AbilitySpec spec) ? spec : null).Where(a => a != null).OrderBy(a=>a.EnemyPriority).ThenBy(a=>a.Id,StringComparer.Ordinal))
             {
                 bool heal = ability.Effect.Kind == AbilityEffectKind.Heal;
-                if (healing ? !heal : support ? (heal || ability.TargetRelation != AbilityTargetRelation.Ally) : ability.TargetRelation != AbilityTargetRelation.Enemy) continue;
+                if (healing ? !heal : support ? (heal || ability.TargetRelation != AbilityTargetRelation.AllyIncludingSelf) : ability.TargetRelation != AbilityTargetRelation.Enemy) continue;
                 AbilityTargetQueryResult query = AbilityTargetQuery.Calculate(state, actor.Id, ability.Id);
                 if (!query.IsValid) continue;
                 CombatUnit[] targets = query.TargetIds.Select(id => state.TryGetUnit(id, out CombatUnit u) ? u : null)

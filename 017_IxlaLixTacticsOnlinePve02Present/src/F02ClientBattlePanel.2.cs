@@ -5,7 +5,7 @@ using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.Combat.Presentation;
 using IxlaLix.Tactics.OnlinePve02.Client;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 using IxlaLix.Tactics.UI.Presentation;
 using TMPro;
 using UnityEngine;
@@ -23,7 +23,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             var u = frame.State.Units.FirstOrDefault(x => d1Inspected.Equals(x.EntityId)) ?? frame.State.Units.FirstOrDefault(x => frame.State.ActiveEntityId.Equals(x.EntityId));
             if (u == null) { d1DetailText.text = "Batalha concluída"; return; }
             // The active marker takes precedence over the ally/enemy label.
-            string team = frame.State.ActiveEntityId.Equals(u.EntityId) ? "EM AÇÃO" : u.Team == CombatTeam.AllyParty ? "ALIADO" : "INIMIGO";
+            string team = frame.State.ActiveEntityId.Equals(u.EntityId) ? "EM AÇÃO" : u.Team == CombatTeam.Player ? "ALIADO" : "INIMIGO";
             var status = D1StatusText(u.EntityId);
             var passive = "";
             // Single throws unless the shown unit has exactly one binding.
@@ -47,7 +47,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             d1DetailPortrait.color = u.IsAlive ? Color.white : new Color(0.5f, 0.5f, 0.5f, 1f);
             // The selected unit is outlined in gold, the others in their team colour. Single
             // throws if a border key has no unit in the state.
-            foreach (var p in d1PortraitBorders) p.Value.color = p.Key == u.EntityId ? FantasyUiTheme.Gold : (Color)(frame.State.Units.Single(x => x.EntityId == p.Key).Team == CombatTeam.AllyParty ? new Color32(56, 164, 190, 255) : new Color32(196, 94, 74, 255));
+            foreach (var p in d1PortraitBorders) p.Value.color = p.Key == u.EntityId ? FantasyUiTheme.Gold : (Color)(frame.State.Units.Single(x => x.EntityId == p.Key).Team == CombatTeam.Player ? new Color32(56, 164, 190, 255) : new Color32(196, 94, 74, 255));
         }
         internal void SetD1CompassAxes(Vector2 north, Vector2 east)
         {
@@ -248,7 +248,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 {
                     var local = CurrentD1Frame;
                     // The claim is offered only for an ally victory with no pending command.
-                    if (d1ResultLeaving || local == null || !local.IsCompleted || local.State.Result.WinningTeam != CombatTeam.AllyParty || local.HasPendingCommand || d1ClickBusy
+                    if (d1ResultLeaving || local == null || !local.IsCompleted || local.State.Result.WinningTeam != CombatTeam.Player || local.HasPendingCommand || d1ClickBusy
                         || !d1Result.gameObject.activeInHierarchy || d1VictoryEquipment == null) return;
                     // If reading the receipt throws InvalidOperationException, the click is
                     // dropped and nothing is claimed. Other exceptions propagate.

@@ -99,7 +99,7 @@ public sealed partial class F02ClientBattlePanel : MonoBehaviour, IDisposable
             string label = visibleName + " [" + u.Team + "]\nHP " + u.HP + "/" + u.MaxHP + "  MP " + u.MP + "/" + u.MaxMP + "  (" + u.X + "," + u.Z + ") " + u.Facing + "\nRoot: " + (u.Root?.RemainingOwnActivations.ToString(CultureInfo.InvariantCulture) ?? "-");
             if (d1ReadOnly)
             {
-                string turn = unitId == state.ActiveEntityId ? " · ATIVO" : u.Team == CombatTeam.PartyA ? " · Aliado" : " · Inimigo";
+                string turn = unitId == state.ActiveEntityId ? " · ATIVO" : u.Team == CombatTeam.Player ? " · Aliado" : " · Inimigo";
                 string health = u.IsAlive ? "\nPV " + u.HP + "/" + u.MaxHP + "  ·  PM " + u.MP + "/" + u.MaxMP : "\nDerrotado";
                 label = visibleName + turn + health;
             }
@@ -115,7 +115,7 @@ public sealed partial class F02ClientBattlePanel : MonoBehaviour, IDisposable
                 Image portrait = Rect(row, "Unit Face", .07f, .20f, .93f, .97f).gameObject.AddComponent<Image>();
                 portrait.sprite = d1Portraits[unitId]; portrait.preserveAspect = true; portrait.raycastTarget = false; portrait.color = u.IsAlive ? Color.white : new Color(.45f, .45f, .45f);
                 RectTransform side = Rect(row, "Unit Side", .04f, .01f, .96f, .19f);
-                TMP_Text badge = Label(side, unitId == state.ActiveEntityId ? "EM AÇÃO" : u.Team == CombatTeam.PartyA ? "ALIADO" : "INIMIGO", 9f);
+                TMP_Text badge = Label(side, unitId == state.ActiveEntityId ? "EM AÇÃO" : u.Team == CombatTeam.Player ? "ALIADO" : "INIMIGO", 9f);
                 badge.alignment = TextAlignmentOptions.Center; badge.raycastTarget = false;
                 RectTransform track = Rect(row, "Portrait HP Track", .08f, .20f, .92f, .24f);
                 FantasyUiTheme.AddPanel(track, new Color32(15, 20, 30, 255)).raycastTarget = false;

@@ -4,7 +4,7 @@ using System.Linq;
 using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.Characters.CombatKits;
 using IxlaLix.Tactics.OnlinePve02.Client;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 using IxlaLix.Tactics.UI.Presentation;
 using TMPro;
 using UnityEngine;

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.OnlinePve02.Client;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 using IxlaLix.Tactics.UI.Presentation;
 using TMPro;
 using UnityEngine;
@@ -283,7 +283,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
         private static string D1DisplayName(CombatTeam team,
             string definitionId, string verifiedName)
         {
-            if (team == CombatTeam.Participant) return definitionId switch
+            if (team == CombatTeam.Player) return definitionId switch
             {
                 "character.alpha.knight.fire" => "Cavaleiro das Brasas",
                 "character.alpha.archer.fire" => "Arqueiro Rubro",

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using IxlaLix.Tactics.OnlinePve02.Client;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 using TMPro;
 using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.Combat.Presentation;

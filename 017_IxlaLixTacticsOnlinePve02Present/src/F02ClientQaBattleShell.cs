@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.OnlinePve02.Client;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -149,7 +149,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     // An ability that does not resolve publicly gives no cue. Magical and Healing
                     // effects map to their kinds, and every other effect shows as Utility.
                     if (this.d1Owner.TryResolvePublicAbility(this.d1Frame, this.d1Content, cast.AbilityId, out AbilitySpec ability))
-                        cues.Add(new BattleResolvedCue(bind[cast.ActorEntityId], bind[cast.TargetEntityId], ability.Effect.Kind is AbilityEffectKind.Magical ? BattleFeedbackKind.MagicalAttack : ability.Effect.Kind is AbilityEffectKind.Healing ? BattleFeedbackKind.Healing : BattleFeedbackKind.Utility, cast.Damage, cast.Healing, true));
+                        cues.Add(new BattleResolvedCue(bind[cast.ActorEntityId], bind[cast.TargetEntityId], ability.Effect.Kind is AbilityEffectKind.MagicDamage ? BattleFeedbackKind.MagicalAttack : ability.Effect.Kind is AbilityEffectKind.Heal ? BattleFeedbackKind.Healing : BattleFeedbackKind.Utility, cast.Damage, cast.Healing, true));
                     continue;
                 }
                 // Remaining HP changes with no source become target-only cues. Before 30 and After
@@ -444,7 +444,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             Guid[] visibleTargets = expected.State.Units.Where(unit => unit.IsAlive &&
                 (ability.TargetRelation == AbilityTargetRelation.Hostile ? unit.Team != actor.Team : unit.Team == actor.Team) &&
                 visibleCells.Contains(new GridCoordinate(unit.X, unit.Z)) &&
-                (ability.Effect.Kind != AbilityEffectKind.Healing || unit.HP < unit.MaxHP))
+                (ability.Effect.Kind != AbilityEffectKind.Heal || unit.HP < unit.MaxHP))
                 .Select(unit => unit.EntityId).ToArray();
             return new AbilityPreview(visibleCells, visibleTargets,
                 visibleTargets.Length == 0
@@ -730,9 +730,9 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         cast.AbilityId, out AbilitySpec ability)) return false;
                 switch (ability.Effect.Kind)
                 {
-                    case AbilityEffectKind.Physical: kind = BattleFeedbackKind.PhysicalAttack; break;
-                    case AbilityEffectKind.Magical: kind = BattleFeedbackKind.MagicalAttack; break;
-                    case AbilityEffectKind.Healing: kind = BattleFeedbackKind.Healing; break;
+                    case AbilityEffectKind.PhysicalDamage: kind = BattleFeedbackKind.PhysicalAttack; break;
+                    case AbilityEffectKind.MagicDamage: kind = BattleFeedbackKind.MagicalAttack; break;
+                    case AbilityEffectKind.Heal: kind = BattleFeedbackKind.Healing; break;
                     // Ability effects other than physical, magical or healing produce no feedback
                     // here.
                     default: return false;

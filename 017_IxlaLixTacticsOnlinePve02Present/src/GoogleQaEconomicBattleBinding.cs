@@ -18,7 +18,7 @@ using IxlaLix.Tactics.Combat.Presentation;
 
 using IxlaLix.Tactics.OnlinePve02.Client;
 
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 
 using UnityEngine;
 
@@ -1078,7 +1078,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 if (!frame.IsCompleted || frame.HasPendingCommand || frame.State.Result == null)
                     return false;
                 battle = frame.BattleId;
-                won = frame.State.Result.WinningTeam == CombatTeam.One;
+                won = frame.State.Result.WinningTeam == CombatTeam.Player;
                 return true;
             }
             catch (InvalidOperationException)

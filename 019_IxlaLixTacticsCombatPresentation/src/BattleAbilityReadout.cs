@@ -39,11 +39,11 @@ internal static class BattleAbilityReadout
             case "qa.cd03g2.magic-casting-probe":
                 return "QA Magic Cast";
             default:
-                return kind == AbilityEffectKind.Healing
+                return kind == AbilityEffectKind.Heal
                     ? "Healing Skill"
-                    : kind == AbilityEffectKind.Magical
+                    : kind == AbilityEffectKind.MagicDamage
                         ? "Magic Skill"
-                        : kind == AbilityEffectKind.Physical
+                        : kind == AbilityEffectKind.PhysicalDamage
                             ? "Physical Skill"
                             : "Skill";
         }
@@ -63,9 +63,9 @@ internal static class BattleAbilityReadout
         }
 
         // Any kind other than Healing or Magical is shown as physical damage.
-        var effect = ability.Effect.Kind == AbilityEffectKind.Healing
+        var effect = ability.Effect.Kind == AbilityEffectKind.Heal
             ? "HEALING"
-            : ability.Effect.Kind == AbilityEffectKind.Magical
+            : ability.Effect.Kind == AbilityEffectKind.MagicDamage
                 ? "MAGIC DAMAGE"
                 : "PHYSICAL DAMAGE";
         // Every relation other than Enemy is shown as "Ally or self".
@@ -76,9 +76,9 @@ internal static class BattleAbilityReadout
             ? " / HEIGHT " +
                 ability.MaximumAbsoluteTargetHeightDifference.Value
             : string.Empty;
-        var behavior = ability.Effect.Kind == AbilityEffectKind.Healing
+        var behavior = ability.Effect.Kind == AbilityEffectKind.Heal
             ? "Restores HP to one wounded target."
-            : ability.Effect.Kind == AbilityEffectKind.Magical
+            : ability.Effect.Kind == AbilityEffectKind.MagicDamage
                 ? "Deals magic damage to one target."
                 : "Deals physical damage to one target.";
         var casting = ability.RequiresCasting ? " | CASTING" : string.Empty;

@@ -167,7 +167,7 @@ internal sealed class BattleResultPanel : IDisposable
 
         root.gameObject.SetActive(true);
         // Any winner other than Allies is shown as a defeat.
-        outcomeLabel.text = snapshot.WinningTeam == CombatTeam.Allies ? "VICTORY" : "DEFEAT";
+        outcomeLabel.text = snapshot.WinningTeam == CombatTeam.Player ? "VICTORY" : "DEFEAT";
         string summaryText = BuildSummary(snapshot);
         if (usesSettlement) summaryText += "\n\n" + SettlementSummary(settlement);
         SetSummary(summaryText);
@@ -432,7 +432,7 @@ internal sealed class BattleResultPanel : IDisposable
             return status?.Detail ?? "SAVING RESULT — rewards are not yet committed.";
         M6SettlementSummary s = status.Summary;
         var text = new System.Text.StringBuilder("SAVED REWARDS • Gold +").Append(s.GoldGranted);
-        text.Append("\n").Append(s.WinningTeam != CombatTeam.Allies ? "DEFEAT" : (s.FirstClear ? "FIRST CLEAR" : "REPEAT CLEAR"));
+        text.Append("\n").Append(s.WinningTeam != CombatTeam.Player ? "DEFEAT" : (s.FirstClear ? "FIRST CLEAR" : "REPEAT CLEAR"));
         foreach (IxlaLix.Tactics.Session.M6ParticipantReward p in s.Participants)
         {
             text.Append("\n").Append(string.IsNullOrWhiteSpace(p.DisplayName) ? "UNIT" : p.DisplayName)

@@ -128,7 +128,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
         internal static string Team(CombatTeam team)
         {
             // Every team other than Ally is shown as ENEMY.
-            return team == CombatTeam.Ally ? "ALLY" : "ENEMY";
+            return team == CombatTeam.Player ? "ALLY" : "ENEMY";
         }
 
         internal static string Name(BattleHudSnapshot.UnitReadout unit)
@@ -136,7 +136,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
             // A display name equal to the instance id is treated as missing, so a generic team
             // label is used.
             return unit.DisplayName != unit.InstanceId ? unit.DisplayName :
-                unit.Team == CombatTeam.Ally ? "Ally unit" : "Enemy unit";
+                unit.Team == CombatTeam.Player ? "Ally unit" : "Enemy unit";
         }
 
         private static Image Picture(string name, Transform parent, Vector2 position, Vector2 size)

@@ -25,7 +25,7 @@ public static class M7SummonPolicy
     /// </summary>
     public static long DuplicateResonance(NativeRarity rarity) => rarity switch
     {
-        NativeRarity.SR => 10, NativeRarity.SSR => 25,
+        NativeRarity.ThreeStar => 10, NativeRarity.FourStar => 25,
         _ => throw new ArgumentOutOfRangeException(nameof(rarity), "M7 supports only three/four-star outcomes.")
     };
 }

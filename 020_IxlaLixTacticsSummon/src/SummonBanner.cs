@@ -77,7 +77,7 @@ public sealed class SummonBannerDefinition
         var index = CreateDefinitionIndex(definitions);
         var expectedIds = new[] { "character.m3.caster-support", "character.m3.player-melee", "character.m7.light-healer", "character.m7.wind-warrior" };
         var expectedWeights = new[] { 30, 30, 10, 30 };
-        var rarities = new[] { NativeRarity.SR, NativeRarity.SR, NativeRarity.SSR, NativeRarity.SR };
+        var rarities = new[] { NativeRarity.ThreeStar, NativeRarity.ThreeStar, NativeRarity.FourStar, NativeRarity.ThreeStar };
         var elements = new[] { CharacterElement.Fire, CharacterElement.Water, CharacterElement.Light, CharacterElement.Wind };
         for (int order = 0; order < expectedIds.Length; order++)
         {

@@ -53,12 +53,12 @@ public sealed class SummonReceipt
         if (!Enum.IsDefined(typeof(SummonOutcomeKind), outcomeKind)) throw new ArgumentOutOfRangeException(nameof(outcomeKind));
         // A newly owned result carries only a unit ID. A duplicate carries no unit ID, adds
         // exactly 10 or 25, and its balance after lies between the amount added and the cap.
-        if (outcomeKind == SummonOutcomeKind.NewlyOwned)
+        if (outcomeKind == SummonOutcomeKind.NewOwnedUnit)
         {
             if (!newOwnedUnitId.IsValid || resonanceAdded != 0 || resonanceAfter != 0)
                 throw new ArgumentException("New ownership receipt requires only an owned-unit ID.");
         }
-        else if (newOwnedUnitId.IsValid || resonanceAdded != M7SummonPolicy.DuplicateResonance(isSsr ? NativeRarity.SSR : NativeRarity.SR)
+        else if (newOwnedUnitId.IsValid || resonanceAdded != M7SummonPolicy.DuplicateResonance(isSsr ? NativeRarity.FourStar : NativeRarity.ThreeStar)
             || resonanceAfter < resonanceAdded || resonanceAfter > M7SummonPolicy.ResonanceCap)
         {
             throw new ArgumentException("Conversion receipt requires only the approved bounded Resonance change.");

@@ -79,7 +79,7 @@ public static class SummonResolver
                 instanceId = SummonDeterministicRng.DeriveOwnedUnitId(profileId, operationId);
                 if (roster.Contains(instanceId)) return Reject(SummonRejectionReason.IdentifierCollision, roster, state, availableCrystals);
                 List<OwnedUnit> units = new List<OwnedUnit>(roster.Units);
-                units.Add(new OwnedUnit(instanceId, outcomeId, 0L, AscensionRank.Base, M3InitialLevelProgression.Create()));
+                units.Add(new OwnedUnit(instanceId, outcomeId, 0L, AscensionRank.A0, M3InitialLevelProgression.Create()));
                 nextRoster = new OwnedRoster(units);
             }
 

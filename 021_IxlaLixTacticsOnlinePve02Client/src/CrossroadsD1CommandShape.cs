@@ -6,6 +6,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
 	internal static partial class CrossroadsD1CommandShape
 	{
 		private static void Need(bool v) => F02ClientJson.Need(v);
+		private static void Fields(F02JsonValue n, params string[] names) => F02ClientWire.Object(n, names);
 		private static void Literal(F02JsonValue n, string text) => Need(n.Kind == F02JsonKind.String && n.Lexical == text);
 
 		/// <summary>

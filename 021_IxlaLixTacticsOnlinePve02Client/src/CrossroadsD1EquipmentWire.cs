@@ -12,6 +12,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
 		/// check rejects leading zeros such as "007". Revision is sent as a string and capped at
 		/// 2^53 - 1, the largest integer a double holds exactly.
 		/// </summary>
+		private static void Fields(F02JsonValue n, params string[] names) => F02ClientWire.Object(n, names);
 		private static void Need(bool b) => F02ClientJson.Need(b); private static int Number(F02JsonValue v) { Need(v.Kind == F02JsonKind.Number && int.TryParse(v.Lexical, NumberStyles.None, CultureInfo.InvariantCulture, out var u) && u >= 0); var x = int.Parse(v.Lexical, CultureInfo.InvariantCulture); Need(x.ToString(CultureInfo.InvariantCulture) == v.Lexical); return x; } private static long Revision(F02JsonValue v) { Need(v.Kind == F02JsonKind.String && long.TryParse(v.Lexical, NumberStyles.None, CultureInfo.InvariantCulture, out var u) && u >= 0 && u <= 9007199254740991); var x = long.Parse(v.Lexical, CultureInfo.InvariantCulture); Need(x.ToString(CultureInfo.InvariantCulture) == v.Lexical); return x; } private static void Array(F02JsonValue v, int max) => Need(v.Kind == F02JsonKind.Array && v.Items.Count <= max);
 		internal static void Check(F02JsonValue v)
 		{

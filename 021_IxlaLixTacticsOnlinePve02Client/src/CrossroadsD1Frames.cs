@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using IxlaLix.Tactics.Characters.CombatKits;
 using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.Items;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 using IxlaLix.Tactics.Progression;
 using static IxlaLix.Tactics.OnlinePve02.Client.F02ClientJson;
 using static IxlaLix.Tactics.OnlinePve02.Client.F02ClientWire;

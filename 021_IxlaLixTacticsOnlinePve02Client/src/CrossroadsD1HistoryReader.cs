@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 
 namespace IxlaLix.Tactics.OnlinePve02.Client;
 
@@ -201,4 +201,5 @@ internal sealed partial class CrossroadsD1HistoryReader
     static bool IsDigest(string? value) => value is { Length: 64 } &&
         value.All(ch => ch is >= '0' and <= '9' or >= 'A' and <= 'F');
     static void Need(bool condition) => F02ClientJson.Need(condition);
+    static void Fields(F02JsonValue n, params string[] names) => F02ClientWire.Object(n, names);
 }

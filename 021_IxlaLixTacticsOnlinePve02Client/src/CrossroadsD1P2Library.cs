@@ -92,9 +92,9 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 "P1 arena reference");
 
             Dictionary<string, EncounterUnitSnapshot> players = arena.Units
-                .Where(unit => unit.Team == CombatTeam.PlayerA)
+                .Where(unit => unit.Team == CombatTeam.Player)
                 .ToDictionary(unit => unit.Id, StringComparer.Ordinal);
-            enemies = arena.Units.Where(unit => unit.Team == CombatTeam.PlayerB).ToArray();
+            enemies = arena.Units.Where(unit => unit.Team == CombatTeam.Enemy).ToArray();
             Require(players.Count == SlotCount && enemies.Length == 5, "arena teams");
 
             playerSlots = new EncounterUnitSnapshot[SlotCount];
@@ -385,7 +385,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 }
                 // A player binding needs an Account controller, a kernel ID naming a witnessed
                 // actor, and that witness's instance as its owned unit.
-                if (binding.Team == CombatTeam.PlayerA && binding.Controller == "Account"
+                if (binding.Team == CombatTeam.Player && binding.Controller == "Account"
                     && byActor.TryGetValue(binding.KernelUnitId, out Witness witness)
                     && binding.OwnedUnitInstanceId == witness.InstanceId)
                 {
@@ -396,7 +396,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 }
                 // An NPC binding needs a ServerNpc controller, no owned instance and a known NPC
                 // actor.
-                if (binding.Team == CombatTeam.PlayerB && binding.Controller == "ServerNpc"
+                if (binding.Team == CombatTeam.Enemy && binding.Controller == "ServerNpc"
                     && !binding.OwnedUnitInstanceId.HasValue
                     && npcs.TryGetValue(binding.KernelUnitId, out NpcVisual npc))
                 {
@@ -448,7 +448,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 EncounterUnitSnapshot slotUnit = playerSlots[slot];
                 // Only position and facing come from the slot unit; stats and abilities come from
                 // the projection, so the projected kit ID must exist in kits.
-                players[slot] = new EncounterUnitSnapshot(slotUnit.Id, CombatTeam.PlayerA, slotUnit.StartingCoordinate,
+                players[slot] = new EncounterUnitSnapshot(slotUnit.Id, CombatTeam.Player, slotUnit.StartingCoordinate,
                     slotUnit.Facing, projected.ProjectedStats, kits[projected.KitId]);
             }
             var opening = new EncounterSnapshot(arena.Grid, players.Concat(enemies), arena.AbilityCatalog);

@@ -28,6 +28,7 @@ internal sealed partial class CrossroadsD1RewardReceipt{private readonly byte[]o
   Participant[]participants=new Participant[5];for(int i=0;i<participants.Length;i++){F02JsonValue p=n["participants"].Items[i];Guid id=F02ClientWire.Id(p["instanceId"]);int delta=F02ClientWire.Int(p["xpDelta"]);Need(bindings[i].Slot==i&&p["slot"].Number==i&&bindings[i].InstanceId==id&&delta>=0&&delta<=(won?expectedXp:0));participants[i]=new(id,delta);}
   return previous??new(original,won?F02ClientWire.Id(n["operationId"]):null,F02ClientWire.Int(n["goldDelta"]),participants);}
  private static void Need(bool condition)=>F02ClientJson.Need(condition);
+ private static void Fields(F02JsonValue n,params string[] names)=>F02ClientWire.Object(n,names);
  /// <summary>
  /// NumberStyles.None rejects signs, spaces and decimal points, so the accepted range is
  /// 0..maximum. Values beyond int also fail to parse.

@@ -410,7 +410,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
             // The target must be alive before the effect.
             Need(ability != null && ability.MPCost == spent && targetBefore.IsAlive);
             long expected;
-            if (ability.Effect.Kind == AbilityEffectKind.Healing)
+            if (ability.Effect.Kind == AbilityEffectKind.Heal)
             {
                 // Healing is bounded by missing HP. For example, MaxHP 20 and HP 15 allow at most
                 // 5, giving 15 + healing.
@@ -419,7 +419,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
             }
             else
             {
-                Need((ability.Effect.Kind == AbilityEffectKind.PhysicalDamage || ability.Effect.Kind == AbilityEffectKind.MagicalDamage)
+                Need((ability.Effect.Kind == AbilityEffectKind.PhysicalDamage || ability.Effect.Kind == AbilityEffectKind.MagicDamage)
                     && healing == 0 && damage >= 0);
                 // Damage floors HP at zero. For example, HP 7 and damage 10 give 0.
                 expected = System.Math.Max(0L, (long)targetBefore.HP - (long)damage);

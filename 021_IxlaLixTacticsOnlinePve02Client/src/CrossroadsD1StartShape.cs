@@ -8,6 +8,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client;
 internal static partial class CrossroadsD1StartShape
 {
  internal static void Need(bool value) => F02ClientJson.Need(value);
+ private static void Fields(F02JsonValue n, params string[] names) => F02ClientWire.Object(n, names);
  private static void Value(F02JsonValue n,string value) => Need(n.Kind==F02JsonKind.String && n.Lexical==value);
  private static void Text(F02JsonValue n) => Need(n.Kind==F02JsonKind.String && !string.IsNullOrEmpty(n.Lexical));
  private static void Wire(F02JsonValue n,F02WireKind kind)=>F02ClientWire.Validate(n,kind);

@@ -1,3 +1,7 @@
+using System.IO;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Runtime.Serialization.Json;
@@ -5,7 +9,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using IxlaLix.Tactics.Combat;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 using static IxlaLix.Tactics.OnlinePve02.Client.CrossroadsD1KitResolution;
 
 namespace IxlaLix.Tactics.OnlinePve02.Client;
@@ -117,7 +121,7 @@ internal sealed class CrossroadsD1VerifiedContent
                 || string.IsNullOrWhiteSpace(visual.DisplayName) || string.IsNullOrEmpty(visual.VisualKey)
                 || visual.VisualKey.Any(char.IsWhiteSpace) || visual.VisualKey != Text(binding, "PresentationVisualKey"))
                 throw new InvalidDataException("Inconsistent Crossroads authored presentation identity.");
-            if (combatUnit.Team == CombatTeam.Alpha)
+            if (combatUnit.Team == CombatTeam.Player)
             {
                 // Account visuals are selected only for the exact reconstructed alpha roster below.
                 var kit = new Kit(Text(binding, "ContentDefinitionId"), 1,
@@ -128,7 +132,7 @@ internal sealed class CrossroadsD1VerifiedContent
                 // Two alpha bindings sharing a definition id make Add throw.
                 visualPlayers.Add(kit.DefinitionId, visual);
             }
-            else if (combatUnit.Team == CombatTeam.Beta) unitEnemies.Add(combatId, visual);
+            else if (combatUnit.Team == CombatTeam.Enemy) unitEnemies.Add(combatId, visual);
             else throw new InvalidDataException("Unsupported Crossroads presentation team.");
         }
         // The count check above only proves ten units in total. This enforces the five-versus-five
@@ -176,12 +180,12 @@ internal sealed class CrossroadsD1VerifiedContent
             // A player binding resolves only when its team, controller, kernel id, owned instance
             // and alpha snapshot actor all agree. Its visual then comes from the matched kit's
             // definition id.
-            if (binding.Team == CombatTeam.Alpha && binding.Controller == "Account"
+            if (binding.Team == CombatTeam.Player && binding.Controller == "Account"
                 && captured.TryGetValue(kernel, out var playerPlacement)
                 && binding.OwnedUnitInstanceId == playerPlacement.InstanceId
-                && Snapshot.Units.Any(actor => actor.Id == kernel && actor.Team == CombatTeam.Alpha))
+                && Snapshot.Units.Any(actor => actor.Id == kernel && actor.Team == CombatTeam.Player))
                 visual = playerVisuals[Catalog.Match(playerPlacement).DefinitionId];
-            else if (binding.Team == CombatTeam.Beta && binding.Controller == "ServerNpc"
+            else if (binding.Team == CombatTeam.Enemy && binding.Controller == "ServerNpc"
                      && binding.OwnedUnitInstanceId is null
                      && enemyVisuals.TryGetValue(kernel, out visual))
             {

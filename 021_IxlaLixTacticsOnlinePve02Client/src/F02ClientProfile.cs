@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using IxlaLix.Tactics.Combat;
-using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.OnlinePve02;
 
 namespace IxlaLix.Tactics.OnlinePve02.Client
 {

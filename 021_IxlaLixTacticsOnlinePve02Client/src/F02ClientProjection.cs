@@ -222,7 +222,7 @@ public static class F02ClientProjection
         // Completed already implies a result here, through ValidateTimeline during admission.
         // Outcome is "Won" exactly when the Left team wins.
         if (result is not null) Need(result.SessionId == snapshot.SessionId
-            && result.Outcome == (snapshot.Projection.State.Result!.WinningTeam == CombatTeam.Left ? "Won" : "Lost"));
+            && result.Outcome == (snapshot.Projection.State.Result!.WinningTeam == CombatTeam.Player ? "Won" : "Lost"));
         Need(n["stateVersion"].Number == snapshot.StateVersion);
         return new(Id(n["commandId"]), n["stateVersion"].Number, snapshot, events, result);
     }
@@ -312,7 +312,7 @@ public static class F02ClientProjection
                 && kernelIds.Add(binding.KernelUnitId) && binding.Team == unit.Team);
             // Left units are account-controlled and need a distinct, non-empty owned instance id.
             // All other units are server NPCs with no owned instance.
-            if (unit.Team == CombatTeam.Left)
+            if (unit.Team == CombatTeam.Player)
                 Need(binding.Controller == "Account" && binding.OwnedUnitInstanceId.HasValue
                     && binding.OwnedUnitInstanceId.Value != Guid.Empty && ownedIds.Add(binding.OwnedUnitInstanceId.Value));
             else Need(binding.Controller == "ServerNpc" && binding.OwnedUnitInstanceId is null);
@@ -441,8 +441,8 @@ public static class F02ClientProjection
             var target = FindUnit(state, ab.TargetEntityId);
             // This is null when the actor does not own the ability or the catalog lacks it. The MP
             // spent must equal the catalog cost.
-            var a = ownedAbility(ab.ActorEntityId, ab.AbilityId);
-            Need(a is not null && ab.MPSpent == a.MPCost && ab.TargetRemainingHP <= target.MaxHP
+            var spec = ownedAbility(ab.ActorEntityId, ab.AbilityId);
+            Need(spec is not null && ab.MPSpent == spec.MPCost && ab.TargetRemainingHP <= target.MaxHP
                 && ab.TargetDefeated == (ab.TargetRemainingHP == 0));
         }
         if (fact is F02BattleCompletedFact bc)

@@ -449,6 +449,13 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 this.maximum = maximum;
                 operationToken = token;
             }
+            private void BeforeWrite(int count, CancellationToken token)
+            {
+                if (closed) { throw new ObjectDisposedException(nameof(BoundedBodySink)); }
+                operationToken.ThrowIfCancellationRequested();
+                token.ThrowIfCancellationRequested();
+                if (count > maximum - retained.Length) { throw new BodyLimitException(); }
+            }
             public override bool CanRead { get { return false; } }
             public override bool CanSeek { get { return false; } }
             public override bool CanWrite { get { lock (writeGate) return !closed; } }

@@ -8,6 +8,8 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
     internal static partial class F02ClientWire
     {
         private static void Need(bool value) { F02ClientJson.Need(value); }
+        /// <summary>An object node whose key set is exactly the names given.</summary>
+        internal static void Object(F02JsonValue n,params string[] names){ Need(n.Kind==F02JsonKind.Object&&n.Fields.Count==names.Length&&names.All(n.Fields.ContainsKey)); }
         /// <summary>
         /// Counts Unicode code points, not UTF-16 chars: a high surrogate skips the char after it,
         /// so a surrogate pair counts once. For example, "a😀" has Length 3 but counts as 2. Both
