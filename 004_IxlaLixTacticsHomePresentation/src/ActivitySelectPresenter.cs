@@ -406,7 +406,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             new IxlaLix.Tactics.Session.StageTeamKey(
                 context.Source == PreparationSource.Activity
                     ? IxlaLix.Tactics.Session.StageTeamSourceKind.Activity
-                    : IxlaLix.Tactics.Session.StageTeamSourceKind.Arena,
+                    : IxlaLix.Tactics.Session.StageTeamSourceKind.TrainingArena,
                 context.Key);
 
         public bool OpenStagePreparation(IxlaLix.Tactics.Session.StageTeamKey key)

@@ -5,7 +5,7 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using IxlaLix.Tactics.Bootstrap;
-using IxlaLix.Tactics.CharacterKits;
+using IxlaLix.Tactics.Characters.CombatKits;
 using IxlaLix.Tactics.Items;
 using IxlaLix.Tactics.Items.Presentation;
 using IxlaLix.Tactics.OnlinePve02.Presentation;

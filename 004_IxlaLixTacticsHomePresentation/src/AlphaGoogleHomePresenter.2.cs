@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using IxlaLix.Tactics.Characters.CombatKits;
-using IxlaLix.Tactics.Navigation;
+using IxlaLix.Tactics.SceneNavigation;
 using IxlaLix.Tactics.OnlinePve02.Presentation;
 using System.Security.Cryptography;
 namespace IxlaLix.Tactics.Home.Presentation {

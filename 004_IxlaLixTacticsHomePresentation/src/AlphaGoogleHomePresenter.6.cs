@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using IxlaLix.Tactics.Bootstrap;
-using IxlaLix.Tactics.CharacterKits;
+using IxlaLix.Tactics.Characters.CombatKits;
 using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.Items;
 using IxlaLix.Tactics.Items.Presentation;

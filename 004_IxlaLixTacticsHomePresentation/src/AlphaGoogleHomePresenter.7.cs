@@ -6,7 +6,7 @@ using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.Home;
 using IxlaLix.Tactics.Items;
 using IxlaLix.Tactics.Items.Presentation;
-using IxlaLix.Tactics.Navigation;
+using IxlaLix.Tactics.SceneNavigation;
 using IxlaLix.Tactics.Progression;
 using IxlaLix.Tactics.Session;
 using IxlaLix.Tactics.UI.Presentation;

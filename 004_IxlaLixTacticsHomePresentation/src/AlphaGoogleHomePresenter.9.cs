@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Threading;
 using IxlaLix.Tactics.Bootstrap;
-using IxlaLix.Tactics.CharacterKits;
+using IxlaLix.Tactics.Characters.CombatKits;
 using IxlaLix.Tactics.UI.Presentation;
 using UnityEngine;
 using UnityEngine.EventSystems;

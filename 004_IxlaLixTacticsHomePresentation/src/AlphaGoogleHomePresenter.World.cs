@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.Characters.CombatKits;
-using IxlaLix.Tactics.Navigation;
+using IxlaLix.Tactics.SceneNavigation;
 using IxlaLix.Tactics.OnlinePve02.Presentation;
 using IxlaLix.Tactics.UI.Presentation;
 using UnityEngine;

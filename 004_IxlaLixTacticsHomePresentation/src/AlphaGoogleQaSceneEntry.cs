@@ -115,21 +115,21 @@ namespace IxlaLix.Tactics.Home.Presentation
             switch (cue)
             {
                 case UiBattleFeedbackCue.Attack:
-                    return publicAudio.Play(PresentationSoundCue.Attack);
+                    return publicAudio.Play(PresentationSoundCue.Physical);
                 case UiBattleFeedbackCue.Support:
-                    return publicAudio.Play(PresentationSoundCue.Support);
+                    return publicAudio.Play(PresentationSoundCue.Heal);
                 case UiBattleFeedbackCue.BattleStart:
-                    return publicAudio.Play(PresentationSoundCue.BattleStart);
+                    return publicAudio.Play(PresentationSoundCue.Turn);
                 case UiBattleFeedbackCue.CalloutFocus:
-                    return publicAudio.Play(PresentationSoundCue.CalloutFocus);
+                    return publicAudio.Play(PresentationSoundCue.UnitSelect);
                 case UiBattleFeedbackCue.CommanderDown:
-                    return publicAudio.Play(PresentationSoundCue.CommanderDown);
+                    return publicAudio.Play(PresentationSoundCue.Impact);
                 case UiBattleFeedbackCue.BattleVictory:
-                    return publicAudio.Play(PresentationSoundCue.BattleVictory);
+                    return publicAudio.Play(PresentationSoundCue.Victory);
                 case UiBattleFeedbackCue.BattleDefeat:
-                    return publicAudio.Play(PresentationSoundCue.BattleDefeat);
+                    return publicAudio.Play(PresentationSoundCue.Defeat);
                 case UiBattleFeedbackCue.TurnChange:
-                    return publicAudio.Play(PresentationSoundCue.TurnChange);
+                    return publicAudio.Play(PresentationSoundCue.Turn);
                 default:
                     return false;
             }

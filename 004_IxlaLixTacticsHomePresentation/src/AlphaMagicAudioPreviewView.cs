@@ -33,10 +33,10 @@ namespace IxlaLix.Tactics.Home.Presentation
             // Must stay parallel to the labels array below, in the same order. The loop runs over
             // cues.Length and indexes labels with it, so an extra cue without a label throws.
             PresentationSoundCue[] cues = {
-                PresentationSoundCue.MagicCast, PresentationSoundCue.MagicBolt,
-                PresentationSoundCue.MagicHeal, PresentationSoundCue.MagicImpact,
+                PresentationSoundCue.Cast, PresentationSoundCue.Magic,
+                PresentationSoundCue.Heal, PresentationSoundCue.MagicImpact,
                 PresentationSoundCue.SummonActivation, PresentationSoundCue.SummonConvergence,
-                PresentationSoundCue.SummonReveal, PresentationSoundCue.SummonHighGradeReveal
+                PresentationSoundCue.SummonReveal, PresentationSoundCue.SummonRareReveal
             };
             string[] labels = { "CAST", "MAGIC BOLT", "HEAL", "MAGIC IMPACT", "SUMMON ACTIVATION", "SUMMON CONVERGENCE", "SUMMON REVEAL", "SUMMON RARE REVEAL" };
             for (int index = 0; index < cues.Length; index++)

@@ -23,11 +23,11 @@ namespace IxlaLix.Tactics.Home.Presentation
         /// No sound while the control is inactive or not interactable.
         /// </summary>
         private bool Ready => control != null && control.IsActive() && control.IsInteractable();
-        public void OnPointerEnter(PointerEventData eventData) { if (Ready) ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.Hover); }
+        public void OnPointerEnter(PointerEventData eventData) { if (Ready) ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.UiHover); }
         /// <summary>
         /// Confirm plays on left-button press, not release; other buttons are silent.
         /// </summary>
-        public void OnPointerDown(PointerEventData eventData) { if (Ready && eventData.button == PointerEventData.InputButton.Left) ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.Confirm); }
-        public void OnSubmit(BaseEventData eventData) { if (Ready) ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.Confirm); }
+        public void OnPointerDown(PointerEventData eventData) { if (Ready && eventData.button == PointerEventData.InputButton.Left) ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.UiClick); }
+        public void OnSubmit(BaseEventData eventData) { if (Ready) ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.UiClick); }
     }
 }

@@ -1,10 +1,10 @@
 using System;
 using IxlaLix.Tactics.Bootstrap;
-using IxlaLix.Tactics.CharacterKits;
+using IxlaLix.Tactics.Characters.CombatKits;
 using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.Items;
 using IxlaLix.Tactics.Items.Presentation;
-using IxlaLix.Tactics.Navigation;
+using IxlaLix.Tactics.SceneNavigation;
 using IxlaLix.Tactics.OnlinePve02.Presentation;
 using IxlaLix.Tactics.Persistence;
 using IxlaLix.Tactics.Progression;

@@ -5,7 +5,6 @@ using IxlaLix.Tactics.UI.Presentation;
 using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.Items;
 using IxlaLix.Tactics.Items.Presentation;
-using IxlaLix.Tactics.Navigation;
 using IxlaLix.Tactics.Progression;
 using IxlaLix.Tactics.Persistence;
 using IxlaLix.Tactics.SceneNavigation;

@@ -81,7 +81,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             try
             {
                 M7CommandResult result = applicationRoot.TryAddAlphaQaCrystals(amount, intent);
-                if (result.Status == M7CommandStatus.Applied)
+                if (result.Status == M7CommandStatus.Committed)
                 {
                     // Bindings are refreshed only when state actually changed.
                     refreshBindings();
@@ -110,7 +110,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             try
             {
                 M7CommandResult result = applicationRoot.TryRetryM7Operation();
-                if (result.Status == M7CommandStatus.Applied)
+                if (result.Status == M7CommandStatus.Committed)
                 {
                     refreshBindings();
                 }
@@ -143,7 +143,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             if (qa.AwaitingAcknowledgment
                 && applicationRoot
                     .TryAcknowledgeAlphaQaCrystals(qa.IntentToken).Status
-                    != M7CommandStatus.CorrelationMatched)
+                    != M7CommandStatus.Unchanged)
             {
                 return;
             }
@@ -395,7 +395,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             Refresh();
             // The modal closes only when the acknowledgment matched and no further result or
             // pending state remains.
-            if (result.Status == M7CommandStatus.CorrelationMatched
+            if (result.Status == M7CommandStatus.Unchanged
                 && !Snapshot.IsResultReady
                 && !Snapshot.HasPending)
             {
@@ -425,7 +425,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                 // A ready result is acknowledged before leaving for Collection. If that fails, the
                 // modal stays and shows the refreshed state.
                 if (applicationRoot.TryAcknowledgeM7Result(displayedOperation).Status
-                        != M7CommandStatus.CorrelationMatched)
+                        != M7CommandStatus.Unchanged)
                 {
                     Refresh();
                     return;
@@ -494,20 +494,20 @@ namespace IxlaLix.Tactics.Home.Presentation
             try
             {
                 M7CommandResult result = command();
-                if (result.Status == M7CommandStatus.Applied)
+                if (result.Status == M7CommandStatus.Committed)
                 {
                     refreshBindings();
                 }
                 // Applied and CorrelationMatched are both success. Every other status becomes
                 // visible feedback, e.g. "Rejected • detail".
-                if (result.Status != M7CommandStatus.Applied
-                    && result.Status != M7CommandStatus.CorrelationMatched)
+                if (result.Status != M7CommandStatus.Committed
+                    && result.Status != M7CommandStatus.Unchanged)
                 {
                     commandFeedback = result.Status + " • " + result.Detail;
                 }
                 // The reveal animates only for a newly applied commit. Retries that only match an
                 // earlier commit render without animation.
-                Refresh(animateNewCommit && result.Status == M7CommandStatus.Applied);
+                Refresh(animateNewCommit && result.Status == M7CommandStatus.Committed);
             }
             finally
             {

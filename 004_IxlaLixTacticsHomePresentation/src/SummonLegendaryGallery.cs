@@ -169,7 +169,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                 : SummonPresentationPhase.ResultConfirmation;
             PhaseProgress = playing ? 0 : 1;
             if (playing)
-                PlayPhaseSound(PresentationSoundCue.ShowdownTrigger);
+                PlayPhaseSound(PresentationSoundCue.SummonActivation);
             Render();
         }
         public void Advance(float delta)
@@ -201,9 +201,9 @@ namespace IxlaLix.Tactics.Home.Presentation
             {
                 if (Phase == SummonPresentationPhase.EnergyConvergence)
                     PlayPhaseSound(PresentationSoundCue
-                        .SummonEnergyConvergence);
+                        .SummonConvergence);
                 else if (Phase == SummonPresentationPhase.RarityReveal)
-                    PlayPhaseSound(PresentationSoundCue.SummonLegendaryReveal);
+                    PlayPhaseSound(PresentationSoundCue.SummonRareReveal);
             }
             // Reaching the final phase ends playback and releases focus.
             if (Phase == SummonPresentationPhase.ResultConfirmation)

@@ -59,20 +59,20 @@ namespace IxlaLix.Tactics.Home.Presentation
             switch (sequence.Phase)
             {
                 case SummonPresentationPhase.AltarActivation:
-                    play(PresentationSoundCue.ShowdownTrigger, owner);
+                    play(PresentationSoundCue.SummonActivation, owner);
                     break;
                 case SummonPresentationPhase.EnergyConvergence:
-                    play(PresentationSoundCue.SummonEnergyConvergence, owner);
+                    play(PresentationSoundCue.SummonConvergence, owner);
                     break;
                 case SummonPresentationPhase.RarityReveal:
                     // Only a native five-star reveal gets the legendary cue. A null Reveal falls
                     // back to the general rarity cue.
                     play(sequence.Reveal?.NativeRarity == NativeRarity.Five
-                        ? PresentationSoundCue.SummonLegendaryReveal
-                        : PresentationSoundCue.SummonRarityReveal, owner);
+                        ? PresentationSoundCue.SummonRareReveal
+                        : PresentationSoundCue.SummonReveal, owner);
                     break;
                 case SummonPresentationPhase.CharacterReveal:
-                    play(PresentationSoundCue.ObjectiveComplete, owner);
+                    play(PresentationSoundCue.Victory, owner);
                     break;
             }
         }

@@ -91,7 +91,7 @@ public sealed class AlphaProfileSafety : IDisposable
             return true;
         }
         catch (Exception exception) when (IsStorageException(exception))
-        { return Block(exception is UnauthorizedAccessException ? M5SaveFailureReason.Unavailable : M5SaveFailureReason.IoFailure, "Save safety inspection unavailable: " + exception.Message, out reason, out detail); }
+        { return Block(exception is UnauthorizedAccessException ? M5SaveFailureReason.AccessDenied : M5SaveFailureReason.IoFailure, "Save safety inspection unavailable: " + exception.Message, out reason, out detail); }
     }
 
     // A verified snapshot precedes the first durable write in this session, and any forced one.
@@ -118,7 +118,7 @@ public sealed class AlphaProfileSafety : IDisposable
         reason = M5SaveFailureReason.None;
         if (!codec.TryDecodeVersioned(payload, out M5SaveEnvelopeDto envelope, out error, out SaveDecodeInfo info))
         {
-            reason = info.UnsupportedSaveVersion ? M5SaveFailureReason.MigrationRequired : M5SaveFailureReason.Corrupt;
+            reason = info.UnsupportedSaveVersion ? M5SaveFailureReason.UnsupportedSaveVersion : M5SaveFailureReason.InvalidPayload;
             return false;
         }
         try { error = validateContent(envelope); } catch (Exception exception) { error = exception.Message; }

@@ -24,21 +24,21 @@ public static class AlphaQaCrystalRefill
         if (source == null) throw new ArgumentNullException(nameof(source));
         if (crystals < 0) throw new ArgumentOutOfRangeException(nameof(crystals));
         if (!IsAllowedAmount(amount))
-            return new M7PreparedSessionChange(M7CommandStatus.InvalidCommand,
+            return new M7PreparedSessionChange(M7CommandStatus.InvalidSelection,
                 "Choose 1,200 or 5,000 TEST Crystals.", source, crystals);
         try
         {
             // Checked addition, for example 300 + 1200 = 1500. A sum above long.MaxValue throws
             // here.
             long refilled = checked(crystals + amount);
-            return new M7PreparedSessionChange(M7CommandStatus.Success,
+            return new M7PreparedSessionChange(M7CommandStatus.Committed,
                 "Prepared explicit ALPHA INTERNAL QA refill; not yet saved.",
                 M7SessionTransactions.WithState(source, source.M7State), refilled);
         }
         catch (OverflowException)
         {
             // On overflow, the original session and balance are returned unchanged, with Conflict.
-            return new M7PreparedSessionChange(M7CommandStatus.Conflict,
+            return new M7PreparedSessionChange(M7CommandStatus.ArithmeticOverflow,
                 "TEST Crystals would exceed the existing wallet limit; nothing changed.",
                 source, crystals);
         }

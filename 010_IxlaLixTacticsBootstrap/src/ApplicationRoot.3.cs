@@ -311,7 +311,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 var publishesPrimary = action != AlphaProfileAction.RecoverLatestSnapshot;
                 if (publishesPrimary && !app.profileSafety.ChoiceRequired) throw new InvalidOperationException("An existing slot cannot be replaced.");
                 app.profileTarget = publishesPrimary ? app.profileLocation.DirectoryPath : app.profileLocation.NewRecoveryDirectory();
-                if (action == AlphaProfileAction.CopyOriginalIsolated) app.profileCopyToken = app.profileSafety.PrepareCopy(app.profileLocation.OriginalDirectory);
+                if (action == AlphaProfileAction.CopyExisting) app.profileCopyToken = app.profileSafety.PrepareCopy(app.profileLocation.OriginalDirectory);
                 else if (action == AlphaProfileAction.RecoverLatestSnapshot)
                 {
                     var snapshot = app.profileSafety.GetLatestSnapshot();

@@ -47,7 +47,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // SequenceEqual is order-sensitive, so the stored preset must list the confirmed pair
             // in the same order. The confirmed key must also name the active arena, and the battle
             // scene must be the active scene.
-            bool trainingMatches = root.confirmedTrainingKey.Value.SourceKind == StageTeamSourceKind.Training &&
+            bool trainingMatches = root.confirmedTrainingKey.Value.SourceKind == StageTeamSourceKind.TrainingArena &&
                 StringComparer.Ordinal.Equals(root.ActiveAlphaArenaKey,
                     root.confirmedTrainingKey.Value.StageId) &&
                 root.m3Session.StageTeamPresets.TryGet(root.confirmedTrainingKey.Value,
@@ -120,7 +120,7 @@ namespace IxlaLix.Tactics.Bootstrap
             {
                 error = "CD-03G2 requires a ready isolated QA profile and a confirmed Training team. Use the internal QA build, prepare a Training arena, and resolve pending operations first. Official profiles and rewarded activities keep the existing scheduler."; return false;
             }
-            bool trainingMatches = root.confirmedTrainingKey.Value.SourceKind == StageTeamSourceKind.Training &&
+            bool trainingMatches = root.confirmedTrainingKey.Value.SourceKind == StageTeamSourceKind.TrainingArena &&
                 StringComparer.Ordinal.Equals(root.ActiveAlphaArenaKey,
                     root.confirmedTrainingKey.Value.StageId) &&
                 root.m3Session.StageTeamPresets.TryGet(root.confirmedTrainingKey.Value,
@@ -194,7 +194,7 @@ namespace IxlaLix.Tactics.Bootstrap
             {
                 error = "CD-03G4 requires a ready isolated QA profile and a confirmed Training team. Use the internal QA build, prepare a Training arena, and resolve pending operations first. Official profiles and rewarded activities keep the existing scheduler."; return false;
             }
-            bool trainingMatches = root.confirmedTrainingKey.Value.SourceKind == StageTeamSourceKind.Training &&
+            bool trainingMatches = root.confirmedTrainingKey.Value.SourceKind == StageTeamSourceKind.TrainingArena &&
                 StringComparer.Ordinal.Equals(root.ActiveAlphaArenaKey,
                     root.confirmedTrainingKey.Value.StageId) &&
                 root.m3Session.StageTeamPresets.TryGet(root.confirmedTrainingKey.Value,
@@ -308,11 +308,11 @@ namespace IxlaLix.Tactics.Bootstrap
         private static bool KnownStage(StageTeamKey key)
         {
             if (!key.IsValid) return false;
-            if (key.SourceKind == StageTeamSourceKind.M6Activity)
+            if (key.SourceKind == StageTeamSourceKind.Activity)
                 return key.StageId == "activity.m6.tutorial" ||
                     key.StageId == "activity.m6.dungeon.01" ||
                     key.StageId == "activity.m6.dungeon.02";
-            return key.SourceKind == StageTeamSourceKind.Training && (key.StageId == "fire" ||
+            return key.SourceKind == StageTeamSourceKind.TrainingArena && (key.StageId == "fire" ||
                 key.StageId == "water" || key.StageId == "wind" || key.StageId == "light" ||
                 key.StageId == "dark");
         }
@@ -323,7 +323,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // An unknown stage throws rather than returning false. Callers are expected to have
             // validated the key already.
             if (!KnownStage(key)) throw new ArgumentException("Choose one of the eight existing Alpha stages.", nameof(key));
-            if (key.SourceKind == StageTeamSourceKind.Training)
+            if (key.SourceKind == StageTeamSourceKind.TrainingArena)
             {
                 // For example, "fire" produces "FIRE TRAINING / NO REWARDS". The culture-invariant
                 // upper-casing keeps the title the same under any device locale.

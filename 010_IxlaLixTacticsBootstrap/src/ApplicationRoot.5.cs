@@ -65,7 +65,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 || (root.settlement?.Status.CanRetry ?? false)
                 || !root.confirmedTrainingKey.HasValue
                 || root.confirmedTrainingPair == null
-                || root.confirmedTrainingKey.Value.SourceKind != StageTeamSourceKind.Training
+                || root.confirmedTrainingKey.Value.SourceKind != StageTeamSourceKind.TrainingArena
                 || !StringComparer.Ordinal.Equals(root.ActiveAlphaArenaKey, root.confirmedTrainingKey.Value.StageId)
                 || !root.m3Session.StageTeamPresets.TryGet(
                     root.confirmedTrainingKey.Value,
@@ -106,69 +106,69 @@ namespace IxlaLix.Tactics.Bootstrap
             {
                 new(
                     "qa.cd02b.slow-strike",
-                    minRange: 0,
-                    maxRange: 1,
-                    resourceCost: 3,
-                    targeting: AbilityTargetRelation.Enemy,
-                    validRoles: null,
+                    minimumRange: 0,
+                    maximumRange: 1,
+                    mpCost: 3,
+                    targetRelation: AbilityTargetRelation.Enemy,
+                    maximumAbsoluteTargetHeightDifference: null,
                     effect: new(AbilityEffectKind.PhysicalDamage, 0),
-                    criticalBonus: 0,
+                    enemyPriority: 0,
                     healingSuppression: null,
-                    isUltimate: false,
+                    removesHealingSuppression: false,
                     initiativeModifier: new InitiativeModifierSpec(-25)),
                 new(
                     "qa.cd02b.haste-strike",
-                    minRange: 0,
-                    maxRange: 1,
-                    resourceCost: 3,
-                    targeting: AbilityTargetRelation.Enemy,
-                    validRoles: null,
+                    minimumRange: 0,
+                    maximumRange: 1,
+                    mpCost: 3,
+                    targetRelation: AbilityTargetRelation.Enemy,
+                    maximumAbsoluteTargetHeightDifference: null,
                     effect: new(AbilityEffectKind.PhysicalDamage, 0),
-                    criticalBonus: 0,
+                    enemyPriority: 0,
                     healingSuppression: null,
-                    isUltimate: false,
+                    removesHealingSuppression: false,
                     initiativeModifier: new InitiativeModifierSpec(25)),
                 new(
                     "qa.cd03a.burn-strike",
-                    minRange: 0,
-                    maxRange: 1,
-                    resourceCost: 3,
-                    targeting: AbilityTargetRelation.Enemy,
-                    validRoles: null,
+                    minimumRange: 0,
+                    maximumRange: 1,
+                    mpCost: 3,
+                    targetRelation: AbilityTargetRelation.Enemy,
+                    maximumAbsoluteTargetHeightDifference: null,
                     effect: new(AbilityEffectKind.PhysicalDamage, 0),
-                    criticalBonus: 0,
+                    enemyPriority: 0,
                     healingSuppression: null,
-                    isUltimate: false,
+                    removesHealingSuppression: false,
                     initiativeModifier: null,
-                    rootModifier: null,
-                    periodicStatusModifier: new(PeriodicStatusKind.Burn)),
+                    root: null,
+                    periodicStatus: new(PeriodicStatusKind.Burn)),
                 new(
                     "qa.cd03a.regen",
-                    minRange: 0,
-                    maxRange: 0,
-                    resourceCost: 3,
-                    targeting: AbilityTargetRelation.AllyIncludingSelf,
-                    validRoles: null,
+                    minimumRange: 0,
+                    maximumRange: 0,
+                    mpCost: 3,
+                    targetRelation: AbilityTargetRelation.AllyIncludingSelf,
+                    maximumAbsoluteTargetHeightDifference: null,
                     effect: new(AbilityEffectKind.Heal, 0),
-                    criticalBonus: 0,
+                    enemyPriority: 0,
                     healingSuppression: null,
-                    isUltimate: false,
+                    removesHealingSuppression: false,
                     initiativeModifier: null,
-                    rootModifier: null,
-                    periodicStatusModifier: new(PeriodicStatusKind.Regen)),
+                    root: null,
+                    periodicStatus: new(PeriodicStatusKind.Regen)),
                 new(
                     "qa.cd03e.root-strike",
-                    minRange: 0,
-                    maxRange: 1,
-                    resourceCost: 3,
-                    targeting: AbilityTargetRelation.Enemy,
-                    validRoles: null,
+                    minimumRange: 0,
+                    maximumRange: 1,
+                    mpCost: 3,
+                    targetRelation: AbilityTargetRelation.Enemy,
+                    maximumAbsoluteTargetHeightDifference: null,
                     effect: new(AbilityEffectKind.PhysicalDamage, 0),
-                    criticalBonus: 0,
+                    enemyPriority: 0,
                     healingSuppression: null,
-                    isUltimate: false,
+                    removesHealingSuppression: false,
                     initiativeModifier: null,
-                    rootModifier: new(2))
+                    root: new(2))
             };
 
             // Only the PlayerTwo unit with the ordinally lowest ID gets root-strike. With no
@@ -197,7 +197,7 @@ namespace IxlaLix.Tactics.Bootstrap
             }
             var elements = new List<KeyValuePair<string, CombatElement>>(snapshot.Units.Count);
             // Elements alternate per team in ordinal ID order. For PlayerOne units "a", "b", "c"
-            // this gives Flame, Earth, Flame; for PlayerTwo units "x", "y" it gives Water, Flame.
+            // this gives Fire, Wind, Fire; for PlayerTwo units "x", "y" it gives Water, Fire.
             // Units on any other team get no entry.
             foreach (var team in new[] { CombatTeam.Player, CombatTeam.Enemy })
             {
@@ -208,8 +208,8 @@ namespace IxlaLix.Tactics.Bootstrap
                              .OrderBy(unit => unit.Id, StringComparer.Ordinal))
                 {
                     var element = team == CombatTeam.Player
-                        ? index % 2 == 0 ? CombatElement.Flame : CombatElement.Earth
-                        : index % 2 == 0 ? CombatElement.Water : CombatElement.Flame;
+                        ? index % 2 == 0 ? CombatElement.Fire : CombatElement.Wind
+                        : index % 2 == 0 ? CombatElement.Water : CombatElement.Fire;
                     elements.Add(new(unit.Id, element));
                     index++;
                 }
@@ -373,7 +373,7 @@ namespace IxlaLix.Tactics.Bootstrap
 
             try
             {
-                using (current.AcquireRootLease(SessionMutationKind.M6Settlement))
+                using (current.AcquireRootLease(SessionMutationKind.M6))
                 {
                     var candidate = M6BattleRunPreparation.Prepare(
                         current.m3Session, catalog, activityId,
@@ -385,7 +385,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     // save status changes and the current session is kept.
                     if (!current.saveStore.Save(envelope, out _, out error))
                     {
-                        current.saveStatus = M5SaveStatus.StorageFailed;
+                        current.saveStatus = M5SaveStatus.SaveFailed;
                         current.saveStatusDetail = "BATTLE RUN SAVE FAILED • " + error;
                         return false;
                     }
@@ -481,11 +481,11 @@ namespace IxlaLix.Tactics.Bootstrap
                 || !ReferenceEquals(state, current.registeredM6Battle)
                 || !current.PersistentBoundaryReady())
                 return false;
-            using var lease = current.AcquireRootLease(SessionMutationKind.M6Settlement);
+            using var lease = current.AcquireRootLease(SessionMutationKind.M6);
             bool accepted = current.settlement.AcceptTerminal(context, state, result);
             // An Idle coordinator has nothing to publish. The status is returned even when the
             // terminal result was not accepted.
-            if (current.settlement.Status.Phase != M6SettlementPhase.Idle)
+            if (current.settlement.Status.Phase != M6SettlementPhase.None)
                 current.PublishSettlementState();
             status = current.settlement.Status;
             return accepted;
@@ -499,12 +499,12 @@ namespace IxlaLix.Tactics.Bootstrap
             // settlement can still be retried.
             if (current.settlement == null
                 && current.m3Session.M6State.TerminalReceipt?.State
-                   == TerminalSettlementReceiptState.Committed)
+                   == TerminalSettlementReceiptState.Unresolved)
                 current.settlement = current.CreateSettlementCoordinator();
             if (current.settlement == null) return false;
-            using var lease = current.AcquireRootLease(SessionMutationKind.M6Settlement);
+            using var lease = current.AcquireRootLease(SessionMutationKind.M6);
             bool success = current.settlement.Retry();
-            if (current.settlement.Status.Phase != M6SettlementPhase.Idle)
+            if (current.settlement.Status.Phase != M6SettlementPhase.None)
                 current.PublishSettlementState();
             status = current.settlement.Status;
             return success;
@@ -513,14 +513,14 @@ namespace IxlaLix.Tactics.Bootstrap
         public static bool TryGetM6SettlementStatus(out M6SettlementStatus status)
         {
             status = current?.settlement?.Status;
-            // Without a coordinator, a committed receipt is reported as a Committed status using
-            // the current save detail. Idle counts as no status.
+            // Without a coordinator, a committed receipt whose rewards are unresolved is reported
+            // as a RetryRequired status using the current save detail. Idle counts as no status.
             if (status == null && current?.m3Session?.M6State.TerminalReceipt?.State
-                == TerminalSettlementReceiptState.Committed)
+                == TerminalSettlementReceiptState.Unresolved)
                 status = new M6SettlementStatus(
-                    M6SettlementPhase.Committed,
+                    M6SettlementPhase.RetryRequired,
                     current.saveStatusDetail, null);
-            return status != null && status.Phase != M6SettlementPhase.Idle;
+            return status != null && status.Phase != M6SettlementPhase.None;
         }
 
         public static bool TryPrepareM6Replay(out string error)
@@ -557,7 +557,7 @@ namespace IxlaLix.Tactics.Bootstrap
                          current.m3Session.M6State.ActivityProgress))
             {
                 if (content.Activities.Get(candidate.Id).SortOrder > currentOrder
-                    && candidate.Availability != ActivityAvailability.LockedRequired)
+                    && candidate.Availability != ActivityAvailability.Locked)
                 {
                     entry = candidate;
                     return true;

@@ -281,7 +281,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 return false;
             }
             // A receipt still in PreparedPending also blocks the checkpoint.
-            if (current.m3Session.M6State.TerminalReceipt?.State == TerminalSettlementReceiptState.PreparedPending)
+            if (current.m3Session.M6State.TerminalReceipt?.State == TerminalSettlementReceiptState.Unresolved)
             {
                 return false;
             }
@@ -362,16 +362,16 @@ namespace IxlaLix.Tactics.Bootstrap
             // settlement refusals.
             if (Pilot5v5QaBlocksMeta)
             {
-                return new M7CommandResult(M7CommandStatus.Refused, "Finish or cancel the explicit QA 5v5 route first.", string.Empty);
+                return new M7CommandResult(M7CommandStatus.MutationBlocked, "Finish or cancel the explicit QA 5v5 route first.", string.Empty);
             }
             if (stageLaunchInFlight)
             {
-                return new M7CommandResult(M7CommandStatus.Refused, "Retry the retained stage confirmation first.", string.Empty);
+                return new M7CommandResult(M7CommandStatus.MutationBlocked, "Retry the retained stage confirmation first.", string.Empty);
             }
             EnsureM7Authority();
             return summon != null
                 ? summon.TryAcknowledgeAlphaQaCrystals(intentToken)
-                : new M7CommandResult(M7CommandStatus.Refused, "No active profile.", string.Empty);
+                : new M7CommandResult(M7CommandStatus.MutationBlocked, "No active profile.", string.Empty);
         }
         public M7CommandResult TrySummon(string bannerId, string intentToken)
         {
@@ -383,16 +383,16 @@ namespace IxlaLix.Tactics.Bootstrap
         }
         public M7CommandResult TryRetryM7Operation()
         {
-            if (Pilot5v5QaBlocksMeta) { return new M7CommandResult(M7CommandStatus.Refused, "Finish or cancel the explicit QA 5v5 route first.", string.Empty); }
-            if (stageLaunchInFlight) { return new M7CommandResult(M7CommandStatus.Refused, "Retry the retained stage confirmation first.", string.Empty); }
+            if (Pilot5v5QaBlocksMeta) { return new M7CommandResult(M7CommandStatus.MutationBlocked, "Finish or cancel the explicit QA 5v5 route first.", string.Empty); }
+            if (stageLaunchInFlight) { return new M7CommandResult(M7CommandStatus.MutationBlocked, "Retry the retained stage confirmation first.", string.Empty); }
             EnsureM7Authority();
             if (unsupportedSave)
             {
-                return new M7CommandResult(M7CommandStatus.UnsupportedVersion, saveStatusDetail, string.Empty);
+                return new M7CommandResult(M7CommandStatus.UnsupportedSaveVersion, saveStatusDetail, string.Empty);
             }
             if (storageUnavailableAtBoot)
             {
-                return new M7CommandResult(M7CommandStatus.StorageUnavailable, saveStatusDetail, string.Empty);
+                return new M7CommandResult(M7CommandStatus.SaveFailedRetryable, saveStatusDetail, string.Empty);
             }
             // With nothing pending, the retry result is returned without republishing session or
             // meta state.
@@ -404,8 +404,8 @@ namespace IxlaLix.Tactics.Bootstrap
         }
         public M7CommandResult TryAcknowledgeM7Result(string committedOperationId)
         {
-            if (Pilot5v5QaBlocksMeta) { return new M7CommandResult(M7CommandStatus.Refused, "Finish or cancel the explicit QA 5v5 route first.", string.Empty); }
-            if (stageLaunchInFlight) { return new M7CommandResult(M7CommandStatus.Refused, "Retry the retained stage confirmation first.", string.Empty); }
+            if (Pilot5v5QaBlocksMeta) { return new M7CommandResult(M7CommandStatus.MutationBlocked, "Finish or cancel the explicit QA 5v5 route first.", string.Empty); }
+            if (stageLaunchInFlight) { return new M7CommandResult(M7CommandStatus.MutationBlocked, "Retry the retained stage confirmation first.", string.Empty); }
             EnsureM7Authority();
             return summon.TryAcknowledge(committedOperationId);
         }
@@ -421,7 +421,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     metaState.Crystals,
                     string.Empty,
                     new M7CommandResult(
-                        unsupportedSave ? M7CommandStatus.UnsupportedVersion : M7CommandStatus.StorageUnavailable,
+                        unsupportedSave ? M7CommandStatus.UnsupportedSaveVersion : M7CommandStatus.SaveFailedRetryable,
                         saveStatusDetail,
                         string.Empty),
                     m7Banner,
@@ -439,20 +439,20 @@ namespace IxlaLix.Tactics.Bootstrap
         {
             if (Pilot5v5QaBlocksMeta)
             {
-                return new M7CommandResult(M7CommandStatus.Refused, "Finish or cancel the explicit QA 5v5 route first.", string.Empty);
+                return new M7CommandResult(M7CommandStatus.MutationBlocked, "Finish or cancel the explicit QA 5v5 route first.", string.Empty);
             }
             if (stageLaunchInFlight)
             {
-                return new M7CommandResult(M7CommandStatus.Refused, "Retry the retained stage confirmation first.", string.Empty);
+                return new M7CommandResult(M7CommandStatus.MutationBlocked, "Retry the retained stage confirmation first.", string.Empty);
             }
             EnsureM7Authority();
             if (unsupportedSave)
             {
-                return new M7CommandResult(M7CommandStatus.UnsupportedVersion, saveStatusDetail, string.Empty);
+                return new M7CommandResult(M7CommandStatus.UnsupportedSaveVersion, saveStatusDetail, string.Empty);
             }
             if (storageUnavailableAtBoot)
             {
-                return new M7CommandResult(M7CommandStatus.StorageUnavailable, saveStatusDetail, string.Empty);
+                return new M7CommandResult(M7CommandStatus.SaveFailedRetryable, saveStatusDetail, string.Empty);
             }
             M5SaveFailureReason reason;
             string error;
@@ -460,8 +460,8 @@ namespace IxlaLix.Tactics.Bootstrap
             {
                 return new M7CommandResult(
                     reason == M5SaveFailureReason.UnsupportedSaveVersion
-                        ? M7CommandStatus.UnsupportedVersion
-                        : M7CommandStatus.StorageUnavailable,
+                        ? M7CommandStatus.UnsupportedSaveVersion
+                        : M7CommandStatus.SaveFailedRetryable,
                     error,
                     string.Empty);
             }
@@ -474,14 +474,14 @@ namespace IxlaLix.Tactics.Bootstrap
             }
             if (registeredM6Battle != null || m3Session.M6State.HasUnresolvedRun || settlement?.Status.CanRetry == true)
             {
-                return new M7CommandResult(M7CommandStatus.Refused, "Battle or settlement remains active.", string.Empty);
+                return new M7CommandResult(M7CommandStatus.MutationBlocked, "Battle or settlement remains active.", string.Empty);
             }
             // Unsaved changes are written before the command runs. If that save fails, the command
             // does not run.
             if (!SaveIfDirty(M5SaveStatus.Saved, "PRIOR SESSION STATE SAVED"))
             {
                 return new M7CommandResult(
-                    M7CommandStatus.StorageUnavailable,
+                    M7CommandStatus.SaveFailedRetryable,
                     saveStatusDetail,
                     string.Empty);
             }
@@ -501,7 +501,7 @@ namespace IxlaLix.Tactics.Bootstrap
             metaState = summon.Meta;
             // Meta is always taken from the coordinator, but save flags change only on success. A
             // failed command leaves the dirty flag and status as they were.
-            if (result.Status == M7CommandStatus.Succeeded)
+            if (result.Status == M7CommandStatus.Committed)
             {
                 saveDirty = false;
                 saveStatus = M5SaveStatus.Saved;
@@ -528,9 +528,9 @@ namespace IxlaLix.Tactics.Bootstrap
             }
             // For non-version failures, an IoDetected status and its detail are kept. A version
             // failure always overwrites them.
-            if (unsupportedSave || saveStatus != M5SaveStatus.IoDetected)
+            if (unsupportedSave || saveStatus != M5SaveStatus.RecoveredBackupRepairFailed)
             {
-                saveStatus = unsupportedSave ? M5SaveStatus.UnsupportedVersion : M5SaveStatus.SaveFailed;
+                saveStatus = unsupportedSave ? M5SaveStatus.UnsupportedSaveVersion : M5SaveStatus.SaveFailed;
                 saveStatusDetail = error;
             }
             return false;
@@ -667,7 +667,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     // lease after publication.
                     var lease = rootLease != null && rootLease.IsActive
                         ? rootLease
-                        : AcquireRootLease(SessionMutationKind.StageInitialization);
+                        : AcquireRootLease(SessionMutationKind.M6);
                     using (lease)
                     {
                         if (!mutationAuthority.TryPublish(lease, replacement))

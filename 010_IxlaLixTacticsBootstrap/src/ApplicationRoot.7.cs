@@ -361,7 +361,7 @@ namespace IxlaLix.Tactics.Bootstrap
             if (storageUnavailableAtBoot)
             {
                 metaState = CreateInitialMeta();
-                saveStatus = M5SaveStatus.Failed;
+                saveStatus = M5SaveStatus.SaveFailed;
                 saveStatusDetail = load.Detail + " Reload Boot after storage becomes readable; no save has been overwritten.";
                 saveDirty = false;
                 EnsureM7Authority();
@@ -389,7 +389,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 case M5SaveLoadKind.Primary:
                     m3Session = reconstructed;
                     metaState = M5SessionPersistence.ReadMeta(load.Envelope);
-                    saveStatus = M5SaveStatus.PrimaryLoaded;
+                    saveStatus = M5SaveStatus.LoadedPrimary;
                     saveStatusDetail = "PRIMARY SAVE LOADED";
                     // A clean primary is rewritten only when the store reports that it needs a
                     // canonical save.
@@ -399,7 +399,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 case M5SaveLoadKind.RecoveredBackup:
                     m3Session = reconstructed;
                     metaState = M5SessionPersistence.ReadMeta(load.Envelope);
-                    saveStatus = M5SaveStatus.BackupRecovered;
+                    saveStatus = M5SaveStatus.RecoveredBackup;
                     saveStatusDetail = "RECOVERED FROM LAST-KNOWN-GOOD BACKUP";
                     Debug.LogWarning(load.Detail, this);
                     break;
@@ -409,7 +409,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     metaState = M5SessionPersistence.ReadMeta(load.Envelope);
                     // Primary repair failed after the last-known-good backup was already read. Keep it dirty for a
                     // later retry and do not advertise that the canonical primary is restored.
-                    saveStatus = M5SaveStatus.BackupRecoveredRepairFailed;
+                    saveStatus = M5SaveStatus.RecoveredBackupRepairFailed;
                     saveStatusDetail = "BACKUP RECOVERED • PRIMARY REPAIR FAILED ["
                         + load.FailureReason + "] • " + load.Detail;
                     saveDirty = true;
@@ -421,7 +421,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     // becomes the new primary at the save below.
                     m3Session = seedSession;
                     metaState = CreateInitialMeta();
-                    saveStatus = M5SaveStatus.CorruptRecovered;
+                    saveStatus = M5SaveStatus.SeededAfterCorruption;
                     saveStatusDetail = "CORRUPT SAVE QUARANTINED • CANONICAL SEED RESTORED";
                     saveDirty = true;
                     Debug.LogError(load.Detail, this);
@@ -430,7 +430,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 default:
                     m3Session = seedSession;
                     metaState = CreateInitialMeta();
-                    saveStatus = M5SaveStatus.NewLocalSave;
+                    saveStatus = M5SaveStatus.SeededNew;
                     saveStatusDetail = "NEW LOCAL SAVE CREATED";
                     saveDirty = true;
                     break;
@@ -458,7 +458,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 // cleared so that no checkpoint tries to write it.
                 storageUnavailableAtBoot = true;
                 saveDirty = false;
-                saveStatus = M5SaveStatus.Failed;
+                saveStatus = M5SaveStatus.SaveFailed;
                 saveStatusDetail = startupPreflightDetail + " Reload Boot after storage becomes readable.";
                 EnsureM7Authority();
                 SubscribeSession(m3Session);
@@ -469,7 +469,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // A retryable settlement is finished first. Its coordinator replaces both the session
             // and the meta, and its outcome decides the status. The generic save below then covers
             // only what is still dirty.
-            if (receipt?.State == TerminalSettlementReceiptState.Retryable)
+            if (receipt?.State == TerminalSettlementReceiptState.Unresolved)
             {
                 settlement = CreateSettlementCoordinator();
                 settlement.Retry();
@@ -477,7 +477,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 metaState = settlement.Meta;
                 saveDirty = false;
                 // The status is Saved only if the settlement left the player able to navigate.
-                saveStatus = settlement.Status.CanNavigate ? M5SaveStatus.Saved : M5SaveStatus.Failed;
+                saveStatus = settlement.Status.CanNavigate ? M5SaveStatus.Saved : M5SaveStatus.SaveFailed;
                 saveStatusDetail = settlement.Status.Detail;
             }
 
@@ -515,7 +515,7 @@ namespace IxlaLix.Tactics.Bootstrap
         {
             // This also sets profileLocation as a side effect. Previews and QA requests capture
             // that reference and treat any later replacement as stale.
-            profileLocation = new AlphaProfileLocation(Application.persistentDataPath, isolated: true);
+            profileLocation = new AlphaProfileLocation(Application.persistentDataPath, isQa: true);
             return profileLocation.DirectoryPath;
         }
 
@@ -571,7 +571,7 @@ namespace IxlaLix.Tactics.Bootstrap
 
             // While a settlement retry is pending, the ordinary save is refused. saveDirty stays
             // true, so the change is written once the settlement clears.
-            if (settlement?.Status.CanRetry == true || m3Session.M6State.TerminalReceipt?.State == TerminalSettlementReceiptState.Retryable)
+            if (settlement?.Status.CanRetry == true || m3Session.M6State.TerminalReceipt?.State == TerminalSettlementReceiptState.Unresolved)
             {
                 return false;
             }
@@ -587,12 +587,12 @@ namespace IxlaLix.Tactics.Bootstrap
             bool repaired;
             // The lease covers both the capture and the write, so the envelope matches the session
             // that is activated.
-            using (AcquireRootLease(SessionMutationKind.SaveApply))
+            using (AcquireRootLease(SessionMutationKind.Checkpoint))
             {
                 envelope = M5SessionPersistence.Capture(snapshot, metaState);
                 if (!saveStore.Save(envelope, out repaired, out error))
                 {
-                    saveStatus = M5SaveStatus.Failed;
+                    saveStatus = M5SaveStatus.SaveFailed;
                     saveStatusDetail = snapshotHadInterruptedRun
                         ? "INTERRUPTED BATTLE RUN CLEANUP SAVE FAILED • " + error
                         : "SAVE FAILED • " + error;
@@ -625,7 +625,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 M5SaveEnvelopeDto envelope;
                 string error;
                 bool repaired;
-                using (AcquireRootLease(SessionMutationKind.SaveReset))
+                using (AcquireRootLease(SessionMutationKind.Reset))
                 {
                     // The store is reset before the new envelope is written. If that write fails,
                     // the live session is left unchanged and marked dirty.
@@ -636,7 +636,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     if (!saveStore.Save(envelope, out repaired, out error))
                     {
                         saveDirty = true;
-                        saveStatus = M5SaveStatus.Failed;
+                        saveStatus = M5SaveStatus.SaveFailed;
                         saveStatusDetail = "RESET FAILED • " + error;
                         return false;
                     }
@@ -659,7 +659,7 @@ namespace IxlaLix.Tactics.Bootstrap
             }
             catch (Exception exception)
             {
-                saveStatus = M5SaveStatus.Failed;
+                saveStatus = M5SaveStatus.SaveFailed;
                 saveStatusDetail = "RESET FAILED • " + exception.Message;
                 Debug.LogException(exception, this);
                 return false;

@@ -329,9 +329,9 @@ namespace IxlaLix.Tactics.Bootstrap
                 return false;
             }
 
-            var mutation = preview.Key.SourceKind == StageTeamSourceKind.EarnedM6
-                ? SessionMutationKind.M6StartupMigration
-                : SessionMutationKind.TrainingProgression;
+            var mutation = preview.Key.SourceKind == StageTeamSourceKind.Activity
+                ? SessionMutationKind.M6
+                : SessionMutationKind.M6;
             // The lease is pinned to the preview's revision, so it fails if anything mutated the
             // session after the preview was built.
             if (!mutationAuthority.TryAcquire(
@@ -355,7 +355,7 @@ namespace IxlaLix.Tactics.Bootstrap
                     new StageTeamPreset(preview.Key, preview.OwnedUnitIds));
                 var presetSession = preview.Source.WithStageTeamPresets(presets);
                 BattleRunContext runContext = null;
-                if (preview.Key.SourceKind == StageTeamSourceKind.EarnedM6)
+                if (preview.Key.SourceKind == StageTeamSourceKind.Activity)
                 {
                     var candidate = M6BattleRunPreparation.Prepare(
                         presetSession,
@@ -424,7 +424,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 && mutationAuthority.Revision
                     == checked(stageLaunchAttempt.Preview.Revision + 1L)
                 && mutationAuthority.CheckMutation(candidate)
-                    != SessionMutationStatus.Incompatible
+                    != SessionMutationStatus.StaleSession
                 && (ReferenceEquals(m3Session, stageLaunchAttempt.Preview.Source)
                     || ReferenceEquals(m3Session, candidate));
         }
@@ -697,7 +697,7 @@ namespace IxlaLix.Tactics.Bootstrap
             attempt.Detail = string.IsNullOrWhiteSpace(error)
                 ? "Retry the retained stage confirmation."
                 : error;
-            saveStatus = M5SaveStatus.LoadFailed;
+            saveStatus = M5SaveStatus.SaveFailed;
             saveStatusDetail = "STAGE CONFIRMATION RETRY REQUIRED / " + attempt.Detail;
             return false;
         }
@@ -770,7 +770,7 @@ namespace IxlaLix.Tactics.Bootstrap
             pendingTrainingStart = null;
             pendingTrainingSource = null;
             // Only a training prepared preview is dropped; an earned-stage one stays prepared.
-            if (preparedStagePreview?.Key.SourceKind == StageTeamSourceKind.Training)
+            if (preparedStagePreview?.Key.SourceKind == StageTeamSourceKind.TrainingArena)
             {
                 preparedStagePreview = null;
                 preparedStageSession = null;
@@ -835,7 +835,7 @@ namespace IxlaLix.Tactics.Bootstrap
             }
 
             var key = new StageTeamKey(
-                StageTeamSourceKind.EarnedM6,
+                StageTeamSourceKind.Activity,
                 activity.Id.Value);
             if (!KnownStage(key))
             {

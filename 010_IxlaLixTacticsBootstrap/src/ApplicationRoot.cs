@@ -106,7 +106,7 @@ namespace IxlaLix.Tactics.Bootstrap
             }
             // Saving happens before the selection changes. On failure the save status detail
             // becomes the error, and the previous arena selection stays.
-            if (!SaveIfDirty(IxlaLix.Tactics.Persistence.M5SaveStatus.RecoverableUnavailable, "ALPHA TRAINING CHECKPOINT SAVED"))
+            if (!SaveIfDirty(IxlaLix.Tactics.Persistence.M5SaveStatus.Saved, "ALPHA TRAINING CHECKPOINT SAVED"))
             {
                 error = saveStatusDetail;
                 return false;
@@ -169,7 +169,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 && !owner.m3Session.M6State.HasUnresolvedRun
                 && !(owner.settlement?.Status.CanRetry ?? false)
                 && owner.confirmedTrainingKey.HasValue && owner.confirmedTrainingPair != null
-                && owner.confirmedTrainingKey.Value.SourceKind == Session.StageTeamSourceKind.Training
+                && owner.confirmedTrainingKey.Value.SourceKind == Session.StageTeamSourceKind.TrainingArena
                 && StringComparer.Ordinal.Equals(owner.ActiveAlphaArenaKey, owner.confirmedTrainingKey.Value.StageId)
                 && owner.m3Session.StageTeamPresets.TryGet(owner.confirmedTrainingKey.Value, out Session.StageTeamPreset preset)
                 && preset.OwnedUnitIds.SequenceEqual(owner.confirmedTrainingPair)
@@ -181,8 +181,8 @@ namespace IxlaLix.Tactics.Bootstrap
             }
             // If either diagnostic ID is already present, the call is refused so the catalog never
             // holds duplicate IDs. existing only receives the lookup result.
-            if (snapshot.AbilityCatalog.TryGet("qa.cd02b.slow-strike", ref existing)
-                || snapshot.AbilityCatalog.TryGet("qa.cd02b.haste-strike", ref existing))
+            if (snapshot.AbilityCatalog.TryGet("qa.cd02b.slow-strike", out existing)
+                || snapshot.AbilityCatalog.TryGet("qa.cd02b.haste-strike", out existing))
             {
                 error = "CD-02B diagnostic ability IDs already exist. Preserve the source catalog and reload Training.";
                 return false;

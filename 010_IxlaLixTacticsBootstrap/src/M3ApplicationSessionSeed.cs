@@ -93,7 +93,9 @@ public sealed class M3ApplicationSessionSeed : ScriptableObject
             baseSession.EquipmentState,
             baseSession.EquipmentSetCatalog,
             baseSession.M6State,
-            baseSession.M7State);
+            baseSession.M7State,
+            baseSession.MutationAuthority,
+            baseSession.StageTeamPresets);
     }
 
     public M3ApplicationSession CreateSession()
@@ -206,9 +208,9 @@ public sealed class M3ApplicationSessionSeed : ScriptableObject
             if (definitions.Count != 64 || kits.Count != 14)
                 throw new InvalidOperationException(
                     "Legendary Oracle requires the retained64 available definitions and14 existing kits.");
-            // The check below reads the kit asset through this ref argument.
+            // The check below reads the kit asset through this out argument.
             var legendary = legendaryCharacters.CreateDefinitions(
-                ref legendaryKitAsset);
+                out legendaryKitAsset);
             if (!additionalKitAssets.TryGetValue(legendaryKitAsset.Id, out var authoredKit) ||
                 !ReferenceEquals(legendaryKitAsset, authoredKit) ||
                 !kits.ContainsKey(legendaryKitAsset.Id))
@@ -255,7 +257,7 @@ public sealed class M3ApplicationSessionSeed : ScriptableObject
                 // Each guardian must map to one of the five expected ids with the matching
                 // element. The family, rarity and kit id must also match.
                 if (!expectedGuardianElements.TryGetValue(definition.Id.Value, out var element) ||
-                    definition.Element != element || definition.Family != CharacterFamily.Guardian ||
+                    definition.Element != element || definition.Family != CharacterFamily.Warrior ||
                     definition.NativeRarity != NativeRarity.FiveStar ||
                     asset.CombatKit is null ||
                     !StringComparer.Ordinal.Equals(

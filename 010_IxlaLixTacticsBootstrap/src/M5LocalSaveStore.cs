@@ -282,7 +282,7 @@ namespace IxlaLix.Tactics.Bootstrap
         /// </summary>
         public void Reset()
         {
-            if (safety != null && !safety.BeforeWrite(out var safetyReason, out var safetyMessage, destructiveReset: true))
+            if (safety != null && !safety.BeforeWrite(out var safetyReason, out var safetyMessage, forceSnapshot: true))
             {
                 throw new IOException(safetyMessage);
             }

@@ -97,7 +97,7 @@ public sealed class M5JsonSaveCodec
                 "'. A newer client is required.";
             return false;
         }
-        if (!Persistence.M5JsonStructureValidator.TryValidate(payload, ref error))
+        if (!Persistence.M5JsonStructureValidator.TryValidate(payload, out error))
             return false;
         try
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using IxlaLix.Tactics.Session;
+using IxlaLix.Tactics.Combat.Authoring;
 using UnityEngine;
 
 namespace IxlaLix.Tactics.Bootstrap

@@ -36,7 +36,7 @@ namespace IxlaLix.Tactics.Bootstrap
         /// </summary>
         public M3ApplicationSession Session { get; private set; }
         public M5MetaState Meta { get; private set; }
-        public M6SettlementStatus Status { get; private set; } = new M6SettlementStatus(M6SettlementPhase.Idle, string.Empty, null);
+        public M6SettlementStatus Status { get; private set; } = new M6SettlementStatus(M6SettlementPhase.None, string.Empty, null);
 
         public M6SettlementCoordinator(
             M3ApplicationSession session,
@@ -130,7 +130,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 context.RewardDefinitionId,
                 participants,
                 !Session.M6State.ActivityProgress.IsComplete(context.ActivityId),
-                TerminalSettlementReceiptState.ResultOnly);
+                TerminalSettlementReceiptState.Unresolved);
             return Retry();
         }
 
@@ -141,9 +141,9 @@ namespace IxlaLix.Tactics.Bootstrap
         /// </summary>
         public bool Retry()
         {
-            if (Status.Phase == M6SettlementPhase.Granted) return true;
+            if (Status.Phase == M6SettlementPhase.Committed) return true;
             if (volatileReceipt == null &&
-                (Session.M6State.TerminalReceipt == null || Session.M6State.TerminalReceipt.State != TerminalSettlementReceiptState.ResultOnly)) return false;
+                (Session.M6State.TerminalReceipt == null || Session.M6State.TerminalReceipt.State != TerminalSettlementReceiptState.Unresolved)) return false;
             // Any exception ends in RetryRequired, with Session and Meta left at their last
             // committed values.
             try
@@ -151,7 +151,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 validateRun();
                 // A saved receipt takes precedence over the in-memory one.
                 var receipt = Session.M6State.TerminalReceipt ?? volatileReceipt;
-                if (receipt == null || receipt.State != TerminalSettlementReceiptState.ResultOnly)
+                if (receipt == null || receipt.State != TerminalSettlementReceiptState.Unresolved)
                     throw new InvalidOperationException("No unresolved proven terminal receipt is available to retry.");
                 if (Session.M6State.TerminalReceipt == null)
                 {
@@ -175,7 +175,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 if (!Commit(candidate.Session, nextMeta, out error2)) return Fail("REWARD SAVE FAILED • " + error2);
                 Session = candidate.Session;
                 Meta = nextMeta;
-                Status = new M6SettlementStatus(M6SettlementPhase.Granted, "REWARDS SAVED", candidate.Summary);
+                Status = new M6SettlementStatus(M6SettlementPhase.Committed, "REWARDS SAVED", candidate.Summary);
                 return true;
             }
             catch (Exception exception) { return Fail("SETTLEMENT RETRY REQUIRED • " + exception.Message); }

@@ -75,19 +75,19 @@ namespace IxlaLix.Tactics.Bootstrap
         public M7CommandResult TryAddAlphaQaCrystals(long amount, string intentToken)
         {
             if (disposed)
-                return Status(M7CommandStatus.Rejected, "This Root lifetime has ended.");
+                return Status(M7CommandStatus.MutationBlocked, "This Root lifetime has ended.");
             // This is checked before the ready token, so a confirmation resubmitted after a save
             // is answered as a duplicate rather than as stale.
             if (!string.IsNullOrEmpty(qaRetainedIntent)
                 && StringComparer.Ordinal.Equals(intentToken, qaRetainedIntent))
             {
-                return qaPending && HasPending ? Result : Status(M7CommandStatus.DuplicateIntent,
+                return qaPending && HasPending ? Result : Status(M7CommandStatus.Unchanged,
                     "This QA refill was already saved; no further credit.");
             }
             if (string.IsNullOrEmpty(intentToken) || !StringComparer.Ordinal.Equals(intentToken, qaReadyIntent))
-                return Status(M7CommandStatus.StaleRevision, "Use the current explicit QA confirmation; no credit occurred.");
+                return Status(M7CommandStatus.StaleIntent, "Use the current explicit QA confirmation; no credit occurred.");
             if (!AlphaQaCrystalRefill.IsAllowedAmount(amount))
-                return Status(M7CommandStatus.InvalidDraw, "Only the two explicit QA test amounts are allowed.");
+                return Status(M7CommandStatus.InvalidContent, "Only the two explicit QA test amounts are allowed.");
             if (!CanStart(out M7CommandResult blocked)) return blocked;
             // The token is retained before Begin because a synchronous publish inside Begin
             // already calls CompleteQaPublication, which needs qaPending to be set.
@@ -104,11 +104,11 @@ namespace IxlaLix.Tactics.Bootstrap
             // Durable used-once activation travels with Crystals; consuming/saving it
             // only after Crystals succeeds could otherwise duplicate or retain availability.
             metaFlags.Add(new M5MetaFlag("alpha.qa.crystal-refill.used", true));
-            M7CommandResult result = Begin(SessionMutationKind.TestCrystalClaim, () =>
+            M7CommandResult result = Begin(SessionMutationKind.TestGrant, () =>
                 AlphaQaCrystalRefill.Prepare(Session, Meta.Crystals, amount), metaFlags: metaFlags);
             // The token is released only when nothing is left pending and nothing was accepted. A
             // candidate awaiting retry keeps it, so a resubmission returns the pending Result.
-            if (!HasPending && result.Status != M7CommandStatus.Accepted)
+            if (!HasPending && result.Status != M7CommandStatus.Committed)
             {
                 qaPending = false;
                 qaRetainedIntent = null;
@@ -119,22 +119,22 @@ namespace IxlaLix.Tactics.Bootstrap
         public M7CommandResult TryAcknowledgeAlphaQaCrystals(string intentToken)
         {
             if (disposed)
-                return Status(M7CommandStatus.Rejected, "This Root lifetime has ended.");
+                return Status(M7CommandStatus.MutationBlocked, "This Root lifetime has ended.");
             if (string.IsNullOrEmpty(intentToken)
                 || !StringComparer.Ordinal.Equals(intentToken, qaRetainedIntent))
             {
-                return Status(M7CommandStatus.StaleRevision, "Only the current QA refill may be acknowledged.");
+                return Status(M7CommandStatus.StaleIntent, "Only the current QA refill may be acknowledged.");
             }
             if (HasPending)
-                return Status(M7CommandStatus.Busy, "Retry the pending save first.");
+                return Status(M7CommandStatus.MutationBlocked, "Retry the pending save first.");
             if (!qaAwaitingAcknowledgment)
-                return Status(M7CommandStatus.DuplicateIntent, "QA confirmation already closed.");
+                return Status(M7CommandStatus.Unchanged, "QA confirmation already closed.");
             qaAwaitingAcknowledgment = false;
             // The retained token is kept, so resubmitting the closed refill still answers as a
             // duplicate. Only the new token can start another refill.
             IssueQaIntent();
             // DuplicateIntent here marks that nothing was persisted, not that the call failed.
-            return Status(M7CommandStatus.DuplicateIntent, "QA confirmation closed; no persistent mutation.");
+            return Status(M7CommandStatus.Unchanged, "QA confirmation closed; no persistent mutation.");
         }
 
         private void IssueQaIntent()
@@ -160,7 +160,7 @@ namespace IxlaLix.Tactics.Bootstrap
             => HasPending && pendingKind == SessionMutationKind.AlphaRosterUnlock;
         public bool HasPendingLegendaryAlphaUnlock
             => HasPending && pendingKind == SessionMutationKind.LegendaryAlphaUnlock;
-        public M7CommandResult Result { get; private set; } = new M7CommandResult(M7CommandStatus.DuplicateIntent, "Ready.");
+        public M7CommandResult Result { get; private set; } = new M7CommandResult(M7CommandStatus.Unchanged, "Ready.");
         public bool IsResultReady => resultReady;
 
         public M7TransactionCoordinator(
@@ -206,7 +206,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 : resultReady ? "Continue or open Collection to acknowledge the committed result."
                 : storageBlocked ? "Storage reconciliation is required before another operation."
                 : incompatible() || Session.M6State.HasUnresolvedRun ? "Battle or settlement remains active."
-                : gameplayStatus != SessionMutationStatus.Accepted ? "Session mutation is unavailable: " + gameplayStatus
+                : gameplayStatus != SessionMutationStatus.Ready ? "Session mutation is unavailable: " + gameplayStatus
                 : string.Empty;
             if (qaAwaitingAcknowledgment && string.IsNullOrEmpty(reason))
                 reason = "Continue from the saved QA refill confirmation first.";
@@ -234,21 +234,21 @@ namespace IxlaLix.Tactics.Bootstrap
         public M7CommandResult TryClaimTestCrystals()
         {
             if (!CanStart(out M7CommandResult blocked)) return blocked;
-            return Begin(SessionMutationKind.TestCrystalClaim,
+            return Begin(SessionMutationKind.TestGrant,
                 () => M7SessionTransactions.PrepareTestGrant(Session, Meta.Crystals));
         }
 
         public M7CommandResult TrySetTeam(OwnedUnitId first, OwnedUnitId second)
         {
             if (!CanStart(out M7CommandResult blocked)) return blocked;
-            return Begin(SessionMutationKind.TeamSelection,
+            return Begin(SessionMutationKind.Selection,
                 () => M7SessionTransactions.PrepareSelection(Session, first, second, Meta.Crystals));
         }
 
         public M7CommandResult TrySummon(string bannerId, string intentToken)
         {
             if (disposed)
-                return Status(M7CommandStatus.Rejected, "This Root lifetime has ended.");
+                return Status(M7CommandStatus.MutationBlocked, "This Root lifetime has ended.");
             // Retained exact intent is checked before Idle so non-additive failures can retry the
             // same candidate; a different additive summon cannot race it.
             if (!string.IsNullOrEmpty(retainedIntent)
@@ -258,21 +258,21 @@ namespace IxlaLix.Tactics.Bootstrap
                 // the same token returns the saved result and never draws a second time.
                 return HasPending && pendingKind == SessionMutationKind.Summon
                     ? Result
-                    : retainedSummonResult ?? Status(M7CommandStatus.StaleRevision, "No retained draw result belongs to this intent.");
+                    : retainedSummonResult ?? Status(M7CommandStatus.StaleIntent, "No retained draw result belongs to this intent.");
             }
             if (string.IsNullOrEmpty(intentToken) || !StringComparer.Ordinal.Equals(intentToken, readyIntent))
-                return Status(M7CommandStatus.StaleRevision, "Use the current Root-issued intent; no draw occurred.");
+                return Status(M7CommandStatus.StaleIntent, "Use the current Root-issued intent; no draw occurred.");
             // A pending seed initialization passes this check, so CanStart below returns its save
             // result instead of a generic busy message.
             if (HasPending && pendingKind != SessionMutationKind.SeedInitialization)
-                return Status(M7CommandStatus.Busy, "Another persistent operation is pending; no draw occurred.");
+                return Status(M7CommandStatus.MutationBlocked, "Another persistent operation is pending; no draw occurred.");
             if (!CanStart(out M7CommandResult blocked)) return blocked;
             if (banner == null || !StringComparer.Ordinal.Equals(banner.Id, bannerId))
-                return Status(M7CommandStatus.InvalidDraw, "No approved acquisition catalog is active.");
+                return Status(M7CommandStatus.InvalidContent, "No approved acquisition catalog is active.");
             try { banner.ValidateCanonical(Session.CharacterDefinitions); }
             catch (ArgumentException exception)
             {
-                return Status(M7CommandStatus.InvalidDraw, exception.Message);
+                return Status(M7CommandStatus.InvalidContent, exception.Message);
             }
             // This is checked before the seed revision, so a short balance never commits a seed on
             // its own.
@@ -283,11 +283,11 @@ namespace IxlaLix.Tactics.Bootstrap
                 // RNG initialization is an explicit logical owner decision. It is committed as its
                 // own additive durable revision; the drawn candidate then commits the advanced draws.
                 M7CommandResult initialised = Begin(SessionMutationKind.SeedInitialization,
-                    () => new M7PreparedSessionChange(M7CommandStatus.Accepted, "Prepared RNG initialization.",
+                    () => new M7PreparedSessionChange(M7CommandStatus.Committed, "Prepared RNG initialization.",
                         M7SessionTransactions.WithState(Session, Session.M7State.WithSeed(seedSource())), Meta.Crystals));
                 // While the seed revision is pending or rejected, readyIntent is untouched, so the
                 // same token can be resubmitted once the seed save commits.
-                if (initialised.Status != M7CommandStatus.Accepted)
+                if (initialised.Status != M7CommandStatus.Committed)
                     return initialised;
             }
             return Begin(SessionMutationKind.Summon,
@@ -298,26 +298,26 @@ namespace IxlaLix.Tactics.Bootstrap
         public M7CommandResult TryAcknowledge(string operationId)
         {
             if (disposed)
-                return Status(M7CommandStatus.Rejected, "This Root lifetime has ended.");
+                return Status(M7CommandStatus.MutationBlocked, "This Root lifetime has ended.");
             if (!string.IsNullOrEmpty(acknowledgedOperation)
                 && StringComparer.Ordinal.Equals(operationId, acknowledgedOperation))
             {
-                return new M7CommandResult(M7CommandStatus.DuplicateIntent, "Result already acknowledged.", operationId);
+                return new M7CommandResult(M7CommandStatus.Unchanged, "Result already acknowledged.", operationId);
             }
             if (HasPending || !resultReady || !StringComparer.Ordinal.Equals(operationId, Result.CommittedOperationId))
-                return Status(M7CommandStatus.StaleRevision, "Only the current committed result can be acknowledged.");
+                return Status(M7CommandStatus.StaleIntent, "Only the current committed result can be acknowledged.");
             acknowledgedOperation = operationId;
             resultReady = false;
             // A new summon intent is issued only after the committed draw is acknowledged.
             // retainedIntent remains, so the old token still returns the saved result.
             IssueIntent();
-            return new M7CommandResult(M7CommandStatus.DuplicateIntent, "Presentation acknowledged; no persistent mutation.", operationId);
+            return new M7CommandResult(M7CommandStatus.Unchanged, "Presentation acknowledged; no persistent mutation.", operationId);
         }
 
         public M7CommandResult Retry()
         {
             if (disposed)
-                return Status(M7CommandStatus.Rejected, "This Root lifetime has ended.");
+                return Status(M7CommandStatus.MutationBlocked, "This Root lifetime has ended.");
             // With no pending candidate, Retry writes nothing and returns the last result.
             return HasPending ? PersistCandidate() : Result;
         }
@@ -332,7 +332,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 storageBlocked = true;
                 authority.SetIncompatibleState(true);
                 failure = Status(reason == M5SaveFailureReason.UnsupportedSaveVersion
-                    ? M7CommandStatus.Incompatible : M7CommandStatus.PersistentFailure, detail);
+                    ? M7CommandStatus.UnsupportedSaveVersion : M7CommandStatus.SaveFailedRetryable, detail);
                 return false;
             }
             if (storageBlocked)
@@ -349,14 +349,14 @@ namespace IxlaLix.Tactics.Bootstrap
         {
             blocked = null;
             if (disposed)
-                blocked = Status(M7CommandStatus.Rejected, "This Root lifetime has ended.");
+                blocked = Status(M7CommandStatus.MutationBlocked, "This Root lifetime has ended.");
             else if (!TryStoragePreflight(out M7CommandResult storage)) blocked = storage;
             else if (HasPending) blocked = Result;
             else if (qaAwaitingAcknowledgment)
-                blocked = Status(M7CommandStatus.Busy, "Continue from the QA refill confirmation first.");
+                blocked = Status(M7CommandStatus.MutationBlocked, "Continue from the QA refill confirmation first.");
             else if (resultReady || incompatible() || Session.M6State.HasUnresolvedRun ||
-                     authority.CheckMutation(Session) != SessionMutationStatus.Accepted)
-                blocked = Status(M7CommandStatus.Busy, "Finish the current Battle, settlement or persistent operation first.");
+                     authority.CheckMutation(Session) != SessionMutationStatus.Ready)
+                blocked = Status(M7CommandStatus.MutationBlocked, "Finish the current Battle, settlement or persistent operation first.");
             return blocked == null;
         }
 
@@ -366,7 +366,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // The lease is taken against the current revision before the base is captured. A held
             // or retired revision fails without touching any state.
             if (!authority.TryAcquire(Session, authority.Revision, kind, out lease))
-                return Status(M7CommandStatus.Busy, "Persistent session revision is leased or retired.");
+                return Status(M7CommandStatus.MutationBlocked, "Persistent session revision is leased or retired.");
             try
             {
                 // The long base payload is retained so a non-additive failure can retry the same
@@ -408,7 +408,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 }
                 // Every return path of PersistCandidate overwrites Result. This placeholder covers
                 // the window in which snapshots report Result.Detail for the pending work.
-                Result = Status(M7CommandStatus.PersistentFailure, "Candidate prepared; persistence pending.");
+                Result = Status(M7CommandStatus.SaveFailedRetryable, "Candidate prepared; persistence pending.");
                 return PersistCandidate();
             }
             catch (Exception exception)
@@ -417,8 +417,8 @@ namespace IxlaLix.Tactics.Bootstrap
                 lease = null;
                 candidate = null;
                 candidateMeta = null;
-                return Status(exception is OverflowException ? M7CommandStatus.InvalidIdentifier
-                    : M7CommandStatus.InvalidDraw, "Preparation rejected without publication: " + exception.Message);
+                return Status(exception is OverflowException ? M7CommandStatus.ArithmeticOverflow
+                    : M7CommandStatus.InvalidContent, "Preparation rejected without publication: " + exception.Message);
             }
         }
 
@@ -433,7 +433,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 || authority.Revision != lease.Revision || !StringComparer.Ordinal.Equals(baseFingerprint,
                     M5SessionPersistence.Fingerprint(Session, Meta)))
             {
-                return Result = Status(M7CommandStatus.Rejected,
+                return Result = Status(M7CommandStatus.MutationBlocked,
                     "The prepared source no longer matches its pinned revision/fingerprint.");
             }
             if (pendingKind == SessionMutationKind.Summon)
@@ -441,7 +441,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 try { banner.ValidateCanonical(Session.CharacterDefinitions); }
                 catch (ArgumentException exception)
                 {
-                    return Result = Status(M7CommandStatus.InvalidDraw, exception.Message);
+                    return Result = Status(M7CommandStatus.InvalidContent, exception.Message);
                 }
             }
             // This runs before any write, so a Retry after a save that replaced the primary but
@@ -454,7 +454,7 @@ namespace IxlaLix.Tactics.Bootstrap
             if ((current == null && File.Exists(store.PrimaryPath)) ||
                 (current != null && !StringComparer.Ordinal.Equals(current, basePayload)))
             {
-                return Result = Status(M7CommandStatus.PublicationReconciliationRequired,
+                return Result = Status(M7CommandStatus.CommitStatusUnknown,
                     "Primary differs from both pinned base and candidate; preserve it and Retry reconciliation.");
             }
             string error;
@@ -470,7 +470,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // place, or any other content, needs reconciliation.
             bool unchanged = (!reported && StringComparer.Ordinal.Equals(committed, basePayload)) ||
                              (!reported && committed == null && !File.Exists(store.PrimaryPath));
-            return Result = Status(unchanged ? M7CommandStatus.PersistentFailure : M7CommandStatus.PublicationReconciliationRequired,
+            return Result = Status(unchanged ? M7CommandStatus.SaveFailedRetryable : M7CommandStatus.CommitStatusUnknown,
                 "No durable candidate publication confirmed. Retry retains the same candidate. " + error);
         }
 
@@ -495,7 +495,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // and CanStart returns this result for every new command.
             if (!authority.TryPublish(lease, candidate))
             {
-                Result = Status(M7CommandStatus.Rejected,
+                Result = Status(M7CommandStatus.MutationBlocked,
                     "Durable candidate exists but session activation was rejected; no second operation is allowed.");
                 return Result;
             }
@@ -511,7 +511,7 @@ namespace IxlaLix.Tactics.Bootstrap
             candidateEnvelope = null;
             candidatePayload = null;
             basePayload = null;
-            Result = new M7CommandResult(M7CommandStatus.Accepted, "Durable persistent candidate published.", operation);
+            Result = new M7CommandResult(M7CommandStatus.Committed, "Durable persistent candidate published.", operation);
             // This runs after Result is set, so any publication while a QA refill is pending,
             // including one reached through Retry, moves the refill to awaiting acknowledgment.
             CompleteQaPublication();

@@ -492,7 +492,7 @@ namespace IxlaLix.Tactics.Items.Presentation
             // Close clears SelectedDefinitionId, so it is captured here before the reopen. It is
             // selected again only if the refreshed catalog still has it.
             string selected = SelectedDefinitionId;
-            if (result.Status == M7CommandStatus.Success &&
+            if (result.Status == M7CommandStatus.Committed &&
                 ApplicationRoot.TryGetEquipmentLabSession(out M3ApplicationSession refreshed))
             {
                 // Reopening rebuilds every row and the unlock controls from the refreshed session,

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using IxlaLix.Tactics.Navigation;
+using IxlaLix.Tactics.SceneNavigation;
 using UnityEngine;
 
 namespace IxlaLix.Tactics.Items.Presentation

@@ -16,7 +16,7 @@ namespace IxlaLix.Tactics.Characters.Authoring
         [SerializeField] private string displayName = string.Empty;
         [SerializeField] private CharacterFamily family;
         [SerializeField] private CharacterElement element;
-        [SerializeField] private NativeRarity nativeRarity = NativeRarity.Normal;
+        [SerializeField] private NativeRarity nativeRarity = NativeRarity.OneStar;
         [SerializeField] private int levelOneMaxHP = 1;
         [SerializeField] private int levelOneMaxMP;
         [SerializeField] private int levelOnePhysicalAttack = 1;

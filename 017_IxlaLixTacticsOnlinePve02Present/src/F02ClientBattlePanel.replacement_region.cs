@@ -6,7 +6,7 @@ using IxlaLix.Tactics.OnlinePve02;
 using TMPro;
 using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.Combat.Presentation;
-using IxlaLix.Tactics.CharacterKits;
+using IxlaLix.Tactics.Characters.CombatKits;
 using IxlaLix.Tactics.UI.Presentation;
 
 namespace IxlaLix.Tactics.OnlinePve02.Presentation

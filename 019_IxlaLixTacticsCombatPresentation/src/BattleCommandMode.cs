@@ -1,5 +1,5 @@
 using IxlaLix.Tactics.Combat.Authoring;
-using IxlaLix.Tactics.Navigation;
+using IxlaLix.Tactics.SceneNavigation;
 using IxlaLix.Tactics.Session;
 using TMPro;
 using UnityEngine;

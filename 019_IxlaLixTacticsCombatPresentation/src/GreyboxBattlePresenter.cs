@@ -384,7 +384,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 case BattleCommandMode.None:
                     if (StringComparer.Ordinal.Equals(tappedUnit, actor.Id))
                     {
-                        ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.UiConfirm);
+                        ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.UiClick);
                         ShowCommandMenu(actor);
                         Refresh("Choose a command.");
                     }
@@ -849,7 +849,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
             // there is at least one step.
             if (path.Coordinates.Count > 1)
             {
-                ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.MovementStep);
+                ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.MoveConfirm);
             }
             var unitView = view.UnitView(unitId);
             for (var index = 1; index < path.Coordinates.Count; index++)
@@ -919,10 +919,10 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 actorProfile?.Element);
             ApplicationRoot.TryPlayPresentationSound(
                 action.Kind == ResolvedActionPresentation.ActionKind.BasicAttack
-                    ? PresentationSoundCue.BasicAttack
+                    ? PresentationSoundCue.Physical
                     : BattleElementFeedback.IsPhysicalShot(action.AbilityId)
-                        ? PresentationSoundCue.BowShot
-                        : PresentationSoundCue.AbilityCast);
+                        ? PresentationSoundCue.Ranged
+                        : PresentationSoundCue.Cast);
 
             // Phase lengths follow attackFeedbackSeconds with floors. At the default 0.3 the
             // phases are wind-up 0.165s, projectile 0.36s, impact 0.3s, defeat 0.3s and tail
@@ -941,7 +941,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
             {
                 if (action.Kind == ResolvedActionPresentation.ActionKind.MagicBolt)
                 {
-                    ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.EffectShot);
+                    ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.Magic);
                 }
                 yield return AnimateFeedbackPhase(
                     Mathf.Max(0.12f, attackFeedbackSeconds * 1.2f),
@@ -956,8 +956,8 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 ApplicationRoot.TryPlayPresentationSound(
                     action.Kind == ResolvedActionPresentation.ActionKind.MagicBolt &&
                     !BattleElementFeedback.IsPhysicalShot(action.AbilityId)
-                        ? PresentationSoundCue.EffectImpact
-                        : PresentationSoundCue.PhysicalImpact);
+                        ? PresentationSoundCue.MagicImpact
+                        : PresentationSoundCue.Impact);
             }
 
             yield return AnimateFeedbackPhase(attackFeedbackSeconds, progress =>
@@ -1784,7 +1784,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
             lastSoundActiveUnitId = activeId;
             lastSoundActionTime = actionTime;
             lastSoundActivationId = state.ActiveActivationId;
-            ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.TurnChange);
+            ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.Turn);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ public sealed class GreyboxTurnButton : Button
 		base.OnPointerDown(eventData);
 		if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable())
 		{
-			ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.Confirm);
+			ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.UiClick);
 			onClick.Invoke();
 		}
 	}
@@ -31,7 +31,7 @@ public sealed class GreyboxTurnButton : Button
 		base.OnPointerEnter(eventData);
 		if (IsActive() && IsInteractable())
 		{
-			ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.MenuMove);
+			ApplicationRoot.TryPlayPresentationSound(PresentationSoundCue.UiHover);
 		}
 	}
 
