@@ -157,8 +157,8 @@ namespace IxlaLix.Tactics.Bootstrap
                 root, Guid.NewGuid().ToString("N") + ".identity-pending");
             using (var handle = AlphaQaJournalFiles.Native.OpenFile(
                 temporary,
-                AlphaQaJournalFiles.Native.GenericRead
-                | AlphaQaJournalFiles.Native.GenericWrite,
+                AlphaQaJournalFiles.Native.Read
+                | AlphaQaJournalFiles.Native.Write,
                 0,
                 AlphaQaJournalFiles.Native.CreateNew))
             using (var stream = new FileStream(handle, FileAccess.Write))
@@ -185,7 +185,7 @@ namespace IxlaLix.Tactics.Bootstrap
         {
             var handle = AlphaQaJournalFiles.Native.OpenFile(
                 path,
-                AlphaQaJournalFiles.Native.GenericRead,
+                AlphaQaJournalFiles.Native.Read,
                 1u,
                 AlphaQaJournalFiles.Native.OpenExisting);
             FileStream stream = null;
@@ -754,8 +754,8 @@ namespace IxlaLix.Tactics.Bootstrap
             // disposed. Inner steps call the Locked variants instead of taking the lock again.
             var handle = AlphaQaJournalFiles.Native.OpenFile(
                 Path.Combine(directory, $"{account:D}.d1-lock"),
-                AlphaQaJournalFiles.Native.GenericRead
-                | AlphaQaJournalFiles.Native.GenericWrite, 0,
+                AlphaQaJournalFiles.Native.Read
+                | AlphaQaJournalFiles.Native.Write, 0,
                 AlphaQaJournalFiles.Native.OpenAlways);
             try
             {
@@ -803,8 +803,8 @@ namespace IxlaLix.Tactics.Bootstrap
                 directory, $"{Guid.NewGuid():N}.d1-pending");
             using (var handle = AlphaQaJournalFiles.Native.OpenFile(
                 temporary,
-                AlphaQaJournalFiles.Native.GenericRead
-                | AlphaQaJournalFiles.Native.GenericWrite,
+                AlphaQaJournalFiles.Native.Read
+                | AlphaQaJournalFiles.Native.Write,
                 0,
                 AlphaQaJournalFiles.Native.CreateNew))
             using (var stream = new FileStream(handle, FileAccess.Write))
@@ -821,7 +821,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // Write-once records pass replace false, so the move fails if the target already
             // exists.
             var moveFlags = AlphaQaJournalFiles.Native.WriteThrough
-                            | (replace ? AlphaQaJournalFiles.Native.ReplaceExisting
+                            | (replace ? AlphaQaJournalFiles.Native.Replace
                                 : 0);
             if (!AlphaQaJournalFiles.Native.MoveFileExW(
                 temporary, path, moveFlags))
@@ -841,7 +841,7 @@ namespace IxlaLix.Tactics.Bootstrap
             }
             using (var handle = AlphaQaJournalFiles.Native.OpenFile(
                 path,
-                AlphaQaJournalFiles.Native.GenericRead,
+                AlphaQaJournalFiles.Native.Read,
                 1u,
                 AlphaQaJournalFiles.Native.OpenExisting))
             using (var stream = new FileStream(handle, FileAccess.Read))

@@ -369,9 +369,9 @@ namespace IxlaLix.Tactics.Bootstrap
                 }
                 throw new AlphaGoogleQaException(response.StatusCode, false, fields);
             }
-            // Without an observer the reward headers are read. An observer is only allowed for a
-            // GET, and a PUT with one is rejected.
-            if (observeGet == null) CrossroadsD1EconomicHeaders.ReadReward(response.Headers, response.Content?.Headers);
+            // Without an observer no reward or profile header may be present. An observer is only
+            // allowed for a GET, and a PUT with one is rejected.
+            if (observeGet == null) CrossroadsD1EconomicHeaders.ReadReward(response.Headers, response.Content?.Headers, false);
             else if (body != null) throw InvalidFormation(); else observeGet(response);
             return await ReadResponseAsync(response.Content, 8192,
                 (bytes, length) => ReadFormation(bytes, length, preset), deadline.Token).ConfigureAwait(false);

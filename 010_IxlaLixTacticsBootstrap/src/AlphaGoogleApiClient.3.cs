@@ -278,6 +278,163 @@ namespace IxlaLix.Tactics.Bootstrap
                 if (Number(fields[names[i]]) != FounderBenefits[index][i]) throw BadEquipment();
         }
 
+        /// <summary>
+        /// Founder orders v1: {"schema":"DALVEREX/ALPHA/FOUNDER-ORDERS/1","accountId","canCreateTest",
+        /// "orders":[≤16 purchases]}, each purchase {"requestKey","orderId","state","copyAndPaste",
+        /// "expiresAt","deliveryId","equipmentItemIds"}.
+        /// </summary>
+        private static AlphaFounderShop ParseFounderShop(byte[] bytes, int length, Guid account)
+        {
+            var root = EquipmentObject(bytes, length, "schema", "accountId", "canCreateTest", "orders");
+            if (Text(root["schema"]) != "DALVEREX/ALPHA/FOUNDER-ORDERS/1" || Id(root["accountId"]) != account)
+                throw BadEquipment();
+            var orders = EquipmentArray(root["orders"], 16).Select(value =>
+            {
+                var order = ScrollFields(value, "requestKey", "orderId", "state", "copyAndPaste", "expiresAt",
+                    "deliveryId", "equipmentItemIds");
+                var (state, code, expiry, delivery, items) = FounderOrderState(order);
+                return new AlphaFounderPurchase(Id(order["requestKey"]), Id(order["orderId"]), state, code,
+                    expiry, delivery, items);
+            }).ToArray();
+            // A request key names one order only.
+            if (orders.Select(o => o.RequestKey).Distinct().Count() != orders.Length) throw BadEquipment();
+            return new AlphaFounderShop(account, Boolean(root["canCreateTest"]), orders);
+        }
+
+        /// <summary>
+        /// Founder test packages v2: {"schema":"DALVEREX/ALPHA/FOUNDER-PACKAGES/2","accountId","policyId",
+        /// "catalogSha256","termsSha256","offers","orders"}. The policy, catalog and terms are the
+        /// pinned test values; offers are the four pinned packages in order, each
+        /// {"productId","revision":2,"amountMinor","canCreateTest","benefits"}.
+        /// </summary>
+        private static AlphaFounderPackageShop ParseFounderPackages(byte[] bytes, int length, Guid account)
+        {
+            var root = EquipmentObject(bytes, length, "schema", "accountId", "policyId", "catalogSha256",
+                "termsSha256", "offers", "orders");
+            if (Text(root["schema"]) != "DALVEREX/ALPHA/FOUNDER-PACKAGES/2" || Id(root["accountId"]) != account ||
+                Id(root["policyId"]) != FounderPackagesPolicy || Text(root["catalogSha256"]) != FounderPackagesPin ||
+                Text(root["termsSha256"]) != FounderTermsSha)
+                throw BadEquipment();
+            var offers = FounderOffers(root["offers"], "canCreateTest",
+                (product, amount, can, benefits) => new AlphaFounderPackageOffer(product, amount, can, benefits));
+            // Earlier test policies stay listed, so any pinned founder policy may appear here.
+            var orders = FounderOrders(root["orders"], FounderPackagesPolicy, FounderCommercialPolicy,
+                FounderLegacyCommercialPolicy);
+            return new AlphaFounderPackageShop(account, FounderPackagesPolicy, offers, orders,
+                bytes.Take(length).ToArray());
+        }
+
+        /// <summary>
+        /// Founder commercial v4 (v3 under the legacy policy):
+        /// {"schema":"DALVEREX/ALPHA/FOUNDER-COMMERCIAL/4","accountId","policyId","catalogSha256",
+        /// "termsSha256","realPaymentsEnabled","requestedKey","historyPage","hasMore","offers","orders"}.
+        /// The policy, catalog and terms are the pinned values of the requested generation, the
+        /// request key and page echo the request, and no offer may be purchasable while real
+        /// payments are off.
+        /// </summary>
+        private static AlphaFounderPackageShop ParseFounderCommercial(byte[] bytes, int length, Guid account,
+            Guid? expected, int page, bool legacy)
+        {
+            var root = EquipmentObject(bytes, length, "schema", "accountId", "policyId", "catalogSha256",
+                "termsSha256", "realPaymentsEnabled", "requestedKey", "historyPage", "hasMore", "offers", "orders");
+            Guid policy = legacy ? FounderLegacyCommercialPolicy : FounderCommercialPolicy;
+            if (Text(root["schema"]) != (legacy ? "DALVEREX/ALPHA/FOUNDER-COMMERCIAL/3" : "DALVEREX/ALPHA/FOUNDER-COMMERCIAL/4") ||
+                Id(root["accountId"]) != account || Id(root["policyId"]) != policy ||
+                Text(root["catalogSha256"]) != (legacy ? FounderPackagesPin : FounderCommercialCatalogSha) ||
+                Text(root["termsSha256"]) != (legacy ? FounderTermsSha : FounderCommercialTermsSha) ||
+                OptionalId(root["requestedKey"]) != expected || Number(root["historyPage"]) != page)
+                throw BadEquipment();
+            bool enabled = Boolean(root["realPaymentsEnabled"]);
+            bool hasMore = Boolean(root["hasMore"]);
+            var offers = FounderOffers(root["offers"], "canPurchase",
+                (product, amount, can, benefits) => new AlphaFounderPackageOffer(product, amount, can, benefits, true));
+            var orders = FounderOrders(root["orders"], FounderCommercialPolicy, FounderLegacyCommercialPolicy);
+            // A lookup by request key is a single answer and never pages on.
+            if ((!enabled && offers.Any(o => o.CanPurchase)) || (expected.HasValue && (hasMore || orders.Length > 1)))
+                throw BadEquipment();
+            return new AlphaFounderPackageShop(account, policy, offers, orders, bytes.Take(length).ToArray(),
+                true, enabled, expected, page, hasMore);
+        }
+
+        /// <summary>
+        /// Exactly the four pinned packages, in FounderProducts order, each at its pinned amount
+        /// and benefits.
+        /// </summary>
+        private static AlphaFounderPackageOffer[] FounderOffers(XElement element, string flag,
+            Func<string, int, bool, int[], AlphaFounderPackageOffer> create)
+        {
+            var rows = EquipmentArray(element, FounderProducts.Length);
+            if (rows.Length != FounderProducts.Length) throw BadEquipment();
+            return rows.Select((value, index) =>
+            {
+                var offer = ScrollFields(value, "productId", "revision", "amountMinor", flag, "benefits");
+                if (Text(offer["productId"]) != FounderProducts[index] || Number(offer["revision"]) != 2 ||
+                    Number(offer["amountMinor"]) != FounderAmounts[index])
+                    throw BadEquipment();
+                CheckFounderBenefits(offer["benefits"], index);
+                return create(FounderProducts[index], FounderAmounts[index], Boolean(offer[flag]),
+                    FounderBenefits[index]);
+            }).ToArray();
+        }
+
+        /// <summary>
+        /// At most 16 orders of the listed policies and pinned products, each request key once:
+        /// {"policyId","requestKey","orderId","productId","state","createdAt","copyAndPaste",
+        /// "expiresAt","deliveryId","equipmentItemIds"}.
+        /// </summary>
+        private static AlphaFounderPackageOrder[] FounderOrders(XElement element, params Guid[] policies)
+        {
+            var orders = EquipmentArray(element, 16).Select(value =>
+            {
+                var order = ScrollFields(value, "policyId", "requestKey", "orderId", "productId", "state",
+                    "createdAt", "copyAndPaste", "expiresAt", "deliveryId", "equipmentItemIds");
+                var policy = Id(order["policyId"]);
+                var product = Text(order["productId"]);
+                if (!policies.Contains(policy) || !FounderProducts.Contains(product, StringComparer.Ordinal))
+                    throw BadEquipment();
+                var (state, code, expiry, delivery, items) = FounderOrderState(order);
+                return new AlphaFounderPackageOrder(policy, Id(order["requestKey"]), Id(order["orderId"]), product,
+                    state, code, expiry, delivery, items, FounderTime(order["createdAt"]));
+            }).ToArray();
+            if (orders.Select(o => o.RequestKey).Distinct().Count() != orders.Length) throw BadEquipment();
+            return orders;
+        }
+
+        /// <summary>
+        /// A Pending order carries its Pix copy-and-paste code and expiry; a delivery id and its
+        /// distinct equipment items come together, and only with Delivered or a later review state.
+        /// </summary>
+        private static (string State, string Code, DateTimeOffset? Expiry, Guid? Delivery, Guid[] Items)
+            FounderOrderState(Dictionary<string, XElement> order)
+        {
+            var state = Text(order["state"]);
+            var code = IsNull(order["copyAndPaste"]) ? null : Text(order["copyAndPaste"]);
+            var expiry = IsNull(order["expiresAt"]) ? (DateTimeOffset?)null : FounderTime(order["expiresAt"]);
+            var delivery = OptionalId(order["deliveryId"]);
+            var items = EquipmentArray(order["equipmentItemIds"], 32).Select(Id).ToArray();
+            if (state.Length == 0 || state.Length > 32 || !state.All(char.IsAsciiLetter) ||
+                (code != null && (code.Length == 0 || code.Length > 512 || code.Any(c => c < 32 || c > 126))) ||
+                (state == "Pending" && (code == null || expiry == null)) ||
+                (state == "Delivered" && delivery == null) ||
+                (delivery == null && items.Length != 0) ||
+                items.Distinct().Count() != items.Length)
+                throw BadEquipment();
+            return (state, code, expiry, delivery, items);
+        }
+
+        /// <summary>
+        /// The admission time form (yyyy-MM-ddTHH:mm:ss.ffffffZ), which must round-trip exactly.
+        /// </summary>
+        private static DateTimeOffset FounderTime(XElement element)
+        {
+            var text = Text(element);
+            if (!DateTimeOffset.TryParseExact(text, AdmissionExpiry, CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var value) ||
+                value.ToString(AdmissionExpiry, CultureInfo.InvariantCulture) != text)
+                throw BadEquipment();
+            return value;
+        }
+
         internal async System.Threading.Tasks.Task<PixQaOrderReply> SendPixQaOrderAsync(
             AlphaSession current,
             AlphaPixQaOrderJournal journal,

@@ -433,32 +433,32 @@ namespace IxlaLix.Tactics.Bootstrap
         internal Task<PublicD1AdmissionV2> ReadPublicD1AdmissionV2Async(
             AlphaSession session, CrossroadsD1TransportCapability capability, CancellationToken token)
         {
-            return PublicD1AdmissionV2.ReadAsync(this, session, capability, token, false, false, false, 0);
+            return PublicD1AdmissionV2.ReadAsync(this, capability, token, session, false, false, false, 0);
         }
 
         internal Task<PublicD1AdmissionV2> ReadPublicD1AdmissionKitsAsync(
             AlphaSession session, CrossroadsD1TransportCapability capability, CancellationToken token)
         {
-            return PublicD1AdmissionV2.ReadAsync(this, session, capability, token, true, false, false, 0);
+            return PublicD1AdmissionV2.ReadAsync(this, capability, token, session, true, false, false, 0);
         }
 
         internal Task<PublicD1AdmissionV2> ReadPublicD1AdmissionEquipmentAsync(
             AlphaSession session, CrossroadsD1TransportCapability capability, CancellationToken token)
         {
-            return PublicD1AdmissionV2.ReadAsync(this, session, capability, token, true, true, false, 0);
+            return PublicD1AdmissionV2.ReadAsync(this, capability, token, session, true, true, false, 0);
         }
 
         internal Task<PublicD1AdmissionV2> ReadPublicD1AdmissionBalanceAsync(
             AlphaSession session, CrossroadsD1TransportCapability capability, CancellationToken token)
         {
-            return PublicD1AdmissionV2.ReadAsync(this, session, capability, token, true, true, true, 0);
+            return PublicD1AdmissionV2.ReadAsync(this, capability, token, session, true, true, true, 0);
         }
 
         internal Task<PublicD1AdmissionV2> ReadPublicD1AdmissionWindAsync(
             AlphaSession session, CrossroadsD1TransportCapability capability, int floor,
             CancellationToken token)
         {
-            return PublicD1AdmissionV2.ReadAsync(this, session, capability, token, true, true, true, floor);
+            return PublicD1AdmissionV2.ReadAsync(this, capability, token, session, true, true, true, floor);
         }
 
         private static bool IsV2ReceiptHeader(KeyValuePair<string, IEnumerable<string>> header)
@@ -470,7 +470,8 @@ namespace IxlaLix.Tactics.Bootstrap
         internal static AlphaGoogleApiClient CreatePrivateQaTransport(
             byte[] root, string rootPin, string leafPin)
         {
-            var qaOrigin = new Uri("https://api-qa.studio-backend.example:18443/");
+            var qaOrigin = AlphaServiceOrigin.Current ??
+                throw new InvalidOperationException("No Alpha service origin is configured.");
             var trust = new AlphaGoogleQaTlsTrust(qaOrigin, root, rootPin, leafPin);
             return new AlphaGoogleApiClient(qaOrigin, CreatePinnedQaHandler(trust))
             {

@@ -73,26 +73,6 @@ namespace IxlaLix.Tactics.Bootstrap
                 "2521E4F785FAE0C4FDA8746C0B4776BB887854953B566F9994CB5EEC33198E1A",
                 "8E82356ACD9212048354FB78CFBF0B30FF12A2CC539B84A945AD80AF644767F8"
             };
-            /// <summary>
-            /// The body is read under the session's token and account and checked against them in
-            /// Parse. Any failure surfaces as InvalidJson.
-            /// </summary>
-            internal static async Task<PublicD1AdmissionV2> ReadAsync(AlphaGoogleApiClient api, AlphaSession session, CrossroadsD1TransportCapability capability, CancellationToken token, bool kits = false, bool equipment = false, bool balance = false, int windFloor = 0)
-            {
-                // Declared outside the try so the finally can wipe the received bytes on every
-                // exit, including a throw.
-                byte[] bytes = null;
-                try
-                {
-                    int? declared = null;
-                    bytes = await api.SendAsync(HttpMethod.Get, api.uri(AlphaResume.AdmissionPath), null, session.AccessToken, session.AccountId, false, true, AdmissionLimit, p => { declared = p; }, token, capability).ConfigureAwait(false);
-                    // A body whose length differs from the length reported through the callback is
-                    // rejected, not parsed.
-                    if (declared.HasValue && declared.Value != bytes.Length) throw InvalidJson();
-                    return Parse(bytes, bytes.Length, session, kits, equipment, balance, windFloor);
-                }
-                finally { if (bytes is not null) Array.Clear(bytes, 0, bytes.Length); }
-            }
             private static PublicD1AdmissionV2 Parse(byte[] bytes, int length, AlphaSession session, bool kits, bool equipment = false, bool balance = false, int windFloor = 0)
             {
                 // The size cap is AdmissionLimit for plain admissions and TrainingResponseLimit

@@ -148,7 +148,7 @@ namespace IxlaLix.Tactics.Bootstrap
             }
         }
 
-        private async Task<RequireEconomicPin> PrepareEconomicAuthorizationAsync(AlphaSession session, CrossroadsD1TransportCapability capability, CancellationToken token)
+        internal async Task<RequireEconomicPin> PrepareEconomicAuthorizationAsync(AlphaSession session, CrossroadsD1TransportCapability capability, CancellationToken token)
         {
             if (!publicEconomicD1 || capability == null || session == null || session.AccountId == Guid.Empty ||
                 !AcceptsD1SessionOrigin(session.ServiceOrigin) || !IsSessionToken(session.AccessToken))

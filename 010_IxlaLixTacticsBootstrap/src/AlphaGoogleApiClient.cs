@@ -26,7 +26,6 @@ namespace IxlaLix.Tactics.Bootstrap
         /// are rejected everywhere.
         /// </summary>
         const long MaximumD1HistoryVersion = 9007199254740991L;
-        const string PublicD1Origin = "https://api.tactics-backend.example/";
         bool publicEconomicD1;
         const string EquipmentPath = "/api/v1/alpha/equipment";
         const string FounderTermsSha = "CAE13202D271B84B8311064D22D06D9EF69023EECE5F7BCEFAD536A17B93E3A3";
@@ -58,16 +57,16 @@ namespace IxlaLix.Tactics.Bootstrap
         const int AdmissionLimit = 2048;
         AlphaGoogleQaTlsTrust privateQaTrust;
 
-        /// <summary>Returns true only for the fixed public D1 origin.</summary>
-        internal static bool MatchesPublicD1Origin(Uri origin) => origin != null && origin.IsAbsoluteUri && string.Equals(origin.AbsoluteUri, PublicD1Origin, StringComparison.Ordinal);
+        /// <summary>Returns true only for the configured service origin.</summary>
+        internal static bool MatchesPublicD1Origin(Uri origin) => AlphaServiceOrigin.Matches(origin);
 
         /// <summary>
-        /// Creates the one fixed-origin public adapter for admitted combat economics.
+        /// Creates the one public adapter for admitted combat economics, on the configured origin.
         /// </summary>
         internal static AlphaGoogleApiClient CreatePublicEconomicD1Transport(Uri origin)
         {
-            // The comparison is ordinal on AbsoluteUri, so only the exact origin, including its
-            // trailing slash form, is accepted.
+            // The comparison is ordinal on AbsoluteUri, so only the exact configured origin is
+            // accepted.
             if (!MatchesPublicD1Origin(origin)) throw new ArgumentException("The public D1 transport requires its exact HTTPS origin.", nameof(origin));
             return new AlphaGoogleApiClient(origin) { publicEconomicD1 = true };
         }
@@ -499,7 +498,7 @@ namespace IxlaLix.Tactics.Bootstrap
         static InvalidDataException InvalidD1Response()
             => new("Invalid Crossroads D1 response or missing server receipt anchor.");
 
-        /// <summary>Returns true only for the fixed public origin.</summary>
+        /// <summary>Returns true only for the public transport on the configured origin.</summary>
         internal bool SupportsPublicEquipment => publicEconomicD1 && MatchesPublicD1Origin(origin);
 
         /// <summary>Reads one at most 50-row profile page after an exclusive account-scoped cursor.</summary>

@@ -394,7 +394,7 @@ namespace IxlaLix.Tactics.Bootstrap
             return WithD1SessionAsync(
                 observationOwner,
                 token,
-                (current, deadline) => api.ReadPublicD1AdmissionAsync(
+                (current, deadline) => api.PrepareEconomicAuthorizationAsync(
                     current,
                     d1HistoryTransport,
                     deadline));
@@ -706,9 +706,10 @@ namespace IxlaLix.Tactics.Bootstrap
                     if (externalAuthority == null)
                         throw new ArgumentNullException(
                             nameof(externalAuthority));
-                    return AlphaGoogleApiClient.EconomicCapability.FromFormationGetAsync(
+                    return AlphaGoogleApiClient.EconomicCapability.AdmitEconomicFormationAsync(
                         api,
                         current,
+                        previous,
                         startKey,
                         (account, owner, start, action, operationKey, battle) =>
                         {
@@ -726,7 +727,6 @@ namespace IxlaLix.Tactics.Bootstrap
                             RequireLiveD1Session(current);
                             return value;
                         },
-                        previous,
                         token);
                 });
         }
@@ -747,7 +747,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 observationOwner,
                 cancellationToken,
                 (current, token) =>
-                    AlphaGoogleApiClient.EconomicCapability.FromRetainedStartAsync(
+                    AlphaGoogleApiClient.EconomicCapability.RecoverEconomicFormationAsync(
                         api,
                         current,
                         journal,
@@ -906,12 +906,12 @@ namespace IxlaLix.Tactics.Bootstrap
                 d1HistoryTransport == null)
                 throw new InvalidOperationException(
                     "Equipment requires the admitted public session transport.");
-            // The journal is bound to the fixed public origin. RequireInFlightOwner then admits
-            // only sessions with that same origin.
+            // The journal is bound to the configured service origin. RequireInFlightOwner then
+            // admits only sessions with that same origin.
             return new EquipmentAccess(
                 this,
                 AlphaEquipmentOperationJournal.OpenForCurrentWindowsProfile(
-                    new Uri("https://api.ixlalix.com/")));
+                    AlphaServiceOrigin.Current));
         }
 
         /// <summary>
@@ -1260,6 +1260,7 @@ namespace IxlaLix.Tactics.Bootstrap
             string? preset = null)
         {
             CancellationTokenSource? operation = null;
+            AlphaGoogleApiClient.AlphaSession current;
             try
             {
                 lock (gate)
@@ -1277,22 +1278,25 @@ namespace IxlaLix.Tactics.Bootstrap
                         !api.AcceptsD1SessionOrigin(session.ServiceOrigin)
                     ) throw new InvalidOperationException(
                         "There is no current Alpha formation session.");
+                    current = session;
                     operation =
                         CancellationTokenSource.CreateLinkedTokenSource(
                             lifetime.Token,
                             token);
                 }
+                // A null body reads the formation; the client bounds each call by its own
+                // formation deadline.
                 Task<AlphaQaFormationSnapshot> task = preset == null
-                    ? api.FormationAsync(
+                    ? api.SendFormationAsync(
+                        current,
                         body,
                         key,
-                        d1Transport!.Timeout,
                         operation.Token)
-                    : api.FormationPresetAsync(
-                        preset,
+                    : api.SendFormationPresetAsync(
+                        current,
                         body,
                         key,
-                        d1Transport!.Timeout,
+                        preset,
                         operation.Token);
                 return await task.ConfigureAwait(false);
             }
@@ -1345,21 +1349,17 @@ namespace IxlaLix.Tactics.Bootstrap
                 // Runs with the gate held. An expired session is retired here and reported as
                 // Unauthorized.
                 RequirePixOwner(expectedOwner, token);
-                if (!journal.Matches(profile.AccountId))
-                    throw new InvalidOperationException(
+                if (
+                    profile.AccountId != expectedOwner.AccountId ||
+                    !journal.Origin.Equals(expectedOwner.ServiceOrigin)
+                ) throw new InvalidOperationException(
                         "Current profile and Windows pixOrder journal are required.");
 
                 operation = CancellationTokenSource.CreateLinkedTokenSource(
                     lifetime.Token,
                     token);
-                // Recovery acquires the journal entry for the original key and observation owner.
-                // A new order takes a plain account lease.
-                lease = recover
-                    ? journal.AcquireForRecovery(
-                        key,
-                        profile.AccountId,
-                        profile.ObservationOwner)
-                    : journal.Acquire(profile.AccountId);
+                // Both a new order and a recovery hold the lease of the account's request key.
+                lease = journal.AcquireAttempt(profile.AccountId, key);
                 // claimed records that this call owns busy. Every exit below clears busy only
                 // while claimed is true.
                 busy = true;
@@ -1367,19 +1367,13 @@ namespace IxlaLix.Tactics.Bootstrap
                 // The gate is released for the network call. busy keeps every other operation out
                 // until this one finishes.
                 Monitor.Exit(gate);
-                Task<PixQaOrderReply> task = recover
-                    ? api.RecoverPixQaOrderAsync(
-                        expectedOwner,
-                        journal.Origin,
-                        key,
-                        d1Transport!.Timeout,
-                        operation.Token)
-                    : api.CreatePixQaOrderAsync(
-                        expectedOwner,
-                        journal.Origin,
-                        key,
-                        d1Transport!.Timeout,
-                        operation.Token);
+                // A new order reserves its key in the journal before it is sent.
+                Task<PixQaOrderReply> task = api.SendPixQaOrderAsync(
+                    expectedOwner,
+                    journal,
+                    key,
+                    recover,
+                    operation.Token);
 
                 PixQaOrderReply reply = await task.ConfigureAwait(false);
                 // Retaken before the owner checks and the journal write, so both see one
@@ -1390,7 +1384,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 {
                     RequirePixOwner(expectedOwner, token);
                     if (
-                        !journal.Matches(expectedOwner.AccountId) ||
+                        !journal.Origin.Equals(expectedOwner.ServiceOrigin) ||
                         !ReferenceEquals(
                             profile.ObservationOwner,
                             expectedOwner.ObservationOwner)
@@ -1411,25 +1405,19 @@ namespace IxlaLix.Tactics.Bootstrap
                     throw;
                 }
 
-                // Written under the gate, after the recheck. The client secret goes into the
-                // journal and is then cleared from the reply before the reply is returned.
-                journal.SavePending(
-                    lease,
+                // Written under the gate, after the recheck: the order, its state and any
+                // receipt are recorded against the original key.
+                journal.Record(
+                    expectedOwner.AccountId,
                     key,
-                    reply.ProductId,
-                    reply.AmountMinor,
-                    reply.Context,
-                    reply.RedirectUrl,
-                    reply.Status,
-                    reply.ClientSecret);
-                reply.DiscardSecret();
+                    reply.OrderId,
+                    reply.State,
+                    reply.OperationId,
+                    reply.ItemId);
                 busy = false;
                 claimed = false;
                 if (disposalCancellationCompleted) ReleaseResources();
                 Monitor.Exit(gate);
-                // Set to null so the finally block leaves the lease undisposed on success. On
-                // every failure path the finally block disposes it.
-                lease = null;
                 return reply;
             }
             finally
@@ -1479,16 +1467,11 @@ namespace IxlaLix.Tactics.Bootstrap
         }
 
         /// <summary>
-        /// Exact ordinal comparison of the absolute URI. Because AbsoluteUri adds the root slash,
-        /// an origin written without a trailing slash still matches, but a different port, scheme
-        /// or any path does not.
+        /// The private QA transport serves the one configured service origin.
         /// </summary>
         public static bool MatchesPrivateQaOrigin(Uri? origin)
         {
-            return origin != null && origin.IsAbsoluteUri && string.Equals(
-                origin.AbsoluteUri,
-                "https://api-qa.ixlalix.com:18443/",
-                StringComparison.Ordinal);
+            return AlphaServiceOrigin.Matches(origin);
         }
 
         public static AlphaGoogleQaSession CreatePrivateQaSession(
@@ -1520,7 +1503,27 @@ namespace IxlaLix.Tactics.Bootstrap
             return new ScrollsAccess(
                 this,
                 AlphaScrollOperationJournal.OpenForCurrentWindowsProfile(
-                    new Uri("https://api.ixlalix.com/")));
+                    AlphaServiceOrigin.Current));
+        }
+
+        /// <summary>
+        /// Reads whether auto battle is unlocked for the current public session. The answer stays
+        /// bound to that session, as IsCurrentBattleAutomation checks.
+        /// </summary>
+        internal Task<AlphaGoogleApiClient.AutomationAccess> ReadPublicBattleAutomationAsync(
+            object observationOwner,
+            CancellationToken token)
+        {
+            if (d1Transport == null || d1HistoryTransport == null)
+                throw new InvalidOperationException(
+                    "Public D1 transports unavailable.");
+            return WithD1SessionAsync(
+                observationOwner,
+                token,
+                (current, deadline) => api.ReadBattleAutomationAsync(
+                    current,
+                    d1HistoryTransport.Timeout,
+                    deadline));
         }
 
         internal bool IsCurrentBattleAutomation(
@@ -2273,6 +2276,30 @@ namespace IxlaLix.Tactics.Bootstrap
             public Uri ServiceOrigin => Proof.ServiceOrigin;
             public DateTimeOffset ExpiresAt => Proof.ExpiresAt;
             public CancellationToken Lifetime => Proof.Lifetime;
+
+            /// <summary>
+            /// Current while this session generation is live and the proof is current and
+            /// unexpired. Proof members that throw are read as "not current".
+            /// </summary>
+            public bool IsCurrent()
+            {
+                if (
+                    generation.IsCancellationRequested ||
+                    owner.ReadCurrentF02Session(generation) == null
+                ) return false;
+                try
+                {
+                    return Proof.IsCurrent() &&
+                        !Proof.Lifetime.IsCancellationRequested &&
+                        Proof.ExpiresAt > DateTimeOffset.UtcNow;
+                }
+                catch (Exception error) when (
+                    error is InvalidOperationException or OperationCanceledException
+                )
+                {
+                    return false;
+                }
+            }
             /// <summary>
             /// The bearer comes from the live session of this generation. It throws rather than
             /// return a token from a retired session.
@@ -3312,7 +3339,7 @@ namespace IxlaLix.Tactics.Bootstrap
             return new TrainingAccess(
                 this,
                 AlphaTrainingOperationJournal.OpenForCurrentWindowsProfile(
-                    new Uri("https://api.ixlalix.com/")));
+                    AlphaServiceOrigin.Current));
         }
 
         public sealed class TrainingAccess

@@ -104,6 +104,8 @@ namespace IxlaLix.Tactics.Bootstrap
             /// </summary>
             internal const uint CreateNew = 1, OpenExisting = 3, OpenAlways = 4, Replace = 1;
             internal const uint WriteThrough = 8;
+            /// <summary>CreateFileW share mode FILE_SHARE_READ: others may read, not write or delete.</summary>
+            internal const uint FileShareReadOnly = 1;
             private const uint FileAllAccess = 0x1F01FF;
             private const uint ReadControl = 0x00020000;
             private const uint OwnerAndDacl = 5;

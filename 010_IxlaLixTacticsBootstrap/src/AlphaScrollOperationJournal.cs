@@ -81,8 +81,8 @@ namespace IxlaLix.Tactics.Bootstrap
                     Microsoft.Win32.SafeHandles.SafeFileHandle handle =
                         AlphaQaJournalFiles.Native.OpenFile(
                             CurrentPath + "-lock",
-                            AlphaQaJournalFiles.Native.GenericRead
-                                | AlphaQaJournalFiles.Native.GenericWrite,
+                            AlphaQaJournalFiles.Native.Read
+                                | AlphaQaJournalFiles.Native.Write,
                             0,
                             OpenAlways);
                     writer = handle;
@@ -416,7 +416,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 Microsoft.Win32.SafeHandles.SafeFileHandle anchorHandle =
                     AlphaQaJournalFiles.Native.OpenFile(
                         anchor,
-                        AlphaQaJournalFiles.Native.GenericRead,
+                        AlphaQaJournalFiles.Native.Read,
                         AlphaQaJournalFiles.Native.FileShareReadOnly,
                         AlphaQaJournalFiles.Native.OpenExisting);
                 handles.Add(anchorHandle);
@@ -452,7 +452,7 @@ namespace IxlaLix.Tactics.Bootstrap
             using (Microsoft.Win32.SafeHandles.SafeFileHandle handle =
                 AlphaQaJournalFiles.Native.OpenFile(
                     path,
-                    AlphaQaJournalFiles.Native.GenericRead,
+                    AlphaQaJournalFiles.Native.Read,
                     AlphaQaJournalFiles.Native.FileShareReadOnly,
                     AlphaQaJournalFiles.Native.OpenExisting))
             {
@@ -514,8 +514,8 @@ namespace IxlaLix.Tactics.Bootstrap
             using (Microsoft.Win32.SafeHandles.SafeFileHandle handle =
                 AlphaQaJournalFiles.Native.OpenFile(
                     temp,
-                    AlphaQaJournalFiles.Native.GenericRead
-                        | AlphaQaJournalFiles.Native.GenericWrite,
+                    AlphaQaJournalFiles.Native.Read
+                        | AlphaQaJournalFiles.Native.Write,
                     0,
                     AlphaQaJournalFiles.Native.CreateNew))
             using (FileStream stream = new FileStream(

@@ -82,8 +82,8 @@ namespace IxlaLix.Tactics.Bootstrap
                     Microsoft.Win32.SafeHandles.SafeFileHandle handle =
                         AlphaQaJournalFiles.Native.OpenFile(
                             CurrentPath + "-lock",
-                            AlphaQaJournalFiles.Native.GenericRead
-                                | AlphaQaJournalFiles.Native.GenericWrite,
+                            AlphaQaJournalFiles.Native.Read
+                                | AlphaQaJournalFiles.Native.Write,
                             0,
                             OpenAlways);
                     writer = handle;
@@ -437,7 +437,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 Microsoft.Win32.SafeHandles.SafeFileHandle anchorHandle =
                     AlphaQaJournalFiles.Native.OpenFile(
                         anchor,
-                        AlphaQaJournalFiles.Native.GenericRead,
+                        AlphaQaJournalFiles.Native.Read,
                         AlphaQaJournalFiles.Native.FileShareReadOnly,
                         AlphaQaJournalFiles.Native.OpenExisting);
                 handles.Add(anchorHandle);
@@ -473,7 +473,7 @@ namespace IxlaLix.Tactics.Bootstrap
             using (Microsoft.Win32.SafeHandles.SafeFileHandle handle =
                 AlphaQaJournalFiles.Native.OpenFile(
                     path,
-                    AlphaQaJournalFiles.Native.GenericRead,
+                    AlphaQaJournalFiles.Native.Read,
                     AlphaQaJournalFiles.Native.FileShareReadOnly,
                     AlphaQaJournalFiles.Native.OpenExisting))
             {
@@ -535,8 +535,8 @@ namespace IxlaLix.Tactics.Bootstrap
             using (Microsoft.Win32.SafeHandles.SafeFileHandle handle =
                 AlphaQaJournalFiles.Native.OpenFile(
                     temp,
-                    AlphaQaJournalFiles.Native.GenericRead
-                        | AlphaQaJournalFiles.Native.GenericWrite,
+                    AlphaQaJournalFiles.Native.Read
+                        | AlphaQaJournalFiles.Native.Write,
                     0,
                     AlphaQaJournalFiles.Native.CreateNew))
             using (FileStream stream = new FileStream(

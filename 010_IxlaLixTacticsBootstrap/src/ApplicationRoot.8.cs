@@ -87,7 +87,7 @@ namespace IxlaLix.Tactics.Bootstrap
         /// Only one QA login or admission may exist per root. The state is checked again after the
         /// await because the root or its login slot can change while redemption is in flight.
         /// </summary>
-        private static async Task<F02ClientQaAdmission> RedeemF02QaGrantCoreAsync(
+        internal static async Task<F02ClientQaAdmission> AdmitF02QaAsync(
             IF02ClientQaLaunchGrant grant,
             CancellationToken cancellationToken)
         {

@@ -601,8 +601,8 @@ namespace IxlaLix.Tactics.Bootstrap
 
     internal static class F02ClientQaSessionProvider
     {
-        internal static readonly Uri Origin =
-            new Uri("https://api-qa.game-backend.example/");
+        internal static Uri Origin => AlphaServiceOrigin.Current ??
+            throw new InvalidOperationException("No Alpha service origin is configured.");
         internal static readonly Guid Account =
             new Guid("10000000-0000-0000-0000-000000000001");
         private static readonly Guid FixtureOperation = new Guid(

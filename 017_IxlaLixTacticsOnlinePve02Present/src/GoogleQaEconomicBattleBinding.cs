@@ -722,7 +722,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
         {
             ValidatePublicInviteInputs(export, visuals, limits);
             F02ParseBudget parseBudget = CreatePublicInviteParseBudget(limits);
-            return CreatePublic(new Uri("https://api.game-service.example/"),
+            return CreatePublic(AlphaServiceOrigin.Current,
                 new CrossroadsD1TransportCapability(limits.postRequestBytes,
                     limits.postResponseBytes,
                     TimeSpan.FromMilliseconds(limits.postTimeoutMilliseconds)),
@@ -750,7 +750,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             F02ParseBudget parseBudget = CreatePublicInviteParseBudget(limits);
             PublicD1CodecBundle codecs = PublicD1CodecBundle.Load(arena.bytes, library.bytes,
                 parseBudget, characterKits, equipment, balance);
-            Uri origin = new Uri("https://api.game-service.example/");
+            Uri origin = AlphaServiceOrigin.Current;
             var post = new CrossroadsD1TransportCapability(limits.postRequestBytes,
                 limits.postResponseBytes,
                 TimeSpan.FromMilliseconds(limits.postTimeoutMilliseconds));

@@ -69,11 +69,10 @@ public sealed class F02ClientAuthenticatedHandler : HttpMessageHandler
     }
 
     /// <summary>
-    /// Both the port and the host, compared case-insensitively on IdnHost, must match.
+    /// The private QA endpoint is the one configured Alpha service origin.
     /// </summary>
     private static bool IsPrivateQaEndpoint(Uri origin) =>
-        origin.Port == 18443 && string.Equals(
-            origin.IdnHost, "api-qa.pve-service.example", StringComparison.OrdinalIgnoreCase);
+        IxlaLix.Tactics.Bootstrap.AlphaServiceOrigin.Matches(origin);
 
     internal static F02ClientAuthenticatedHandler CreatePrivateQa(
         Uri serviceOrigin, string bearer, DateTimeOffset expiresAt,

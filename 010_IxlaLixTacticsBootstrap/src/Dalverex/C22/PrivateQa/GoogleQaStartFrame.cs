@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using IxlaLix.Tactics.Bootstrap;
 
 namespace Dalverex.C22.PrivateQa;
 
@@ -11,7 +12,7 @@ namespace Dalverex.C22.PrivateQa;
 sealed class GoogleQaStartFrame
 {
     internal const int MaximumBytes = 512;
-    internal const string Origin = "https://api-qa.game-studio.example:18443/";
+    internal static string Origin => AlphaServiceOrigin.Current?.AbsoluteUri;
     internal const string Pilot = "45BF81FEACB6747A822A760AF7F2D8A84D343B430C36393BDC219BFA89B8DD52";
     internal Guid OperationId { get; }
     internal Guid AccountId { get; }
