@@ -511,7 +511,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                     return;
                 }
             }
-            var available = ApplicationRoot.TryCreateStageTeamPreview(StageKey(preparationContext), stageDraft, ref stageTicket, ref error);
+            var available = ApplicationRoot.TryCreateStageTeamPreview(StageKey(preparationContext), stageDraft, out stageTicket, out error);
             panel.OpenStage(title, stageDraft, snapshot, stageTicket, editingStageSlot);
             var status = ApplicationRoot.GetStageTeamLaunchStatus(stageTicket);
             panel.SetStageState(available && !status.RequiresCheckpoint, false, available && status.RequiresCheckpoint, true);
@@ -550,7 +550,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             if (!IsCurrentPreparation(panel, generation)) return;
             var status = ApplicationRoot.GetStageTeamLaunchStatus(stageTicket);
             if (!status.CanRetry && !status.IsPrepared &&
-                status.Phase != IxlaLix.Tactics.Bootstrap.StageTeamLaunchPhase.Fresh)
+                status.Phase != IxlaLix.Tactics.Bootstrap.StageTeamLaunchPhase.Preview)
             {
                 // Validation can evolve while this dialog is open. Restore one
                 // coherent current snapshot instead of showing a stale digest as
@@ -1074,7 +1074,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             }
             selectedIndex = index; launchButton.interactable = true;
             feedback.text = definition.Title.ToUpperInvariant() + " SELECTED • " +
-                (definition.Availability == IxlaLix.Tactics.Session.ActivityAvailability.Replayable ? "REPLAY AVAILABLE" : "READY");
+                (definition.Availability == IxlaLix.Tactics.Session.ActivityAvailability.Complete ? "REPLAY AVAILABLE" : "READY");
             RefreshRowColors();
         }
 
@@ -1175,7 +1175,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             switch (availability)
             {
                 case IxlaLix.Tactics.Session.ActivityAvailability.Available: return "AVAILABLE";
-                case IxlaLix.Tactics.Session.ActivityAvailability.Replayable: return "COMPLETE • REPLAY";
+                case IxlaLix.Tactics.Session.ActivityAvailability.Complete: return "COMPLETE • REPLAY";
                 default: return "LOCKED";
             }
         }

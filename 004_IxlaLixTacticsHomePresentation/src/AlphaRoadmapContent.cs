@@ -53,7 +53,7 @@ namespace IxlaLix.Tactics.Home.Presentation
         public int FloorNumber { get; }
         public string Title { get; }
         public BattleDungeonFloorKind Kind { get; }
-        public Session.ActivityAvailability State => Session.ActivityAvailability.Unavailable;
+        public Session.ActivityAvailability State => Session.ActivityAvailability.Locked;
         public string EncounterId => null;
         public bool IsPlayable => false;
 

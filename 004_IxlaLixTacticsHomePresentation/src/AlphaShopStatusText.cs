@@ -1,4 +1,3 @@
-using IxlaLix.Tactics.OnlinePve02.Presentation;
 
 namespace IxlaLix.Tactics.Home.Presentation
 {

@@ -120,7 +120,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                 if (story ? tutorial : !dungeon) continue;
                 string id = entry.Id.Value;
                 var button = MakeButton(content, "EXISTING / " + entry.Title + " / " + entry.Availability.ToString().ToUpperInvariant(), true);
-                button.interactable = entry.Availability != M6ActivityAvailability.Locked;
+                button.interactable = entry.Availability != ActivityAvailability.Locked;
                 // Checking interactable as well stops a locked entry from calling choose even if
                 // onClick is invoked from code.
                 button.onClick.AddListener(() => { if (IsOpen && button.interactable) choose(id); });

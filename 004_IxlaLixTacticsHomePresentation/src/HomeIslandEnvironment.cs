@@ -76,7 +76,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             const int rim = 80;
             for (var i = 0; i < rim; i++)
             {
-                var angle = i * Mathf.PI * 2f / rim, next = (i + 1) * Mathf.PI * 2f / rim;
+                float angle = i * Mathf.PI * 2f / rim, next = (i + 1) * Mathf.PI * 2f / rim;
                 var topA = Rim(angle, 36f, 31f, -.62f); var topB = Rim(next, 36f, 31f, -.62f);
                 var sideA = Rim(angle, 32f, 27f, -4.2f); var sideB = Rim(next, 32f, 27f, -4.2f);
                 var under = Rim(angle, 22f, 19f, -8f); var underB = Rim(next, 22f, 19f, -8f);
@@ -174,7 +174,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             {
                 for (var i = 0; i < sides; i++)
                 {
-                    var angle = i * Mathf.PI * 2f / sides, next = (i + 1) * Mathf.PI * 2f / sides;
+                    float angle = i * Mathf.PI * 2f / sides, next = (i + 1) * Mathf.PI * 2f / sides;
                     var a = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)); var b = new Vector3(Mathf.Cos(next), 0, Mathf.Sin(next));
                     // Only the side walls are built; the ends are left open.
                     Quad(origin + a * bottom, origin + Vector3.up * height + a * top, origin + Vector3.up * height + b * top, origin + b * bottom);
@@ -185,7 +185,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                 const int sides = 7;
                 for (var i = 0; i < sides; i++)
                 {
-                    var angle = i * Mathf.PI * 2f / sides, next = (i + 1) * Mathf.PI * 2f / sides;
+                    float angle = i * Mathf.PI * 2f / sides, next = (i + 1) * Mathf.PI * 2f / sides;
                     var a = center + new Vector3(Mathf.Cos(angle) * radius, 0, Mathf.Sin(angle) * radius); var b = center + new Vector3(Mathf.Cos(next) * radius, 0, Mathf.Sin(next) * radius);
                     // This is a double pyramid: the apex sits 0.6 * height above the centre and
                     // the base point 0.4 * height below it.
@@ -197,7 +197,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                 const int segments = 16;
                 for (var i = 0; i < segments; i++)
                 {
-                    var angle = i * Mathf.PI * 2f / segments, next = (i + 1) * Mathf.PI * 2f / segments;
+                    float angle = i * Mathf.PI * 2f / segments, next = (i + 1) * Mathf.PI * 2f / segments;
                     var a = center + right * (Mathf.Cos(angle) * width) + up * (Mathf.Sin(angle) * height);
                     var b = center + right * (Mathf.Cos(next) * width) + up * (Mathf.Sin(next) * height);
                     // Both windings are added so the disc shows from either side.

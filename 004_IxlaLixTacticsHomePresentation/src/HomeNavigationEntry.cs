@@ -51,6 +51,6 @@ namespace IxlaLix.Tactics.Home.Presentation
         /// (availability, isPrimary, order).
         /// </summary>
         static HomeNavigationEntry Entry(HomeNavigationDestination destination, string label, string sigil, bool available, int order, bool primary)
-        { return new HomeNavigationEntry(destination, label, sigil, available ? HomeNavigationAvailability.Available : HomeNavigationAvailability.Unavailable, primary, order); }
+        { return new HomeNavigationEntry(destination, label, sigil, available ? HomeNavigationAvailability.Active : HomeNavigationAvailability.ComingSoon, primary, order); }
     }
 }

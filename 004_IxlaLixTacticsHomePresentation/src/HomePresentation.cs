@@ -5,7 +5,6 @@ using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.Items;
 using IxlaLix.Tactics.Items.Presentation;
 using IxlaLix.Tactics.SceneNavigation;
-using IxlaLix.Tactics.OnlinePve02.Presentation;
 using IxlaLix.Tactics.Persistence;
 using IxlaLix.Tactics.Progression;
 using IxlaLix.Tactics.Session;

@@ -311,7 +311,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             // multiplayer retry, then the profile safety choice. A later one can open over an
             // earlier one.
             StageTeamKey preparationRoute = default(StageTeamKey);
-            if (ApplicationRoot.TryConsumeStagePreparationRoute(ref preparationRoute))
+            if (ApplicationRoot.TryConsumeStagePreparationRoute(out preparationRoute))
             { activitySelect.OpenStagePreparation(preparationRoute); }
             M6SettlementStatus pendingMultiplayer;
             if (ApplicationRoot.TryGetM6SettlementStatus(out pendingMultiplayer) && pendingMultiplayer.CanRetry)
@@ -519,7 +519,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                 buttons.Add(entry.Destination, button);
             }
             if (!publicOnlineVisualMode && Debug.isDebugBuild)
-            { buttons[HomeNavigationDestination.Missions].SetBadge(NotificationBadgeState.ManualTest); }
+            { buttons[HomeNavigationDestination.Missions].SetBadge(NotificationBadgeState.DemoNew); }
         }
 
         private void BuildMetaPanels()

@@ -152,8 +152,8 @@ namespace IxlaLix.Tactics.Home.Presentation
             HistoryButton.interactable = ready && snapshot.ShowResult;
             reducedLabel.text="REDUCE EFFECTS: "+(reducedEffects?"ON":"OFF")+(preferenceSaved?"":" (SESSION)");
             // This overwrites the summary that RenderCore wrote, so the identity stays hidden
-            // until the DurableResult phase or a skip. It relies on the phase enum being ordered.
-            if(sequence.IsAnimating && sequence.Phase < SummonPresentationPhase.DurableResult)
+            // until the ResultConfirmation phase or a skip. It relies on the phase enum being ordered.
+            if(sequence.IsAnimating && sequence.Phase < SummonPresentationPhase.ResultConfirmation)
                 result.text="RESULT SAVED • The identity will be revealed by the ritual or Skip.";
             // This replaces only the Continue listener that RenderCore bound. Replaying history
             // sends an empty id, and a durable result sends the sequence's operation id.

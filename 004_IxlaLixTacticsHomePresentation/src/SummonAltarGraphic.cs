@@ -43,12 +43,12 @@ namespace IxlaLix.Tactics.Home.Presentation
             bool developmentPreview = false)
         {
             // This relies on the enum's declared order. A value outside
-            // ReadyForPull..TensionClimax falls back to ReadyForPull, and the later phase
+            // Ready..ResultConfirmation falls back to Ready, and the later phase
             // comparisons depend on the same order.
-            phase = value >= SummonPresentationPhase.ReadyForPull
-                && value <= SummonPresentationPhase.TensionClimax
+            phase = value >= SummonPresentationPhase.Ready
+                && value <= SummonPresentationPhase.ResultConfirmation
                     ? value
-                    : SummonPresentationPhase.ReadyForPull;
+                    : SummonPresentationPhase.Ready;
             progress = float.IsNaN(phaseProgress) || float.IsInfinity(phaseProgress)
                 ? 0f
                 : Mathf.Clamp01(phaseProgress);

@@ -364,7 +364,7 @@ namespace IxlaLix.Tactics.Home.Presentation
         private TextMeshProUGUI Text(string name, string value, float size,
             Color color, float low, float high)
         {
-            var text = FantasyUiTheme.CreateText(safe, name, value, size, color);
+            var text = FantasyUiTheme.CreateText(safe, name, value, size, color, TextAlignmentOptions.Center);
             var rt = (RectTransform)text.transform;
             rt.anchorMin = new Vector2(0, low);
             rt.anchorMax = new Vector2(1, high);
@@ -396,7 +396,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             colors.pressedColor = Color.gray;
             button.colors = colors;
             text = FantasyUiTheme.CreateText(rt, "Label", value, 16,
-                FantasyUiTheme.Ivory);
+                FantasyUiTheme.Ivory, TextAlignmentOptions.Center);
             var label = (RectTransform)text.transform;
             label.anchorMin = Vector2.zero;
             label.anchorMax = Vector2.one;

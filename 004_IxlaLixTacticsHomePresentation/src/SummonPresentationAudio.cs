@@ -67,7 +67,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                 case SummonPresentationPhase.RarityReveal:
                     // Only a native five-star reveal gets the legendary cue. A null Reveal falls
                     // back to the general rarity cue.
-                    play(sequence.Reveal?.NativeRarity == NativeRarity.Five
+                    play(sequence.Reveal?.NativeRarity == NativeRarity.FiveStar
                         ? PresentationSoundCue.SummonRareReveal
                         : PresentationSoundCue.SummonReveal, owner);
                     break;

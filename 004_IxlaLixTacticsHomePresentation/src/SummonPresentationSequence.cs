@@ -87,6 +87,6 @@ public sealed class SummonReveal {
  /// Requires a durable, non-pending receipt with identity, both ids, Rare or SuperRare rarity, and
  /// one of the two known outcome kinds. Anything else gives false with a null reveal.
  /// </summary>
- public static bool TryCreate(HomeSummonSnapshot snapshot,out SummonReveal reveal) { reveal=null; if(snapshot==null||snapshot.HasPending||!snapshot.HasDurableReceipt||!snapshot.ShowResult||!snapshot.ResultIdentityAvailable||string.IsNullOrEmpty(snapshot.LastOperationId)||string.IsNullOrEmpty(snapshot.LastOwnedUnitId)||(snapshot.ResultNativeRarity!=NativeRarity.Rare&&snapshot.ResultNativeRarity!=NativeRarity.SuperRare)||(!System.StringComparer.Ordinal.Equals(snapshot.LastOutcomeKind,"NewOwnedUnit")&&!System.StringComparer.Ordinal.Equals(snapshot.LastOutcomeKind,"ResonanceConversion"))) return false; reveal=new SummonReveal(snapshot); return true; }
+ public static bool TryCreate(HomeSummonSnapshot snapshot,out SummonReveal reveal) { reveal=null; if(snapshot==null||snapshot.HasPending||!snapshot.HasDurableReceipt||!snapshot.ShowResult||!snapshot.ResultIdentityAvailable||string.IsNullOrEmpty(snapshot.LastOperationId)||string.IsNullOrEmpty(snapshot.LastOwnedUnitId)||(snapshot.ResultNativeRarity!=NativeRarity.ThreeStar&&snapshot.ResultNativeRarity!=NativeRarity.FourStar)||(!System.StringComparer.Ordinal.Equals(snapshot.LastOutcomeKind,"NewOwnedUnit")&&!System.StringComparer.Ordinal.Equals(snapshot.LastOutcomeKind,"ResonanceConversion"))) return false; reveal=new SummonReveal(snapshot); return true; }
 }
 }

@@ -1087,9 +1087,9 @@ namespace IxlaLix.Tactics.Items.Presentation
             if (!result.Accepted)
             {
                 equipmentActionFeedback = result.RejectionReason
-                    == EquipmentChangeRejectionReason.MutationInProgress
+                    == EquipmentChangeRejectionReason.MutationBlocked
                     ? "CHANGE BLOCKED\nFinish the current operation."
-                    : result.RejectionReason == EquipmentChangeRejectionReason.StaleView
+                    : result.RejectionReason == EquipmentChangeRejectionReason.StaleSession
                     ? "VIEW CHANGED\nReopen Equipment and retry."
                     : "CHANGE REJECTED\nSelect the unit and item again.";
                 Debug.LogError($"Equipment Lab command rejected: {result.RejectionReason}.", this);
@@ -1141,7 +1141,7 @@ namespace IxlaLix.Tactics.Items.Presentation
             var rarityStyle = EquipmentRarityStyle.For(definition.Rarity);
             rewardCardImage.color = EquipmentUiTheme.SurfaceTint(
                 rarityStyle.Color,
-                definition.Rarity == EquipmentRarity.UR ? 0.28f : 0.14f);
+                definition.Rarity == EquipmentRarity.Legendary ? 0.28f : 0.14f);
             rewardCardOutline.effectColor = rarityStyle.Color;
             rewardCardOutline.effectDistance = new Vector2(
                 rarityStyle.BorderLayers + 2f,
@@ -1204,7 +1204,7 @@ namespace IxlaLix.Tactics.Items.Presentation
                 iconWell,
                 "Reward Icon Frame",
                 rarityStyle.Color,
-                definition.Rarity == EquipmentRarity.UR);
+                definition.Rarity == EquipmentRarity.Legendary);
             if (definitionAsset != null && definitionAsset.Icon != null)
             {
                 RectTransform iconRect = CreateRect(
@@ -1237,7 +1237,7 @@ namespace IxlaLix.Tactics.Items.Presentation
                 "Reward Name",
                 definition.DisplayName.ToUpperInvariant(),
                 27f,
-                definition.Rarity == EquipmentRarity.UR ? Gold : Ivory,
+                definition.Rarity == EquipmentRarity.Legendary ? Gold : Ivory,
                 TextAlignmentOptions.Center);
             name.fontStyle = FontStyles.Bold;
             name.gameObject.AddComponent<LayoutElement>().preferredHeight = 38f;
@@ -1377,9 +1377,9 @@ namespace IxlaLix.Tactics.Items.Presentation
 
         private void CycleRarityFilter()
         {
-            // Cycles from All through N and on to UR, then back to All, following the declared
+            // Cycles from All through Common and on to Legendary, then back to All, following the declared
             // rarity order.
-            EquipmentRarity? next = !filter.Rarity.HasValue ? EquipmentRarity.N : filter.Rarity.Value == EquipmentRarity.UR ? null : filter.Rarity.Value + 1;
+            EquipmentRarity? next = !filter.Rarity.HasValue ? EquipmentRarity.Common : filter.Rarity.Value == EquipmentRarity.Legendary ? null : filter.Rarity.Value + 1;
             filter = new EquipmentLabFilter(filter.Slot, next, filter.SetId, filter.Equipped);
             Refresh();
         }

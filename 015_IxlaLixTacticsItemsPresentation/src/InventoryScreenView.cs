@@ -124,7 +124,7 @@ public sealed class InventoryScreenView
                 "Inventory Item " + item.Item.Id.Value, string.Empty,
                 EquipmentUiTheme.SurfaceTint(
                     item.RarityStyle.Color,
-                    item.Definition.Rarity == EquipmentRarity.Unique ? 0.22f : 0.11f),
+                    item.Definition.Rarity == EquipmentRarity.Legendary ? 0.22f : 0.11f),
                 new Vector2(304, 168), Vector2.zero);
             // The button's own label is hidden because the card draws its content with separate
             // text elements.
@@ -135,7 +135,7 @@ public sealed class InventoryScreenView
             CreateCardIcon(card.transform, item);
             CreateCardText(card.transform, "Inventory Card Item Name",
                 item.Definition.DisplayName.ToUpperInvariant(), 16f,
-                item.Definition.Rarity == EquipmentRarity.Unique
+                item.Definition.Rarity == EquipmentRarity.Legendary
                     ? EquipmentUiTheme.Gold : EquipmentUiTheme.Ivory,
                 new Vector2(88, 134), new Vector2(item.Favorite || item.Locked ? -52 : -10, -10),
                 bold: true);
@@ -449,7 +449,7 @@ public sealed class InventoryScreenView
             item.RarityStyle.Color, strong: false);
         CreateDetailIcon(header, item);
         CreateCardText(header, "Inventory Detail Name", item.Definition.DisplayName.ToUpperInvariant(),
-            24f, item.Definition.Rarity == EquipmentRarity.Unique
+            24f, item.Definition.Rarity == EquipmentRarity.Legendary
                 ? EquipmentUiTheme.Gold : EquipmentUiTheme.Ivory,
             new Vector2(128, 122), new Vector2(-14, -18), bold: true);
         CreateCardText(header, "Inventory Detail Rarity",

@@ -334,9 +334,9 @@ namespace IxlaLix.Tactics.Items.Presentation
         {
             switch (stat)
             {
-                case EquipmentStat.MagicalDefense: return "MAG DEF";
+                case EquipmentStat.MagicDefense: return "MAG DEF";
                 case EquipmentStat.PhysicalDefense: return "PHYS DEF";
-                case EquipmentStat.MagicalAttack: return "MAG ATK";
+                case EquipmentStat.MagicAttack: return "MAG ATK";
                 case EquipmentStat.PhysicalAttack: return "PHYS ATK";
                 // Other members show their enum name upper-cased with the invariant culture, so
                 // the label does not vary by locale.

@@ -76,7 +76,7 @@ namespace IxlaLix.Tactics.Items.Presentation
                 if (!session.EquipmentCatalog.TryGet(item.DefinitionId, out EquipmentDefinition definition)) throw new System.InvalidOperationException("Equipment definition '" + item.DefinitionId.Value + "' is missing.");
                 OwnedUnitId owner = default;
                 // The owner is null when the item is not equipped.
-                OwnedUnitId? optionalOwner = session.EquipmentState.TryGetEquippedUnit(item.Id, ref owner) ? owner : (System.Nullable<OwnedUnitId>)null;
+                OwnedUnitId? optionalOwner = session.EquipmentState.TryGetEquippedUnit(item.Id, out owner) ? owner : (System.Nullable<OwnedUnitId>)null;
                 // Items with no set id, or a set id missing from the catalog, are shown as "No
                 // Set".
                 string set = "No Set"; if (definition.SetId.HasValue && session.EquipmentSetCatalog.TryGet(definition.SetId.Value, out EquipmentSetDefinition setDefinition)) set = setDefinition.DisplayName;
@@ -112,14 +112,14 @@ namespace IxlaLix.Tactics.Items.Presentation
             var selected = System.Linq.Enumerable.First(allUnits,value => value.Id == selectedUnitId);
             // This is null when no item id is given or the id is not in the inventory.
             UnitInventoryItemView selectedItem = selectedItemId.HasValue ? System.Linq.Enumerable.FirstOrDefault(allItems, value => value.Item.Id == selectedItemId.Value) : null;
-            // A null filter field places no restriction, and the Any equipped filter accepts both
+            // A null filter field places no restriction, and the All equipped filter accepts both
             // states.
-            var visibleItems = Sort(System.Linq.Enumerable.Where(allItems, item => (filter.Slot == null || item.Definition.Slot == filter.Slot.Value) && (filter.Rarity == null || item.Definition.Rarity == filter.Rarity.Value) && (filter.SetId == null || item.Definition.SetId == filter.SetId) && (filter.Equipped == EquipmentEquippedFilter.Any || (filter.Equipped == EquipmentEquippedFilter.Equipped && item.Equipped) || (filter.Equipped == EquipmentEquippedFilter.Unequipped && !item.Equipped))), sort);
+            var visibleItems = Sort(System.Linq.Enumerable.Where(allItems, item => (filter.Slot == null || item.Definition.Slot == filter.Slot.Value) && (filter.Rarity == null || item.Definition.Rarity == filter.Rarity.Value) && (filter.SetId == null || item.Definition.SetId == filter.SetId) && (filter.Equipped == EquipmentEquippedFilter.All || (filter.Equipped == EquipmentEquippedFilter.Equipped && item.Equipped) || (filter.Equipped == EquipmentEquippedFilter.Unequipped && !item.Equipped))), sort);
             // The loadout stays null when the unit has none, and then every slot shows as empty.
             session.EquipmentState.TryGetLoadout(selectedUnitId, out EquipmentLoadout loadout);
             // Every EquipmentSlot value gets exactly one row, with a null item when empty. A
             // loadout entry whose item is not in the inventory throws from First.
-            var slots = new System.Collections.Generic.List<UnitInventorySlotView>(); foreach (EquipmentSlot slot in System.Enum.GetValues(typeof(EquipmentSlot))) { UnitInventoryItemView item=null; OwnedEquipmentId id=default; if(loadout!=null&&loadout.TryGet(slot,ref id))item=System.Linq.Enumerable.First(allItems,value=>value.Item.Id==id); slots.Add(new UnitInventorySlotView(slot,item)); }
+            var slots = new System.Collections.Generic.List<UnitInventorySlotView>(); foreach (EquipmentSlot slot in System.Enum.GetValues(typeof(EquipmentSlot))) { UnitInventoryItemView item=null; OwnedEquipmentId id=default; if(loadout!=null&&loadout.TryGet(slot,out id))item=System.Linq.Enumerable.First(allItems,value=>value.Item.Id==id); slots.Add(new UnitInventorySlotView(slot,item)); }
             // An item already worn by the selected unit previews as unequipping its slot; any
             // other item previews as equipping it. A rejected preview leaves after equal to before
             // and the action label empty, so every comparison row shows no change.

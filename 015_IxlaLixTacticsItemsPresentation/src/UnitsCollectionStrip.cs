@@ -533,7 +533,7 @@ namespace IxlaLix.Tactics.Items.Presentation
         private Card CreateCard(int ordinal)
         {
             var button = EquipmentLabPresenter.CreateButton(content, "Units Pooled Card " + ordinal, string.Empty,
-                EquipmentUiTheme.Purple, new Vector2(CardWidth, CardHeight));
+                EquipmentUiTheme.Purple, new Vector2(CardWidth, CardHeight), Vector2.zero);
             var rect = (RectTransform)button.transform;
             rect.anchorMin = rect.anchorMax = new Vector2(0F, 1F);
             rect.pivot = new Vector2(0F, 1F);
@@ -619,7 +619,7 @@ namespace IxlaLix.Tactics.Items.Presentation
         private static Button FilterButton(Transform parent, string name, float x, float width, Action click)
         {
             var button = EquipmentLabPresenter.CreateButton(parent, name, string.Empty, EquipmentUiTheme.Purple,
-                new Vector2(width, 36F));
+                new Vector2(width, 36F), Vector2.zero);
             var rect = (RectTransform)button.transform;
             rect.anchorMin = rect.anchorMax = new Vector2(0F, 1F);
             rect.pivot = new Vector2(0F, 1F);

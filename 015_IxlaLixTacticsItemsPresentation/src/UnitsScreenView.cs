@@ -568,13 +568,13 @@ namespace IxlaLix.Tactics.Items.Presentation
                 // sockets surround the model.
                 Vector2 cue = selectedSlot.Value == EquipmentSlot.Weapon
                     ? new Vector2(0.50f, 0.72f)
-                    : selectedSlot.Value == EquipmentSlot.Headwear
+                    : selectedSlot.Value == EquipmentSlot.Head
                         ? new Vector2(0.38f, 0.47f)
-                        : selectedSlot.Value == EquipmentSlot.Bodywear
+                        : selectedSlot.Value == EquipmentSlot.Armor
                             ? new Vector2(0.50f, 0.52f)
-                            : selectedSlot.Value == EquipmentSlot.Footwear
+                            : selectedSlot.Value == EquipmentSlot.Boots
                                 ? new Vector2(0.63f, 0.43f)
-                                : selectedSlot.Value == EquipmentSlot.Shield
+                                : selectedSlot.Value == EquipmentSlot.Gloves
                                     ? new Vector2(0.50f, 0.30f)
                                     : new Vector2(0.63f, 0.62f);
                 RectTransform region = EquipmentLabPresenter.CreateRect(

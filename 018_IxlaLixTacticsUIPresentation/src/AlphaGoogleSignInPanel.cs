@@ -78,7 +78,7 @@ namespace IxlaLix.Tactics.UI.Presentation
                 submit.transition = Selectable.Transition.ColorTint;
                 submit.navigation = new Navigation { mode = Navigation.Mode.Automatic };
                 submit.onClick.AddListener(Submit);
-                cancel = FantasyNavigationButton.Create(card, "Alpha Sign-in Cancel", "Cancelar");
+                cancel = FantasyNavigationButton.Create(card, "Alpha Sign-in Cancel", "Cancelar", string.Empty, null);
                 cancel.SetCompact(true);
                 var cancelFrame = (RectTransform)cancel.transform;
                 SetAnchors(cancelFrame, 0.5f, 0.105f, 0.5f, 0.105f);

@@ -250,7 +250,7 @@ namespace IxlaLix.Tactics.UI.Presentation
 		}
 
 		/// <summary>Set an explicit available flag and optional disabled explanation.</summary>
-		public void SetAvailable(bool available, string disabledMessage)
+		public void SetAvailable(bool available, string disabledMessage = "")
 		{
 			button.interactable = available;
 			status.text = available ? string.Empty : disabledMessage;

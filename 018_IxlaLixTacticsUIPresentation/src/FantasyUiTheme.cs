@@ -57,7 +57,7 @@ namespace IxlaLix.Tactics.UI.Presentation
 
 		/// <summary>Create a child UI rect with the given anchors and offsets.</summary>
 		public static RectTransform CreateRect(Transform parent, string name, Vector2 anchorMin, Vector2 anchorMax,
-			Vector2 offsetMin, Vector2 offsetMax)
+			Vector2 offsetMin = default, Vector2 offsetMax = default)
 		{
 			// With worldPositionStays false, the anchors and offsets set next are relative to the
 			// parent.

@@ -97,23 +97,23 @@ internal static class BattleAbilityReadout
         {
             case AbilityRejectionReason.None:
                 return "Ready; choose a legal target";
-            case AbilityRejectionReason.Silenced:
+            case AbilityRejectionReason.ActorSilenced:
                 return "SILENCED: no cast";
-            case AbilityRejectionReason.Asleep:
+            case AbilityRejectionReason.ActorSleeping:
                 return "SLEEPING: no action";
             case AbilityRejectionReason.InsufficientMP:
                 return "Not enough MP";
-            case AbilityRejectionReason.Unhealable:
+            case AbilityRejectionReason.TargetNotWounded:
                 return "Target is already at full HP";
-            case AbilityRejectionReason.OutOfRange:
+            case AbilityRejectionReason.TargetOutOfRange:
                 return "Target is out of range";
-            case AbilityRejectionReason.OutOfReach:
+            case AbilityRejectionReason.TargetHeightDifferenceExceeded:
                 return "Target elevation is out of reach";
-            case AbilityRejectionReason.InvalidTarget:
+            case AbilityRejectionReason.InvalidTargetRelation:
                 return "Choose the indicated target team";
-            case AbilityRejectionReason.NotCurrentTurn:
+            case AbilityRejectionReason.NotActiveUnit:
                 return "Wait for this unit's turn";
-            case AbilityRejectionReason.EncounterTerminal:
+            case AbilityRejectionReason.BattleCompleted:
                 return "Battle complete";
             case AbilityRejectionReason.TargetNotAlive:
                 return "Target is defeated";

@@ -83,7 +83,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                     if (publicLandscape) GardenCell(batches, cell, surface, cellSize, floor);
                     else Block(batches[0], top, surface, cellSize * 0.94f, cellSize * 0.94f, floor, surface.y, cellSize * 0.035f);
                 }
-                if (publicLandscape && profile.Theme == BattleArenaTheme.Grass)
+                if (publicLandscape && profile.Theme == BattleArenaTheme.TrainingGarden)
                 {
                     for (int column = 0; column < grid.Width; column++)
                     {
@@ -113,9 +113,9 @@ namespace IxlaLix.Tactics.Combat.Presentation
                         ThemeEdge(profile, batches, grid.GetCell(new GridCoordinate(grid.Width - 1, row)), Vector3.right, row, grid.Depth, grid.Width, cellSize, elevationStep);
                     }
                 }
-                string themeName = publicLandscape && profile.Theme != BattleArenaTheme.Grass ? "Elemental " + profile.Theme.ToString()
+                string themeName = publicLandscape && profile.Theme != BattleArenaTheme.TrainingGarden ? "Elemental " + profile.Theme.ToString()
                     : publicLandscape ? "Crossroads Garden"
-                    : profile.Theme == BattleArenaTheme.Grass ? "Training Garden"
+                    : profile.Theme == BattleArenaTheme.TrainingGarden ? "Training Garden"
                     : "Elemental " + profile.Theme.ToString();
                 root = new GameObject(themeName + " Environment");
                 // The root stays inactive while children are added and is switched on only after
@@ -124,7 +124,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 root.transform.SetParent(parent, false);
                 Color[] colors = publicLandscape ? new[] { new Color(0.40f, 0.43f, 0.39f), new Color(0.26f, 0.38f, 0.29f), new Color(0.55f, 0.45f, 0.29f), new Color(0.28f, 0.32f, 0.31f), new Color(0.70f, 0.48f, 0.54f), new Color(0.31f, 0.44f, 0.34f), new Color(0.57f, 0.57f, 0.47f) }
                     : ThemePalette(profile);
-                if (publicLandscape && profile.Theme != BattleArenaTheme.Grass)
+                if (publicLandscape && profile.Theme != BattleArenaTheme.TrainingGarden)
                 {
                     Color[] palette = ThemePalette(profile);
                     // The landscape needs seven colours but a theme palette holds five. Meadow
@@ -259,7 +259,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
             float size,
             float elevationStep)
         {
-            if (profile.Theme == BattleArenaTheme.Grass)
+            if (profile.Theme == BattleArenaTheme.TrainingGarden)
             {
                 // In Grass theme the plain border from Edge is used.
                 Edge(batches, cell, outward, index, length, crossLength, size, elevationStep);

@@ -466,7 +466,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 Refresh($"Attack unavailable: {targetQuery.RejectionReason}.");
                 return;
             }
-            commands.ShowActionTargeting(actor.Id, ability, targetQuery, includeAttackAction: true);
+            commands.ShowActionTargeting(actor.Id, ability, targetQuery, basicAttack: true);
             // A valid query with zero targets still enters targeting, so the player sees why
             // nothing can be hit.
             Refresh(targetQuery.TargetIds.Count == 0
@@ -517,7 +517,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 Refresh($"{BattleAbilityReadout.Name(skill.Ability)} unavailable: {query.RejectionReason}.");
                 return;
             }
-            commands.ShowActionTargeting(actor.Id, skill.Ability, query, includeAttackAction: false);
+            commands.ShowActionTargeting(actor.Id, skill.Ability, query, basicAttack: false);
             Refresh(query.TargetIds.Count == 0
                 ? $"{BattleAbilityReadout.Name(skill.Ability)} has no legal targets in the current state."
                 : $"Choose a marked target for {BattleAbilityReadout.Name(skill.Ability)}.");
@@ -906,10 +906,10 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 action.ActorId,
                 action.TargetId,
                 action.IsHealing
-                    ? BattleActorMotion.ActionPose.Support
+                    ? BattleActorMotion.ActionPose.Heal
                     : action.Kind == ResolvedActionPresentation.ActionKind.BasicAttack ||
                       BattleElementFeedback.IsPhysicalShot(action.AbilityId)
-                        ? BattleActorMotion.ActionPose.Strike
+                        ? BattleActorMotion.ActionPose.Physical
                         : BattleActorMotion.ActionPose.Cast);
             actionFeedback.BeginStyled(
                 action,
@@ -1004,7 +1004,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
         {
             // Poses reset immediately so the synchronized view does not inherit a half-finished
             // pose.
-            actorMotion?.ResetAll(immediate: true);
+            actorMotion?.ResetAll(clearTravel: true);
             actionFeedback.Clear();
             pendingAction = null;
             actionRoutine = null;
@@ -2050,7 +2050,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
             {
                 ApplicationRoot.StopPresentationEffects();
             }
-            actorMotion?.ResetAll(immediate: true);
+            actorMotion?.ResetAll(clearTravel: true);
             actionRoutine = null;
             pendingAction = null;
             presentedActivationId = null;

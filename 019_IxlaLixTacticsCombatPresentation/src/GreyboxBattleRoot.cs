@@ -122,7 +122,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                     out sleep5v5Pilot);
                 EncounterOwnedUnitMap candidateOwnedUnitMap = null;
                 CombatState candidateState;
-                var candidateDefinition = default(EncounterDefinition);
+                var candidateDefinition = default(EncounterPresentationData);
                 string qaError;
                 bool qaPilot = ApplicationRoot.TryCreatePilot5v5QaBattle(
                     this,
@@ -313,7 +313,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 candidatePresenter.ConfigureArena(chosenArenaTheme);
 
                 // Keys are encounter unit IDs, compared ordinally. Only "m2-unit-03-enemy-melee"
-                // depends on the arena: it takes the Dark role in a Dark-themed arena and Melee
+                // depends on the arena: it takes the Elite role in a Dark-themed arena and Melee
                 // otherwise. The map is only merged for non-QA battles.
                 var audioRoleProfiles = new System.Collections.Generic.Dictionary<string, BattleEnemyVisualRole>(
                     System.StringComparer.Ordinal)
@@ -321,7 +321,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                     {
                         "m2-unit-03-enemy-melee",
                         chosenArenaTheme?.Theme == BattleArenaTheme.Dark
-                            ? BattleEnemyVisualRole.Dark
+                            ? BattleEnemyVisualRole.Elite
                             : BattleEnemyVisualRole.Melee
                     },
                     {
@@ -365,7 +365,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 if (chosenArenaTheme == null && ApplicationRoot.TryGetActiveM6BattlePresentation(out presentation))
                     candidateMapLabel = presentation.MapLabel;
                 // The settlement callback reads candidateState.Result when it is invoked, not now.
-                // If settling fails and yields no status, a DisconnectRequired status is returned,
+                // If settling fails and yields no status, a None status (no retry, no navigation) is returned,
                 // so the presenter always receives a non-null status.
                 candidatePresenter.InitializeWithEntryIntro(
                     candidateState,
@@ -382,7 +382,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
                                 out status) || status != null
                                     ? status
                                     : new M6SettlementStatus(
-                                        M6SettlementPhase.DisconnectRequired,
+                                        M6SettlementPhase.None,
                                         "The terminal Battle result was not accepted. Reload is unsafe; contact support.",
                                         null);
                         },

@@ -295,7 +295,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
         /// Accepts only five-star profiles whose DefinitionId matches their Element's exact ordinal
         /// id. Any other element returns false.
         /// </summary>
-        private static bool IsCanonicalOracle(BattleUnitProfile profile)
+        internal static bool IsCanonicalOracle(BattleUnitProfile profile)
         {
             if(profile.NativeStars!=5)return false;
             return profile.Element switch{
