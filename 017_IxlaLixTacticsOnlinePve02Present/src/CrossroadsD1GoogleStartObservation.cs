@@ -273,7 +273,6 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     throw new InvalidOperationException(
                         "Retry requires the five original owned instances.");
             }
-            observation.ValidateOriginalRequest(expected.CopyStartBody());
             observation.RequireDurableOperations(journal);
             // With retryReservedStart set, the opening capture reuses this journal entry instead
             // of reserving a new one.
@@ -322,7 +321,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         "Public write admission requires the original economic custody.");
                 beforePublicReservation = admission
                     ?? throw new ArgumentNullException(nameof(admission));
-                // A random probe id lets CanSubmitNewCommand ask whether a CommandWrite would be
+                // A random probe id lets CanSubmitNewCommand ask whether a Command would be
                 // admitted without naming a real command key.
                 commandAdmissionProbe = Guid.NewGuid();
             }
@@ -342,7 +341,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 {
                     RequireCurrentSession();
                     return beforePublicReservation(account, observationOwner, requestKey,
-                        AlphaGoogleApiClient.EconomicAction.CommandWrite,
+                        AlphaGoogleApiClient.EconomicAction.Command,
                         commandAdmissionProbe, battle) == reader.ProfileSha256;
                 }
                 catch (InvalidOperationException) { return false; }
@@ -360,7 +359,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 {
                     RequireCurrentSession();
                     return beforePublicReservation(account, observationOwner, requestKey,
-                        AlphaGoogleApiClient.EconomicAction.CommandRecovery,
+                        AlphaGoogleApiClient.EconomicAction.RecoverCommand,
                         authenticatedPending.Key, battle) == reader.ProfileSha256;
                 }
                 catch (InvalidOperationException) { return false; }
@@ -517,7 +516,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             if (admission == null || admission.IsFresh)
                 throw new InvalidOperationException(
                     "Admission to the original public D1 operation is required.");
-            admission.RequireAction(AlphaGoogleApiClient.EconomicAction.EvidenceRead,
+            admission.RequireAction(AlphaGoogleApiClient.EconomicAction.RecoverStart,
                 admission.StartKey, null, token);
             return ReopenEconomicTransportCoreAsync(admission.Owner, admission.CurrentProfile,
                 admission.Journal, admission.Codecs.Arena, bounds,
@@ -568,7 +567,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 || ((headlessAdmission != null || codecs != null)
                     && capability.ProfileSha256 != original.Profile))
                 throw new InvalidOperationException("The recovered economic owner changed.");
-            headlessAdmission?.RequireAction(AlphaGoogleApiClient.EconomicAction.EvidenceRead,
+            headlessAdmission?.RequireAction(AlphaGoogleApiClient.EconomicAction.RecoverStart,
                 original.StartKey, null, token);
             // Journal slots are stored in slot order, so the index becomes the slot.
             var confirmed = original.Slots.Select(
@@ -591,8 +590,6 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     unreconciledHistory = original.HistoryFloor
                 };
             observation.economicTransport = capability.ForObservation(observation.RequireTransportOwner);
-            // The retained body's root limit is validated before any recovery uses it.
-            observation.ValidateOriginalRequest(observation.retainedOriginalRequest);
             return observation;
         }
 
@@ -786,7 +783,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             var floor = AlphaWindCampaign.FloorForProfile(reader.ProfileSha256);
             if (floor != 0)
             {
-                var admission = await session.ReadPublicWindBattleAutomationAsync(
+                var admission = await session.ReadPublicD1AdmissionWindAsync(
                     observationOwner, floor, token);
                 // Each await is followed by a currency check, and a stale frame or cancellation
                 // yields false rather than an exception.
@@ -1025,7 +1022,9 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     // send the retained bytes unchanged.
                     if (retainedOriginalRequest == null)
                     {
-                        ValidateOriginalRequest(captured);
+                        // An economic Start body is {profileSha256, expectedFormationVersion},
+                        // which its transport checks itself (EconomicCapability.CheckStartBody).
+                        if (economicTransport == null) ValidateOriginalRequest(captured);
                         if (journal != null)
                         {
                             // A journaled observation reserves only on Start; a missing retained
@@ -1102,7 +1101,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     RequireCurrentSession();
                     RequireHeadlessAdmission(kind == CrossroadsD1RequestKind.Start
                         ? AlphaGoogleApiClient.EconomicAction.Start
-                        : AlphaGoogleApiClient.EconomicAction.EvidenceRead,
+                        : AlphaGoogleApiClient.EconomicAction.RecoverStart,
                         requestKey, null);
                     // An opening already inspected locally must equal the authenticated one.
                     if (localHead != null) RequireSameOpening(previousLocal, opening);
@@ -1157,11 +1156,21 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             {
                 // The root count must lie in [0, MaximumArrayItems]; later root budgets are
                 // checked against the same limit.
-                var rootLimit = F02ClientWire.Integer(body["knownAbilityCatalogRootCount"]);
+                var rootLimit = F02ClientWire.Int(body["knownAbilityCatalogRootCount"]);
                 if (rootLimit < 0 || rootLimit > bounds.MaximumArrayItems)
                     throw new FormatException("Unsupported known ability root limit.");
             }, _ => 0);
         }
+
+        /// <summary>
+        /// The original economic Start body: the profile this observation reads and the formation
+        /// version it captured, both as strings, e.g.
+        /// {"profileSha256":"0803…5150","expectedFormationVersion":"12"}.
+        /// </summary>
+        internal byte[] CreateEconomicStartRequest() =>
+            System.Text.Encoding.UTF8.GetBytes("{\"profileSha256\":\"" + reader.ProfileSha256 +
+                "\",\"expectedFormationVersion\":\"" +
+                formationVersion.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\"}");
 
         internal CrossroadsD1GoogleStartObservation PrepareAuthenticatedOpeningRecovery(
             AlphaGoogleQaSession currentSession,
@@ -1611,7 +1620,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 try
                 {
                     CheckPublicWriteAdmission(
-                        AlphaGoogleApiClient.EconomicAction.CommandWrite, key,
+                        AlphaGoogleApiClient.EconomicAction.Command, key,
                         frame.BattleId);
                     return true;
                 }
@@ -1664,7 +1673,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                                 throw new InvalidOperationException(
                                     "Only the unchanged original pending command may be retried.");
                             CheckPublicWriteAdmission(
-                                AlphaGoogleApiClient.EconomicAction.CommandWrite, key,
+                                AlphaGoogleApiClient.EconomicAction.Command, key,
                                 sent.Battle);
                         }
                         else
@@ -1682,7 +1691,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                             if (journal != null)
                             {
                                 CheckPublicWriteAdmission(
-                                    AlphaGoogleApiClient.EconomicAction.CommandWrite, key,
+                                    AlphaGoogleApiClient.EconomicAction.Command, key,
                                     sent.Battle);
                                 cancellationToken.ThrowIfCancellationRequested();
                                 // The head at reservation time is stored as the command's
@@ -1748,7 +1757,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     {
                         RequireCurrentSession();
                         RequireHeadlessAdmission(
-                            AlphaGoogleApiClient.EconomicAction.CommandRecovery, key, sent.Battle);
+                            AlphaGoogleApiClient.EconomicAction.RecoverCommand, key, sent.Battle);
                         if (kind != CrossroadsD1RequestKind.RecoverCommand
                             || liveVerifiedCommand != null)
                             throw new InvalidOperationException(
@@ -1770,8 +1779,8 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     cancellationToken.ThrowIfCancellationRequested();
                     RequireCurrentSession();
                     RequireHeadlessAdmission(kind == CrossroadsD1RequestKind.RecoverCommand ?
-                        AlphaGoogleApiClient.EconomicAction.CommandRecovery :
-                        AlphaGoogleApiClient.EconomicAction.CommandWrite, key, sent.Battle);
+                        AlphaGoogleApiClient.EconomicAction.RecoverCommand :
+                        AlphaGoogleApiClient.EconomicAction.Command, key, sent.Battle);
                     var authoritative = liveVerifiedCommand ?? updated;
                     // Evaluated against the head that was sent, before it is replaced. A floor
                     // equal to that head is cleared once the own reply advances it.
@@ -2011,7 +2020,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     if (headlessAdmission != null)
                         lock (gate)
                             RequireHeadlessAdmission(
-                                AlphaGoogleApiClient.EconomicAction.HistoryRead, Guid.Empty,
+                                AlphaGoogleApiClient.EconomicAction.History, Guid.Empty,
                                 startHead.Battle);
                     if (target == null)
                     {
@@ -2075,7 +2084,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         cancellationToken.ThrowIfCancellationRequested();
                         RequireCurrentSession();
                         RequireHeadlessAdmission(
-                            AlphaGoogleApiClient.EconomicAction.HistoryRead, Guid.Empty,
+                            AlphaGoogleApiClient.EconomicAction.History, Guid.Empty,
                             startHead.Battle);
                         if (!sawPredecessor || !sawFloor)
                             throw new InvalidOperationException(

@@ -1,5 +1,5 @@
 namespace IxlaLix.Tactics.OnlinePve02.Presentation;
-using IxlaLix.Tactics.Combat.Presentation;using IxlaLix.Tactics.OnlinePve02.Client;using IxlaLix.Tactics.OnlinePve02.Contracts;
+using IxlaLix.Tactics.Combat.Presentation;using IxlaLix.Tactics.OnlinePve02.Client;using IxlaLix.Tactics.OnlinePve02;
 using System;using System.Collections.Generic;using System.Threading;using UnityEngine;
 /// <summary>Owns deterministic resolved-action feedback for one admitted binding.</summary>
 public sealed class F02ClientAppliedFeedback:MonoBehaviour,IDisposable{

@@ -468,8 +468,8 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation {
             // A retry is allowed only for a pending command held back before its POST or left
             // uncertain after one.
             if (!CanOperate(source) || source.Session.Pending == null ||
-                (source.Session.RecoveryReason != F02RecoveryReason.StagedBeforePost &&
-                 source.Session.RecoveryReason != F02RecoveryReason.ConvergenceLost)) return false;
+                (source.Session.RecoveryReason != F02RecoveryReason.None &&
+                 source.Session.RecoveryReason != F02RecoveryReason.ResponseUncertain)) return false;
             Volatile.Write(ref reserved, 1);
             LastOutcome = null; LastFailure = null; BeginExchange(source, true); return true;
         }
@@ -589,7 +589,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation {
                 catch (Exception error) {
                     LastOutcome = null; LastFailure = error; Status = "Exchange task fault";
                     // After an attempted POST the result is unknown, so the pending command is
-                    // moved into ConvergenceLost recovery. A GET fault leaves the session as it
+                    // moved into ResponseUncertain recovery. A GET fault leaves the session as it
                     // is.
                     if (!IsDisposed && operation == generation && Coherent(source) && post &&
                         Volatile.Read(ref lease.PostAttempted) != 0) PublishUncertain(source);
@@ -612,14 +612,14 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation {
                 }
                 try {
                     F02ClientPresentationFeed next = source.Observe(reply, budget);
-                    bool admitted = reply.Outcome == F02TransportOutcome.Validated ||
-                                    reply.Outcome == F02TransportOutcome.ExpiryProofValidated;
+                    bool admitted = reply.Outcome == F02TransportOutcome.Receipt ||
+                                    reply.Outcome == F02TransportOutcome.Snapshot;
                     // A POST without an admitted reply, with the command still pending, is also
                     // treated as possibly delivered and needs recovery.
                     if (post && Volatile.Read(ref lease.PostAttempted) != 0 &&
                         !admitted && next.Session.Pending != null) {
                         next = F02ClientPresentationFeed.FromSession(
-                            next.Session.RequireRecovery(F02RecoveryReason.ConvergenceLost, budget));
+                            next.Session.RequireRecovery(F02RecoveryReason.ResponseUncertain, budget));
                     }
                     Status = admitted ? "Admitted observation" : "Transport diagnostic";
                     PublishCaptured(source, next, out pendingApplied);
@@ -635,7 +635,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation {
             if (source.Session.Pending == null) return;
             try {
                 Publish(source, F02ClientPresentationFeed.FromSession(
-                    source.Session.RequireRecovery(F02RecoveryReason.ConvergenceLost, budget)));
+                    source.Session.RequireRecovery(F02RecoveryReason.ResponseUncertain, budget)));
             } catch (Exception error) { LastFailure = error; Status = "Recovery publication failure"; }
         }
 

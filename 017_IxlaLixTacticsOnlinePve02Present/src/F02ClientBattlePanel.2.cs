@@ -182,7 +182,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             FantasyUiTheme.AddPanel(d1Result, new Color32(5, 12, 21, 255)).raycastTarget = true;
             d1ResultCard = Rect(d1Result, "Battle Result Card", 0f, 0f, 1f, 1f);
             FantasyUiTheme.AddPanel(d1ResultCard, new Color32(14, 33, 46, 255)).raycastTarget = true;
-            TacticalUiDecoration.Add(d1ResultCard, "Result frame", TacticalUiSymbol.Frame, Color.white, true);
+            TacticalUiDecoration.Add(d1ResultCard, "Result frame", TacticalUiSymbol.Plate, Color.white, true);
             var head = Rect(d1ResultCard, "Result Heading", 0.035f, 0.81f, 0.965f, 0.97f);
             var crest = TacticalUiDecoration.Add(head, "Victory laurel", TacticalUiSymbol.Laurel, FantasyUiTheme.Gold, false);
             var crestRoot = (RectTransform)crest.transform; crestRoot.anchorMin = new Vector2(0.04f, 0.06f); crestRoot.anchorMax = new Vector2(0.17f, 0.96f);
@@ -194,7 +194,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 .color = new Color32(151, 187, 198, 255);
             var reward = Rect(d1ResultCard, "Reward Card", 0.04f, 0.27f, 0.32f, 0.78f);
             FantasyUiTheme.AddPanel(reward, new Color32(31, 51, 59, 255)).raycastTarget = false;
-            TacticalUiDecoration.Add(reward, "Reward frame", TacticalUiSymbol.Frame, Color.white, true);
+            TacticalUiDecoration.Add(reward, "Reward frame", TacticalUiSymbol.Plate, Color.white, true);
             var coin = TacticalUiDecoration.Add(reward, "Gold coin", TacticalUiSymbol.Coin, FantasyUiTheme.Gold, false);
             var coinRoot = (RectTransform)coin.transform; coinRoot.anchorMin = coinRoot.anchorMax = new Vector2(0.5f, 0.76f);
             coinRoot.pivot = new Vector2(0.5f, 0.5f); coinRoot.sizeDelta = new Vector2(48f, 48f);
@@ -207,7 +207,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             d1ResultGoldState.alignment = TextAlignmentOptions.Center; d1ResultGoldState.color = new Color32(157, 190, 183, 255);
             var team = Rect(d1ResultCard, "Participants Card", 0.345f, 0.27f, 0.96f, 0.78f);
             FantasyUiTheme.AddPanel(team, new Color32(19, 44, 57, 255)).raycastTarget = false;
-            TacticalUiDecoration.Add(team, "Team frame", TacticalUiSymbol.Frame, Color.white, false);
+            TacticalUiDecoration.Add(team, "Team frame", TacticalUiSymbol.Plate, Color.white, false);
             var xpHead = Label(Rect(team, "XP Heading", 0.04f, 0.84f, 0.96f, 0.98f), "EVOLUÇÃO DA EQUIPE", 14f);
             xpHead.fontStyle = FontStyles.Bold; xpHead.color = FantasyUiTheme.Cyan;
             d1ResultUnits = Label(Rect(team, "Participant XP", 0.05f, 0.05f, 0.95f, 0.81f), "", 13f);

@@ -163,6 +163,40 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             if (!disposed && d1Interactive && isActiveAndEnabled) { RefreshD1Controls(); if (message != null) feedback.text = message; }
         }
 
+        /// <summary>
+        /// Called by the surface after each LateUpdate feedback tick. While automation is on, it
+        /// stages one command chosen by CrossroadsD1AutoDecision on the verified kit state of the
+        /// current frame and sends it through the confirm path, at most once per state version
+        /// and no sooner than d1AutoNextAction. It waits while feedback plays, a click runs or no
+        /// frame is current, and stops (handing control back) when the battle ends or the frame
+        /// no longer admits automation or an automatic command.
+        /// </summary>
+        internal void TickD1Automation(bool busy)
+        {
+            if (!d1AutoOn || disposed || !d1Interactive || busy || d1MovementFeedbackBusy || d1ClickBusy) return;
+            var frame = CurrentD1Frame;
+            if (frame == null || Time.unscaledTime < d1AutoNextAction) return;
+            if (frame.IsCompleted) { StopD1Automation(null); return; }
+            CombatState state = d1KitReadQuery?.Invoke(frame);
+            // A version already sent and still current means that command did not settle.
+            if (frame.StateVersion == d1AutoSubmittedVersion || !d1Owner.CanUseAutomation(frame) || !D1Acting(frame) ||
+                state == null || !CrossroadsD1AutoDecision.TryChoose(state, out CrossroadsD1AutoDecision.Choice choice))
+            { StopD1Automation("Automático indisponível. Continue no manual."); return; }
+            Guid target = choice.Target == null ? Guid.Empty : frame.Bindings.Single(b => b.KernelUnitId == choice.Target).EntityId;
+            PrepareD1Intent(frame, () =>
+                choice.Kind == "Move" ? F02Intent.Move(choice.Destination.X, choice.Destination.Z, budget) :
+                choice.Kind == "BasicAttack" ? F02Intent.BasicAttack(target, budget) :
+                choice.Kind == "UseAbility" ? F02Intent.UseAbility(choice.Ability, target, budget) :
+                F02Intent.EndTurn(choice.Facing, budget));
+            if (d1Draft == null || !ReferenceEquals(d1DraftFrame, frame))
+            { StopD1Automation("Automático indisponível. Continue no manual."); return; }
+            d1AutoSubmittedVersion = frame.StateVersion; d1AutoCommands++;
+            d1AutoNextAction = Time.unscaledTime + .6f;
+            // RunD1Click reads d1AutoDispatch before its first await.
+            d1AutoDispatch = true;
+            try { RunD1Click(false); } finally { d1AutoDispatch = false; }
+        }
+
         internal void BindD1TurnCamera(Action<CrossroadsD1GoogleStartObservation.AuthenticatedPresentationFrame> toggle,
             Action<CrossroadsD1GoogleStartObservation.AuthenticatedPresentationFrame> reset,
             Action<CrossroadsD1GoogleStartObservation.AuthenticatedPresentationFrame, Guid> focus = null)
@@ -219,9 +253,9 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             xInput.gameObject.SetActive(false); zInput.gameObject.SetActive(false);
             move.gameObject.SetActive(false);
             StyleD1Control(attack, FantasyUiTheme.DeepBlue);
-            TacticalUiDecoration.Button(attack, TacticalUiSymbol.Attack, false, false);
+            TacticalUiDecoration.Button(attack, TacticalUiSymbol.Sword, false, false);
             StyleD1Control(end, FantasyUiTheme.DeepBlue);
-            TacticalUiDecoration.Button(end, TacticalUiSymbol.EndTurn, false, false);
+            TacticalUiDecoration.Button(end, TacticalUiSymbol.Compass, false, false);
             StyleD1Control(d1ConfirmButton, new Color32(42, 91, 79, 255));
             StyleD1Control(d1CancelButton, FantasyUiTheme.Slate);
             StyleD1Control(d1RecoverButton, FantasyUiTheme.DeepBlue);

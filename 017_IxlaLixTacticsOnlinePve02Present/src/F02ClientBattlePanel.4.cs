@@ -80,8 +80,8 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
 
             UiBattleFeedbackCue? cue;
             // Only moves and ending the turn have a cue; attacks and abilities play none.
-            if (intent.Kind == "Move") cue = UiBattleFeedbackCue.UnitMoved;
-            else if (intent.Kind == "EndTurn") cue = UiBattleFeedbackCue.TurnEnded;
+            if (intent.Kind == "Move") cue = UiBattleFeedbackCue.Move;
+            else if (intent.Kind == "EndTurn") cue = UiBattleFeedbackCue.Turn;
             else cue = null;
             if (cue != null) FantasyUiTheme.TryPlayScopedBattleFeedback(transform, cue.Value);
         }
@@ -412,9 +412,9 @@ internal Guid? D1SelectedTarget
             bool replay=ReferenceEquals(current,next);current=next;
             if(!replay)
             {
-                // Only a feed that continues from a snapshot carries over its newly applied
+                // Only an applied feed carries over its newly applied
                 // events; any other disposition starts empty.
-                visibleEvents=next.Disposition==F02SessionDisposition.ContinueFromSnapshot?
+                visibleEvents=next.Disposition==F02SessionDisposition.Applied?
                     next.NewlyAppliedEvents:Array.Empty<F02Event>();
                 // A target that is gone or dead in the new state is dropped.
                 if(target!=null&&!next.Projection.State.Units.Any(

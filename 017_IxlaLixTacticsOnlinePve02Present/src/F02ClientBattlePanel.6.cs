@@ -196,7 +196,7 @@ public sealed partial class F02ClientBattlePanel : MonoBehaviour, IDisposable
 
     private Button MakeButton(RectTransform rect, string title, Action action, List<Click> clicks)
     {
-        var image = rect.AddPanel(FantasyUiTheme.DeepBlue);
+        var image = FantasyUiTheme.AddPanel(rect, FantasyUiTheme.DeepBlue);
         var button = rect.gameObject.AddComponent<Button>();
         button.targetGraphic = image;
         // With navigation off, keyboard or gamepad input never moves selection onto this button.
@@ -207,14 +207,14 @@ public sealed partial class F02ClientBattlePanel : MonoBehaviour, IDisposable
             // The first substring match wins, so order matters. A name containing both "Cancel"
             // and "Confirm" gets Close. Icons are added only when read-only and the title is
             // non-empty.
-            var role = rect.name.Contains("Return") ? TacticalUiSymbol.Return
-                : rect.name.Contains("Cancel") ? TacticalUiSymbol.Close
-                : rect.name.Contains("Reset") ? TacticalUiSymbol.Warning
-                : rect.name.Contains("Camera") ? TacticalUiSymbol.Recenter
-                : rect.name.Contains("Automatic") ? TacticalUiSymbol.Target
-                : (rect.name.Contains("Confirm") || rect.name.Contains("Recover")) ? TacticalUiSymbol.Accept
-                : rect.name.Contains("Claim") ? TacticalUiSymbol.Treasure
-                : TacticalUiSymbol.Move;
+            var role = rect.name.Contains("Return") ? TacticalUiSymbol.Home
+                : rect.name.Contains("Cancel") ? TacticalUiSymbol.Cross
+                : rect.name.Contains("Reset") ? TacticalUiSymbol.Compass
+                : rect.name.Contains("Camera") ? TacticalUiSymbol.Camera
+                : rect.name.Contains("Automatic") ? TacticalUiSymbol.Auto
+                : (rect.name.Contains("Confirm") || rect.name.Contains("Recover")) ? TacticalUiSymbol.Check
+                : rect.name.Contains("Claim") ? TacticalUiSymbol.Chest
+                : TacticalUiSymbol.Compass;
             TacticalUiDecoration.Button(button, role,
                 rect.name.Contains("Confirm D1") || rect.name.Contains("Claim"), rect.name.Contains("Camera"));
         }
@@ -244,7 +244,7 @@ public sealed partial class F02ClientBattlePanel : MonoBehaviour, IDisposable
         bool active = isActiveAndEnabled;
         // Every step rechecks ownership, and Label repeats the same checks internally.
         RequireTextOwner(feed!, epoch, active);
-        var image = rect.AddPanel(FantasyUiTheme.Slate);
+        var image = FantasyUiTheme.AddPanel(rect, FantasyUiTheme.Slate);
         RequireTextOwner(feed!, epoch, active);
         var input = rect.gameObject.AddComponent<TMP_InputField>();
         RequireTextOwner(feed!, epoch, active);

@@ -349,7 +349,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 new Color32(19, 43, 55, 255));
             detailPlate.raycastTarget = false;
             TacticalUiDecoration.Add(d1Details, "Selected unit frame",
-                TacticalUiSymbol.Armory, UiColor.white, false);
+                TacticalUiSymbol.Plate, UiColor.white, false);
             d1DetailPortrait = Rect(d1Details, "Selected Unit Portrait",
                 0.04f, 0.46f, 0.27f, 0.94f).gameObject.AddComponent<Image>();
             d1DetailPortrait.preserveAspect = true;

@@ -224,17 +224,17 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     board, width, height);
                 result.hud = F02ClientBattlePanel.CreateD1(hudSlot, dockSlot,
                     budget, owner, initial, content);
-                // Maps feedback to cues. With impact, Action gives Action, Invalid gives Warning
-                // and anything else gives Impact. Without impact, Victory gives Success and
-                // anything else gives Selection.
+                // Maps feedback to cues. With impact, Cast gives MagicImpact, Heal gives Heal
+                // and anything else gives Physical. Without impact (the preparation), a physical
+                // skill gives Physical and anything else gives Cast.
                 result.world.InitializeD1Feedback(boardSlot, (kind, impact) =>
                     FantasyUiTheme.TryPlayScopedBattleFeedback(result.hud.transform,
                         impact ?
-                            (kind == BattleFeedbackKind.Action ? UiBattleFeedbackCue.Action :
-                            kind == BattleFeedbackKind.Invalid ? UiBattleFeedbackCue.Warning :
-                            UiBattleFeedbackCue.Impact) :
-                        kind == BattleFeedbackKind.Victory ? UiBattleFeedbackCue.Success :
-                            UiBattleFeedbackCue.Selection));
+                            (kind == BattleFeedbackKind.Cast ? UiBattleFeedbackCue.MagicImpact :
+                            kind == BattleFeedbackKind.Heal ? UiBattleFeedbackCue.Heal :
+                            UiBattleFeedbackCue.Physical) :
+                        kind == BattleFeedbackKind.PhysicalSkill ? UiBattleFeedbackCue.Physical :
+                            UiBattleFeedbackCue.Cast));
                 result.hud.BindD1TargetPreview(result.world.PreviewD1Ability);
                 result.hud.BindD1KitReadQuery(result.world.VerifiedKitQuery);
                 result.hud.BindD1TurnCamera(result.ToggleD1TurnCamera,

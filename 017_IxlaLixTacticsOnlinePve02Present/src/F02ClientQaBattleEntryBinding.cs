@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading;
@@ -11,6 +12,131 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
 {
     internal static class F02ClientQaBattleEntryBinding
     {
+        /// <summary>
+        /// Discovers the one trusted stage under an admitted lease. Without an explicit unit
+        /// order, a Google lease reads its prepared formation for the two owned units in slot
+        /// order. The entry's handler is this class's own CreateHandler, so a private QA lease
+        /// keeps its pinned transport; admission currency and the lease lifetime gate the entry.
+        /// </summary>
+        internal static async Task<F02ClientQaEntryHandle> DiscoverAsync(
+            IF02ClientQaAdmissionLease admission,
+            IReadOnlyList<Guid> orderedUnits,
+            string locale,
+            Transform parent,
+            EventSystem events,
+            BaseInputModule input,
+            F02Definition definition,
+            F02ParseBudget budget,
+            int eventLines,
+            float cellSize,
+            float elevationStep,
+            IReadOnlyDictionary<string, GameObject> visuals,
+            Func<Guid> commandIdSupplier,
+            CancellationToken cancellationToken)
+        {
+            CancellationToken lifetime = RequireAdmission(admission);
+            if (orderedUnits == null)
+            {
+                AlphaGoogleQaSession.BoundF02Lease lease =
+                    admission as AlphaGoogleQaSession.BoundF02Lease;
+                if (lease == null)
+                {
+                    throw new InvalidOperationException(
+                        "The QA Battle requires its ordered owned units.");
+                }
+                orderedUnits = await lease.ReadOrderedFormationIdsAsync(cancellationToken);
+                RequireAdmission(admission);
+            }
+            return new F02ClientQaEntryHandle(await F02ClientQaEntry.DiscoverAsync(
+                admission.ServiceOrigin,
+                admission.Bearer,
+                admission.ExpiresAt,
+                orderedUnits,
+                locale,
+                parent,
+                events,
+                input,
+                definition,
+                budget,
+                eventLines,
+                cellSize,
+                elevationStep,
+                visuals,
+                commandIdSupplier,
+                admission.IsCurrent,
+                lifetime,
+                cancellationToken,
+                delegate { return CreateHandler(admission); }));
+        }
+
+        /// <summary>
+        /// Rebuilds the battle of a retained session: one fresh Snapshot of that battle is
+        /// observed on the retained session (so a pending command keeps its original key for
+        /// recovery), and a new shell takes the transport. The handle is revoked when the lease
+        /// lifetime ends.
+        /// </summary>
+        internal static async Task<F02ClientQaReconnectHandle> ReconnectAsync(
+            IF02ClientQaAdmissionLease admission,
+            F02ClientSession retained,
+            Transform parent,
+            EventSystem events,
+            BaseInputModule input,
+            F02Definition definition,
+            F02ParseBudget budget,
+            int eventLines,
+            float cellSize,
+            float elevationStep,
+            IReadOnlyDictionary<string, GameObject> visuals,
+            Func<Guid> commandIdSupplier,
+            CancellationToken cancellationToken)
+        {
+            if (retained == null) { throw new ArgumentNullException("retained"); }
+            if (budget == null) { throw new ArgumentNullException("budget"); }
+            SynchronizationContext unityContext = SynchronizationContext.Current;
+            if (unityContext == null || unityContext.GetType().FullName !=
+                "UnityEngine.UnitySynchronizationContext")
+            {
+                throw new InvalidOperationException(
+                    "Reconnect the QA battle on the Unity main context.");
+            }
+            CancellationTokenSource operation = CancellationTokenSource
+                .CreateLinkedTokenSource(cancellationToken, RequireAdmission(admission));
+            F02ClientAuthenticatedHandler handler = CreateHandler(admission);
+            F02ClientTransport transport = null;
+            try
+            {
+                transport = new F02ClientTransport(admission.ServiceOrigin, handler,
+                    retained.CurrentSnapshot.Projection.Profile);
+                F02TransportReply reply = await transport.GetSnapshotAsync(
+                    retained.CurrentSessionId, budget, operation.Token);
+                operation.Token.ThrowIfCancellationRequested();
+                CancellationToken lifetime = RequireAdmission(admission);
+                if (reply.Outcome != F02TransportOutcome.Snapshot ||
+                    reply.Snapshot.SessionId != retained.CurrentSessionId)
+                {
+                    throw new InvalidOperationException(
+                        "The retained battle Snapshot is unavailable.");
+                }
+                F02ClientSession current = retained.ObserveSnapshot(
+                    reply.CopyBody(budget), budget).Next;
+                F02ClientQaBattleShell shell = await F02ClientQaBattleShell.CreateAsync(
+                    parent, events, input, definition, current, budget, eventLines, cellSize,
+                    elevationStep, visuals, transport, commandIdSupplier);
+                return new F02ClientQaReconnectHandle(shell, handler, lifetime, unityContext);
+            }
+            catch (Exception failure)
+            {
+                // The transport wraps the handler; before it exists the handler is disposed
+                // itself. Its drain is awaited before the failure is rethrown, and a drain
+                // failure is combined with it.
+                if (transport != null) { transport.Dispose(); } else { handler.Dispose(); }
+                try { await handler.DrainCompletion; }
+                catch (Exception drainFailure) { throw new AggregateException(failure, drainFailure); }
+                throw;
+            }
+            finally { operation.Dispose(); }
+        }
+
         internal static async Task<F02Snapshot> ReadFreshGoogleSnapshotAsync(
             AlphaGoogleQaSession owner,
             GoogleQaWindowsStartChannel.SnapshotChannel bootProof,
@@ -356,7 +482,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     if (token.IsCancellationRequested || !lease.IsCurrent())
                     {
                         return Frozen.RequireRecovery(
-                            F02RecoveryReason.NetworkUncertain,
+                            F02RecoveryReason.ResponseUncertain,
                             budget);
                     }
                     // Only a session with no pending command counts as resolved. Recovery results
@@ -416,10 +542,10 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 // The receipt is applied only for an Accepted reply while the token is live and
                 // the lease is current. Every other reply becomes a NetworkUncertain recovery.
                 return !token.IsCancellationRequested && lease.IsCurrent() &&
-                    reply.Outcome == F02TransportOutcome.Accepted
+                    reply.Outcome == F02TransportOutcome.Receipt
                     ? Frozen.ObserveReceipt(reply.CopyBody(budget), budget).Next
                     : Frozen.RequireRecovery(
-                        F02RecoveryReason.NetworkUncertain,
+                        F02RecoveryReason.ResponseUncertain,
                         budget);
             }
         }

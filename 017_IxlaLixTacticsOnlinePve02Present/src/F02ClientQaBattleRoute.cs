@@ -242,7 +242,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             }
             else
             {
-                admission.Dispose();
+                ((IDisposable)admission).Dispose();
                 logoutCompletion = DrainPresentationAsync();
             }
             return logoutCompletion;
@@ -268,7 +268,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 }
                 else
                 {
-                    admission.Dispose();
+                    ((IDisposable)admission).Dispose();
                 }
             }
             finally { DrainPresentationAsync(); }
@@ -408,5 +408,10 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
         internal bool IsPending => record.IsPending;
         internal void SealUncertain() { record.SealUncertain(); }
         internal void Dispose() { record.Dispose(); }
+        /// <summary>
+        /// Ties custody to the receiving owner: when its lifetime ends, this start is disposed
+        /// (at once if that lifetime has already ended).
+        /// </summary>
+        internal void RevokeWith(CancellationToken lifetime) { lifetime.Register(Dispose); }
     }
 }

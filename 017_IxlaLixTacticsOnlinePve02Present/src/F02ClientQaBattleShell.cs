@@ -83,6 +83,58 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
         }
 
         /// <summary>
+        /// Builds the shell of one admitted F02 session under an open transaction: the owned world
+        /// and overlay, then the controller (which takes the transport once it is coherent), the
+        /// recovery strip and the applied feedback. Command ids reach the controller through
+        /// SupplyCommandId. The shell accepts the transport at once, so a failure before the
+        /// controller takes it still disposes it; a half-built shell is disposed and drained, on
+        /// the calling context, before the error is rethrown.
+        /// </summary>
+        internal static async Task<F02ClientQaBattleShell> CreateAsync(
+            Transform parent, EventSystem borrowedEvents, BaseInputModule borrowedInput,
+            F02Definition trustedDefinition, F02ClientSession admittedInitial, F02ParseBudget budget,
+            int maximumVisibleEventLines, float cellSize, float elevationStep,
+            IReadOnlyDictionary<string, GameObject> kernelVisualBindings, F02ClientTransport transport,
+            Func<Guid> commandIdSupplier)
+        {
+            RequireUnityContext();
+            Validate(parent, borrowedEvents, borrowedInput, trustedDefinition, admittedInitial, budget,
+                maximumVisibleEventLines, cellSize, elevationStep, transport, commandIdSupplier);
+            F02ClientQaBattleShell result = null; GameObject ownedRoot = null;
+            try {
+                ownedRoot = new GameObject("F02 admitted QA battle shell");
+                result = ownedRoot.AddComponent<F02ClientQaBattleShell>();
+                // As in BuildD1ShellAsync, ownerThread is set before SetParent so OnDisable and
+                // OnDestroy already dispose this partial shell.
+                result.ownerThread = Thread.CurrentThread.ManagedThreadId; result.borrowedParent = parent;
+                result.events = borrowedEvents; result.input = borrowedInput; result.acceptedTransport = transport;
+                result.transactionDepth++;
+                try {
+                    ownedRoot.transform.SetParent(parent, false);
+                    result.CheckConstruction(); result.BuildLayout(); result.CheckConstruction();
+                    F02ClientQaBattleShell shell = result;
+                    result.controller = F02ClientBattleController.Create(result.worldObject.transform, result.board, result.hud,
+                        trustedDefinition, admittedInitial, budget, maximumVisibleEventLines, cellSize, elevationStep,
+                        kernelVisualBindings, transport, () => shell.SupplyCommandId(commandIdSupplier));
+                    result.controllerOwnsTransport = true; result.surface = result.controller.Surface; result.CheckConstruction();
+                    result.recovery = F02ClientRecoveryControls.Create(result.recoverySlot, result.controller, result.board, result.hud);
+                    result.CheckConstruction();
+                    result.feedback = F02ClientAppliedFeedback.Create(result.worldObject.transform, result.controller);
+                    result.CheckConstruction();
+                    result.initialized = true;
+                } finally { result.EndTransaction(); }
+                if (!result.IsReady) throw new InvalidOperationException("The admitted QA shell did not become ready.");
+                return result;
+            } catch (Exception exception) {
+                if (result == null) { if (ownedRoot != null) DestroyOwned(ownedRoot); throw; }
+                List<Exception> errors = new List<Exception>(); Attempt(result.Dispose, errors);
+                try { await result.DrainCompletion; } catch (Exception error) { errors.Add(error); }
+                if (errors.Count == 0) throw;
+                errors.Insert(0, exception); throw new AggregateException("QA shell construction and cleanup failed.", errors);
+            }
+        }
+
+        /// <summary>
         /// Starts a new battle. The host is rechecked after every await because the scene,
         /// EventSystem, thread or safe area may change while waiting.
         /// </summary>
@@ -108,7 +160,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
         }
 
         /// <summary>
-        /// Starts an economic battle with a NewDeposit request built by the observation.
+        /// Starts an economic battle with a Start request built by the observation.
         /// </summary>
         internal static Task<F02ClientQaBattleShell> CreateEconomicD1Async(
             Transform parent, EventSystem borrowedEvents, BaseInputModule borrowedInput,
@@ -117,7 +169,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             float cellSize, float elevationStep, CancellationToken token)
         {
             if (observation == null) throw new ArgumentNullException(nameof(observation));
-            return CreateD1Async(parent, borrowedEvents, borrowedInput, observation, CrossroadsD1RequestKind.NewDeposit,
+            return CreateD1Async(parent, borrowedEvents, borrowedInput, observation, CrossroadsD1RequestKind.Start,
                 observation.CreateEconomicStartRequest(), content, catalog, budget, maximumRoots,
                 cellSize, elevationStep, token);
         }
@@ -261,6 +313,23 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 // recovery.
                 d1HudPendingKey = key;
                 await SubmitD1Async(expected, key, intent, CancellationToken.None);
+                ClearD1HudPending();
+            } finally { d1HudReserved = false; }
+        }
+
+        /// <summary>
+        /// Recovers with the key recorded as pending (the original one, never a new key). The key
+        /// is cleared only after the recovery succeeds, so a failed one leaves it offered again.
+        /// It shares d1HudReserved with confirmation, so the two never overlap.
+        /// </summary>
+        async Task RecoverD1HudAsync(CrossroadsD1GoogleStartObservation.AuthenticatedPresentationFrame expected)
+        {
+            RequireUnityContext(); RequireOwnerThread();
+            if (d1HudReserved || expected == null || !CanRecoverD1Hud(expected))
+                throw new InvalidOperationException("Recover the pending command of the current Crossroads frame.");
+            d1HudReserved = true;
+            try {
+                await RecoverD1Async(expected, d1HudPendingKey.Value, CancellationToken.None);
                 ClearD1HudPending();
             } finally { d1HudReserved = false; }
         }

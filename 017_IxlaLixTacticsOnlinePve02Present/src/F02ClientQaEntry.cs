@@ -130,6 +130,30 @@ internal sealed partial class F02ClientQaEntry : IDisposable
         RetireIfAdmissionEnded();
     }
 
+    /// <summary>
+    /// After each exchange, an entry whose session has ended or whose admission is no longer
+    /// current is disposed rather than left usable.
+    /// </summary>
+    private void RetireIfAdmissionEnded()
+    {
+        if (!disposed && (sessionLifetime.IsCancellationRequested || !admissionIsCurrent()))
+            Dispose();
+    }
+
+    /// <summary>
+    /// Idempotent, on the Unity thread only. Ends the session registration and disposes the
+    /// bridge, the outermost owner: it owns the transport, which wraps the handler.
+    /// DrainCompletion reports when both have drained.
+    /// </summary>
+    public void Dispose()
+    {
+        RequireUnityThread();
+        if (disposed) return;
+        disposed = true;
+        try { revokeOnSessionEnd.Dispose(); }
+        finally { owner.Dispose(); }
+    }
+
     private void RequireCurrentEntry()
     {
         RequireUnityThread();
@@ -249,7 +273,7 @@ internal sealed partial class F02ClientQaEntry : IDisposable
             // stage request is in flight.
             RequireCurrentAdmission(admissionIsCurrent, sessionLifetime);
             // Exactly one stage, and it must be available. Zero or several stages are refused.
-            if (reply.Outcome != F02TransportOutcome.Succeeded ||
+            if (reply.Outcome != F02TransportOutcome.Stages ||
                 reply.Stages.Count != 1 ||
                 !reply.Stages[0].Available)
                 throw new InvalidOperationException("Stage discovery did not admit one available trusted F02 stage.");

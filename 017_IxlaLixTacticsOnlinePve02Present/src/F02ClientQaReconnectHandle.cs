@@ -34,4 +34,18 @@ internal sealed partial class F02ClientQaReconnectHandle:IDisposable
     }
     internal F02ClientQaBattleShell Shell{get;}
     internal Task DrainCompletion{get;}
+    /// <summary>
+    /// Idempotent, on the owner thread only. Ends the revocation and closes the shell, whose
+    /// controller owns the transport and through it the handler. DrainCompletion then follows
+    /// both the shell's drain and the handler's.
+    /// </summary>
+    public void Dispose()
+    {
+        if(Thread.CurrentThread.ManagedThreadId!=ownerThread)
+            throw new InvalidOperationException("Dispose the QA reconnect handle on its owner thread.");
+        if(disposed)return;
+        disposed=true;
+        try{revocation.Dispose();Shell.Dispose();}
+        finally{retirement.TrySetResult(Task.WhenAll(Shell.DrainCompletion,handler.DrainCompletion));}
+    }
 }

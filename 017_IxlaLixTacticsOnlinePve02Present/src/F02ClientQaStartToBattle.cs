@@ -253,6 +253,32 @@ public sealed partial class F02ClientQaStartToBattle : IDisposable
         }
     }
 
+    /// <summary>
+    /// Idempotent, on the owner thread only. Cancels a running attempt, disposes the Start
+    /// coordinator (and the transport it still holds) and closes a published shell. Their
+    /// failures are not thrown here; DrainCompletion reports them once no attempt is running.
+    /// </summary>
+    public void Dispose()
+    {
+        RequireUnityThread();
+        if (disposed) return;
+        disposed = true;
+        disposalInProgress = true;
+        try
+        {
+            if (active is not null) active.Cancelled = true;
+            startDrain = start.DrainCompletion;
+            // The coordinator reports its own cancellation and disposal failures to startDrain.
+            try { start.Dispose(); } catch (Exception) { }
+            shellDrain = CloseShellAsync(shell);
+        }
+        finally
+        {
+            disposalInProgress = false;
+            CompleteDrainIfReady();
+        }
+    }
+
     private void CompleteDrainIfReady()
     {
         // Completes the drain only once disposed, outside disposal, and with no attempt running.

@@ -203,7 +203,7 @@ public sealed class F02ClientRecoveryControls : MonoBehaviour, IDisposable
         ownedFont = borrowedFont;
         ownedFontMaterial = OwnFontMaterial(borrowedMaterial);
         EnsureConstructionLive();
-        var ownedAtlas = ownedFontMaterial.GetTexture(TextShaderUtilities.ID_MainTex);
+        var ownedAtlas = ownedFontMaterial.GetTexture(ShaderUtilities.ID_MainTex);
         EnsureConstructionLive();
         var ownedShader = ownedFontMaterial.shader;
         EnsureConstructionLive();
@@ -578,15 +578,15 @@ public sealed class F02ClientRecoveryControls : MonoBehaviour, IDisposable
 
     private static string Reason(F02RecoveryReason value) => value switch
     {
-        F02RecoveryReason.None => "none", F02RecoveryReason.Uncertain => "uncertain",
-        F02RecoveryReason.Uncorrelated => "uncorrelated", F02RecoveryReason.Integrity => "integrity",
+        F02RecoveryReason.None => "none", F02RecoveryReason.ResponseUncertain => "uncertain",
+        F02RecoveryReason.UncorrelatedReceipt => "uncorrelated", F02RecoveryReason.IntegrityOrAnchorConflict => "integrity",
         _ => "unknown"
     };
 
     private static string Outcome(F02TransportOutcome? value) => value switch
     {
         null => "none", F02TransportOutcome.Receipt => "receipt", F02TransportOutcome.Snapshot => "snapshot",
-        F02TransportOutcome.HostError => "error (observation)", F02TransportOutcome.Cancelled => "cancelled (observation)",
+        F02TransportOutcome.Error => "error (observation)", F02TransportOutcome.Cancelled => "cancelled (observation)",
         F02TransportOutcome.Uncertain => "uncertain (observation)", F02TransportOutcome.InvalidResponse => "invalid response",
         F02TransportOutcome.BudgetExceeded => "budget exceeded", _ => "unknown"
     };

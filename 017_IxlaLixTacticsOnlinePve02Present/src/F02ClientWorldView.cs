@@ -141,22 +141,22 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 }
                 if (fact is F02AttackResolvedFact attack)
                 {
-                    cues.Add(new BattleResolvedCue(bind[attack.ActorEntityId], bind[attack.TargetEntityId], BattleFeedbackKind.PhysicalAttack, attack.Damage, 0, true));
+                    cues.Add(new BattleResolvedCue(bind[attack.ActorEntityId], bind[attack.TargetEntityId], BattleFeedbackKind.Physical, attack.Damage, 0, true));
                     continue;
                 }
                 if (fact is F02AbilityResolvedFact cast)
                 {
                     // An ability that does not resolve publicly gives no cue. Magical and Healing
-                    // effects map to their kinds, and every other effect shows as Utility.
+                    // effects map to their kinds, and every other (physical) effect shows as PhysicalSkill.
                     if (this.d1Owner.TryResolvePublicAbility(this.d1Frame, this.d1Content, cast.AbilityId, out AbilitySpec ability))
-                        cues.Add(new BattleResolvedCue(bind[cast.ActorEntityId], bind[cast.TargetEntityId], ability.Effect.Kind is AbilityEffectKind.MagicDamage ? BattleFeedbackKind.MagicalAttack : ability.Effect.Kind is AbilityEffectKind.Heal ? BattleFeedbackKind.Healing : BattleFeedbackKind.Utility, cast.Damage, cast.Healing, true));
+                        cues.Add(new BattleResolvedCue(bind[cast.ActorEntityId], bind[cast.TargetEntityId], ability.Effect.Kind is AbilityEffectKind.MagicDamage ? BattleFeedbackKind.Cast : ability.Effect.Kind is AbilityEffectKind.Heal ? BattleFeedbackKind.Heal : BattleFeedbackKind.PhysicalSkill, cast.Damage, cast.Healing, true));
                     continue;
                 }
                 // Remaining HP changes with no source become target-only cues. Before 30 and After
                 // 18 gives damage 12 and healing 0. Before 18 and After 30 gives a Healing cue
                 // with healing 12. An unchanged HP value gives no cue.
                 if (fact is F02HpChangedFact hp && !consumed.Contains(hp) && hp.Before != hp.After)
-                    cues.Add(new BattleResolvedCue(null, bind[hp.EntityId], hp.After > hp.Before ? BattleFeedbackKind.Healing : BattleFeedbackKind.MagicalAttack, Math.Max(0, hp.Before - hp.After), Math.Max(0, hp.After - hp.Before), false));
+                    cues.Add(new BattleResolvedCue(null, bind[hp.EntityId], hp.After > hp.Before ? BattleFeedbackKind.Heal : BattleFeedbackKind.Cast, Math.Max(0, hp.Before - hp.After), Math.Max(0, hp.After - hp.Before), false));
             }
             // The frame is marked before enqueueing, so a repeated call for the same frame is
             // ignored even if it carries different facts.
@@ -264,9 +264,9 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 throw new InvalidOperationException("The Crossroads frame is no longer current.");
             // Invalid UI tokens must not select an old picture as the visual precondition.
             this.d1VisualFrame = null;
-            this.world.Render(visual);
-            this.world.ShowMovementPreview(visual);
-            this.world.ShowAbilityPreview(visual);
+            this.world.Render(visual, null);
+            this.world.ShowMovementPreview(visual, null, null, null);
+            this.world.ShowAbilityPreview(visual, null, null, null);
             // Commit UI state only after the exact visual precondition and post-render session/frame check.
             if (!ReferenceEquals(this.world.CurrentFrame, visual) ||
                 !this.d1Owner.IsCurrentAuthenticatedPresentationFrame(next))
@@ -417,11 +417,11 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     // The kernel's verified reason strings are English; display only the
                     // reasons reachable from this public path, in Portuguese.
                     string reason =
-                        exact.RejectionReason == AbilityRejectionReason.VisibleMagicalStateForbidden
+                        exact.RejectionReason == AbilityRejectionReason.ActorSleeping
                             ? "Adormecido: encerre o turno para continuar."
-                        : exact.RejectionReason == AbilityRejectionReason.VisibleMuteStateForbidden
+                        : exact.RejectionReason == AbilityRejectionReason.ActorSilenced
                             ? "Silêncio impede esta magia."
-                        : exact.RejectionReason == AbilityRejectionReason.InsufficientAbilityResource
+                        : exact.RejectionReason == AbilityRejectionReason.InsufficientMP
                             ? $"PM insuficiente: requer {ability.MPCost}, disponível {actor.MP}."
                         : "Esta habilidade não está disponível nesta ativação.";
                     return new AbilityPreview(cells, Array.Empty<Guid>(), reason);
@@ -442,7 +442,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             // the actor's own team, the actor included. Healing skips full-health units, so a unit
             // at 40 of 40 HP is not offered.
             Guid[] visibleTargets = expected.State.Units.Where(unit => unit.IsAlive &&
-                (ability.TargetRelation == AbilityTargetRelation.Hostile ? unit.Team != actor.Team : unit.Team == actor.Team) &&
+                (ability.TargetRelation == AbilityTargetRelation.Enemy ? unit.Team != actor.Team : unit.Team == actor.Team) &&
                 visibleCells.Contains(new GridCoordinate(unit.X, unit.Z)) &&
                 (ability.Effect.Kind != AbilityEffectKind.Heal || unit.HP < unit.MaxHP))
                 .Select(unit => unit.EntityId).ToArray();
@@ -631,7 +631,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     throw new InvalidOperationException("F02 entity/kernel bindings changed within the bound session.");
             // The feed is updated only after Render returns; a throwing render leaves the previous
             // feed bound.
-            this.world.Render(frame);
+            this.world.Render(frame, null);
             this.CurrentFeed = next;
         }
 
@@ -730,9 +730,9 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         cast.AbilityId, out AbilitySpec ability)) return false;
                 switch (ability.Effect.Kind)
                 {
-                    case AbilityEffectKind.PhysicalDamage: kind = BattleFeedbackKind.PhysicalAttack; break;
-                    case AbilityEffectKind.MagicDamage: kind = BattleFeedbackKind.MagicalAttack; break;
-                    case AbilityEffectKind.Heal: kind = BattleFeedbackKind.Healing; break;
+                    case AbilityEffectKind.PhysicalDamage: kind = BattleFeedbackKind.Physical; break;
+                    case AbilityEffectKind.MagicDamage: kind = BattleFeedbackKind.Cast; break;
+                    case AbilityEffectKind.Heal: kind = BattleFeedbackKind.Heal; break;
                     // Ability effects other than physical, magical or healing produce no feedback
                     // here.
                     default: return false;

@@ -372,23 +372,8 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         "An explicitly composed public D1 owner is required.");
                 }
                 token.ThrowIfCancellationRequested();
-                // Admission is read for the most specific tier loaded: wind floor, then balance,
-                // equipment, kits, then the base V2 read. This is the same precedence FreshProfile
-                // uses for the pin.
-                AlphaGoogleApiClient.PublicD1AdmissionV2 admission = await (codecs
-                    .SelectedWindFloor != 0
-                    ? owner.ReadPublicD1AdmissionWindAsync(profile.ObservationOwner,
-                        codecs.SelectedWindFloor, token)
-                    : codecs.UsesBalance
-                    ? owner.ReadPublicD1AdmissionBalanceAsync(
-                        profile.ObservationOwner, token)
-                    : codecs.UsesEquipment
-                    ? owner.ReadPublicD1AdmissionEquipmentAsync(
-                        profile.ObservationOwner, token)
-                    : codecs.UsesCharacterKits
-                    ? owner.ReadPublicD1AdmissionKitsAsync(profile.ObservationOwner, token)
-                    : owner.ReadPublicD1AdmissionV2Async(profile.ObservationOwner, token))
-                    .ConfigureAwait(false);
+                AlphaGoogleApiClient.PublicD1AdmissionV2 admission = await ReadAdmissionAsync(
+                    owner, profile, codecs, token).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
                 // The owner is checked again after the await because the current observation can
                 // change while the admission read is in flight.
@@ -423,7 +408,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 var result = new PublicD1HeadlessAdmission(owner, profile, journal, codecs,
                     original, startKey, profilePin, scoped);
                 // Each action this route will need is checked before any transport. A fresh start
-                // needs Start. A recovery needs Recover, then BattleReceipt when a battle id was
+                // needs Start. A recovery needs RecoverStart, then History when a battle id was
                 // journaled, then Command for the pending key.
                 if (original == null)
                 {
@@ -432,12 +417,12 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 }
                 else
                 {
-                    result.RequireAction(AlphaGoogleApiClient.EconomicAction.Recover,
+                    result.RequireAction(AlphaGoogleApiClient.EconomicAction.RecoverStart,
                         startKey, null, token);
                     if (original.Battle != Guid.Empty)
                     {
                         result.RequireAction(
-                            AlphaGoogleApiClient.EconomicAction.BattleReceipt,
+                            AlphaGoogleApiClient.EconomicAction.History,
                             Guid.Empty, original.Battle, token);
                     }
                     if (original.Pending != null)
@@ -447,6 +432,28 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     }
                 }
                 return result;
+            }
+            /// <summary>
+            /// Admission is read for the most specific tier loaded: wind floor, then balance,
+            /// equipment, kits, then the base V2 read. This is the same precedence FreshProfile
+            /// uses for the pin.
+            /// </summary>
+            internal static Task<AlphaGoogleApiClient.PublicD1AdmissionV2> ReadAdmissionAsync(
+                AlphaGoogleQaSession owner, AlphaGoogleQaProfile profile,
+                PublicD1CodecBundle codecs, CancellationToken token)
+            {
+                return codecs.SelectedWindFloor != 0
+                    ? owner.ReadPublicD1AdmissionWindAsync(profile.ObservationOwner,
+                        codecs.SelectedWindFloor, token)
+                    : codecs.UsesBalance
+                    ? owner.ReadPublicD1AdmissionBalanceAsync(
+                        profile.ObservationOwner, token)
+                    : codecs.UsesEquipment
+                    ? owner.ReadPublicD1AdmissionEquipmentAsync(
+                        profile.ObservationOwner, token)
+                    : codecs.UsesCharacterKits
+                    ? owner.ReadPublicD1AdmissionKitsAsync(profile.ObservationOwner, token)
+                    : owner.ReadPublicD1AdmissionV2Async(profile.ObservationOwner, token);
             }
             internal void RequireOwner(CancellationToken token)
             {
@@ -501,16 +508,16 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         // Start after preparation is admitted only for a fresh admission whose
                         // journal entry has no battle yet.
                         return IsFresh && current.Battle == Guid.Empty ? ProfilePin : null;
-                    case AlphaGoogleApiClient.EconomicAction.Recover:
+                    case AlphaGoogleApiClient.EconomicAction.RecoverStart:
                         return IsFresh ? null : ProfilePin;
-                    case AlphaGoogleApiClient.EconomicAction.BattleReceipt:
+                    case AlphaGoogleApiClient.EconomicAction.History:
                         // A null battle never equals the journaled Guid, so a receipt request
                         // without a battle id is refused.
                         return current.Battle == battle ? ProfilePin : null;
-                    case AlphaGoogleApiClient.EconomicAction.Resign:
+                    case AlphaGoogleApiClient.EconomicAction.RecoverCommand:
                     case AlphaGoogleApiClient.EconomicAction.Command:
                         // With no pending command, Pending?.Key is null and never equals
-                        // operation, so Resign and Command are refused until a command is
+                        // operation, so RecoverCommand and Command are refused until a command is
                         // journaled.
                         return current.Battle == battle && current.Pending?.Key == operation
                             ? ProfilePin : null;
@@ -566,7 +573,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         token);
                     CrossroadsD1StartReader.Opening opening = await observation
                         .CaptureAuthenticatedOpeningAsync(
-                            CrossroadsD1RequestKind.StartAlpha,
+                            CrossroadsD1RequestKind.Start,
                             observation.CreateEconomicStartRequest(), token)
                         .ConfigureAwait(false);
                     admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.Start, key, null,
@@ -584,20 +591,20 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 CrossroadsD1GoogleStartObservation recovered = await
                     CrossroadsD1GoogleStartObservation.ReopenEconomicTransportAsync(admitted,
                         budget, token).ConfigureAwait(false);
-                admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.Recover, key, null,
+                admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.RecoverStart, key, null,
                     token);
                 CrossroadsD1GoogleStartObservation.AuthenticatedPresentationFrame frame = await
                     recovered.RestoreEconomicFrameAsync(maximumRoots, historyBudget,
                         bundlesPerPage, maximumReceiptBytes, maximumHistoryBundles,
                         maximumHistoryPages, maximumHistoryBytes, token).ConfigureAwait(false);
-                admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.BattleReceipt,
+                admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.History,
                     Guid.Empty, frame.BattleId, token);
                 Guid? pending = recovered.ReadPendingEconomicCommandKey();
                 if (pending != null)
                 {
                     admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.Command,
                         pending.Value, frame.BattleId, token);
-                    // Reconciling may replace the frame, so Command and BattleReceipt are checked
+                    // Reconciling may replace the frame, so Command and History are checked
                     // again against the new battle id.
                     frame = await recovered.RecoverAndReconcileEconomicCommandAsync(
                         pending.Value, historyBudget, bundlesPerPage, maximumReceiptBytes,
@@ -605,7 +612,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         token, true).ConfigureAwait(false);
                     admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.Command,
                         pending.Value, frame.BattleId, token);
-                    admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.BattleReceipt,
+                    admitted.RequireAction(AlphaGoogleApiClient.EconomicAction.History,
                         Guid.Empty, frame.BattleId, token);
                 }
                 admitted.RequireOwner(token);
@@ -614,6 +621,105 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             finally
             {
                 Volatile.Write(ref headlessOpening, 0);
+            }
+        }
+        /// <summary>
+        /// Opens the current owner's battle in a shell under the given host and attaches its
+        /// command controls (new keys from Guid.NewGuid). Without retry or another, a retained
+        /// operation is restored from the journal and its history, and an empty journal starts a
+        /// new battle. Another archives the settled current battle and starts a new one; retry
+        /// sends the original unconfirmed Start again under its own key. The authority is the
+        /// private QA authority, else the public admission: P1 without codecs, otherwise the tiered
+        /// admission (the selected Wind floor for a new Start, the original's floor otherwise)
+        /// bound fresh to the Start key or retained to the original. opening is held throughout,
+        /// and the observation becomes current as soon as it exists, so a failed open still
+        /// reports its verified expiry.
+        /// </summary>
+        internal async Task<F02ClientQaBattleShell> OpenEconomicBattleAsync(
+            AlphaGoogleQaSession owner, AlphaGoogleQaProfile profile, Transform parent,
+            UnityEngine.EventSystems.EventSystem events,
+            UnityEngine.EventSystems.BaseInputModule input, bool another, bool retry,
+            CancellationToken token)
+        {
+            ApplicationRoot.RequireF02QaUnityThread();
+            CrossroadsD1GoogleStartObservation.ExpiryRotationProof expiry = null;
+            if (opening || headlessOpening != 0 || catalog == null || (another && retry)
+                || owner == null || owner != createdSession || profile == null
+                || owner.RequireCurrentD1Observation(profile.ObservationOwner) != profile.AccountId
+                || (retry && !CanRetryUnconfirmedStart(owner, profile))
+                || (another && currentObservation?.HasSettledOperation(out expiry) != true))
+            {
+                throw new InvalidOperationException(
+                    "The economic battle requires its current idle owner.");
+            }
+            opening = true;
+            try
+            {
+                AlphaCrossroadsD1OperationJournal.Operation original =
+                    journal.Read(profile.AccountId);
+                bool fresh = !retry && (original == null || another);
+                Guid startKey = fresh ? Guid.NewGuid() : original.StartKey;
+                PublicD1CodecBundle codecs = headlessCodecs?.WithWindFloor(fresh
+                    ? requestedWindFloor
+                    : Characters.CombatKits.AlphaWindCampaign.FloorForProfile(original.Profile));
+                AlphaGoogleApiClient.RequireEconomicPin pin = authority;
+                if (pin == null && codecs == null)
+                    pin = await owner.ReadPublicD1AdmissionAsync(profile.ObservationOwner, token);
+                else if (pin == null)
+                {
+                    AlphaGoogleApiClient.PublicD1AdmissionV2 admission = await
+                        PublicD1HeadlessAdmission.ReadAdmissionAsync(owner, profile, codecs, token);
+                    pin = fresh || retry ? admission.BindFresh(startKey)
+                        : admission.BindRetained(startKey, original.Profile);
+                }
+                if (pin == null)
+                    throw new InvalidOperationException(
+                        "The required public D1 profile is not admitted.");
+                CrossroadsD1GoogleStartObservation observation;
+                F02ClientQaBattleShell shell;
+                if (fresh || retry)
+                {
+                    IReadOnlyList<AlphaGoogleQaProfile> pages =
+                        await ReadConfirmedCollection(owner, profile, token);
+                    observation = retry
+                        ? await CrossroadsD1GoogleStartObservation.PrepareOriginalStartRetryAsync(
+                            owner, profile, pages, journal, original, content, budget, pin,
+                            codecs, token)
+                        : await CrossroadsD1GoogleStartObservation.PrepareEconomicTransportAsync(
+                            owner, startKey, profile, pages, content, budget, pin, token, codecs);
+                    // A new Start takes the journal, archiving the settled predecessor for
+                    // another battle.
+                    if (fresh)
+                        observation.RequireDurableOperations(journal,
+                            another ? currentObservation : null, expiry);
+                    currentObservation = observation;
+                    if (authority == null) observation.RequirePublicWriteAdmission(pin);
+                    shell = await F02ClientQaBattleShell.CreateEconomicD1Async(parent, events,
+                        input, observation, content, catalog, budget, maximumRoots, cellSize,
+                        elevationStep, token);
+                }
+                else
+                {
+                    observation = await CrossroadsD1GoogleStartObservation
+                        .ReopenEconomicTransportAsync(owner, profile, journal, content, budget,
+                            pin, token, null, codecs);
+                    currentObservation = observation;
+                    if (authority == null) observation.RequirePublicWriteAdmission(pin);
+                    shell = await F02ClientQaBattleShell.RestoreEconomicD1Async(parent, events,
+                        input, observation, content, catalog, budget, maximumRoots,
+                        historyBudget, bundlesPerPage, maximumReceiptBytes,
+                        maximumHistoryBundles, maximumHistoryPages, maximumHistoryBytes,
+                        cellSize, elevationStep, token);
+                }
+                shell.EnableD1CommandControls(Guid.NewGuid);
+                return shell;
+            }
+            finally
+            {
+                // The journal may have changed, so the retry cache is reread.
+                opening = false;
+                retryCache = null;
+                retryCacheOwner = null;
             }
         }
         /// <summary>
