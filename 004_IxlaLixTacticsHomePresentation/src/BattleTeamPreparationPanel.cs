@@ -113,7 +113,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             // Setting stageMode makes any second call throw, so slot buttons and the picker are
             // built only once.
             selectSlot=slot??throw new ArgumentNullException(nameof(slot));chooseMember=choose??throw new ArgumentNullException(nameof(choose));retryCheckpoint=retry??throw new ArgumentNullException(nameof(retry));stageMode=true;
-            ChangeButton.GetComponentInChildren<TextMeshProUGUI>().text="SWAP SLOTS";
+            ChangeButton.GetComponentInChildren<TextMeshProUGUI>(true).text="SWAP SLOTS";
             for(int i=0;i<2;i++)
             {
                 int captured=i;
@@ -164,7 +164,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                       "\nPHYS DEF "+resolvedPreview.PhysicalDefense+"   MAG DEF "+resolvedPreview.MagicDefense+
                       "\nAGI "+resolvedPreview.AGI+"   MOVEMENT "+resolvedPreview.Movement+"\n"+StageTeamReadoutText.Label("skills","en")+"\n"+
                       string.Join("\n",resolvedPreview.Abilities.Select(ability=>StageTeamReadoutText.DescribeAbility(ability,"en")));
-                var txt=slotButtons[i].GetComponentInChildren<TextMeshProUGUI>();
+                var txt=slotButtons[i].GetComponentInChildren<TextMeshProUGUI>(true);
                 // The "> " prefix marks the slot being edited. An editing value outside 0 to 1
                 // marks neither slot.
                 txt.text=(editing==i?"> ":"")+("EDIT SLOT "+(i+1));

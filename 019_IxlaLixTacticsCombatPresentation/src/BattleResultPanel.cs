@@ -122,7 +122,7 @@ internal sealed class BattleResultPanel : IDisposable
         retryButton = CreateButton("Retry Settlement", root, new Vector2(0.06f, 0.055f), new Vector2(0.94f, 0.28f), new Color(0.30f, 0.19f, 0.08f), out _);
         // The retry label is discarded from CreateButton and its text is set through the child
         // lookup instead.
-        retryButton.GetComponentInChildren<TextMeshProUGUI>().text = "RETRY SAVE";
+        retryButton.GetComponentInChildren<TextMeshProUGUI>(true).text = "RETRY SAVE";
         nextButton = CreateButton("Next Activity", root, new Vector2(0.06f, 0.04f), new Vector2(0.94f, 0.145f), new Color(0.30f, 0.22f, 0.08f), out nextLabel);
         retryButton.gameObject.SetActive(false); nextButton.gameObject.SetActive(false);
         SetListenersEnabled(true);

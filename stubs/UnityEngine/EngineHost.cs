@@ -138,6 +138,16 @@ namespace UnityEngine
             return true;
         }
 
+        /// <summary>A prefab asset for the player's asset loader: an active GameObject outside every scene (no scene
+        /// root, not found by Find*, never unloaded), as Unity keeps prefab assets. Object.Instantiate copies it into
+        /// the scene.</summary>
+        public static GameObject CreatePrefab(string name)
+        {
+            var prefab = new GameObject(name, true) { m_Scene = 0 };
+            prefab.ReplaceTransform(new Transform());
+            return prefab;
+        }
+
         /// <summary>The root GameObjects of every loaded scene (the DontDestroyOnLoad scene included), in order.</summary>
         public static GameObject[] GetRootObjects() => SceneManager.AllLoadedRootObjects();
     }
