@@ -587,7 +587,7 @@ namespace IxlaLix.Tactics.Bootstrap
             bool repaired;
             // The lease covers both the capture and the write, so the envelope matches the session
             // that is activated.
-            using (AcquireRootLease(SessionMutationKind.Checkpoint))
+            using (AcquireRootLease(snapshotHadInterruptedRun ? SessionMutationKind.M6 : SessionMutationKind.Checkpoint))
             {
                 envelope = M5SessionPersistence.Capture(snapshot, metaState);
                 if (!saveStore.Save(envelope, out repaired, out error))
