@@ -494,6 +494,21 @@ namespace IxlaLix.Tactics.Items.Presentation
                 open.gameObject.SetActive(false);
                 equipmentContent.Find("Units Equipment Owner").gameObject.SetActive(false);
             }
+            else
+            {
+                AddText(equipmentContent, "Units Team Status", "TEAM  •  " + string.Join(" / ", System.Linq.Enumerable.Select(snapshot.TeamOwnedUnitIds,
+                    id => System.Linq.Enumerable.First(snapshot.Units, unit => unit.Id == id).Name)) + "\n" + teamStatus, 13f, EquipmentUiTheme.Ivory, 48f);
+                Button[] team =
+                {
+                    EquipmentLabPresenter.CreateButton(equipmentContent, "Units Assign Slot 1", "SET AS SLOT 1", EquipmentUiTheme.Purple, new Vector2(0f, 44f), Vector2.zero),
+                    EquipmentLabPresenter.CreateButton(equipmentContent, "Units Assign Slot 2", "SET AS SLOT 2", EquipmentUiTheme.Purple, new Vector2(0f, 44f), Vector2.zero),
+                    EquipmentLabPresenter.CreateButton(equipmentContent, "Units Swap Team", "SWAP", EquipmentUiTheme.Purple, new Vector2(0f, 44f), Vector2.zero),
+                };
+                team[0].onClick.AddListener(() => assignForSnapshot(0));
+                team[1].onClick.AddListener(() => assignForSnapshot(1));
+                team[2].onClick.AddListener(() => swapForSnapshot());
+                foreach (Button button in team) button.interactable = canMutateTeam;
+            }
             AddText(equipmentContent, "Units Equipment Note", onlineInspection
                 ? "A aparência usa os modelos aprovados. Equipamentos online serão integrados separadamente."
                 : "STATS ONLY • MODEL OUTFIT IS FIXED\nMOVEMENT REMAINS UNCHANGED BY EQUIPMENT",

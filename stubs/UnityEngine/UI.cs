@@ -344,7 +344,7 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, IDragHandler
     {
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
 
@@ -370,6 +370,31 @@ namespace UnityEngine.UI
         }
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
+
+        /// <summary>A press (and a drag) sets the value from the pointer's place along the handle's (else the
+        /// fill's) container, as Unity's Slider does; the handle-grab offset is not kept.</summary>
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable() || eventData.button != PointerEventData.InputButton.Left) return;
+            base.OnPointerDown(eventData);
+            UpdateDrag(eventData);
+        }
+
+        public void OnDrag(PointerEventData eventData)
+        {
+            if (IsActive() && IsInteractable() && eventData.button == PointerEventData.InputButton.Left) UpdateDrag(eventData);
+        }
+
+        private void UpdateDrag(PointerEventData eventData)
+        {
+            RectTransform clickRect = (handleRect != null ? handleRect.parent : null) as RectTransform ?? (fillRect != null ? fillRect.parent : null) as RectTransform;
+            int axis = direction == Direction.LeftToRight || direction == Direction.RightToLeft ? 0 : 1;
+            if (clickRect == null || clickRect.rect.size[axis] <= 0f) return;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(clickRect, eventData.position, null, out Vector2 local)) return;
+            float normalized = Mathf.Clamp01((local - clickRect.rect.position)[axis] / clickRect.rect.size[axis]);
+            if (direction == Direction.RightToLeft || direction == Direction.TopToBottom) normalized = 1f - normalized;
+            value = Mathf.Lerp(m_MinValue, m_MaxValue, normalized);
+        }
 
         private void Set(float input, bool sendCallback)
         {
