@@ -201,7 +201,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             TacticalUiDecoration.Add(card, "Loading frame", TacticalUiSymbol.Sword,
                 Color.white, true);
             var spinner = TacticalUiDecoration.Add(
-                card, "Preparing field", TacticalUiSymbol.Cargo, FantasyUiTheme.Gold);
+                card, "Preparing field", TacticalUiSymbol.Compass, FantasyUiTheme.Gold);
             battleLoadingSpinner = (RectTransform)spinner.transform;
             // A centred pivot makes the spinner rotate in place at the upper part of the card.
             battleLoadingSpinner.anchorMin = battleLoadingSpinner.anchorMax = new Vector2(0.5f, 0.75f);
@@ -515,7 +515,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                     // new session is ended rather than left active.
                     if (attempt.IsCancellationRequested || quitting)
                     {
-                        await EndSession(owner, attempt, AlphaGoogleSignInPhase.Cancelled);
+                        await EndSession(owner, attempt, AlphaGoogleSignInPhase.Ready);
                         return;
                     }
                     // A missing profile or empty account id is treated as an inactive session.
@@ -524,7 +524,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                         await EndSession(
                             owner,
                             attempt,
-                            AlphaGoogleSignInPhase.SessionInactive);
+                            AlphaGoogleSignInPhase.Unavailable);
                         return;
                     }
                     accountId = result.AccountId;
@@ -556,7 +556,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                     }
                     signInHost.gameObject.SetActive(false);
                     profile.SetVisible(true);
-                    Present(result);
+                    Present(result, null);
                     if (publicHome != null)
                     {
                         publicProfileUnavailable = false;
@@ -567,13 +567,13 @@ namespace IxlaLix.Tactics.Home.Presentation
                 catch (OperationCanceledException) when (attempt.IsCancellationRequested)
                 {
                     if (Owns(attempt))
-                        ShowSignIn(AlphaGoogleSignInPhase.Cancelled);
+                        ShowSignIn(AlphaGoogleSignInPhase.Ready);
                 }
                 catch (AlphaGoogleQaException error) when (Owns(attempt))
                 {
                     if (error.RequiresReconciliation) ShowReconciliation();
                     else if (attempt.IsCancellationRequested)
-                        ShowSignIn(AlphaGoogleSignInPhase.Cancelled);
+                        ShowSignIn(AlphaGoogleSignInPhase.Ready);
                     else ShowSignInFailure(error.Status);
                 }
                 catch (Exception)
@@ -585,10 +585,10 @@ namespace IxlaLix.Tactics.Home.Presentation
                         await EndSession(
                             owner,
                             attempt,
-                            AlphaGoogleSignInPhase.SessionInactive);
+                            AlphaGoogleSignInPhase.Unavailable);
                         return;
                     }
-                    if (Owns(attempt)) ShowSignIn(AlphaGoogleSignInPhase.SessionInactive);
+                    if (Owns(attempt)) ShowSignIn(AlphaGoogleSignInPhase.Unavailable);
                 }
             }
             finally
@@ -638,7 +638,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                     await EndSession(
                         owner,
                         attempt,
-                        AlphaGoogleSignInPhase.Refused);
+                        AlphaGoogleSignInPhase.AccessDenied);
                     return;
                 }
                 Present(page, cursor);
@@ -656,12 +656,12 @@ namespace IxlaLix.Tactics.Home.Presentation
                     await EndSession(
                         owner,
                         attempt,
-                        AlphaGoogleSignInPhase.Refused);
+                        AlphaGoogleSignInPhase.AccessDenied);
                 else if (error.Status == HttpStatusCode.Forbidden)
                     await EndSession(
                         owner,
                         attempt,
-                        AlphaGoogleSignInPhase.Refused);
+                        AlphaGoogleSignInPhase.AccessDenied);
                 else if (!quitting) ReportRosterFailure();
             }
             catch (Exception)
@@ -691,7 +691,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             var attempt = operation = new CancellationTokenSource();
             try
             {
-                await EndSession(owner, attempt, AlphaGoogleSignInPhase.Cancelled);
+                await EndSession(owner, attempt, AlphaGoogleSignInPhase.Ready);
             }
             finally
             {

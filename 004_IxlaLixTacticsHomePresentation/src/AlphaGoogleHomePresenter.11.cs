@@ -81,8 +81,8 @@ namespace IxlaLix.Tactics.Home.Presentation
             public int floor;
             public int[] weights;
         }
-        readonly Dictionary<Guid, ValueTuple<AlphaFormationSnapshot, AlphaFormationSave>> reconnects =
-            new Dictionary<Guid, ValueTuple<AlphaFormationSnapshot, AlphaFormationSave>>();
+        readonly Dictionary<Guid, (AlphaFormationSnapshot Snapshot, AlphaFormationSave Save)> reconnects =
+            new Dictionary<Guid, (AlphaFormationSnapshot Snapshot, AlphaFormationSave Save)>();
         /// <summary>
         /// The cursor that fetched this page becomes `after`, and the page's NextCursor becomes
         /// `nextCursor`. Their HasValue drives the back and more controls both here and in the
@@ -245,22 +245,22 @@ namespace IxlaLix.Tactics.Home.Presentation
             if (status == HttpStatusCode.BadRequest)
             {
                 ShowSignIn(
-                    AlphaGoogleSignInPhase.Idle,
+                    AlphaGoogleSignInPhase.Ready,
                     "Confira o código do convite e tente novamente.");
             }
             else if (status == HttpStatusCode.Unauthorized)
             {
                 ShowSignIn(
-                    AlphaGoogleSignInPhase.Idle,
+                    AlphaGoogleSignInPhase.Ready,
                     "A autorização expirou ou foi recusada. Tente entrar novamente.");
             }
             else if (status == HttpStatusCode.Forbidden)
             {
                 ShowSignIn(
-                    AlphaGoogleSignInPhase.Idle,
+                    AlphaGoogleSignInPhase.Ready,
                     "Use a conta Google convidada ou procure o suporte da Alpha.");
             }
-            else ShowSignIn(AlphaGoogleSignInPhase.RetryAvailable);
+            else ShowSignIn(AlphaGoogleSignInPhase.Unavailable);
         }
 
         void ShowReconciliation()
@@ -374,7 +374,7 @@ namespace IxlaLix.Tactics.Home.Presentation
 
         async void QuitWhenDrained(AlphaGoogleQaSession owner)
         {
-            signIn.Show(AlphaGoogleSignInPhase.Disabled);
+            signIn.Show(AlphaGoogleSignInPhase.Canceling);
             if (formationPanel?.IsOpen == true)
             {
                 formationPanel.SetControls(true, formation);
@@ -413,7 +413,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                     new CancellationTokenSource();
                 try
                 {
-                    await EndSession(owner, current, AlphaGoogleSignInPhase.Idle);
+                    await EndSession(owner, current, AlphaGoogleSignInPhase.Ready);
                 }
                 finally { Finish(current); }
             }

@@ -89,7 +89,7 @@ namespace IxlaLix.Tactics.Home.Presentation {
              .25f,.900f,.965f,.975f,25,FantasyUiTheme.Gold);
           var card=Place(dungeonRewardsRoot,"Dungeon reward card",.12f,.16f,.88f,.85f);
           FantasyUiTheme.AddPanel(card,new Color32(22,46,56,255)).raycastTarget=false;
-          TacticalUiDecoration.Add(card,"Reward border",TacticalUiSymbol.ShieldFrame,Color.white,false);
+          TacticalUiDecoration.Add(card,"Reward border",TacticalUiSymbol.Plate,Color.white,false);
           var floorData=AlphaWindCampaign.Get(WorldIndex(worldFloor),AlphaWindCampaign.CampaignPinFor(WorldIndex(worldFloor)));
           ELabel(dungeonRewardsRoot,"Dungeon difficulty","Nível sugerido "+floorData.SuggestedLevel
              +" · Inimigos Nv. "+floorData.EnemyLevel+" · Derrote os "+floorData.Npcs.Count+" inimigos",

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.SceneNavigation;
 using IxlaLix.Tactics.Combat;
@@ -188,43 +190,40 @@ namespace IxlaLix.Tactics.Home.Presentation
         }
         private async void RunEquipment(string action)
         {
-            // Only one request runs at a time, and nothing runs while the last outcome is unknown.
-            if (!EquipmentOpen || equipmentPending || equipmentUnknown) return;
+            // Only one request runs at a time. While the last outcome is unknown, only recovering
+            // or repeating that original send runs.
+            if (!EquipmentOpen || equipmentPending || equipmentUnknown && action != "Recover" && action != "Retry") return;
             // The draft is cleared before the await so a second confirm can't resend the same
             // action.
             equipmentPending = true; equipmentDraft = null; RefreshEquipmentUi();
             try
             {
-                var shownResult = action=="Enhance"; EquipmentEnhancementResult result=null;
-                if (action == "Refresh") equipmentInventory = await equipmentAccess.Fetch();
-                else if (action == "Equip" || action == "Unequip")
-                {
-                    var selected = SelectedEquipment(); if (selected == null) throw new InvalidOperationException();
-                    equipmentInventory = action == "Equip" ? await equipmentAccess.Equip(selected.Id, equipmentUnitId) : await equipmentAccess.Unequip(selected.Id);
-                    // If the selected piece is no longer equipped on this unit, the selection
-                    // falls back to the unit's loadout entry, then to the first available item
-                    // equipped on it. If neither exists, it becomes null.
-                    if (!equipmentInventory.Items.Any(x => x.Id == equipmentSelected && x.Available && x.EquippedUnitId == equipmentUnitId))
-                        equipmentSelected = equipmentUnitLoadouts.TryGetValue(equipmentUnitId, out var solo) ? solo : equipmentInventory.Items.FirstOrDefault(x => x.Available && x.EquippedUnitId == equipmentUnitId)?.Item.Id;
-                }
-                else if (action == "Enhance")
-                {
-                    var selected = SelectedEquipment(); if (selected == null) throw new InvalidOperationException();
-                    result = await equipmentAccess.Enhance(selected.Id);
-                    // The selection follows the item id the server returns for the enhanced piece.
-                    equipmentSelected = result.UpdatedItem.Item.Id; equipmentInventory = result.Inventory;
-                }
+                // Every change answers with a receipt; the inventory is then read again.
+                var owner = rosterPage; var token = CancellationToken.None; AlphaEquipmentReceipt result = null;
+                var selected = SelectedEquipment();
+                if ((action == "Equip" || action == "Unequip" || action == "Enhance") && selected == null) throw new InvalidOperationException();
+                if (action == "Equip") result = await equipmentAccess.EquipAsync(owner, selected.Item.Id, equipmentUnitId, equipmentInventory.Revision, token);
+                else if (action == "Unequip") result = await equipmentAccess.UnequipAsync(owner, selected.EquippedUnitId.Value, (int)AlphaEquipmentCatalog.Get(selected.Item.DefinitionId).Slot, equipmentInventory.Revision, token);
+                else if (action == "Enhance") result = await equipmentAccess.EnhanceAsync(owner, selected.Item.Id, selected.Item.Revision, AlphaEquipmentRules.NextCost(selected.Item.Level), token);
+                else if (action == "Code") result = await equipmentAccess.RedeemAsync(owner, equipmentCode.text.Trim(), token);
+                else if (action == "Recover") result = await equipmentAccess.RecoverAsync(owner, token);
+                else if (action == "Retry") result = await equipmentAccess.RetryOriginalAsync(owner, token);
+                equipmentInventory = await equipmentAccess.ReadAsync(owner, token);
+                // If the selected piece is no longer equipped on this unit after an equip change,
+                // the selection falls back to the first available item equipped on it, or to
+                // none.
+                if ((action == "Equip" || action == "Unequip") && !equipmentInventory.Items.Any(x => x.Item.Id == equipmentSelected && x.Available && x.EquippedUnitId == equipmentUnitId))
+                    equipmentSelected = equipmentInventory.Items.FirstOrDefault(x => x.Available && x.EquippedUnitId == equipmentUnitId)?.Item.Id ?? Guid.Empty;
                 equipmentPage = 0; equipmentUnknown = false;
                 equipmentStatus.text = action == "Equip" ? "Peça equipada na unidade escolhida." : action == "Unequip" ? "Peça retirada da unidade." :
                     action == "Enhance" ? "Refino concluído: sucesso garantido, sem quebra." : "Inventário atualizado uma vez.";
-                // Only Enhance writes the result text. It is set after the redraw.
-                RefreshEquipmentUi(); if (shownResult) equipmentResultText.text = result.Result;
+                // A receipt that changed nothing says why. It is set after the redraw.
+                RefreshEquipmentUi(); if (result != null && result.Outcome != "Applied") equipmentStatus.text = "Nada foi alterado: " + EquipmentOutcome(result.Outcome);
             }
-            catch (AlphaPersistenceUnknownException) { equipmentUnknown = true; equipmentDraft = null; equipmentStatus.text = "Confirme este equipamento antes de continuar. O envio pode ter sido concluído; ";
-                equipmentActions.Clear(); equipmentActions.Add(EButton(equipmentControls, "Fresh equipment check","Confirmar agora", 0.68f,0.2f,0.93f,0.72f, () => RunEquipment("Refresh"))); RefreshEquipmentUi(); }
-            catch (AlphaPersistenceConflictException) { equipmentUnknown = false; equipmentDraft = null; equipmentStatus.text = "Resposta inválida. Confirme o inventário para montar o estado completo."; equipmentActions.Clear(); equipmentActions.Add(EButton(equipmentControls, "Invalid answer refresh", "Confirmar", 0.68f,0.2f,0.93f,0.72f, () => RunEquipment("Refresh"))); RefreshEquipmentUi(); }
-            catch (Exception) { equipmentUnknown = false; if ((rosterPage?.Currency ?? equipmentInventory.Currency) < AlphaEquipmentRules.NextCost(SelectedEquipment()?.Item.Level ?? 12)) equipmentStatus.text = "Ouro insuficiente agora. Confirme o inventário completo antes de reconsiderar."; else equipmentStatus.text = "Resposta incompleta. Confirme o inventário antes de continuar."; equipmentActions.Clear();
-                equipmentActions.Add(EButton(equipmentControls, "Incomplete equipment refresh","Confirmar inventário", 0.68f,0.2f,0.93f,0.72f, () => RunEquipment("Refresh")));
+            catch (Exception) when (equipmentAccess.HasPending(rosterPage)) { equipmentUnknown = true; equipmentDraft = null; equipmentStatus.text = "Confirme este equipamento antes de continuar. O envio pode ter sido concluído; use Recuperar envio.";
+                RefreshEquipmentUi(); }
+            catch (InvalidDataException) { equipmentUnknown = false; equipmentDraft = null; equipmentStatus.text = "Resposta inválida. Confirme o inventário para montar o estado completo."; RefreshEquipmentUi(); }
+            catch (Exception) { equipmentUnknown = false; if (SelectedEquipment()?.Item.Level < 12 && equipmentInventory.Gold < AlphaEquipmentRules.NextCost(SelectedEquipment().Item.Level)) equipmentStatus.text = "Ouro insuficiente agora. Confirme o inventário completo antes de reconsiderar."; else equipmentStatus.text = "Resposta incompleta. Confirme o inventário antes de continuar.";
                 RefreshEquipmentUi(); }
             finally { equipmentPending = false; }
         }

@@ -144,11 +144,18 @@ public sealed partial class AlphaGoogleHomePresenter:MonoBehaviour,
             action=="Claim" ? "Recebendo equipamento…" :
             action=="Recover" ? "Recuperando confirmação…" :
             action=="Sell" ? "Vendendo equipamento…" : "Concluindo…";
+        // A receipt names the piece; its attributes come from the inventory read after it.
+        async System.Threading.Tasks.Task<AlphaEquipmentOwnedItem> Piece(AlphaEquipmentReceipt receipt)=>
+            receipt.AffectedItemIds.Count==0 ? null
+                : (await victoryChoiceAccess.ReadAsync(victoryChoiceProfile,cts.Token)).Items
+                    .FirstOrDefault(x=>x.Item.Id==receipt.AffectedItemIds[0]);
         try {
             if (action=="Preview") {
-                victoryChoiceItem=(await victoryChoiceAccess
-                    .PreviewAsync(victoryChoiceProfile,victoryChoiceBattle,
-                        cts.Token)).Item;
+                var r=await victoryChoiceAccess.PreviewVictoryAsync(
+                    victoryChoiceProfile,victoryChoiceBattle,cts.Token);
+                // "Sold" means the piece of this victory was already sold.
+                victoryChoiceSold=r.Outcome=="Sold";
+                victoryChoiceItem=await Piece(r);
                 victoryChoiceStatus.text="Equipamento exclusivo desta vitória.";
             } else if (action=="Claim") {
                 var r=await victoryChoiceAccess.ClaimVictoryAsync(
@@ -157,50 +164,48 @@ public sealed partial class AlphaGoogleHomePresenter:MonoBehaviour,
                 // text and whether the overlay stays open during battle.
                 victoryChoiceRecovered=r.Outcome=="AlreadyClaimed";
                 // A claim result may not carry the item, so the item is re-read by preview.
-                victoryChoiceItem=(await victoryChoiceAccess
-                    .PreviewAsync(victoryChoiceProfile,victoryChoiceBattle,
-                        cts.Token)).Item;
+                victoryChoiceItem=await Piece(await victoryChoiceAccess
+                    .PreviewVictoryAsync(victoryChoiceProfile,victoryChoiceBattle,
+                        cts.Token));
                 victoryChoicePending=false;victoryChoiceRetry=false;
-                victoryChoiceStatus.text=r.IsCommitted
+                victoryChoiceStatus.text=r.Outcome=="Applied"
                     ? "Equipamento recebido no Inventário."
                     : victoryChoiceRecovered
                         ? "Equipamento recuperado no Inventário."
                         : "Equipamento da vitória desativado; contagem de vitórias mantida.";
             } else if (action=="Recover") {
-                victoryChoiceItem=(await victoryChoiceAccess
-                    .RecoverAsync(victoryChoiceProfile,victoryChoiceBattle,
-                        victoryChoice:true,cts.Token)).Item;
+                victoryChoiceItem=await Piece(await victoryChoiceAccess
+                    .RecoverAsync(victoryChoiceProfile,cts.Token));
                 victoryChoicePending=false;victoryChoiceRetry=false;
                 victoryChoiceStatus.text="Equipamento confirmado pelo servidor.";
             } else {
-                // Sale requests are rebound to the choice's owner session before selling, which
-                // may differ from the current session.
-                victoryChoiceAccess.Sell.Rebind(victoryChoiceOwner);
-                await victoryChoiceAccess.Sell.SellAsync(
-                    victoryChoiceProfile,victoryChoiceItem.Instance.InstanceId,
-                    victoryChoiceItem.Instance.Revision,cts.Token);
-                victoryChoiceSold=true;victoryChoiceItem=null;
-                victoryChoiceStatus.text="Equipamento vendido por 50 Ouro.";
+                // The access was opened for the choice's owner session, which may differ from
+                // the current session. "Sold" means an earlier send already sold it.
+                var price=VictorySalePrice(victoryChoiceItem.Item);
+                var r=await victoryChoiceAccess.SellVictoryAsync(
+                    victoryChoiceProfile,victoryChoiceBattle,victoryChoiceItem.Item.Id,
+                    victoryChoiceItem.Item.Revision,price,cts.Token);
+                victoryChoiceSold=r.Outcome=="Applied"||r.Outcome=="Sold";
+                if (victoryChoiceSold) victoryChoiceItem=null;
+                victoryChoiceStatus.text=victoryChoiceSold
+                    ? "Equipamento vendido por "+price+" Ouro."
+                    : "Venda não concluída: "+EquipmentOutcome(r.Outcome);
             }
-            // After any successful action, the gold held by the access object becomes the
-            // session's authoritative balance.
-            session?.ApplyAuthoritativeCurrencyBalance(
-                victoryChoiceAccess.Gold);
         } catch (Exception ex) when(ex is not OperationCanceledException) {
             victoryChoicePending=victoryChoiceAccess.HasPending(victoryChoiceProfile);
-            // Retry is offered only for a pending send that the access reports as retryable.
-            // Otherwise the player must recover the confirmation first.
-            victoryChoiceRetry=victoryChoicePending
-                && victoryChoiceAccess.CanRetryPending(victoryChoiceProfile);
+            // The equipment access reports no send as retryable, so the player recovers the
+            // confirmation first.
+            victoryChoiceRetry=false;
             if (victoryChoicePending) {
                 var custody=victoryChoiceRetry
                     ? ". A confirmação original está preservada."
                     : " com confirmação desconhecida. Recupere antes de tentar de novo.";
                 victoryChoiceStatus.text="Ação de "+ex.GetType().Name+custody;
-            } else if (ex is AlphaGoogleQaSession.OperationException operationEx) {
+            } else if (ex is AlphaGoogleQaException { ResponseFields: { } fields }
+                && fields.TryGetValue("code",out var code)) {
                 // On a sale, a request conflict means the piece is already resolved, so it is
                 // treated as sold and the sell button disappears.
-                if (operationEx.Code=="request_conflict") {
+                if (code=="request_conflict") {
                     if (action=="Sell") {
                         victoryChoiceSold=true;victoryChoiceItem=null;
                     }
@@ -209,15 +214,15 @@ public sealed partial class AlphaGoogleHomePresenter:MonoBehaviour,
                         action=="Claim"
                         ? "Outro equipamento público ainda está pendente."
                         : "A peça já foi resolvida; consulte o inventário atualizado.";
-                } else if (operationEx.Code
+                } else if (code
                     =="material_stale"
-                    ||operationEx.Code=="not_found_conflict") {
+                    ||code=="not_found_conflict") {
                     victoryChoiceItem=null;
                     victoryChoiceStatus.text=action=="Claim"
                         ? "Esta vitória não está mais elegível para equipamento."
                         : "Este equipamento mudou ou não está mais disponível.";
-                } else if ((operationEx.Code=="request_rejected"||
-                    operationEx.Code=="input_validation_failed")
+                } else if ((code=="request_rejected"||
+                    code=="input_validation_failed")
                     && action=="Claim") {
                     victoryChoiceStatus.text=
                         "Esta vitória não está mais elegível para equipamento.";
@@ -241,7 +246,7 @@ public sealed partial class AlphaGoogleHomePresenter:MonoBehaviour,
             && !(action=="Sell" && victoryChoiceSold && stillCurrent)) {
             HideVictoryChoice();return;
         }
-        RefreshVictoryChoice();RefreshEquipmentUi();RefreshUi();
+        RefreshVictoryChoice();RefreshEquipmentUi();RefreshBattleButtons();
         if (!battleVisible && stillCurrent) {
             HideVictoryChoice();
             StartCoroutine(ReturnAfterVictoryChoice(economicShell,
@@ -338,9 +343,9 @@ public sealed partial class AlphaGoogleHomePresenter:MonoBehaviour,
         bool enhance=actions && selected?.Available==true && selected.Item.Level<12 && equipmentInventory.Gold>=AlphaEquipmentRules.NextCost(selected.Item.Level);
         equipmentEnhance.SetAvailable(enhance);var et=equipmentEnhance.transform.Find("Label")?.GetComponent<TMP_Text>();
         if(et!=null)et.text=selected==null?"Melhorar":selected.Item.Level>=12?"Nível máximo +12":"Melhorar · "+AlphaEquipmentRules.NextCost(selected.Item.Level)+" Ouro";
-        // Confirm is replaced by Recover or Retry while a send is pending. Retry appears only when
-        // the pending send can be retried.
-        equipmentConfirm.gameObject.SetActive(!equipmentPending);equipmentRecover.gameObject.SetActive(equipmentPending && !equipmentCanRetry);equipmentRetry.gameObject.SetActive(equipmentPending && equipmentCanRetry);equipmentConfirm.SetAvailable(actions && equipmentDraft!=null);equipmentRecover.SetAvailable(canUse && equipmentPending);equipmentRetry.SetAvailable(canUse && equipmentPending && equipmentCanRetry);equipmentRedeem.SetAvailable(canUse && !equipmentPending && !equipmentUnknown);
+        // Confirm is replaced by Recover or Retry while a send's outcome is unknown. Retry appears
+        // only when that send can be retried.
+        equipmentConfirm.gameObject.SetActive(!equipmentUnknown);equipmentRecover.gameObject.SetActive(equipmentUnknown && !equipmentCanRetry);equipmentRetry.gameObject.SetActive(equipmentUnknown && equipmentCanRetry);equipmentConfirm.SetAvailable(actions && equipmentDraft!=null);equipmentRecover.SetAvailable(canUse && equipmentUnknown && !equipmentPending);equipmentRetry.SetAvailable(canUse && equipmentUnknown && !equipmentPending && equipmentCanRetry);equipmentRedeem.SetAvailable(canUse && !equipmentPending && !equipmentUnknown);
         equipmentCode.interactable=canUse && !equipmentPending && !equipmentUnknown;
         equipmentRefresh.SetAvailable(canUse);equipmentBack.SetAvailable(canUse);
         equipmentUnitButton.SetAvailable(actions);equipmentPrevious.SetAvailable(canUse && equipmentPage>0);equipmentNext.SetAvailable(canUse && (equipmentPage+1)*6<total);

@@ -60,8 +60,8 @@ namespace IxlaLix.Tactics.Home.Presentation
             var consentSlot = Place(founderPixView, "Pix Consent", .04f, .13f, .96f, .21f); founderPixConsent = consentSlot.gameObject.AddComponent<Toggle>(); var box = Place(consentSlot, "Consent Box", 0, .2f, 0, .8f); box.sizeDelta = new Vector2(28, 0); Image boxGraphic = FantasyUiTheme.AddPanel(box, new Color32(80, 130, 140, 255)); founderPixConsent.targetGraphic = boxGraphic; var check = Place(box, "Consent Check", .18f, .18f, .82f, .82f); founderPixConsent.graphic = FantasyUiTheme.AddPanel(check, FantasyUiTheme.Gold); var cLabel = Place(consentSlot, "Consent Label", 0, 0, 1, 1); cLabel.offsetMin = new Vector2(40, 0); founderPixConsentText = FantasyUiTheme.CreateText(cLabel, "Consent", "Entendi: é um teste simulado, sem pagamento real e sem direitos Fundador pagos.", 16f, FantasyUiTheme.Ivory, TextAlignmentOptions.Left); founderPixConsentText.raycastTarget = false; founderPixConsent.isOn = false; founderPixConsent.onValueChanged.AddListener(_ => RefreshFounderPixButtons());
             // Retry is requested only when a pending request exists and retrying is allowed.
             // Otherwise this only re-reads state.
-            var refreshSlot = Place(founderPixView, "Pix Refresh", .04f, .035f, .46f, .115f); founderPixRefresh = PixButton(refreshSlot, "Pix Refresh", "CONFERIR COMPRA", delegate { if (founderPixLifetime != null) _ = RefreshFounderPix(false, founderPixLifetime.Token, founderPixPending != null && founderPixCanRetry); });
-            var createSlot = Place(founderPixView, "Pix Create", .50f, .035f, .96f, .115f); founderPixCreate = PixButton(createSlot, "Pix Create", "INICIAR TESTE PIX", delegate { if (founderPixLifetime != null) _ = RefreshFounderPix(true, founderPixLifetime.Token); });
+            var refreshSlot = Place(founderPixView, "Pix Refresh", .04f, .035f, .46f, .115f); founderPixRefresh = PixButton(refreshSlot, "Pix Refresh", "CONFERIR COMPRA", delegate { if (founderPixLifetime != null) _ = LoadFounderOfferings(founderPixLifetime.Token, founderPixPending != null && founderPixCanRetry, false, -1); });
+            var createSlot = Place(founderPixView, "Pix Create", .50f, .035f, .96f, .115f); founderPixCreate = PixButton(createSlot, "Pix Create", "INICIAR TESTE PIX", delegate { if (founderPixLifetime != null) _ = LoadFounderOfferings(founderPixLifetime.Token, false, true, -1); });
             // Conditions open only while the public castle is usable and this view is showing.
             var conditionsSlot = Place(founderPixView, "Pix Conditions Entry", .04f, .48f, .47f, .535f); PixButton(conditionsSlot, "Pix Conditions Entry", "CONDIÇÕES / SUPORTE", delegate { if (CanUsePublicCastle() && founderPixView.gameObject.activeInHierarchy) ShowFounderConditions(); });
             CreateFounderConditions();
@@ -144,7 +144,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             if (page < 0 || (delta > 0 && !founderPixSnapshot.HasMore)) return;
             // The offset resets to 0 for the new page whichever direction was taken.
             founderPixOrderOffset = 0;
-            _ = RefreshFounderPix(false, founderPixLifetime.Token, false, page);
+            _ = LoadFounderOfferings(founderPixLifetime.Token, false, false, page);
         }
 
         private void HideFounderPix()
@@ -173,7 +173,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                 // seen.
                 while (founderPixLifetime == owner && !owner.IsCancellationRequested)
                 {
-                    await RefreshFounderPix(false, token);
+                    await LoadFounderOfferings(token, false, false, -1);
                     // Polling stops by itself once every offer is idle and no saved order is in an
                     // active state. Otherwise it repeats every 4 seconds, and cancelling the token
                     // ends the delay quietly through the catch below.

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.Characters.CombatKits;
 using IxlaLix.Tactics.Combat;
-using IxlaLix.Tactics.Integration;
 using IxlaLix.Tactics.Items;
 using IxlaLix.Tactics.Items.Presentation;
 using IxlaLix.Tactics.SceneNavigation;
@@ -61,15 +60,15 @@ namespace IxlaLix.Tactics.Home.Presentation
             // The token, session and roster page are captured before any await. OwnsScrolls
             // compares them after each await so a late reply never writes into a different
             // session, account or closed panel.
-            var attempt = workCancellation;
+            var attempt = operation = new CancellationTokenSource();
             var owner = session;
             var page = rosterPage;
             void Fail() { if (OwnsScrolls(attempt, owner, page)) scrollStatus.text = "Não foi possível sincronizar os pergaminhos agora."; }
-            AlphaGoogleQaScrolls service;
-            // The session's own scroll service is preferred. The factory is only the fallback.
-            try { service = owner?.Scrolls ?? (createScrolls is null ? null : createScrolls(owner)) ?? throw new InvalidOperationException("Scroll service unavailable."); }
-            catch (OperationCanceledException) { if (Owns(attempt) && !quitting && !attempt.IsCancellationRequested) Fail(); return; }
-            catch { Fail(); return; }
+            AlphaGoogleQaSession.ScrollsAccess service;
+            // The access opened with the panel is preferred. The factory is only the fallback.
+            try { service = scrolls ?? (createScrolls is null ? null : createScrolls(owner)) ?? throw new InvalidOperationException("Scroll service unavailable."); }
+            catch (OperationCanceledException) { if (Owns(attempt) && !quitting && !attempt.IsCancellationRequested) Fail(); Finish(attempt); return; }
+            catch { Fail(); Finish(attempt); return; }
             void Pending(bool value, bool unknown)
             {
                 if (OwnsScrolls(attempt, owner, page))
@@ -87,28 +86,26 @@ namespace IxlaLix.Tactics.Home.Presentation
             RefreshScrollUi();
             try
             {
-                PublicAlphaScrollSnapshot snap;
-                if (action == ScrollAction.Refresh)
+                // Use and Recover answer with the server's receipt; the balances are then read
+                // again.
+                AlphaScrollReceipt receipt = null;
+                if (action == ScrollAction.Recover)
                 {
-                    snap = await service.ReadAsync(attempt.Token);
+                    // Nothing outstanding: pending is cleared and the current inventory is kept.
+                    if (!service.HasPending(page)) { Pending(false, false); return; }
+                    receipt = await service.RecoverAsync(page, attempt.Token);
                 }
-                else if (action == ScrollAction.Recover)
+                else if (action == ScrollAction.Use)
                 {
-                    snap = await service.RecoverAsync(attempt.Token);
-                    // A null recovery means there was nothing outstanding. Pending is cleared and
-                    // the current inventory is kept.
-                    if (snap is null) { Pending(false, false); return; }
+                    receipt = await service.UseAsync(page, Balance(selectedScroll).FirstAvailableItemId.Value, selectedScroll, attempt.Token);
                 }
-                else
-                {
-                    snap = await service.ConsumeAsync(selectedScroll, attempt.Token);
-                }
+                AlphaScrollInventory snap = await service.ReadAsync(page, attempt.Token);
                 // The session or page may have changed during the await. In that case the snapshot
                 // is dropped rather than shown under another account.
                 if (!OwnsScrolls(attempt, owner, page)) return;
                 scrollInventory = snap;
                 Pending(false, false);
-                scrollResult.text = snap.Custody == AlphaScrollCustody.Server ? (snap.PityTriggered ? "5 estrelas garantidas pela pity após 100 tentativas de Luz/Trevas." : "Resultado aplicado pelo contrato autoritativo.") : "Resultado sincronizado.";
+                scrollStatus.text = receipt != null ? (receipt.HardPityApplied ? "5 estrelas garantidas pela pity após 100 tentativas de Luz/Trevas." : "Resultado aplicado pelo contrato autoritativo.") : "Resultado sincronizado.";
                 if (ScrollsOpen) RefreshScrollUi();
             }
             catch (OperationCanceledException) { if (Owns(attempt) && !quitting && !attempt.IsCancellationRequested) Pending(true, true); }
@@ -121,11 +118,11 @@ namespace IxlaLix.Tactics.Home.Presentation
                     // spent the scroll without the reply arriving. A failed Refresh or Recover
                     // keeps scrollPending set, so Recover stays offered and selection stays locked
                     // until a read succeeds.
-                    scrollCustodyUnknown = action == ScrollAction.Consume;
+                    scrollCustodyUnknown = action == ScrollAction.Use;
                     scrollStatus.text = scrollCustodyUnknown ? "Resultado do pergaminho ainda não confirmado. Recupere o envio após reconectar." : "Não foi possível sincronizar os pergaminhos agora.";
                 }
             }
-            finally { if (Owns(attempt)) EndOperation(attempt); }
+            finally { Finish(attempt); }
         }
         /// <summary>
         /// This is the same ownership rule as OwnsTraining, and it also requires the scroll panel
@@ -252,68 +249,64 @@ namespace IxlaLix.Tactics.Home.Presentation
         }
         private async void RunTraining(TrainingAction action)
         {
-            var attempt = workCancellation; var owner = session; var page = rosterPage;
+            var attempt = operation = new CancellationTokenSource(); var owner = session; var page = rosterPage;
             void Read() { if (OwnsTraining(attempt, owner, page)) trainingStatus.text = "Não foi possível consultar Treinamento agora."; }
             // A refusal is known to have debited nothing, so custody stays known. Pending is still
             // set, which keeps Recover offered and blocks further mutations until the next
             // successful store.
             void Unknown(bool refused) { if (OwnsTraining(attempt, owner, page)) { trainingPending = true; trainingPendingUnknown = !refused; trainingStatus.text = refused ? "O servidor recusou a operação de Treinamento; nenhum item foi debitado." : "Resultado de Treinamento ainda não confirmado. Recupere o envio após reconectar."; RefreshTrainingUi(); } }
-            async Task Store(PublicTrainingSnapshot snapshot, System.Collections.Generic.IReadOnlyList<AlphaGoogleQaUnit> projection)
+            async Task Store(AlphaTrainingInventory snapshot)
             {
-                // Store yields first and then rechecks ownership, so the snapshot and the
-                // projection are only applied to the owner captured at the start. The projection
-                // is passed only by Use, which is the action that changes unit XP.
-                await Task.Yield(); if (!OwnsTraining(attempt, owner, page)) return; trainingInventory = snapshot; if (projection is not null) AcceptProjection(projection); trainingPending = false; trainingPendingUnknown = false; if (OwnsTraining(attempt, owner, page)) RefreshTrainingUi();
+                // Store yields first and then rechecks ownership, so the snapshot is only applied
+                // to the owner captured at the start. Unit XP changed by Use comes back with the
+                // roster read after the operation.
+                await Task.Yield(); if (!OwnsTraining(attempt, owner, page)) return; trainingInventory = snapshot; trainingPending = false; trainingPendingUnknown = false; if (OwnsTraining(attempt, owner, page)) RefreshTrainingUi();
             }
             AlphaGoogleQaSession.TrainingAccess service;
             try { service = training ?? (createTraining is null ? throw new InvalidOperationException("Training is unavailable.") : createTraining(owner)) ?? throw new InvalidOperationException("Training is unavailable."); }
-            catch (OperationCanceledException) { return; }
-            catch { Read(); return; }
-            if (!OwnsTraining(attempt, owner, page)) return;
+            catch (OperationCanceledException) { Finish(attempt); return; }
+            catch { Read(); Finish(attempt); return; }
+            if (!OwnsTraining(attempt, owner, page)) { Finish(attempt); return; }
             trainingStatus.text = action == TrainingAction.Recover ? "Recuperando o mesmo envio de Treinamento…" : action == TrainingAction.Claim ? "Confirmando resgate private-qa/online-pve-02 com o servidor…" : (action == TrainingAction.Use ? "Confirmando uso private-qa/online-pve-02 com o servidor…" : "Consultando Treinamento…");
             try
             {
                 if (action == TrainingAction.Recover)
                 {
-                    var result = await service.RecoverAsync(attempt.Token);
-                    await Store(result.Snapshot, null);
-                    if (OwnsTraining(attempt, owner, page)) trainingStatus.text = result.Snapshot.Custody == AutomaticTrainingCustody.Server ? "O mesmo resgate/uso private-qa/online-pve-02 confirmado." : "Recuperação confirmada; snapshot de leitura apenas.";
+                    var result = await service.RecoverAsync(page, attempt.Token);
+                    await Store(await service.ReadAsync(page, attempt.Token));
+                    if (OwnsTraining(attempt, owner, page)) trainingStatus.text = result.Outcome is AlphaTrainingOutcome.Granted or AlphaTrainingOutcome.Applied ? "O mesmo resgate/uso private-qa/online-pve-02 confirmado." : "Recuperação confirmada; snapshot de leitura apenas.";
                 }
                 else if (action == TrainingAction.Claim && trainingInventory?.UnclaimedBattleIds.Count is > 0)
                 {
                     // The index is kept in range by RefreshTrainingUi, which resets it to 0
                     // whenever the list shrinks below it.
                     var selected = trainingInventory.UnclaimedBattleIds[trainingVictoryIndex];
-                    var result = await service.ClaimAsync(selected, attempt.Token);
-                    await Store(result.Inventory, null);
-                    if (OwnsTraining(attempt, owner, page)) trainingStatus.text = result.Outcome == TrainingResolutionOutcome.Granted ? "Vitória resgatada sem duplicar as 5 essências." : "A recompensa desta vitória já estava resgatada; saldo cliente preservado.";
+                    var result = await service.ClaimAsync(page, selected, attempt.Token);
+                    await Store(await service.ReadAsync(page, attempt.Token));
+                    if (OwnsTraining(attempt, owner, page)) trainingStatus.text = result.Outcome == AlphaTrainingOutcome.Granted ? "Vitória resgatada sem duplicar as 5 essências." : "A recompensa desta vitória já estava resgatada; saldo cliente preservado.";
                 }
-                else if (action == TrainingAction.Use && (trainingInventory?.FirstAvailableItemId ?? 0) > 0 && rosterPage?.OwnedUnits.Count > 0)
+                else if (action == TrainingAction.Use && trainingInventory?.FirstAvailableItemId is not null && rosterPage?.OwnedUnits.Count > 0)
                 {
                     // The yield and recheck come before indexing rosterPage, so the unit is taken
                     // from the page that is still current.
                     await Task.Yield();
                     if (!OwnsTraining(attempt, owner, page)) return;
                     var unit = rosterPage.OwnedUnits[trainingUnitIndex];
-                    var result = await service.UseAsync(unit.InstanceId, trainingInventory.FirstAvailableItemId.Value, attempt.Token);
-                    await Store(result.Inventory, result.Projection);
-                    if (OwnsTraining(attempt, owner, page)) trainingStatus.text = result.Outcome == TrainingItemUseOutcome.Applied ? "XP autoritativo aplicado a " + unit.DefinitionId + "." : "A aplicação já estava confirmada neste revision; saldo cliente preservado.";
+                    var result = await service.UseAsync(page, trainingInventory.FirstAvailableItemId.Value, unit.InstanceId, attempt.Token);
+                    await Store(await service.ReadAsync(page, attempt.Token));
+                    if (OwnsTraining(attempt, owner, page)) trainingStatus.text = result.Outcome == AlphaTrainingOutcome.Applied ? "XP autoritativo aplicado a " + unit.DefinitionId + "." : "A aplicação já estava confirmada neste revision; saldo cliente preservado.";
                 }
                 else
                 {
-                    // Asks for at least one and at most twelve unclaimed victories, based on how
-                    // many are held now. For example, 0 becomes 1 and 20 becomes 12. The entry
-                    // count is clamped to 0..100, so 140 becomes 100.
-                    var limit = Math.Clamp(trainingInventory?.UnclaimedBattleIds.Count ?? 0, 1, 12);
-                    var inventory = await service.ReadInventoryAsync(15, limit, Math.Clamp(trainingInventory?.AuthoritativeEntryCount ?? 0, 0, 100), attempt.Token);
-                    await Store(inventory, null);
+                    var inventory = await service.ReadAsync(page, attempt.Token);
+                    await Store(inventory);
                     if (OwnsTraining(attempt, owner, page)) trainingStatus.text = inventory.UnclaimedBattleIds.Count == 0 ? "Nenhuma vitória reivindicável; itens resgatados permanecem fora da seleção." : "Selecione uma unidade e uma recompensa específica antes de usar.";
                 }
             }
-            catch (AlphaGoogleQaSession.TrainingRejectedException) { Unknown(true); }
+            catch (AlphaGoogleQaException) { Unknown(true); }
             catch (OperationCanceledException) { Unknown(false); }
             catch { Unknown(false); }
-            finally { if (Owns(attempt)) EndOperation(attempt); if (OwnsTraining(attempt, owner, page)) ReadPage(null, false, null); }
+            finally { var reread = OwnsTraining(attempt, owner, page); Finish(attempt); if (reread) ReadPage(null, false, null); }
         }
         private bool OwnsTraining(CancellationTokenSource attempt, AlphaGoogleQaSession owner, AlphaGoogleQaProfile page)
         { return Owns(attempt) && !quitting && !attempt.IsCancellationRequested && TrainingOpen && ReferenceEquals(owner, session) && ReferenceEquals(rosterPage, page) && accountId == page.AccountId; }
@@ -345,8 +338,8 @@ namespace IxlaLix.Tactics.Home.Presentation
             // Only one operation may run at a time. The units view also needs the scroll display
             // catalog to resolve names and rarities.
             if (battleVisible || economicBattle?.UsesPublicTransport != true || scrollDisplayCatalog is null || operation is not null) return;
-            // This view owns a fresh token rather than workCancellation, and ReleaseOperation in
-            // the finally block frees it on every exit path.
+            // This view owns a fresh token, and Finish in the finally block frees it on every exit
+            // path.
             var attempt = new CancellationTokenSource();
             operation = attempt;
             var owner = session;
@@ -356,29 +349,28 @@ namespace IxlaLix.Tactics.Home.Presentation
                 if (!Owns(attempt) || quitting || attempt.IsCancellationRequested || !ReferenceEquals(session, owner) || !ReferenceEquals(rosterPage, page)) return;
                 profile.SetStatus(message);
             }
-            AlphaGoogleQaRoster account;
+            AlphaGoogleQaSession account;
             try
             {
-                account = owner.Transport as AlphaGoogleQaRoster ?? throw new InvalidOperationException("Conta pública inválida.");
+                account = owner ?? throw new InvalidOperationException("Conta pública inválida.");
             }
             catch (OperationCanceledException)
             {
-                ReleaseOperation(attempt);
+                Finish(attempt);
                 return;
             }
             catch
             {
                 Fail("A conta pública não pôde ser localizada.");
-                ReleaseOperation(attempt);
+                Finish(attempt);
                 return;
             }
             try
             {
                 if (page is null)
                 {
-                    // A cached roster page is reused. Otherwise the newest-first page is read with
-                    // a limit of at least 1.
-                    page = await account.ReadPageAsync(null, Math.Max(limit, 1), attempt.Token, AlphaGoogleQaUnitSort.NewestFirst);
+                    // A cached roster page is reused. Otherwise the first page is read.
+                    page = await account.ReadProfileAsync(null, attempt.Token);
                 }
                 if (!Owns(attempt) || quitting || attempt.IsCancellationRequested || !ReferenceEquals(session, owner))
                 {
@@ -468,7 +460,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             }
             finally
             {
-                ReleaseOperation(attempt);
+                Finish(attempt);
             }
         }
         private void RefreshPublicUnits()

@@ -74,7 +74,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             EButton(worldRoot, "Show dungeon rewards", "RECOMPENSAS", .75f, .9f, .965f, .975f,
                 OpenDungeonRewards);
             WorldRegion("MASMORRAS ELEMENTAIS", "Escolha um elemento", .035f, .46f, .32f, .87f,
-                TacticalUiSymbol.Magic);
+                TacticalUiSymbol.Spell);
             // Buttons step down by .058 and are .05 tall. Index 0 spans .725–.775 and index 4
             // spans .493–.543, leaving a .008 gap between them.
             for (int index = 0; index < 5; index++)
@@ -94,11 +94,11 @@ namespace IxlaLix.Tactics.Home.Presentation
                     .effectDistance = new Vector2(2f, -2f);
             }
             WorldRegion("HISTÓRIA", "Uma jornada além das ruínas", .35f, .46f, .65f, .87f,
-                TacticalUiSymbol.Reward);
+                TacticalUiSymbol.Chest);
             EButton(worldRoot, "Story missions", "MISSÕES DE HISTÓRIA", .375f, .52f, .625f, .6f, () => { })
                 .SetAvailable(false, "Em preparação");
             WorldRegion("TORRE & EXPEDIÇÕES", "Novos desafios no horizonte", .68f, .46f, .965f, .87f,
-                TacticalUiSymbol.Settings);
+                TacticalUiSymbol.Compass);
             EButton(worldRoot, "Endless tower", "TORRE", .705f, .535f, .94f, .605f, () => { })
                 .SetAvailable(false, "Em preparação");
             EButton(worldRoot, "Future dungeons", "FUTURAS MASMORRAS", .705f, .46f, .94f, .53f, () => { })
@@ -174,7 +174,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             RectTransform region = Place(worldRoot, title, l, b, r, t);
             Image regionBackground = FantasyUiTheme.AddPanel(region, new Color32(22, 43, 52, 255));
             regionBackground.raycastTarget = false;
-            TacticalUiDecoration.Add(region, "Region border", TacticalUiSymbol.Frame, Color.white, false);
+            TacticalUiDecoration.Add(region, "Region border", TacticalUiSymbol.Plate, Color.white, false);
             ELabel(region, "Region title", title, .04f, .8f, .96f, .98f, 20, FantasyUiTheme.Gold);
             RectTransform emblem;
             // The five element buttons are placed over this region's body, so it gets no emblem or
@@ -542,7 +542,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                     OpenFounderShop();
                     break;
                 case HomeNavigationDestination.Units:
-                    OpenPublicUnits();
+                    ShowPublicUnits();
                     break;
                 case HomeNavigationDestination.Profile:
                     ShowPublicCollection();

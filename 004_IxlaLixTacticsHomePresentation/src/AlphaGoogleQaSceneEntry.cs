@@ -39,6 +39,10 @@ namespace IxlaLix.Tactics.Home.Presentation
         private AlphaGoogleHomePresenter publicAudioHome;
         private string publicAudioContext;
 
+        internal bool ConfigureServiceOrigin() => AlphaServiceOrigin.TryConfigure(serviceOrigin);
+
+        private void Awake() => ConfigureServiceOrigin();
+
         internal bool TryBindPublicCastle(HomeShellPresenter castle)
         {
             // The castle binds once. It needs a public-transport economic battle bound first and a
@@ -114,21 +118,15 @@ namespace IxlaLix.Tactics.Home.Presentation
             }
             switch (cue)
             {
-                case UiBattleFeedbackCue.Attack:
+                case UiBattleFeedbackCue.Physical:
                     return publicAudio.Play(PresentationSoundCue.Physical);
-                case UiBattleFeedbackCue.Support:
+                case UiBattleFeedbackCue.Heal:
                     return publicAudio.Play(PresentationSoundCue.Heal);
-                case UiBattleFeedbackCue.BattleStart:
-                    return publicAudio.Play(PresentationSoundCue.Turn);
-                case UiBattleFeedbackCue.CalloutFocus:
+                case UiBattleFeedbackCue.Move:
                     return publicAudio.Play(PresentationSoundCue.UnitSelect);
-                case UiBattleFeedbackCue.CommanderDown:
+                case UiBattleFeedbackCue.MagicImpact:
                     return publicAudio.Play(PresentationSoundCue.Impact);
-                case UiBattleFeedbackCue.BattleVictory:
-                    return publicAudio.Play(PresentationSoundCue.Victory);
-                case UiBattleFeedbackCue.BattleDefeat:
-                    return publicAudio.Play(PresentationSoundCue.Defeat);
-                case UiBattleFeedbackCue.TurnChange:
+                case UiBattleFeedbackCue.Turn:
                     return publicAudio.Play(PresentationSoundCue.Turn);
                 default:
                     return false;

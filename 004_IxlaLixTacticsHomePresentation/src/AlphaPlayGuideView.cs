@@ -80,7 +80,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             FantasyUiTheme.AddPanel(rootRect, new Color32(8, 19, 28, 255)).raycastTarget = true;
             RectTransform card = Box(rootRect, "Guide card", 0.04f, 0.045f, 0.96f, 0.955f);
             FantasyUiTheme.AddPanel(card, new Color32(22, 47, 57, 255));
-            TacticalUiDecoration.Add(card, "Guide frame", TacticalUiSymbol.HomeRune, Color.white, false);
+            TacticalUiDecoration.Add(card, "Guide frame", TacticalUiSymbol.Home, Color.white, false);
             view.title = FantasyUiTheme.CreateText(Box(card, "Guide title", 0.05f, 0.79f, 0.95f, 0.94f), "Title", "", 29f, FantasyUiTheme.Gold, TextAlignmentOptions.Left);
             view.title.fontStyle = FontStyles.Bold;
             view.title.enableAutoSizing = true;

@@ -31,6 +31,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             entry.enabled = false;
             try
             {
+                if (!entry.ConfigureServiceOrigin()) throw new System.InvalidOperationException("No valid service origin.");
                 GoogleQaEconomicBattleBinding binding = enablePublicScrolls ? GoogleQaEconomicBattleBinding.CreatePublicP2FromAssets(verifiedContent, publicScrollLibrary, battleVisuals, limits, enablePublicCharacterKits, enablePublicEquipment, enablePublicEquipment) : GoogleQaEconomicBattleBinding.CreatePublicFromAssets(verifiedContent, battleVisuals, limits);
                 // publicHome must be the presenter on this same object (both null also passes).
                 // The checks short-circuit, so a failed bind skips the later ones. Scrolls enabled
