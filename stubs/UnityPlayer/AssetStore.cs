@@ -5,6 +5,8 @@
 // - An object reference is written as a string: an asset path ("Content/Kits/unit.legendary.guardian"), an asset the code
 //   already holds ("Code/..."), or, for art, any name: a blank placeholder (a Material's string is its shader name,
 //   with "|KEYWORD" for each enabled keyword). The same string always gives the same object.
+// - "Scene/<path>" names an object of the scene being built, by its path from the root ("Scene/Home"); for a
+//   component field, that object's component of the field's type (a scene reference in Unity's scene file).
 // - Resources.Load(name) reads Assets/Resources/<name>.json; art names give placeholders.
 using System;
 using System.Collections.Generic;
@@ -32,6 +34,9 @@ namespace UnityPlayer
 
         public string Root => m_Root;
 
+        /// <summary>The root of the scene whose fields are being set (Scenes.Build), for "Scene/..." references.</summary>
+        public GameObject SceneRoot { get; set; }
+
         /// <summary>Resources.Load: a JSON asset under Assets/Resources, else an art placeholder, else nothing.</summary>
         public Object LoadResource(string path, Type type)
         {
@@ -44,6 +49,7 @@ namespace UnityPlayer
         public Object Resolve(string reference, Type fieldType)
         {
             if (string.IsNullOrEmpty(reference)) return null;
+            if (reference.StartsWith("Scene/", StringComparison.Ordinal)) return InScene(reference.Substring(6), fieldType);
             string key = fieldType.Name + ":" + reference;
             if (IsArt(fieldType) && m_Loaded.TryGetValue(key, out Object art)) return art;
             if (m_Loaded.TryGetValue(reference, out Object loaded)) return loaded;
@@ -53,6 +59,15 @@ namespace UnityPlayer
             if (created != null) created.name = Path.GetFileName(reference);
             m_Loaded[reference] = created;
             return created;
+        }
+
+        private Object InScene(string path, Type fieldType)
+        {
+            string[] names = path.Split('/');
+            Transform found = SceneRoot != null && SceneRoot.name == names[0] ? SceneRoot.transform : null;
+            for (int i = 1; i < names.Length && found != null; i++) found = found.Find(names[i]);
+            if (found == null) { Debug.LogError("No scene object: " + path); return null; }
+            return typeof(Component).IsAssignableFrom(fieldType) ? found.GetComponents<Component>().FirstOrDefault(fieldType.IsInstanceOfType) : found.gameObject;
         }
 
         /// <summary>Sets a component's or asset's serialized fields from a JSON object, as Unity deserializes them.</summary>

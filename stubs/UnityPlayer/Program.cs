@@ -6,7 +6,8 @@
 //   click TARGET  pointer down, up and click on an object named by path, name or label
 //   tap X Y       a pointer press at a screen point on the battle board's pointer surface
 //   type NAME TEXT, wait SECONDS, quit
-// Arguments: --data DIR sets Application.persistentDataPath; every other argument is left to the game.
+// Arguments: --data DIR sets Application.persistentDataPath; --online-home builds Home with the public Alpha
+// composition; --service-origin URL is that Home's serviceOrigin setting; every other argument is left to the game.
 // Not Unity's code.
 using System;
 using System.Collections.Generic;
@@ -35,8 +36,13 @@ namespace UnityPlayer
         public static int Run(string[] args, TextReader input, TextWriter output)
         {
             string data = null;
+            Scenes.OnlineHome = Array.IndexOf(args, "--online-home") >= 0;
+            Scenes.ServiceOrigin = null;
             for (int i = 0; i < args.Length - 1; i++)
+            {
                 if (args[i] == "--data") data = args[i + 1];
+                if (args[i] == "--service-origin") Scenes.ServiceOrigin = args[i + 1];
+            }
             data ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", "IxlaLix", "Tactics");
             string assets = FindAssets();
             if (assets == null) { output.WriteLine("Assets/ folder not found."); return 1; }

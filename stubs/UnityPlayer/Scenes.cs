@@ -1,6 +1,8 @@
 // The player's scenes: each scene's root object, built in code with the components the game's own checks ask
 // for; their serialized fields come from Assets/Scenes/<scene>/<Component>.json (JsonUtility, as Unity loads a
-// scene). Not Unity's code.
+// scene), filled once every component is on the root so a field may name one of them ("Scene/Home"). With
+// --online-home the Home scene carries the public Alpha composition instead of the local one, its data in
+// Assets/Scenes/01_HomeOnline, and --service-origin sets its scene entry's serviceOrigin. Not Unity's code.
 using System;
 using System.IO;
 using IxlaLix.Tactics.Bootstrap;
@@ -8,6 +10,7 @@ using IxlaLix.Tactics.Combat.Presentation;
 using IxlaLix.Tactics.Home.Presentation;
 using IxlaLix.Tactics.Items.Presentation;
 using IxlaLix.Tactics.SceneNavigation;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace UnityPlayer
@@ -18,36 +21,53 @@ namespace UnityPlayer
         public const string Home = "Assets/_Game/Scenes/01_Home.unity";
         public const string Battle = "Assets/_Game/Scenes/10_Battle.unity";
 
+        /// <summary>The player's settings: Home with the public Alpha composition, and the origin written into its
+        /// scene entry's serviceOrigin (null: the scene data's own value).</summary>
+        public static bool OnlineHome { get; set; }
+        public static string ServiceOrigin { get; set; }
+
         public static void Build(string path, AssetStore assets)
         {
             string scene = Path.GetFileNameWithoutExtension(path);
             var root = new GameObject(scene.Substring(3));
+            string data = scene;
+            Component[] components;
             switch (path)
             {
                 case Boot:
-                    Add<BootEntryPoint>(root, scene, assets);
+                    components = new Component[] { Add<BootEntryPoint>(root) };
+                    break;
+                case Home when OnlineHome:
+                    // AlphaPublicInviteHomeBootstrap requires AlphaGoogleQaSceneEntry, which requires AlphaGoogleHomePresenter.
+                    data = scene + "Online";
+                    components = new Component[] { Add<AlphaGoogleHomePresenter>(root), Add<AlphaGoogleQaSceneEntry>(root),
+                        Add<AlphaPublicInviteHomeBootstrap>(root), Add<HomeShellPresenter>(root) };
                     break;
                 case Home:
-                    Add<M1SceneNavigation>(root, scene, assets);
-                    Add<M1HomeLauncher>(root, scene, assets);
-                    Add<HomeShellPresenter>(root, scene, assets);
-                    Add<EquipmentLabPresenter>(root, scene, assets);
+                    components = new Component[] { Add<M1SceneNavigation>(root), Add<M1HomeLauncher>(root),
+                        Add<HomeShellPresenter>(root), Add<EquipmentLabPresenter>(root) };
                     break;
                 case Battle:
-                    Add<M1SceneNavigation>(root, scene, assets);
-                    Add<GreyboxBattleRoot>(root, scene, assets);
-                    Add<GreyboxBattlePresenter>(root, scene, assets);
+                    components = new Component[] { Add<M1SceneNavigation>(root), Add<GreyboxBattleRoot>(root),
+                        Add<GreyboxBattlePresenter>(root) };
                     break;
                 default:
                     throw new ArgumentException("Not a scene of this game: " + path);
             }
+            assets.SceneRoot = root;
+            try
+            {
+                foreach (Component component in components)
+                {
+                    string file = Path.Combine(assets.Root, "Scenes", data, component.GetType().Name + ".json");
+                    if (File.Exists(file)) AssetStore.Overwrite(component, File.ReadAllText(file));
+                }
+            }
+            finally { assets.SceneRoot = null; }
+            if (ServiceOrigin != null && root.GetComponent<AlphaGoogleQaSceneEntry>() is AlphaGoogleQaSceneEntry entry)
+                AssetStore.Overwrite(entry, new JObject { ["serviceOrigin"] = ServiceOrigin }.ToString());
         }
 
-        private static void Add<T>(GameObject root, string scene, AssetStore assets) where T : Component
-        {
-            T component = root.AddComponent<T>();
-            string file = Path.Combine(assets.Root, "Scenes", scene, typeof(T).Name + ".json");
-            if (File.Exists(file)) AssetStore.Overwrite(component, File.ReadAllText(file));
-        }
+        private static T Add<T>(GameObject root) where T : Component => root.GetComponent<T>() ?? root.AddComponent<T>();
     }
 }
