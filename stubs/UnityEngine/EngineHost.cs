@@ -30,9 +30,6 @@ namespace UnityEngine
         /// <summary>True once the application has quit (Quit ran to its end).</summary>
         public static bool HasQuit { get; private set; }
 
-        /// <summary>True while a quit the game asked for (Application.Quit) is pending.</summary>
-        public static bool QuitRequested => Application.s_QuitRequested;
-
         /// <summary>Call once, on the main thread, before anything else: sets Application.persistentDataPath
         /// (created if missing) and installs the UnitySynchronizationContext on this thread.</summary>
         public static void Initialize(string persistentDataPath)
@@ -117,9 +114,6 @@ namespace UnityEngine
             Lifecycle.ProcessDestroyQueue();
             if (Application.s_QuitRequested) Quit();
         }
-
-        /// <summary>Sends OnApplicationPause(paused) to every active, enabled script.</summary>
-        public static void SetPaused(bool paused) => Lifecycle.Broadcast("OnApplicationPause", paused, false);
 
         /// <summary>Quits as Unity does: asks Application.wantsToQuit (false = cancelled, returns false), then
         /// OnApplicationQuit, then OnDisable/OnDestroy of every object, then saves PlayerPrefs.</summary>
