@@ -614,10 +614,10 @@ namespace IxlaLix.Tactics.Home.Presentation
             bool refresh = false,
             string completionStatus = null)
         {
-            // Without refresh, a read is accepted only when the cursor equals after. Any other
-            // cursor is dropped.
+            // Without refresh, a read is accepted only for the first page (null) or the current
+            // page's next cursor. Any other cursor is dropped.
             if (quitting || session == null || operation != null || accountId == Guid.Empty
-                || (!refresh && cursor != after)) return;
+                || (!refresh && cursor != null && cursor != nextCursor)) return;
             var owner = session;
             var attempt = operation = new CancellationTokenSource();
             try

@@ -343,6 +343,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             {
                 name.text = page.DisplayName ?? "";
                 xp.text = "XP de perfil: " + page.ProfileXp.ToString(CultureInfo.InvariantCulture);
+                status.text = "";
                 var lines = new List<string>();
                 foreach (AlphaGoogleQaUnit unit in page.OwnedUnits)
                     lines.Add(UnitName(unit) + " · " + UnitDetails(unit));

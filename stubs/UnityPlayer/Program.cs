@@ -5,16 +5,19 @@
 //                 board objects with a collider show the screen point of their top @(x,y)
 //   click TARGET  pointer down, up and click on an object named by path, name or label
 //   tap X Y       a pointer press at a screen point on the battle board's pointer surface
-//   type NAME TEXT, wait SECONDS, quit
+//   type NAME TEXT, wait SECONDS (frames in real time), quit; a click on a disabled button is reported as such
 // Arguments: --data DIR sets Application.persistentDataPath; --online-home builds Home with the public Alpha
-// composition; --service-origin URL is that Home's serviceOrigin setting; every other argument is left to the game.
+// composition; --private-qa-home builds it with the private QA composition; --service-origin URL is that Home's
+// serviceOrigin setting; every other argument is left to the game.
 // Not Unity's code.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using IxlaLix.Tactics.Bootstrap;
 using IxlaLix.Tactics.Combat.Presentation;
 using TMPro;
@@ -37,6 +40,7 @@ namespace UnityPlayer
         {
             string data = null;
             Scenes.OnlineHome = Array.IndexOf(args, "--online-home") >= 0;
+            Scenes.PrivateQaHome = Array.IndexOf(args, "--private-qa-home") >= 0;
             Scenes.ServiceOrigin = null;
             for (int i = 0; i < args.Length - 1; i++)
             {
@@ -84,7 +88,7 @@ namespace UnityPlayer
                     }
                     case "wait":
                         float seconds = float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out float s) ? s : 1f;
-                        Frames(Math.Max(1, (int)Math.Round(seconds / FrameSeconds)));
+                        Frames(Math.Max(1, (int)Math.Round(seconds / FrameSeconds)), true);
                         break;
                     case "quit": EngineHost.Quit(); break;
                     default: output.WriteLine("commands: tree [NAME] | click NAME|PATH|LABEL | tap X Y | type NAME TEXT | wait SECONDS | quit"); break;
@@ -95,9 +99,17 @@ namespace UnityPlayer
             return 0;
         }
 
-        private static void Frames(int count)
+        /// <summary>Runs frames; in real time, each frame is held to its slot of wall-clock time, as Unity's are, so
+        /// that replies from the network arrive while the game waits.</summary>
+        private static void Frames(int count, bool realTime = false)
         {
-            for (int i = 0; i < count && !EngineHost.HasQuit; i++) EngineHost.Step(FrameSeconds);
+            var clock = Stopwatch.StartNew();
+            for (int i = 0; i < count && !EngineHost.HasQuit; i++)
+            {
+                EngineHost.Step(FrameSeconds);
+                int ahead = realTime ? (int)((i + 1) * FrameSeconds * 1000f - clock.ElapsedMilliseconds) : 0;
+                if (ahead > 0) Thread.Sleep(ahead);
+            }
         }
 
         private static string FindAssets()
@@ -159,6 +171,8 @@ namespace UnityPlayer
             GameObject go = Find(target);
             if (go == null) { output.WriteLine("no such object: " + target); return; }
             string path = PathOf(go);
+            if (go.GetComponent<Selectable>() is Selectable selectable && !selectable.IsInteractable())
+            { output.WriteLine("disabled: " + path); return; }
             bool handled = EngineHost.Click(go, CenterOf(go));
             output.WriteLine((handled ? "clicked " : "nothing handled the click on ") + path);
         }

@@ -2,7 +2,8 @@
 // for; their serialized fields come from Assets/Scenes/<scene>/<Component>.json (JsonUtility, as Unity loads a
 // scene), filled once every component is on the root so a field may name one of them ("Scene/Home"). With
 // --online-home the Home scene carries the public Alpha composition instead of the local one, its data in
-// Assets/Scenes/01_HomeOnline, and --service-origin sets its scene entry's serviceOrigin. Not Unity's code.
+// Assets/Scenes/01_HomeOnline; with --private-qa-home the private QA composition, its data in
+// Assets/Scenes/01_HomePrivateQa; --service-origin sets its scene entry's serviceOrigin. Not Unity's code.
 using System;
 using System.IO;
 using IxlaLix.Tactics.Bootstrap;
@@ -24,6 +25,8 @@ namespace UnityPlayer
         /// <summary>The player's settings: Home with the public Alpha composition, and the origin written into its
         /// scene entry's serviceOrigin (null: the scene data's own value).</summary>
         public static bool OnlineHome { get; set; }
+        /// <summary>Home with the private QA composition: the scene entry and its presenter, no public bootstrap.</summary>
+        public static bool PrivateQaHome { get; set; }
         public static string ServiceOrigin { get; set; }
 
         public static void Build(string path, AssetStore assets)
@@ -42,6 +45,10 @@ namespace UnityPlayer
                     data = scene + "Online";
                     components = new Component[] { Add<AlphaGoogleHomePresenter>(root), Add<AlphaGoogleQaSceneEntry>(root),
                         Add<AlphaPublicInviteHomeBootstrap>(root), Add<HomeShellPresenter>(root) };
+                    break;
+                case Home when PrivateQaHome:
+                    data = scene + "PrivateQa";
+                    components = new Component[] { Add<AlphaGoogleHomePresenter>(root), Add<AlphaGoogleQaSceneEntry>(root) };
                     break;
                 case Home:
                     components = new Component[] { Add<M1SceneNavigation>(root), Add<M1HomeLauncher>(root),
