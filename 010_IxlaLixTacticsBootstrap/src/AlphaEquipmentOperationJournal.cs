@@ -37,18 +37,26 @@ namespace IxlaLix.Tactics.Bootstrap
         /// No byte-order mark is written, and invalid bytes throw while reading instead of being
         /// replaced.
         /// </summary>
-        private static readonly System.Text.Encoding Utf8 =
+        internal static readonly System.Text.Encoding Utf8 =
             new System.Text.UTF8Encoding(false, true);
         private readonly string profile;
         private readonly string sid;
         private readonly string root;
-        private readonly string directory;
+        internal readonly string directory;
         private readonly string anchor;
+        private readonly string kind;
+        private readonly string custodySchema;
+        private readonly int archiveLimit;
 
         internal Uri Origin { get; }
 
-        private AlphaEquipmentOperationJournal(Uri origin, string profile,
-            string sid, string folder)
+        /// <summary>
+        /// kind names the anchor, each account's record and lock, the temporary files and the
+        /// publish error; the founder journal opens its own folder with its own names and limit.
+        /// </summary>
+        internal AlphaEquipmentOperationJournal(Uri origin, string profile,
+            string sid, string folder, string operations, string kind,
+            string custodySchema, int archiveLimit)
         {
             if (!AlphaGoogleApiClient.MatchesPublicD1Origin(origin))
                 throw new ArgumentException("origin");
@@ -56,8 +64,11 @@ namespace IxlaLix.Tactics.Bootstrap
             this.profile = profile;
             this.sid = sid;
             root = Path.Combine(profile, folder);
-            directory = Path.Combine(root, "Operations");
-            anchor = Path.Combine(root, "equipment.identity");
+            this.kind = kind;
+            this.custodySchema = custodySchema;
+            this.archiveLimit = archiveLimit;
+            directory = Path.Combine(root, operations);
+            anchor = Path.Combine(root, kind + ".identity");
             // Creates or validates the layout once, then releases the handles straight away. Each
             // Lease pins again without creating anything.
             using (Pin(true)) { }
@@ -68,7 +79,8 @@ namespace IxlaLix.Tactics.Bootstrap
         {
             var profile = AlphaQaJournalFiles.Native.ReadLocalAppDataProfile();
             return new AlphaEquipmentOperationJournal(origin, profile.Item1,
-                profile.Item2, "IxlaLixTactics-AlphaEquipment");
+                profile.Item2, "IxlaLixTactics-AlphaEquipment", "Operations",
+                "equipment", CustodySchema, ArchiveLimit);
         }
 
         internal Lease Acquire(Guid account)
@@ -112,7 +124,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 // byte comparison below fails.
                 var record = Seal(writer =>
                 {
-                    writer.Write(CustodySchema);
+                    writer.Write(custodySchema);
                     writer.Write(Origin.AbsoluteUri);
                     writer.Write(sid);
                     writer.Write(rootIdentity.Canonical);
@@ -139,7 +151,7 @@ namespace IxlaLix.Tactics.Bootstrap
             }
         }
 
-        private byte[] ReadRecord(string path, int limit)
+        internal byte[] ReadRecord(string path, int limit)
         {
             if (!AlphaQaJournalFiles.Native.ExistsAtPinnedParent(path))
                 return null;
@@ -181,12 +193,12 @@ namespace IxlaLix.Tactics.Bootstrap
             return bytes;
         }
 
-        private void Publish(string path, byte[] record)
+        internal void Publish(string path, byte[] record)
         {
             // The temporary file sits in the target's own folder, so the move stays on one volume.
             // CreateNew with a fresh GUID name never reuses an existing file.
             var temporary = Path.Combine(Path.GetDirectoryName(path),
-                Guid.NewGuid().ToString("N") + ".equipment-write");
+                Guid.NewGuid().ToString("N") + "." + kind + "-write");
             using (var handle = AlphaQaJournalFiles.Native.OpenFile(temporary,
                 GenericRead | GenericWrite, ShareNone, CreateNew))
             using (var stream = new FileStream(handle, FileAccess.Write))
@@ -202,14 +214,14 @@ namespace IxlaLix.Tactics.Bootstrap
             if (!AlphaQaJournalFiles.Native.MoveFileExW(temporary, path,
                 MoveWriteThrough))
                 throw AlphaQaJournalFiles.Native.Error(
-                    "Cannot publish the equipment custody record.");
+                    "Cannot publish the " + kind + " custody record.");
             // The published file is read back and must match byte for byte. ArchiveLimit is used
             // so that both pending records and archives pass the size check.
-            if (!BytesEqual(ReadRecord(path, ArchiveLimit), record))
+            if (!BytesEqual(ReadRecord(path, archiveLimit), record))
                 throw InvalidRecord();
         }
 
-        private static byte[] Seal(Action<BinaryWriter> write)
+        internal static byte[] Seal(Action<BinaryWriter> write)
         {
             using (var memory = new MemoryStream())
             {
@@ -221,7 +233,7 @@ namespace IxlaLix.Tactics.Bootstrap
             }
         }
 
-        private static Guid ReadId(BinaryReader reader)
+        internal static Guid ReadId(BinaryReader reader)
         {
             var text = reader.ReadString();
             Guid id;
@@ -233,7 +245,7 @@ namespace IxlaLix.Tactics.Bootstrap
             return id;
         }
 
-        private static bool BytesEqual(byte[] a, byte[] b)
+        internal static bool BytesEqual(byte[] a, byte[] b)
         {
             // A missing record, passed as null, never counts as equal.
             return a != null && a.SequenceEqual(b);
@@ -271,7 +283,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 get
                 {
                     return Path.Combine(owner.directory,
-                        account.ToString("D") + ".equipment");
+                        account.ToString("D") + "." + owner.kind);
                 }
             }
 
