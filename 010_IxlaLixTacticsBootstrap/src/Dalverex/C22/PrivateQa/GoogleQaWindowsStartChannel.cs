@@ -10,137 +10,106 @@ namespace IxlaLix.Tactics.Bootstrap
     /// the frame's expiry or on Dispose. Snapshot and Command admissions are the nested channels;
     /// each implements exactly one admission interface.
     /// </summary>
-    internal sealed class GoogleQaWindowsStartChannel : IF02GoogleQaStartAdmission, IDisposable
+    internal sealed class GoogleQaWindowsStartChannel : GoogleQaWindowsAdmission,
+        IF02GoogleQaStartAdmission
     {
-        private readonly Admission admission;
         private int started;
 
         /// <summary>
         /// A Start frame names no battle.
         /// </summary>
         internal GoogleQaWindowsStartChannel(GoogleQaStartFrame frame)
+            : base(frame, false, "Start")
         {
-            if (frame == null || frame.BattleId != Guid.Empty)
-                throw new ArgumentException("A Google QA Start frame is required.", nameof(frame));
-            admission = new Admission(frame);
         }
-
-        public Guid OperationId => admission.Frame.OperationId;
-        public Guid AccountId => admission.Frame.AccountId;
-        public Uri ServiceOrigin => admission.Frame.ServiceOrigin;
-        public string ProfileSha256 => admission.Frame.ProfileSha256;
-        public DateTimeOffset ExpiresAt => admission.Frame.ExpiresAt;
-        public CancellationToken Lifetime => admission.Lifetime;
-        public bool IsCurrent() => admission.IsCurrent();
-        public bool TryBindSession() => admission.TryBind();
 
         /// <summary>One non-empty Idempotency-Key, once, while the admission is current.</summary>
         public bool TryConsumeStart(Guid idempotencyKey) =>
-            idempotencyKey != Guid.Empty && admission.IsCurrent() &&
+            idempotencyKey != Guid.Empty && IsCurrent() &&
             Interlocked.CompareExchange(ref started, 1, 0) == 0;
-
-        public void Dispose() => admission.Dispose();
 
         /// <summary>
         /// Read-only Snapshot admission for the one battle its frame names.
         /// </summary>
-        internal sealed class SnapshotChannel : IF02GoogleQaSnapshotAdmission, IDisposable
+        internal sealed class SnapshotChannel : GoogleQaWindowsAdmission,
+            IF02GoogleQaSnapshotAdmission
         {
-            private readonly Admission admission;
             private int read;
 
-            internal SnapshotChannel(GoogleQaStartFrame frame)
+            internal SnapshotChannel(GoogleQaStartFrame frame) : base(frame, true, "Snapshot")
             {
-                if (frame == null || frame.BattleId == Guid.Empty)
-                    throw new ArgumentException("A Google QA Snapshot frame is required.", nameof(frame));
-                admission = new Admission(frame);
             }
 
-            public Guid OperationId => admission.Frame.OperationId;
-            public Guid AccountId => admission.Frame.AccountId;
-            public Uri ServiceOrigin => admission.Frame.ServiceOrigin;
-            public string ProfileSha256 => admission.Frame.ProfileSha256;
-            public DateTimeOffset ExpiresAt => admission.Frame.ExpiresAt;
-            public CancellationToken Lifetime => admission.Lifetime;
-            public Guid BattleId => admission.Frame.BattleId;
-            public bool IsCurrent() => admission.IsCurrent();
-            public bool TryBindSession() => admission.TryBind();
-
             public bool TryConsumeSnapshot(Guid battleId) =>
-                battleId == BattleId && admission.IsCurrent() &&
+                battleId == BattleId && IsCurrent() &&
                 Interlocked.CompareExchange(ref read, 1, 0) == 0;
-
-            public void Dispose() => admission.Dispose();
         }
 
         /// <summary>
         /// One Command admission for the one battle its frame names.
         /// </summary>
-        internal sealed class CommandChannel : IF02GoogleQaCommandAdmission, IDisposable
+        internal sealed class CommandChannel : GoogleQaWindowsAdmission,
+            IF02GoogleQaCommandAdmission
         {
-            private readonly Admission admission;
             private int sent;
 
-            internal CommandChannel(GoogleQaStartFrame frame)
+            internal CommandChannel(GoogleQaStartFrame frame) : base(frame, true, "Command")
             {
-                if (frame == null || frame.BattleId == Guid.Empty)
-                    throw new ArgumentException("A Google QA Command frame is required.", nameof(frame));
-                admission = new Admission(frame);
             }
-
-            public Guid OperationId => admission.Frame.OperationId;
-            public Guid AccountId => admission.Frame.AccountId;
-            public Uri ServiceOrigin => admission.Frame.ServiceOrigin;
-            public string ProfileSha256 => admission.Frame.ProfileSha256;
-            public DateTimeOffset ExpiresAt => admission.Frame.ExpiresAt;
-            public CancellationToken Lifetime => admission.Lifetime;
-            public Guid BattleId => admission.Frame.BattleId;
-            public bool IsCurrent() => admission.IsCurrent();
-            public bool TryBindSession() => admission.TryBind();
 
             public bool TryConsumeCommand(Guid battleId) =>
-                battleId == BattleId && admission.IsCurrent() &&
+                battleId == BattleId && IsCurrent() &&
                 Interlocked.CompareExchange(ref sent, 1, 0) == 0;
-
-            public void Dispose() => admission.Dispose();
         }
+    }
+
+    /// <summary>
+    /// The shared part of the three channels: the frame, a lifetime cancelled at the frame's
+    /// expiry or on Dispose, and the single session binding.
+    /// </summary>
+    internal abstract class GoogleQaWindowsAdmission : IF02GoogleQaAdmission, IDisposable
+    {
+        private readonly GoogleQaStartFrame frame;
+        private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
+        private int bound;
+        private int disposed;
 
         /// <summary>
-        /// The shared part: the frame, a lifetime cancelled at the frame's expiry or on Dispose,
-        /// and the single session binding.
+        /// A Snapshot or Command frame names its battle; a Start frame names none.
         /// </summary>
-        private sealed class Admission
+        protected GoogleQaWindowsAdmission(GoogleQaStartFrame frame, bool battle,
+            string kind)
         {
-            private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
-            private int bound;
-            private int disposed;
+            if (frame == null || (frame.BattleId != Guid.Empty) != battle)
+                throw new ArgumentException("A Google QA " + kind + " frame is required.", nameof(frame));
+            this.frame = frame;
+            TimeSpan remaining = frame.ExpiresAt - DateTimeOffset.UtcNow;
+            if (remaining <= TimeSpan.Zero) lifetime.Cancel();
+            else lifetime.CancelAfter(remaining.TotalMilliseconds <= int.MaxValue
+                ? remaining : TimeSpan.FromMilliseconds(int.MaxValue));
+            Lifetime = lifetime.Token;
+        }
 
-            internal Admission(GoogleQaStartFrame frame)
-            {
-                Frame = frame;
-                TimeSpan remaining = frame.ExpiresAt - DateTimeOffset.UtcNow;
-                if (remaining <= TimeSpan.Zero) lifetime.Cancel();
-                else lifetime.CancelAfter(remaining.TotalMilliseconds <= int.MaxValue
-                    ? remaining : TimeSpan.FromMilliseconds(int.MaxValue));
-                Lifetime = lifetime.Token;
-            }
+        public Guid OperationId => frame.OperationId;
+        public Guid AccountId => frame.AccountId;
+        public Uri ServiceOrigin => frame.ServiceOrigin;
+        public string ProfileSha256 => frame.ProfileSha256;
+        public DateTimeOffset ExpiresAt => frame.ExpiresAt;
+        public CancellationToken Lifetime { get; }
+        public Guid BattleId => frame.BattleId;
 
-            internal GoogleQaStartFrame Frame { get; }
-            internal CancellationToken Lifetime { get; }
+        public bool IsCurrent() =>
+            Volatile.Read(ref disposed) == 0 && !Lifetime.IsCancellationRequested &&
+            frame.ExpiresAt > DateTimeOffset.UtcNow;
 
-            internal bool IsCurrent() =>
-                Volatile.Read(ref disposed) == 0 && !Lifetime.IsCancellationRequested &&
-                Frame.ExpiresAt > DateTimeOffset.UtcNow;
+        public bool TryBindSession() => IsCurrent() && Interlocked.CompareExchange(ref bound, 1, 0) == 0;
 
-            internal bool TryBind() => IsCurrent() && Interlocked.CompareExchange(ref bound, 1, 0) == 0;
-
-            internal void Dispose()
-            {
-                if (Interlocked.Exchange(ref disposed, 1) != 0) return;
-                try { lifetime.Cancel(); }
-                catch (AggregateException) { }
-                lifetime.Dispose();
-            }
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref disposed, 1) != 0) return;
+            try { lifetime.Cancel(); }
+            catch (AggregateException) { }
+            lifetime.Dispose();
         }
     }
 }
