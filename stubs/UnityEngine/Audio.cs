@@ -49,8 +49,6 @@ namespace UnityEngine
 
         public void Stop() => m_Playing = false;
 
-        public void Pause() => m_Playing = false;
-
         internal override void EngineOnEnable()
         {
             if (playOnAwake && clip != null && !m_Playing) Play();

@@ -118,8 +118,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
 
-        public float progress { get; internal set; }
-
         /// <summary>Raised when the operation completes; a handler added afterwards is called at once.</summary>
         public event Action<AsyncOperation> completed
         {
@@ -134,7 +132,6 @@ namespace UnityEngine
         internal void Complete()
         {
             if (isDone) return;
-            progress = 1f;
             isDone = true;
             Action<AsyncOperation> handlers = m_Completed;
             m_Completed = null;

@@ -1,6 +1,6 @@
 // Stand-in for Unity UI's event system: EventSystem (current, selection), event data, handler interfaces,
-// event execution up the hierarchy, and EngineHost helpers the player uses to deliver a pointer click,
-// a scroll or typed text to an object as the EventSystem and its input module would.
+// event execution up the hierarchy, and EngineHost helpers the player uses to deliver a pointer click
+// or typed text to an object as the EventSystem and its input module would.
 // Written for this project from Unity's documented behaviour; it is not Unity's code.
 using System;
 using System.Collections.Generic;
@@ -33,27 +33,15 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public float distance;
-        public Vector3 worldPosition;
-        public Vector2 screenPosition;
         public bool isValid => gameObject != null;
     }
 
     public class BaseEventData
     {
-        private readonly EventSystem m_EventSystem;
+        public BaseEventData(EventSystem eventSystem) { }
 
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-
-        public bool used { get; private set; }
-        public void Use() => used = true;
-        public void Reset() => used = false;
-
-        public GameObject selectedObject
-        {
-            get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
+        /// <summary>Nothing in the stand-in reads whether an event was used.</summary>
+        public void Use() { }
     }
 
     public class PointerEventData : BaseEventData
@@ -68,7 +56,6 @@ namespace UnityEngine.EventSystems
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public bool dragging { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
     }
@@ -203,7 +190,7 @@ namespace UnityEngine
         {
             if (target == null || !target.activeInHierarchy) return false;
             EventSystem system = EventSystem.current;
-            var raycast = new RaycastResult { gameObject = target, screenPosition = screenPosition };
+            var raycast = new RaycastResult { gameObject = target };
             var data = new PointerEventData(system)
             {
                 button = PointerEventData.InputButton.Left,
@@ -223,14 +210,6 @@ namespace UnityEngine
             if (clickHandler != null && clickHandler == ExecuteEvents.GetEventHandler<IPointerClickHandler>(target))
                 clicked = ExecuteEvents.Execute<IPointerClickHandler>(clickHandler, data, (h, d) => h.OnPointerClick((PointerEventData)d));
             return pressed != null || clicked;
-        }
-
-        /// <summary>A mouse-wheel scroll over target (sent up the hierarchy to the first IScrollHandler).</summary>
-        public static bool Scroll(GameObject target, Vector2 scrollDelta, Vector2 screenPosition)
-        {
-            if (target == null || !target.activeInHierarchy) return false;
-            var data = new PointerEventData(EventSystem.current) { position = screenPosition, scrollDelta = scrollDelta };
-            return ExecuteEvents.ExecuteHierarchy<IScrollHandler>(target, data, (h, d) => h.OnScroll((PointerEventData)d)) != null;
         }
 
         /// <summary>Types text into the TMP_InputField on target (or below it) as a user would: selects it,

@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
@@ -37,7 +35,6 @@ namespace UnityEngine
             Vector3 min = center - size * 0.5f, max = center + size * 0.5f;
             float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
             int axis = -1;
-            float sign = 0f;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(direction[i]) < 1e-12f)
@@ -47,16 +44,12 @@ namespace UnityEngine
                 }
                 float t1 = (min[i] - origin[i]) / direction[i], t2 = (max[i] - origin[i]) / direction[i];
                 float near = Math.Min(t1, t2), far = Math.Max(t1, t2);
-                if (near > tMin) { tMin = near; axis = i; sign = direction[i] > 0f ? -1f : 1f; }
+                if (near > tMin) { tMin = near; axis = i; }
                 if (far < tMax) tMax = far;
                 if (tMin > tMax) return false;
             }
             if (axis < 0 || tMin < 0f || tMin > maxDistance) return false;
-            Vector3 localNormal = Vector3.zero;
-            localNormal[axis] = sign;
             hit.distance = tMin;
-            hit.point = ray.GetPoint(tMin);
-            hit.normal = transform.TransformDirection(localNormal).normalized;
             return true;
         }
     }
@@ -110,8 +103,6 @@ namespace UnityEngine
             float t = -b - (float)Math.Sqrt(disc);
             if (t < 0f || t > maxDistance) return false;
             hit.distance = t;
-            hit.point = ray.GetPoint(t);
-            hit.normal = (hit.point - c).normalized;
             return true;
         }
     }

@@ -125,11 +125,8 @@ namespace UnityEngine
         {
             base.width = width;
             base.height = height;
-            format = textureFormat;
             m_Pixels = new Color[Math.Max(0, width * height)];
         }
-
-        public TextureFormat format { get; }
 
         public void SetPixels32(Color32[] colors)
         {
@@ -279,7 +276,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] m_Materials = Array.Empty<Material>();
-        private bool m_Instanced;
         private MaterialPropertyBlock m_PropertyBlock;
 
         public bool enabled { get; set; } = true;
@@ -296,30 +292,13 @@ namespace UnityEngine
         public Material sharedMaterial
         {
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set { m_Materials = new[] { value }; m_Instanced = false; }
+            set { m_Materials = new[] { value }; }
         }
 
         public Material[] sharedMaterials
         {
             get => (Material[])m_Materials.Clone();
-            set { m_Materials = value != null ? (Material[])value.Clone() : Array.Empty<Material>(); m_Instanced = false; }
-        }
-
-        /// <summary>The renderer's own copy of its first material (made on first use, as Unity does).</summary>
-        public Material material
-        {
-            get
-            {
-                if (m_Materials.Length == 0) return null;
-                if (!m_Instanced && m_Materials[0] != null)
-                {
-                    m_Materials = (Material[])m_Materials.Clone();
-                    m_Materials[0] = new Material(m_Materials[0]) { name = m_Materials[0].name + " (Instance)" };
-                    m_Instanced = true;
-                }
-                return m_Materials[0];
-            }
-            set => sharedMaterial = value;
+            set { m_Materials = value != null ? (Material[])value.Clone() : Array.Empty<Material>(); }
         }
 
         /// <summary>World-space bounds from the mesh bounds and the transform.</summary>
@@ -422,8 +401,6 @@ namespace UnityEngine
             }
         }
 
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
 
         public float aspect
         {

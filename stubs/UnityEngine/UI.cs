@@ -107,22 +107,7 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-
-        /// <summary>The nearest enabled Canvas in the parents.</summary>
-        public Canvas canvas
-        {
-            get
-            {
-                for (Transform t = transform; t != null; t = t.parent)
-                {
-                    Canvas c = t.GetComponent<Canvas>();
-                    if (c != null && c.isActiveAndEnabled) return c;
-                }
-                return null;
-            }
-        }
 
         /// <summary>Nothing is drawn, so there is no mesh to rebuild.</summary>
         public virtual void SetVerticesDirty() { }
@@ -447,12 +432,6 @@ namespace UnityEngine.UI
             onValueChanged.Invoke(clamped);
         }
 
-        public float horizontalNormalizedPosition
-        {
-            get => m_NormalizedPosition.x;
-            set => SetNormalizedPosition(new Vector2(value, m_NormalizedPosition.y));
-        }
-
         public float verticalNormalizedPosition
         {
             get => m_NormalizedPosition.y;
@@ -606,10 +585,9 @@ namespace UnityEngine
     public class RectOffset
     {
         public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.bottom = bottom; }
         public int left { get; set; }
         public int right { get; set; }
-        public int top { get; set; }
         public int bottom { get; set; }
         public int horizontal => left + right;
     }
