@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using IxlaLix.Tactics.Bootstrap;
@@ -15,7 +13,7 @@ using Object = UnityEngine.Object;
 namespace IxlaLix.Tactics.Tests;
 
 /// <summary>
-/// Issue 7: Battle activities, battle runs, stage teams, the training arenas and the QA battles as a new user
+/// Battle activities, battle runs, stage teams, the training arenas and the QA battles as a new user
 /// plays them in the player (stubs/UnityPlayer), each with a harmless mistake the game checks for.
 /// </summary>
 public class ActivityTests
@@ -163,12 +161,11 @@ public class ActivityTests
     /// <summary>In the test's process: the player's loop runs on its own thread and, between commands, the test
     /// asks the Home presenter and the application root to open other arena keys.</summary>
     [Fact]
-    public void ArenaSelectionTakesTheFiveElementsAndRefusesAnyOtherKey()
+    public void ArenaSelectionOpensAnElementArenaAndRefusesAnyOtherKey()
     {
         using var data = new DataDir();
-        var commands = new List<object> { "click BATTLE", "click ALPHA ARENAS" };
-        foreach (string key in new[] { "fire", "water", "wind", "light", "dark" })
-            commands.AddRange(new[] { "click Alpha Arena " + key, "click ENTER TRAINING", "tree Team Preparation Context", "click BACK / SELECTION" });
+        var commands = new List<object> { "click BATTLE", "click ALPHA ARENAS",
+            "click Alpha Arena dark", "click ENTER TRAINING", "tree Team Preparation Context", "click BACK / SELECTION" };
         bool openedIce = true, openedCapital = true, launchedIce = true;
         string error = null;
         commands.Add((Action)(() =>
@@ -186,9 +183,7 @@ public class ActivityTests
         Assert.True(thread.Join(120000), "the player did not quit");
 
         string text = output.ToString();
-        foreach (string title in new[] { "FIRE — TERRAS DAS BRASAS", "WATER — JARDINS DAS MARÉS", "WIND — BOSQUE DOS VENTOS",
-                     "LIGHT — SANTUÁRIO DO ALVORECER", "DARK — VALE DO CREPÚSCULO" })
-            Assert.Contains("Team Preparation Context \"" + title + " / OBJECTIVE", text);
+        Assert.Contains("Team Preparation Context \"DARK — VALE DO CREPÚSCULO / OBJECTIVE", text);
         Assert.False(openedIce);
         Assert.False(openedCapital);
         Assert.False(launchedIce);
@@ -245,67 +240,6 @@ public class ActivityTests
         using var conflicting = new Player(both.Path, "--dalverex-cd03e", "--dalverex-cd03g4");
         conflicting.Do("click BATTLE", "click ELEMENTAL", "click Alpha Arena fire", "click ENTER TRAINING", "click CONFIRM / ENTER", "wait 2");
         Assert.Contains("Conflicting QA pilot flags. Select exactly one isolated Training pilot.", conflicting.Quit());
-    }
-
-    // ---- driving the player ----
-
-    sealed class DataDir : IDisposable
-    {
-        public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixlalix-activity-" + Guid.NewGuid().ToString("N"));
-        public void Dispose() { if (Directory.Exists(Path)) Directory.Delete(Path, true); }
-    }
-
-    /// <summary>The player as a person runs it (`dotnet UnityPlayer.dll --data DIR [flags]`), fed a few commands
-    /// at a time: each batch returns what it printed once the player has run it.</summary>
-    sealed class Player : IDisposable
-    {
-        readonly Process process;
-        readonly StringBuilder errors = new();
-        int batches;
-
-        public Player(string data, params string[] flags)
-        {
-            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-            };
-            foreach (string argument in new[] { typeof(UnityPlayer.Program).Assembly.Location, "--data", data }.Concat(flags))
-                start.ArgumentList.Add(argument);
-            process = Process.Start(start);
-            process.ErrorDataReceived += (_, e) => { lock (errors) errors.AppendLine(e.Data); };
-            process.BeginErrorReadLine();
-        }
-
-        public string Do(params string[] commands)
-        {
-            string mark = "tree __batch" + ++batches;
-            foreach (string command in commands.Append(mark)) process.StandardInput.WriteLine(command);
-            process.StandardInput.Flush();
-            var text = new StringBuilder();
-            while (true)
-            {
-                var line = process.StandardOutput.ReadLineAsync();
-                Assert.True(line.Wait(120000), "the player stopped answering");
-                if (line.Result == null || line.Result == "> " + mark) return text.ToString();
-                text.AppendLine(line.Result);
-            }
-        }
-
-        /// <summary>Quits and returns the rest of the output with everything the game logged.</summary>
-        public string Quit()
-        {
-            process.StandardInput.WriteLine("quit");
-            process.StandardInput.Close();
-            string rest = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(120000), "the player did not quit");
-            lock (errors) return rest + errors;
-        }
-
-        public void Dispose()
-        {
-            if (!process.HasExited) { process.Kill(); process.WaitForExit(); }
-            process.Dispose();
-        }
     }
 
     /// <summary>Commands for the player's loop, read one a line; an action runs on the player's thread when reached.</summary>

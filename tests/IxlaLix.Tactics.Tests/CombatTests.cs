@@ -24,7 +24,7 @@ public class CombatTests
 
     static string Cells(IEnumerable<GridCoordinate> cells) => string.Join(" ", cells.Select(c => $"{c.X},{c.Z}"));
 
-    // ---- Job 1: a battle from setup to a result, enemy turns by the game's policy ----
+    // ---- A battle from setup to a result, enemy turns by the game's policy ----
 
     [Fact]
     public void BattleRunsFromSetupToPlayerVictoryUnderEnemyPolicy()
@@ -51,7 +51,7 @@ public class CombatTests
         Assert.Equal((27, 7), (state.GetUnit("hero").CurrentHP, state.GetUnit("hero").CurrentMP));
     }
 
-    // ---- Job 2: legal moves and targets ----
+    // ---- Legal moves and targets ----
 
     /// <summary>5x3 board: wall at (1,1), height-2 cells at (2,1) and (1,2) (e2 on it); u (mov 3, fastest) acts first.</summary>
     static CombatState Skirmish() => Battle(Grid(5, 3, new GridCell(At(1, 1), 0, false, 1), new GridCell(At(2, 1), 2, true, 1), new GridCell(At(1, 2), 2, true, 1)), false,

@@ -25,7 +25,7 @@ public class CompositionTests
 
     static int[] Vector(CombatStats s) => new[] { s.MaxHP, s.MaxMP, s.PhysicalAttack, s.MagicAttack, s.PhysicalDefense, s.MagicDefense, s.AGI, s.Movement };
 
-    // ---- Job 9: owned encounter composition ----
+    // ---- Owned encounter composition ----
 
     [Fact]
     public void SelectedOwnedUnitsFillPlayerSlotsInSlotIdOrderWithProjectedStatsAndKitAbilities()

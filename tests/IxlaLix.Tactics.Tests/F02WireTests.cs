@@ -26,7 +26,7 @@ public class F02WireTests
 
     static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text);
 
-    // ---- Job 10: F02 replies through the transport's readers ----
+    // ---- F02 replies through the transport's readers ----
 
     [Fact]
     public void ErrorReplyIsReadAndMalformedOrOversizedOnesAreRefused()

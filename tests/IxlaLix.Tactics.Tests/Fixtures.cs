@@ -1,12 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Text;
 using IxlaLix.Tactics.Characters.Composition;
 using IxlaLix.Tactics.Combat;
 using IxlaLix.Tactics.Items;
 using IxlaLix.Tactics.Progression;
 using IxlaLix.Tactics.Session;
 using IxlaLix.Tactics.Summon;
+using Xunit;
 
 namespace IxlaLix.Tactics.Tests;
 
@@ -153,4 +157,64 @@ internal static class Fixtures
         M7SummonState m7 = null, SessionMutationAuthority authority = null) =>
         new(roster ?? Roster(), new[] { A, B }, Definitions, Kits, M3InitialAscensionModifiers.Create(), Template, Identities,
             Gears, equipment ?? Equipment(), SetCatalog, M6PersistentState.Empty, m7 ?? M7SummonState.Empty, authority);
+}
+
+/// <summary>A temporary folder for the player's --data, removed afterwards.</summary>
+internal sealed class DataDir : IDisposable
+{
+    public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ixlalix-" + Guid.NewGuid().ToString("N"));
+    public void Dispose() { if (Directory.Exists(Path)) Directory.Delete(Path, true); }
+}
+
+/// <summary>The player as a person runs it (`dotnet UnityPlayer.dll --data DIR [flags]`), fed a few commands
+/// at a time: each batch returns what it printed once the player has run it.</summary>
+internal sealed class Player : IDisposable
+{
+    readonly Process process;
+    readonly StringBuilder errors = new();
+    int batches;
+
+    public Player(string data, params string[] flags)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        foreach (string argument in new[] { typeof(UnityPlayer.Program).Assembly.Location, "--data", data }.Concat(flags))
+            start.ArgumentList.Add(argument);
+        process = Process.Start(start);
+        process.ErrorDataReceived += (_, e) => { lock (errors) errors.AppendLine(e.Data); };
+        process.BeginErrorReadLine();
+    }
+
+    public string Do(params string[] commands)
+    {
+        string mark = "tree __batch" + ++batches;
+        foreach (string command in commands.Append(mark)) process.StandardInput.WriteLine(command);
+        process.StandardInput.Flush();
+        var text = new StringBuilder();
+        while (true)
+        {
+            var line = process.StandardOutput.ReadLineAsync();
+            Assert.True(line.Wait(120000), "the player stopped answering");
+            if (line.Result == null || line.Result == "> " + mark) return text.ToString();
+            text.AppendLine(line.Result);
+        }
+    }
+
+    /// <summary>Quits and returns the rest of the output with everything the game logged.</summary>
+    public string Quit()
+    {
+        process.StandardInput.WriteLine("quit");
+        process.StandardInput.Close();
+        string rest = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(120000), "the player did not quit");
+        lock (errors) return rest + errors;
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) { process.Kill(); process.WaitForExit(); }
+        process.Dispose();
+    }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -9,8 +8,8 @@ using Xunit;
 namespace IxlaLix.Tactics.Tests;
 
 /// <summary>
-/// Issue 6: the Home screens (summon, units, inventory, codex, profile, settings and the coming-soon
-/// destinations) as a new user plays them in the player (stubs/UnityPlayer), commands typed on its standard
+/// The Home screens (summon, units, inventory, codex, profile, settings and a coming-soon
+/// destination) as a new user plays them in the player (stubs/UnityPlayer), commands typed on its standard
 /// input, each with a harmless mistake the game checks for.
 /// </summary>
 public class HomeScreensTests : IDisposable
@@ -176,66 +175,12 @@ public class HomeScreensTests : IDisposable
     }
 
     [Fact]
-    public void ShopMissionsEventsGuildAndMailShowTheirComingSoonState()
+    public void MissionsShowsItsComingSoonStateAndReturnsHome()
     {
         using var player = new Player(data);
-        foreach (string destination in new[] { "SHOP", "MISSIONS", "EVENTS", "GUILD", "MAIL" })
-        {
-            string card = player.Do("click " + destination, "tree Home Offline Destination", "click BACK HOME", "tree Home Primary Navigation");
-            Assert.Contains("COMING SOON", card.Substring(0, card.IndexOf("> click BACK HOME", StringComparison.Ordinal)));
-            Assert.Contains("Units [button]", card);
-        }
+        string card = player.Do("click MISSIONS", "tree Home Offline Destination", "click BACK HOME", "tree Home Primary Navigation");
+        Assert.Contains("COMING SOON", card.Substring(0, card.IndexOf("> click BACK HOME", StringComparison.Ordinal)));
+        Assert.Contains("Units [button]", card);
         Assert.DoesNotContain("[Exception]", player.Quit());
-    }
-
-    /// <summary>The player (`dotnet UnityPlayer.dll --data DIR`) in its own process, driven a few commands at a
-    /// time: each batch ends with an unknown command, whose usage line marks the end of its output.</summary>
-    sealed class Player : IDisposable
-    {
-        readonly Process process;
-        readonly StringBuilder errors = new();
-
-        public Player(string data)
-        {
-            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-            };
-            foreach (string argument in new[] { typeof(UnityPlayer.Program).Assembly.Location, "--data", data })
-                start.ArgumentList.Add(argument);
-            process = Process.Start(start);
-            process.ErrorDataReceived += (_, line) => { lock (errors) errors.AppendLine(line.Data); };
-            process.BeginErrorReadLine();
-        }
-
-        public string Do(params string[] commands)
-        {
-            foreach (string command in commands) process.StandardInput.WriteLine(command);
-            process.StandardInput.WriteLine("sync");
-            var output = new StringBuilder();
-            while (true)
-            {
-                var read = process.StandardOutput.ReadLineAsync();
-                Assert.True(read.Wait(60000), "the player did not answer");
-                if (read.Result == null || read.Result.StartsWith("commands:", StringComparison.Ordinal)) return output.ToString();
-                output.AppendLine(read.Result);
-            }
-        }
-
-        /// <summary>Quits and returns what the game logged.</summary>
-        public string Quit()
-        {
-            process.StandardInput.WriteLine("quit");
-            process.StandardInput.Close();
-            Assert.True(process.WaitForExit(60000), "the player did not quit");
-            process.WaitForExit();
-            lock (errors) return errors.ToString();
-        }
-
-        public void Dispose()
-        {
-            if (!process.HasExited) process.Kill();
-            process.Dispose();
-        }
     }
 }

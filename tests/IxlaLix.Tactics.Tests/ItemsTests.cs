@@ -23,7 +23,7 @@ public class ItemsTests
         EquipmentStatResolver.Resolve(stats ?? Base, Roster(), A, state, Gears, sets ?? SetCatalog);
     static int[] Vector(CombatStats s) => new[] { s.MaxHP, s.MaxMP, s.PhysicalAttack, s.MagicAttack, s.PhysicalDefense, s.MagicDefense, s.AGI, s.Movement };
 
-    // ---- Job 4: equip and stat resolution ----
+    // ---- Equip and stat resolution ----
 
     [Fact]
     public void EquippedGearAffixesAndReachedSetBonusAddToBaseStats()
@@ -85,7 +85,7 @@ public class ItemsTests
         Assert.Equal((false, reason, (CombatStats)null), (result.Succeeded, result.FailureReason, result.Stats));
     }
 
-    // ---- Job 5: a loot roll ----
+    // ---- A loot roll ----
 
     static readonly LootTable Table = new(new[]
     {

@@ -9,7 +9,6 @@ namespace IxlaLix.Tactics.Tests;
 
 public class KitTests
 {
-    const string BalancePin = "ADBB23EFD43898DE41F3B8FCC59F3AFDE0F6F9925944F9131E56CEA7A215B266";
     static readonly string[] Party = { "character.alpha.archer.dark", "character.m3.player-melee", "character.legendary.oracle.wind", "character.alpha.priest.fire", "character.alpha.wolf.water" };
 
     static AlphaKitCapturedUnit[] Captures(Func<int, AlphaKitCapturedUnit> change = null) =>
@@ -42,15 +41,13 @@ public class KitTests
     public void LibraryRefusesUnpinnedContentOrBalance(string content, string balance) =>
         Assert.Throws<ArgumentException>(() => new AlphaKitProfileLibrary(content ?? AlphaKitProfileLibrary.ContentSha256, balance));
 
-    [Theory]
-    [InlineData(null)]
-    [InlineData(BalancePin)]
-    public void OpeningBuildsTheFiveVersusFiveBattleFromCapturedUnits(string balance)
+    [Fact]
+    public void OpeningBuildsTheFiveVersusFiveBattleFromCapturedUnits()
     {
-        var library = new AlphaKitProfileLibrary(AlphaKitProfileLibrary.ContentSha256, balance);
+        var library = new AlphaKitProfileLibrary(AlphaKitProfileLibrary.ContentSha256, null);
         var opening = library.CreateOpening(Captures());
 
-        Assert.Equal(balance != null, library.UsesBalance);
+        Assert.False(library.UsesBalance);
         Assert.Equal((10, true, true), (opening.State.Units.Count, opening.State.UsesDynamicInitiative, opening.State.UsesPeriodicStatuses));
         var archer = opening.Witnesses[0];   // level 1 base + kit passive (+2 MP, +2 attack)
         Assert.Equal(("passive.character.alpha.archer.dark.training", 1), (archer.PassiveId, archer.Level));

@@ -15,8 +15,9 @@ using static IxlaLix.Tactics.Tests.Fixtures;
 namespace IxlaLix.Tactics.Tests;
 
 /// <summary>
-/// Issue 3: the 010 lifecycle jobs that run without the player, on a real save slot in a temporary
-/// directory, joined the way ApplicationRoot joins them (QA location → store → attached safety).
+/// The local save store, battle settlement and summon/team transactions of 010, without the player, on a
+/// real save slot in a temporary directory, joined the way ApplicationRoot joins them (QA location → store
+/// → attached safety).
 /// </summary>
 public class LifecycleTests
 {

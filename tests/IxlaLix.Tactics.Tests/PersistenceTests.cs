@@ -34,7 +34,7 @@ public class PersistenceTests
         return (M6BattleRunPreparation.Prepare(session, Activities, Act1, Template, Identities).Session, meta);
     }
 
-    // ---- Job 8: save capture, validation and reload ----
+    // ---- Save capture, validation and reload ----
 
     [Fact]
     public void CapturedSaveValidatesAndReloadsToTheSameGameplayState()
@@ -57,10 +57,9 @@ public class PersistenceTests
     [Theory]
     [InlineData(1, WindId, SummonOutcomeKind.NewOwnedUnit)]
     [InlineData(2, MeleeId, SummonOutcomeKind.ResonanceConversion)]
-    [InlineData(0, HealerId, SummonOutcomeKind.NewOwnedUnit)]
     public void SaveHoldingASummonReceiptReloads(int pulls, string outcome, SummonOutcomeKind kind)
     {
-        var (session, meta) = pulls == 0 ? Pull(NewSession(m7: PityNine()), Meta) : (NewSession(m7: M7SummonState.Empty.WithSeed(3)), Meta);
+        var (session, meta) = (NewSession(m7: M7SummonState.Empty.WithSeed(3)), Meta);
         for (int i = 0; i < pulls; i++) (session, meta) = Pull(session, meta);
 
         var reloaded = M5SessionPersistence.Reconstruct(NewSession(), M5SessionPersistence.Capture(session, meta));

@@ -1,5 +1,3 @@
-using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -8,7 +6,7 @@ using Xunit;
 namespace IxlaLix.Tactics.Tests;
 
 /// <summary>
-/// Issue 5: the game as a new user starts it, through the player (stubs/UnityPlayer) run headless in its
+/// The game as a new user starts it, through the player (stubs/UnityPlayer) run headless in its
 /// own process with typed commands: Boot → Home → Battle, a battle played to its result with clicks and
 /// board taps, Restart and Return Home, and a second start that loads the save written under --data.
 /// </summary>
@@ -32,58 +30,32 @@ public class PlayerTests
     [Fact]
     public void StartsToHomePlaysABattleToItsResultAndLoadsTheSaveOnTheNextStart()
     {
-        string data = Path.Combine(Path.GetTempPath(), "ixlalix-player-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            string first = Play(data, new[] { "tree", "click BATTLE", "click TUTORIAL", "click ENTER BATTLE", "click CONFIRM / ENTER" }
+        using var data = new DataDir();
+        string first;
+        using (var player = new Player(data.Path))
+            first = player.Do(new[] { "tree", "click BATTLE", "click TUTORIAL", "click ENTER BATTLE", "click CONFIRM / ENTER" }
                 .Concat(Battle).Concat(new[] { "click REPLAY BATTLE", "wait 1", "tree Battle Canvas" })
-                .Concat(Battle).Concat(new[] { "click RETURN HOME", "wait 1", "tree Resource Placeholders", "quit" }));
+                .Concat(Battle).Concat(new[] { "click RETURN HOME", "wait 1", "tree Resource Placeholders" }).ToArray()) + player.Quit();
 
-            Assert.Contains("Home Castle Runtime", first);
-            Assert.Contains("Enter Greybox Battle [button]", first);
-            Assert.Contains("Label \"BATTLE\"", first);
-            Assert.Contains("Board Pointer Surface [button]", first);
-            Assert.Contains("Choose a highlighted legal movement cell.", first);
-            Assert.DoesNotContain("MOVE TO (5, 0)?", first);
-            Assert.Contains("WORLD FACING: East (selected)", first);
-            Assert.Contains("Wolf attacked Caster Support", first);
-            Assert.Contains("DEFEATED / Wolf", first);
-            Assert.Contains("Wolf [ENEMY] / HP 2/15", first);
-            Assert.Equal(2, Regex.Matches(first, "Label \"VICTORY\"").Count);
-            Assert.Contains("Arena Name \"Greybox Tutorial\"", first);
-            Assert.Contains("GOLD 100", first);
-            Assert.DoesNotContain("[Exception]", first);
-            Assert.True(File.Exists(Path.Combine(data, "IxlaLixTactics", "QAProfiles", "alpha-quality", "profile-v1.json")));
+        Assert.Contains("Home Castle Runtime", first);
+        Assert.Contains("Enter Greybox Battle [button]", first);
+        Assert.Contains("Label \"BATTLE\"", first);
+        Assert.Contains("Board Pointer Surface [button]", first);
+        Assert.Contains("Choose a highlighted legal movement cell.", first);
+        Assert.DoesNotContain("MOVE TO (5, 0)?", first);
+        Assert.Contains("WORLD FACING: East (selected)", first);
+        Assert.Contains("Wolf attacked Caster Support", first);
+        Assert.Contains("DEFEATED / Wolf", first);
+        Assert.Contains("Wolf [ENEMY] / HP 2/15", first);
+        Assert.Equal(2, Regex.Matches(first, "Label \"VICTORY\"").Count);
+        Assert.Contains("Arena Name \"Greybox Tutorial\"", first);
+        Assert.Contains("GOLD 100", first);
+        Assert.DoesNotContain("[Exception]", first);
+        Assert.True(File.Exists(Path.Combine(data.Path, "IxlaLixTactics", "QAProfiles", "alpha-quality", "profile-v1.json")));
 
-            string second = Play(data, new[] { "tree Home Canvas", "quit" });
-            Assert.Contains("LOCAL PROFILE • LOADEDPRIMARY", second);
-            Assert.Contains("GOLD 100", second);
-        }
-        finally
-        {
-            if (Directory.Exists(data)) Directory.Delete(data, true);
-        }
-    }
-
-    /// <summary>Runs the player as a person would (`dotnet UnityPlayer.dll --data DIR`, commands on standard
-    /// input) and returns everything it printed.</summary>
-    static string Play(string data, System.Collections.Generic.IEnumerable<string> commands)
-    {
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-        };
-        foreach (string argument in new[] { typeof(UnityPlayer.Program).Assembly.Location, "--data", data })
-            start.ArgumentList.Add(argument);
-        using Process player = Process.Start(start);
-        var errors = player.StandardError.ReadToEndAsync();
-        var output = player.StandardOutput.ReadToEndAsync();
-        foreach (string command in commands) player.StandardInput.WriteLine(command);
-        player.StandardInput.Close();
-        Assert.True(player.WaitForExit(120000), "the player did not quit");
-        return output.Result + errors.Result;
+        using var again = new Player(data.Path);
+        string second = again.Do("tree Home Canvas") + again.Quit();
+        Assert.Contains("LOCAL PROFILE • LOADEDPRIMARY", second);
+        Assert.Contains("GOLD 100", second);
     }
 }

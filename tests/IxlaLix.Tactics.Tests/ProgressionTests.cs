@@ -11,7 +11,7 @@ public class ProgressionTests
 {
     static readonly CombatStatGrowth Growth = new(Stats(100, 10, 20, 5, 8, 6, 10, 4), Stats(590, 59, 69, 5, 57, 55, 59, 4));
 
-    // ---- Job 3: level and ascension growth ----
+    // ---- Level and ascension growth ----
 
     [Fact]
     public void ExperienceRaisesLevelAndProjectedStatsGrowWithLevelAndAscension()

@@ -23,7 +23,7 @@ public class SessionTests
             run.RewardDefinitionId, run.Participants.Select(p => p.OwnedUnitId), firstClear, TerminalSettlementReceiptState.Unresolved));
     }
 
-    // ---- Job 7: a session battle run and its settlement ----
+    // ---- A session battle run and its settlement ----
 
     [Fact]
     public void BattleRunIsFoughtAndVictorySettlesExperienceGoldFirstClearGearAndUnlocks()

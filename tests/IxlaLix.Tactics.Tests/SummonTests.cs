@@ -13,7 +13,7 @@ public class SummonTests
     /// <summary>Seed 3 draws wind-warrior then player-melee for profile.test.</summary>
     static M3ApplicationSession Seeded() => NewSession(m7: M7SummonState.Empty.WithSeed(3));
 
-    // ---- Job 6: a summon pull with pity ----
+    // ---- A summon pull with pity ----
 
     [Fact]
     public void PullsAddANewUnitThenConvertADuplicateToResonance()
