@@ -28,6 +28,7 @@ internal sealed class AlphaCrossroadsFormationPanel : IDisposable
     private int selected;
     private bool canEdit;
     private FantasyNavigationButton worldEnter;
+    private Action worldEnterAction;
     private bool worldPlayable;
     private bool hasPreviousPage;
     private bool hasNextPage;
@@ -107,9 +108,10 @@ internal sealed class AlphaCrossroadsFormationPanel : IDisposable
         ButtonLabel(back).text = "VOLTAR";
         back.SetCompact(true); reload.SetCompact(true); save.SetCompact(true); retry.SetCompact(true);
         // The button is created only once, so later calls reuse it.
+        worldEnterAction = enter;
         if (worldEnter == null)
             worldEnter = Button(root, "World confirm entry", "ENTRAR", .75f, .015f, .965f, .115f,
-                () => enter());
+                () => worldEnterAction());
         worldEnter.SetCompact(true);
         RectTransform saveRect = (RectTransform)save.transform;
         saveRect.anchorMin = new Vector2(.51f, .015f); saveRect.anchorMax = new Vector2(.72f, .115f);
