@@ -1077,6 +1077,7 @@ namespace IxlaLix.Tactics.Items.Presentation
                 preview.ShowSample(sampleDefinition, sampleImageRect);
                 ApplyPreviewProjection();
                 sampleImage.texture = preview.Texture;
+                sampleImage.enabled = sampleImage.texture != null;
                 sampleTransition = false;
                 if (EventSystem.current != null)
                 {
