@@ -1870,7 +1870,7 @@ namespace IxlaLix.Tactics.Items.Presentation
 
         /// <summary>
         /// Buttons are placed left to right in list order with 8-unit gaps, using each button's
-        /// current width. At widths of 140, 150, 140, 160, 150 and 220, the x positions are 0, 148,
+        /// preferred width. At widths of 140, 150, 140, 160, 150 and 220, the x positions are 0, 148,
         /// 306, 454, 622 and 780.
         /// </summary>
         private void LayoutToolbarWide()
@@ -1881,8 +1881,10 @@ namespace IxlaLix.Tactics.Items.Presentation
                 RectTransform button = inventoryToolbarButtons[index];
                 button.anchorMin = button.anchorMax = new Vector2(0f, 0.5f);
                 button.pivot = new Vector2(0f, 0.5f);
+                float buttonWidth = button.GetComponent<LayoutElement>().preferredWidth;
+                button.sizeDelta = new Vector2(buttonWidth, 48f);
                 button.anchoredPosition = new Vector2(x, 0f);
-                x += button.sizeDelta.x + 8f;
+                x += buttonWidth + 8f;
             }
         }
 
