@@ -624,7 +624,9 @@ public sealed class InventoryScreenView
         // wide.
         layout.constraint = GridLayoutGroup.Constraint.FixedRowCount;
         layout.constraintCount = 3;
-        grid.gameObject.AddComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+        var gridFitter = grid.gameObject.AddComponent<ContentSizeFitter>();
+        gridFitter.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+        gridFitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
         scroll.viewport = scrollRect; scroll.content = grid;
         content = grid;
         return panel;
