@@ -552,7 +552,9 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             {
                 PublicD1HeadlessAdmission admitted = await
                     PublicD1HeadlessAdmission.AuthenticateAsync(owner, profile, journal,
-                        headlessCodecs, recoverExisting, token).ConfigureAwait(false);
+                        recoverExisting ? headlessCodecs
+                            : headlessCodecs.WithWindFloor(requestedWindFloor),
+                        recoverExisting, token).ConfigureAwait(false);
                 // Every await below is followed by an admission or owner check, so a step never
                 // continues after the owner or admission changed during the await.
                 admitted.RequireOwner(token);
