@@ -283,6 +283,7 @@ namespace IxlaLix.Tactics.UI.Presentation
             camera.transform.SetPositionAndRotation(envelope.center - rotation * Vector3.forward * distance, rotation);
             lightObject.transform.position = envelope.center - camera.transform.forward * Mathf.Max(1.75f, envelope.extents.magnitude) +
                 camera.transform.up * envelope.extents.y + camera.transform.right * envelope.extents.x;
+            lightObject.transform.rotation = Quaternion.LookRotation(envelope.center - lightObject.transform.position, camera.transform.up);
         }
 
         public void Dispose()
