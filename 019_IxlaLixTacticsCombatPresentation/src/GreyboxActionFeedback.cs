@@ -206,7 +206,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
             }
 
             defeatedCue.gameObject.SetActive(true);
-            defeatedCue.localScale = Vector3.one * (0.8f + Mathf.Clamp01(progress) * 0.25f);
+            defeatedCue.localScale = Vector3.one * cellSize * 0.24f * (0.8f + Mathf.Clamp01(progress) * 0.25f);
             // Transform.Find searches only direct children. The cross group is a direct child of
             // root.
             Transform cross = root != null ? root.transform.Find("Defeated Cross") : null;
