@@ -668,7 +668,7 @@ namespace IxlaLix.Tactics.Combat.Presentation
             unitViews.Clear();visualRoots.Clear();activeMarkers.Clear();selectionMarkers.Clear();
             targetMarkers.Clear();stagedTargetMarkers.Clear();highlights.Clear();stagedDestinations.Clear();
             pickTargets.Clear();
-            hasBoardBounds=false;
+            hasBoardBounds=false;explorationEnabled=false;
         }
 
         /// <summary>
