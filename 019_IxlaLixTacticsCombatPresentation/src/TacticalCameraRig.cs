@@ -486,6 +486,7 @@ internal sealed class TacticalCameraRig : System.IDisposable
         followingTransition = false;
         explorationTransition = false;
         surfaceHeight = null;
+        explorationEnabled = false;
         if (owner == null) return;
 
         // Deactivation is immediate; play mode still gets the engine's

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using IxlaLix.Tactics.Combat.Presentation;
+using UnityEngine;
 using Xunit;
 
 namespace IxlaLix.Tactics.Tests;
@@ -57,5 +59,27 @@ public class PlayerTests
         string second = again.Do("tree Home Canvas") + again.Quit();
         Assert.Contains("LOCAL PROFILE • LOADEDPRIMARY", second);
         Assert.Contains("GOLD 100", second);
+    }
+}
+
+/// <summary>The battle's turn camera on the engine stand-in, in this process (serial: the engine is global).</summary>
+[Collection("Engine")]
+public class TurnCameraTests
+{
+    [Fact]
+    public void ARebuiltCameraFocusesATurnWithoutTheDisposedBoardsExploration()
+    {
+        EngineHost.Initialize(Path.Combine(Path.GetTempPath(), "ixlalix-camera-" + System.Guid.NewGuid().ToString("N")));
+        var parent = new GameObject("Battle").transform;
+        var board = new Bounds(Vector3.zero, new Vector3(7f, 1f, 7f));
+        var viewport = new Rect(0f, 0f, 1280f, 720f);
+        var rig = new TacticalCameraRig();
+        rig.Build(parent, board, viewport, 1280, 720);
+        rig.EnableExploration(position => 0f);
+        rig.Dispose();
+
+        rig.Build(parent, board, viewport, 1280, 720);
+        rig.SetTurnFocus(new Vector3(1f, 0f, 1f));
+        rig.ExplorePan(new Vector2(10f, 0f));
     }
 }
