@@ -255,7 +255,7 @@ namespace IxlaLix.Tactics.Combat
                 int numerator = ElementalAffinity.Numerator(unitElements[actor.Id], unitElements[target.Id]);
                 // Affinity scales damage by a percent: 30 damage at 150 gives 45. A result below 1
                 // is raised to 1, so affinity never cancels a hit. Healing is never scaled.
-                long adjusted = checked((long)damage * numerator) / 100L;
+                long adjusted = checked((long)damage * numerator) / ElementalAffinity.Denominator;
                 damage = (int)Math.Min(int.MaxValue, Math.Max(1L, adjusted));
             }
 
@@ -525,8 +525,7 @@ namespace IxlaLix.Tactics.Combat
                 clone.ApplyDamage(clone.CurrentHP);
                 projected.Add(clone);
             }
-            BattleResult result = new BattleResult(playerAlive ? CombatTeam.Player : CombatTeam.Enemy, projected);
-            return result;
+            return new BattleResult(playerAlive ? CombatTeam.Player : CombatTeam.Enemy, projected);
         }
 
         private AbilityResult CommitDynamicAbility(
@@ -542,7 +541,7 @@ namespace IxlaLix.Tactics.Combat
             string removedOwner = projectedHP == 0 ? target.Id : null;
             // An initiative modifier goes to the actor for self-modifiers, and to the target only
             // if it survives. Otherwise it goes nowhere.
-            string timingTargetId = ability.InitiativeModifier == null
+            string initiativeTargetId = ability.InitiativeModifier == null
                 ? null
                 : ability.InitiativeModifier.AppliesToActor
                     ? actor.Id
@@ -553,10 +552,10 @@ namespace IxlaLix.Tactics.Combat
                 false,
                 removedOwner,
                 null,
-                timingTargetId,
+                initiativeTargetId,
                 ability.InitiativeModifier,
-                out int timingPlan,
-                out bool timingIgnored);
+                out int initiativeActivations,
+                out bool initiativeCancelled);
             Dictionary<string, AffectedActivationDuration> nextHealingSuppressions = PrepareHealingSuppressionTransition(
                 actor, target, projectedHP, ability.HealingSuppression,
                 ability.RemovesHealingSuppression, out int healingSuppressionActivations,
@@ -620,9 +619,9 @@ namespace IxlaLix.Tactics.Combat
             if (result != null) nextStatuses.Clear();
             AbilityResult immediateResult = AbilityResult.Accept(actor.Id, target.Id, ability.Id,
                 ability.MPCost, damage, healing, projectedHP, projectedHP == 0,
-                result, healingSuppressionActivations, healingSuppressionRemoved, timingTargetId,
-                timingPlan > 0 ? ability.InitiativeModifier.ModifierPercent : 0, timingPlan,
-                timingIgnored, rootGrant, statusApplication, nextSilence, sleep, sleepBroke, targetWasRecovering);
+                result, healingSuppressionActivations, healingSuppressionRemoved, initiativeTargetId,
+                initiativeActivations > 0 ? ability.InitiativeModifier.ModifierPercent : 0, initiativeActivations,
+                initiativeCancelled, rootGrant, statusApplication, nextSilence, sleep, sleepBroke, targetWasRecovering);
             // A finished battle keeps no healing blocks and no timeline owner or gauges.
             if (result != null)
             {
