@@ -18,7 +18,7 @@ namespace IxlaLix.Tactics.Session
         /// <summary>
         /// True only when Level is exactly 50.
         /// </summary>
-        public bool IsAtMaximumLevel => Level == 50;
+        public bool IsAtMaximumLevel => Level == LevelProgressionTable.MaximumLevel;
 
         internal M6ParticipantReward(OwnedUnit before, OwnedUnit after, string displayName)
         {
