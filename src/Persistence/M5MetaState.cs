@@ -148,7 +148,7 @@ namespace IxlaLix.Tactics.Persistence
             }
 
             // Always 4, whatever version the data was read from.
-            SchemaVersion = 4;
+            SchemaVersion = M5SaveContract.SchemaVersion;
             Status = status;
             StatusDetail = statusDetail;
             ProfileId = meta.ProfileId;

@@ -20,10 +20,10 @@ namespace IxlaLix.Tactics.Persistence
         public static M5SaveEnvelopeDto Canonicalize(M5SaveEnvelopeDto source)
         {
             if (source == null) throw new ArgumentNullException(nameof(source));
-            if (source.schemaVersion != 1 && source.schemaVersion != 2 && source.schemaVersion != 3 &&
-                source.schemaVersion != 4)
+            if (source.schemaVersion != M5SaveContract.LegacySchemaVersion && source.schemaVersion != M5SaveContract.PreviousSchemaVersion && source.schemaVersion != M5SaveContract.SummonSchemaVersion &&
+                source.schemaVersion != M5SaveContract.StageTeamSchemaVersion)
                 throw new NotSupportedException($"Unsupported local-save schema version '{source.schemaVersion}'.");
-            bool legacy = source.schemaVersion == 1;
+            bool legacy = source.schemaVersion == M5SaveContract.LegacySchemaVersion;
             // ReadMeta runs first because it throws on a null metaFlags, which lets the v1 check
             // below read metaFlags.Length without its own null check.
             M5MetaState meta = ReadMeta(source);
@@ -46,7 +46,7 @@ namespace IxlaLix.Tactics.Persistence
             // and 3 it is discarded.
             M6PendingBattleRunDto[] pendingRuns = legacy
                 ? Array.Empty<M6PendingBattleRunDto>()
-                : CanonicalPendingRuns(source.pendingBattleRuns, source.schemaVersion >= 4);
+                : CanonicalPendingRuns(source.pendingBattleRuns, source.schemaVersion >= M5SaveContract.StageTeamSchemaVersion);
             M6TerminalSettlementReceiptDto[] receipts = legacy
                 ? Array.Empty<M6TerminalSettlementReceiptDto>()
                 : CanonicalReceipts(source.terminalSettlementReceipts);
@@ -59,7 +59,7 @@ namespace IxlaLix.Tactics.Persistence
             // and the null preset list given for older schemas becomes an empty array.
             return new M5SaveEnvelopeDto
             {
-                schemaVersion = 4,
+                schemaVersion = M5SaveContract.SchemaVersion,
                 profileId = meta.ProfileId,
                 currencies = new[]
                 {
@@ -75,8 +75,8 @@ namespace IxlaLix.Tactics.Persistence
                 lastIssuedRunSequence = m6.LastIssuedRunSequence,
                 pendingBattleRuns = CopyPending(m6.PendingRun),
                 terminalSettlementReceipts = CopyReceipt(m6.TerminalReceipt),
-                m7 = CanonicalM7(source.schemaVersion < 3 ? EmptyM7() : source.m7),
-                stageTeamPresets = CanonicalStageTeams(source.schemaVersion >= 4
+                m7 = CanonicalM7(source.schemaVersion < M5SaveContract.SummonSchemaVersion ? EmptyM7() : source.m7),
+                stageTeamPresets = CanonicalStageTeams(source.schemaVersion >= M5SaveContract.StageTeamSchemaVersion
                     ? source.stageTeamPresets
                     : null)
             };

@@ -66,7 +66,7 @@ namespace IxlaLix.Tactics.Persistence
             // sections hold zero or one entry each.
             var savedEnvelope = new M5SaveEnvelopeDto
             {
-                schemaVersion = 4, profileId = meta.ProfileId,
+                schemaVersion = M5SaveContract.SchemaVersion, profileId = meta.ProfileId,
                 currencies = new[] { new M5CurrencyDto { id = "currency.gold", value = meta.Gold }, new M5CurrencyDto { id = "currency.crystals", value = meta.Crystals } },
                 ownedUnits = units, ownedEquipment = equipment, loadouts = loadouts, selectedOwnedUnitIds = selected, metaFlags = flags, completedActivityIds = completed,
                 lastIssuedRunSequence = m6.LastIssuedRunSequence,
