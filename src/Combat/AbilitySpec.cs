@@ -409,10 +409,9 @@ namespace IxlaLix.Tactics.Combat
                 throw new ArgumentException(
                     "Ability ID must be nonempty and contain no whitespace.",
                     parameterName);
-            string value = id;
-            for (int index = 0; index < value.Length; index++)
+            for (int index = 0; index < id.Length; index++)
             {
-                if (char.IsWhiteSpace(value[index]))
+                if (char.IsWhiteSpace(id[index]))
                     throw new ArgumentException(
                         "Ability ID must contain no whitespace.", parameterName);
             }

@@ -182,9 +182,9 @@ namespace IxlaLix.Tactics.Combat
             // both reports TargetOutOfRange. Elevations 2 and 5 differ by 3.
             if (ability.MaximumAbsoluteTargetHeightDifference.HasValue)
             {
-                int actor = grid.GetCell(origin).Elevation;
-                int candidate = grid.GetCell(coordinate).Elevation;
-                long delta = Math.Abs((long)actor - candidate);
+                int actorElevation = grid.GetCell(origin).Elevation;
+                int targetElevation = grid.GetCell(coordinate).Elevation;
+                long delta = Math.Abs((long)actorElevation - targetElevation);
                 if (delta > ability.MaximumAbsoluteTargetHeightDifference.Value)
                 {
                     rejection = AbilityRejectionReason.TargetHeightDifferenceExceeded;

@@ -121,11 +121,11 @@ internal sealed class TurnTimeline
             result.Sort((left,right) => Compare(left.NextActionTime,left.UnitId,right.NextActionTime,right.UnitId));
             return result.AsReadOnly();
         }
-        var result2 = new List<TurnEntry>();
+        var fixedOrder = new List<TurnEntry>();
         foreach (var scheduled in schedule)
-            if (scheduled.Unit.IsAlive) result2.Add(new TurnEntry(scheduled.Unit.Id, scheduled.ActionDelay, scheduled.NextActionTime));
-        result2.Sort((left, right) => Compare(left.NextActionTime, left.UnitId, right.NextActionTime, right.UnitId));
-        return result2.AsReadOnly();
+            if (scheduled.Unit.IsAlive) fixedOrder.Add(new TurnEntry(scheduled.Unit.Id, scheduled.ActionDelay, scheduled.NextActionTime));
+        fixedOrder.Sort((left, right) => Compare(left.NextActionTime, left.UnitId, right.NextActionTime, right.UnitId));
+        return fixedOrder.AsReadOnly();
     }
 
     /// <summary>

@@ -242,11 +242,11 @@ namespace IxlaLix.Tactics.Combat
             MoveResult move,
             ActionSelection action)
         {
-            AbilityResult ability = state.UseAbility(
+            AbilityResult abilityResult = state.UseAbility(
                 enemy.Id,
                 action.Ability.Id,
                 action.Target.Id);
-            EnsureAccepted(ability);
+            EnsureAccepted(abilityResult);
             if (state.UsesDynamicInitiative &&
                 !state.IsCompleted && enemy.IsAlive &&
                 StringComparer.Ordinal.Equals(state.ActiveUnitId, enemy.Id))
@@ -264,16 +264,16 @@ namespace IxlaLix.Tactics.Combat
             {
                 attackedUnitId = action.Target.Id;
                 attack = AttackResult.Accept(
-                    ability.Damage,
-                    ability.TargetRemainingHP,
-                    ability.TargetDefeated);
+                    abilityResult.Damage,
+                    abilityResult.TargetRemainingHP,
+                    abilityResult.TargetDefeated);
             }
             return new EnemyResponseResult(
                 enemy.Id,
                 pursuedUnitId,
                 move,
                 action.Target.Id,
-                ability,
+                abilityResult,
                 attackedUnitId,
                 attack,
                 false);
@@ -437,13 +437,13 @@ namespace IxlaLix.Tactics.Combat
             }
         }
 
-        private static void EnsureAccepted(AbilityResult ability)
+        private static void EnsureAccepted(AbilityResult abilityResult)
         {
-            if (!ability.Accepted)
+            if (!abilityResult.Accepted)
             {
                 throw new InvalidOperationException(
                     "Enemy policy submitted a rejected ability: " +
-                    ability.RejectionReason + ".");
+                    abilityResult.RejectionReason + ".");
             }
         }
     }

@@ -13,20 +13,20 @@ public static class MovementQuery
     public static MovementRange Calculate(CombatState state, string unitId)
     {
         if (state is null) throw new ArgumentNullException(nameof(state));
-        var origin = state.GetUnit(unitId);
+        var mover = state.GetUnit(unitId);
         // Dead units are rejected here rather than given an empty range, so callers can tell
         // "cannot move" from "not in play".
-        if (!origin.IsAlive) throw new InvalidOperationException("Movement queries require a living unit.");
+        if (!mover.IsAlive) throw new InvalidOperationException("Movement queries require a living unit.");
         if (state.GetRootStatus(unitId) is not null || state.GetSleepStatus(unitId) is not null)
-            return new MovementRange(origin.Coordinate,
+            return new MovementRange(mover.Coordinate,
                 new Dictionary<GridCoordinate,int>(),
                 new Dictionary<GridCoordinate,GridCoordinate>());
 
         var costs = new Dictionary<GridCoordinate,int>();
         var predecessors = new Dictionary<GridCoordinate,GridCoordinate>();
         var frontier = new List<FrontierEntry>();
-        costs[origin.Coordinate] = 0;
-        frontier.Add(new FrontierEntry(origin.Coordinate, 0, 0));
+        costs[mover.Coordinate] = 0;
+        frontier.Add(new FrontierEntry(mover.Coordinate, 0, 0));
         long sequence = 1;
         while (frontier.Count > 0)
         {
@@ -52,7 +52,7 @@ public static class MovementQuery
                 // Only living units other than the mover block a cell. Dead occupants are
                 // passable.
                 if (state.TryGetOccupant(neighbour, out var occupant) &&
-                    !ReferenceEquals(occupant, origin) && occupant.IsAlive) continue;
+                    !ReferenceEquals(occupant, mover) && occupant.IsAlive) continue;
                 // Subtract in long so extreme elevations cannot wrap. A step from 3 to 4 is
                 // allowed, and a step from 3 to 5 is not.
                 if (Math.Abs((long)toCell.Elevation - fromCell.Elevation) > MaximumStepHeight) continue;
@@ -60,7 +60,7 @@ public static class MovementQuery
                 // Summed in long so a large cell cost cannot wrap before it is checked against the
                 // allowance.
                 var nextCost = (long)current.Cost + toCell.MovementCost;
-                if (nextCost > origin.MovementAllowance) continue;
+                if (nextCost > mover.MovementAllowance) continue;
                 // Only a strictly cheaper cost replaces a known one, so an equal-cost route found
                 // later keeps the first predecessor.
                 if (!costs.TryGetValue(neighbour, out var known) || known > nextCost)
@@ -71,7 +71,7 @@ public static class MovementQuery
                 }
             }
         }
-        return new MovementRange(origin.Coordinate, costs, predecessors);
+        return new MovementRange(mover.Coordinate, costs, predecessors);
     }
 
     private readonly struct FrontierEntry
