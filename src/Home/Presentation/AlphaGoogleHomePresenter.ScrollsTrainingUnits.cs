@@ -139,12 +139,12 @@ namespace IxlaLix.Tactics.Home.Presentation
             // Selection and confirm need a loaded inventory and no pending or unknown result.
             var ready = available && scrollInventory is not null && !scrollPending && !scrollCustodyUnknown;
             // The elemental-3-5 balance feeds the scrollCommon row and its select button.
-            var elemental = Balance("scroll.alpha.elemental-five"); var luz = Balance("scroll.alpha.light-dark-3-5"); var generic = Balance("scroll.alpha.elemental-3-5");
-            scrollCommon.text = generic is null ? "Saldo não consultado" : "Disponíveis: " + generic.AvailableCount.ToString(CultureInfo.InvariantCulture);
+            var elemental = Balance("scroll.alpha.elemental-five"); var lightDark = Balance("scroll.alpha.light-dark-3-5"); var common = Balance("scroll.alpha.elemental-3-5");
+            scrollCommon.text = common is null ? "Saldo não consultado" : "Disponíveis: " + common.AvailableCount.ToString(CultureInfo.InvariantCulture);
             scrollElemental.text = elemental is null ? "Saldo não consultado" : "Disponíveis: " + elemental.AvailableCount.ToString(CultureInfo.InvariantCulture);
-            scrollLightDark.text = luz is null ? "Saldo não consultado" : "Disponíveis: " + luz.AvailableCount.ToString(CultureInfo.InvariantCulture);
+            scrollLightDark.text = lightDark is null ? "Saldo não consultado" : "Disponíveis: " + lightDark.AvailableCount.ToString(CultureInfo.InvariantCulture);
             scrollPity.text = scrollInventory is null ? "" : "Luz/Trevas: " + scrollInventory.LightDarkMisses.ToString(CultureInfo.InvariantCulture) + " de 100 tentativas sem 5 estrelas. Qualquer 5 estrelas reinicia o contador.";
-            scrollSelectCommon.SetAvailable(ready && generic?.FirstAvailableItemId is not null); scrollSelectElemental.SetAvailable(ready && elemental?.FirstAvailableItemId is not null); scrollSelectLightDark.SetAvailable(ready && luz?.FirstAvailableItemId is not null);
+            scrollSelectCommon.SetAvailable(ready && common?.FirstAvailableItemId is not null); scrollSelectElemental.SetAvailable(ready && elemental?.FirstAvailableItemId is not null); scrollSelectLightDark.SetAvailable(ready && lightDark?.FirstAvailableItemId is not null);
             scrollConfirm.SetAvailable(ready && Balance(selectedScroll)?.FirstAvailableItemId is not null);
             // Recover is offered only while a result is pending. Refresh and Back stay usable
             // during a pending result.

@@ -275,7 +275,7 @@ namespace IxlaLix.Tactics.Home.Presentation
             // Rows are 48 high with 8 between them, so the height is ceil(active/2)*56-8. Five
             // visible actions make 3 rows, 3*56-8 = 160. With none visible it still reserves one
             // row (48).
-            actions.GetComponent<LayoutElement>().preferredHeight=(int)Math.Max(1,(activeActions+1)/2)*56-8;
+            actions.GetComponent<LayoutElement>().preferredHeight=Math.Max(1,(activeActions+1)/2)*56-8;
             LayoutRebuilder.ForceRebuildLayoutImmediate(SafeRoot);
         }
 

@@ -102,7 +102,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                     : ElementColor(element);
             // With reduced effects, progress-driven values jump to their end state instead of
             // animating.
-            float unified = reduced ? 1f : progress;
+            float effectiveProgress = reduced ? 1f : progress;
             bool pullWindow = phase == SummonPresentationPhase.AltarActivation
                 || phase == SummonPresentationPhase.EnergyConvergence
                 || phase == SummonPresentationPhase.RarityReveal
@@ -110,9 +110,9 @@ namespace IxlaLix.Tactics.Home.Presentation
             // AltarActivation ramps 0.2→0.65 and EnergyConvergence ramps 0.65→1. The reveal phases
             // hold 0.85 and the rest 0.25. For example, AltarActivation at 0.5 gives 0.425.
             float energy = phase == SummonPresentationPhase.AltarActivation
-                ? Mathf.Lerp(0.2f, 0.65f, unified)
+                ? Mathf.Lerp(0.2f, 0.65f, effectiveProgress)
                 : phase == SummonPresentationPhase.EnergyConvergence
-                    ? Mathf.Lerp(0.65f, 1f, unified)
+                    ? Mathf.Lerp(0.65f, 1f, effectiveProgress)
                     : pullWindow
                         ? 0.85f
                         : 0.25f;
@@ -323,7 +323,7 @@ namespace IxlaLix.Tactics.Home.Presentation
                         Alpha(PaleViolet, 0.65f),
                         64);
                     // The runes are drawn last so they sit above every other shape.
-                    DrawLegendaryRunes(mesh, portal, minimum, unified);
+                    DrawLegendaryRunes(mesh, portal, minimum, effectiveProgress);
                 }
             }
         }
