@@ -18,18 +18,18 @@ internal static class EquipmentBattleStatComposer {
         if((object)setCatalog==null)throw new ArgumentNullException("setCatalog");
         var units=new EncounterUnitSnapshot[source.Snapshot.Units.Count];
         for(int i=0;i<units.Length;i++){
-            var source0=source.Snapshot.Units[i];
-            var stats=source0.Stats;
+            var encounterUnit=source.Snapshot.Units[i];
+            var stats=encounterUnit.Stats;
             OwnedUnitId ownedId;
-            if(source.OwnedUnitMap.TryGet(source0.Id,out ownedId)){
+            if(source.OwnedUnitMap.TryGet(encounterUnit.Id,out ownedId)){
                 var resolution=EquipmentStatResolver.Resolve(stats,roster,ownedId,equipmentState,equipmentCatalog,setCatalog);
                 // One failed resolution aborts the whole composition instead of letting that unit
                 // fight on unequipped stats.
-                if(!resolution.Succeeded)throw new System.InvalidOperationException("Fresh-Battle equipment stat resolution failed for encounter unit '"+source0.Id+"' "+"and owned unit '"+ownedId.Value+"': "+resolution.FailureReason+".");
+                if(!resolution.Succeeded)throw new System.InvalidOperationException("Fresh-Battle equipment stat resolution failed for encounter unit '"+encounterUnit.Id+"' "+"and owned unit '"+ownedId.Value+"': "+resolution.FailureReason+".");
                 stats=resolution.Stats;
             }
             // Only Stats can differ from the source unit. Every other field is copied across.
-            units[i]=new EncounterUnitSnapshot(source0.Id,source0.Team,source0.StartingCoordinate,source0.Facing,stats,source0.AbilityIds);
+            units[i]=new EncounterUnitSnapshot(encounterUnit.Id,encounterUnit.Team,encounterUnit.StartingCoordinate,encounterUnit.Facing,stats,encounterUnit.AbilityIds);
         }
         return new OwnedEncounterComposition(new EncounterSnapshot(source.Snapshot.Grid,units,source.Snapshot.AbilityCatalog),source.OwnedUnitMap);
     }
