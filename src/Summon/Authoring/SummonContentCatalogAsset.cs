@@ -145,9 +145,9 @@ public sealed class SummonContentCatalogAsset : ScriptableObject
                 throw new InvalidOperationException($"Character '{id}' LevelOne{names[index]} must be {expected[index]} (actual {actual[index]}).");
             // Only MaxHP (index 0) grows at level fifty, by 49, so HP 14 becomes 63; every other
             // stat must equal its level-one value.
-            var expectedFift = expected[index] + (index == 0 ? 49 : 0);
-            if (fifty[index] != expectedFift)
-                throw new InvalidOperationException($"Character '{id}' LevelFifty{names[index]} must be {expectedFift} (actual {fifty[index]}).");
+            var expectedFifty = expected[index] + (index == 0 ? 49 : 0);
+            if (fifty[index] != expectedFifty)
+                throw new InvalidOperationException($"Character '{id}' LevelFifty{names[index]} must be {expectedFifty} (actual {fifty[index]}).");
         }
     }
 
