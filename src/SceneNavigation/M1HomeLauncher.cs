@@ -14,9 +14,9 @@ namespace IxlaLix.Tactics.SceneNavigation
     [DisallowMultipleComponent, RequireComponent(typeof(M1SceneNavigation))]
     public sealed class M1HomeLauncher : MonoBehaviour
     {
-        GameObject output; Button button; M1SceneNavigation navigation;
+        GameObject runtimeRoot; Button button; M1SceneNavigation navigation;
         public Camera HomeCamera { get; private set; }
-        public Transform RuntimeRoot => output != null ? output.transform : null;
+        public Transform RuntimeRoot => runtimeRoot != null ? runtimeRoot.transform : null;
         /// <summary>
         /// Any exception while building is passed to FailInitialization, which tears down the
         /// partial tree and disables this launcher.
@@ -30,22 +30,22 @@ namespace IxlaLix.Tactics.SceneNavigation
                 // Runs before the home's own EventSystem exists, so any EventSystem already loaded
                 // aborts startup.
                 if (FindObjectsByType<EventSystem>(FindObjectsSortMode.None).Length != 0) throw new System.InvalidOperationException("Temporary Home owns its EventSystem. Remove conflicting Home input objects before entering Play.");
-                output = new GameObject("M1 Home Runtime");
+                runtimeRoot = new GameObject("M1 Home Runtime");
                 // Built inactive so nothing runs until the whole tree and the extension check
                 // succeed; it is activated only after both.
-                output.SetActive(false);
-                output.transform.SetParent(transform, false);
+                runtimeRoot.SetActive(false);
+                runtimeRoot.transform.SetParent(transform, false);
                 var eventSystemObject = new GameObject("Home EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
-                eventSystemObject.transform.SetParent(output.transform, false);
+                eventSystemObject.transform.SetParent(runtimeRoot.transform, false);
                 eventSystemObject.GetComponent<InputSystemUIInputModule>().pointerBehavior = UIPointerBehavior.SingleUnifiedPointer;
                 var cameraObject = new GameObject("Home Background Camera", typeof(Camera));
-                cameraObject.transform.SetParent(output.transform, false);
+                cameraObject.transform.SetParent(runtimeRoot.transform, false);
                 HomeCamera = cameraObject.GetComponent<Camera>(); HomeCamera.clearFlags = CameraClearFlags.SolidColor;
                 // Mask 0 renders no layers, so the camera only clears to this colour behind the
                 // overlay canvas.
                 HomeCamera.backgroundColor = new Color(0.025F, 0.045F, 0.07F); HomeCamera.cullingMask = 0;
                 var canvasObject = new GameObject("Home Canvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-                canvasObject.transform.SetParent(output.transform, false); var canvas = (RectTransform)canvasObject.transform;
+                canvasObject.transform.SetParent(runtimeRoot.transform, false); var canvas = (RectTransform)canvasObject.transform;
                 canvasObject.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
                 var scaler = canvasObject.GetComponent<CanvasScaler>(); scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
                 // Match 0.5 weighs width and height equally, e.g. a 2560x1440 screen scales the UI
@@ -69,7 +69,7 @@ namespace IxlaLix.Tactics.SceneNavigation
                 // Checked while the tree is still inactive, so a second extension aborts before
                 // any UI is shown.
                 if (extensions.Length > 1) throw new System.InvalidOperationException("Home supports exactly one optional IM1HomeExtension on its launcher root.");
-                output.SetActive(true);
+                runtimeRoot.SetActive(true);
                 // Brings canvas rects up to date before the extension reads the canvas.
                 Canvas.ForceUpdateCanvases();
                 // With no extension this does nothing.
@@ -82,7 +82,7 @@ namespace IxlaLix.Tactics.SceneNavigation
         {
             // Destroy is deferred to the end of the frame; deactivating first hides the partial UI
             // at once.
-            if (output != null) { output.SetActive(false); Destroy(output); }
+            if (runtimeRoot != null) { runtimeRoot.SetActive(false); Destroy(runtimeRoot); }
             Debug.LogException(exception, this); enabled = false;
         }
         /// <summary>
@@ -94,6 +94,6 @@ namespace IxlaLix.Tactics.SceneNavigation
         /// Throws until Start has built the button, and again after a failed Start destroyed it.
         /// </summary>
         public void SetFallbackLauncherVisible(bool visible) { if (button == null) throw new System.InvalidOperationException("Home fallback launcher is not initialized yet."); button.gameObject.SetActive(visible); }
-        void OnDestroy() { if (button != null) button.onClick.RemoveListener(EnterBattle); if (output != null) Destroy(output); }
+        void OnDestroy() { if (button != null) button.onClick.RemoveListener(EnterBattle); if (runtimeRoot != null) Destroy(runtimeRoot); }
     }
 }
