@@ -176,10 +176,10 @@ namespace IxlaLix.Tactics.Bootstrap
             var next = OptionalId(root["nextCursor"]);
             // The same cursor rule as victory pages, with a full page being 64 items.
             if (!hasMore ? next.HasValue : items.Count != 64 || next != items[63].Item.Id) throw BadEquipment();
-            var costs = EquipmentArray(root["upgradeCosts"], 12);
+            var costs = EquipmentArray(root["upgradeCosts"], AlphaEquipmentRules.LevelCap);
             // The upgrade cost table must have exactly 12 entries, each equal to
             // AlphaEquipmentRules.NextCost for its index.
-            if (costs.Length != 12 || costs.Where((v, i) => Number(v) != AlphaEquipmentRules.NextCost(i)).Any()) throw BadEquipment();
+            if (costs.Length != AlphaEquipmentRules.LevelCap || costs.Where((v, i) => Number(v) != AlphaEquipmentRules.NextCost(i)).Any()) throw BadEquipment();
             return new AlphaEquipmentInventory(account, revision, gold, items.ToArray(), next, hasMore);
         }
         private static AlphaEquipmentReceipt EquipmentReceipt(byte[] bytes, int length, Guid account, AlphaEquipmentRequest request)

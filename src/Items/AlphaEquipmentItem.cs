@@ -15,7 +15,7 @@ public sealed class AlphaEquipmentItem
     public Guid Id{get;} public string DefinitionId{get;} public int Level{get;} public long Revision{get;} public IReadOnlyList<AlphaEquipmentAffix> Affixes{get;} public IReadOnlyList<AlphaEquipmentBoost> Boosts{get;}
     public AlphaEquipmentItem(Guid id,string definitionId,int level,long revision,IEnumerable<AlphaEquipmentAffix> affixes,IEnumerable<AlphaEquipmentBoost> boosts)
     {
-        if(id==Guid.Empty||level<0||level>12||revision<1||affixes==null||boosts==null)throw new ArgumentException("Invalid equipment snapshot.");var d=AlphaEquipmentCatalog.Get(definitionId);var a=affixes.ToArray();var b=boosts.ToArray();
+        if(id==Guid.Empty||level<0||level>AlphaEquipmentRules.LevelCap||revision<1||affixes==null||boosts==null)throw new ArgumentException("Invalid equipment snapshot.");var d=AlphaEquipmentCatalog.Get(definitionId);var a=affixes.ToArray();var b=boosts.ToArray();
         // Affixes must be sorted by ascending stat value, so one set of rolls has only one
         // accepted layout. Generate sorts its rolls before constructing.
         if(a.Length!=d.AffixCount||a.Select(v=>v.Stat).Distinct().Count()!=a.Length||a.Any(v=>!d.LegalStats.Contains(v.Stat))||!a.Select(v=>(int)v.Stat).SequenceEqual(a.Select(v=>(int)v.Stat).OrderBy(v=>v)))throw new ArgumentException("Affixes must match the original definition in canonical order.");
