@@ -157,15 +157,15 @@ namespace IxlaLix.Tactics.Bootstrap
             var units = new List<EncounterUnitSnapshot>(snapshot.Units.Count);
             foreach (var unit in snapshot.Units)
             {
-                IEnumerable<string> unitIds;
+                IEnumerable<string> abilityIds;
                 // Players receive the silence strike and both probes. The chosen enemy receives
                 // only the silence strike, so it can silence but carries no probe.
-                if (unit.Team == CombatTeam.Player) unitIds = unit.AbilityIds.Concat(ids);
+                if (unit.Team == CombatTeam.Player) abilityIds = unit.AbilityIds.Concat(ids);
                 else if (StringComparer.Ordinal.Equals(unit.Id, firstEnemy))
-                    unitIds = unit.AbilityIds.Concat(new[] { "qa.cd03g2.silence-strike" });
-                else unitIds = unit.AbilityIds;
+                    abilityIds = unit.AbilityIds.Concat(new[] { "qa.cd03g2.silence-strike" });
+                else abilityIds = unit.AbilityIds;
                 units.Add(new EncounterUnitSnapshot(unit.Id, unit.Team, unit.StartingCoordinate,
-                    unit.Facing, unit.Stats, unitIds));
+                    unit.Facing, unit.Stats, abilityIds));
             }
             state = new CombatState(new EncounterSnapshot(snapshot.Grid, units,
                 new AbilityCatalog(abilities)), DynamicInitiativeOptions.QaV1);
@@ -221,15 +221,15 @@ namespace IxlaLix.Tactics.Bootstrap
             var units = new List<EncounterUnitSnapshot>(snapshot.Units.Count);
             foreach (var unit in snapshot.Units)
             {
-                IEnumerable<string> unitIds;
+                IEnumerable<string> abilityIds;
                 // Players receive the full ids array, while the chosen enemy receives only its
                 // first entry. With a single ID these are currently the same list.
-                if (unit.Team == CombatTeam.Player) unitIds = unit.AbilityIds.Concat(ids);
+                if (unit.Team == CombatTeam.Player) abilityIds = unit.AbilityIds.Concat(ids);
                 else if (StringComparer.Ordinal.Equals(unit.Id, firstEnemy))
-                    unitIds = unit.AbilityIds.Concat(new[] { ids[0] });
-                else unitIds = unit.AbilityIds;
+                    abilityIds = unit.AbilityIds.Concat(new[] { ids[0] });
+                else abilityIds = unit.AbilityIds;
                 units.Add(new EncounterUnitSnapshot(unit.Id, unit.Team, unit.StartingCoordinate,
-                    unit.Facing, unit.Stats, unitIds));
+                    unit.Facing, unit.Stats, abilityIds));
             }
             state = new CombatState(new EncounterSnapshot(snapshot.Grid, units,
                 new AbilityCatalog(abilities)), DynamicInitiativeOptions.QaV1);
