@@ -73,10 +73,10 @@ namespace IxlaLix.Tactics.Bootstrap
                                 if (response.StatusCode != HttpStatusCode.Unauthorized && response.StatusCode != HttpStatusCode.Forbidden &&
                                     response.StatusCode != HttpStatusCode.ServiceUnavailable)
                                     throw InvalidJson();
-                                var status = headers?.ContentLength;
+                                var contentLength = headers?.ContentLength;
                                 // An absent Content-Length gives zero here, so the stream probe
                                 // below decides.
-                                if (status.GetValueOrDefault() > 0) throw InvalidJson();
+                                if (contentLength.GetValueOrDefault() > 0) throw InvalidJson();
                                 if (response.Content != null)
                                 {
                                     using (var stream = await AcquireStreamAsync(response.Content, linked.Token).ConfigureAwait(false))
@@ -100,7 +100,7 @@ namespace IxlaLix.Tactics.Bootstrap
                                 throw InvalidJson();
                             var declared = (int?)null;
                             // The limit is the smaller of the local cap and the capability's. For
-                            // example, AdmissionLimit 65536 with ResponseBytes 4096 gives 4096.
+                            // example, AdmissionLimit 2048 with ResponseBytes 4096 gives 2048.
                             var responseLimit = Math.Min(windFloor == 0 ? AdmissionLimit : TrainingResponseLimit, capability.ResponseBytes);
                             if (headers.Contains("Content-Length"))
                             {
@@ -178,8 +178,8 @@ namespace IxlaLix.Tactics.Bootstrap
                             if (response.StatusCode != HttpStatusCode.Unauthorized && response.StatusCode != HttpStatusCode.Forbidden &&
                                 response.StatusCode != HttpStatusCode.ServiceUnavailable)
                                 throw InvalidJson();
-                            var status = headers?.ContentLength;
-                            if (status.GetValueOrDefault() > 0) throw InvalidJson();
+                            var contentLength = headers?.ContentLength;
+                            if (contentLength.GetValueOrDefault() > 0) throw InvalidJson();
                             if (response.Content != null)
                             {
                                 using (var stream = await AcquireStreamAsync(response.Content, linked.Token).ConfigureAwait(false))
