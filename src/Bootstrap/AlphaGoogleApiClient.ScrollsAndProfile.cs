@@ -172,7 +172,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 ) throw BadScroll();
                 declared = length;
             }
-            var value2 = await ReadResponseAsync(
+            var result = await ReadResponseAsync(
                 response.Content, TrainingResponseLimit,
                 (bytes, length) =>
                 {
@@ -187,7 +187,7 @@ namespace IxlaLix.Tactics.Bootstrap
             // Checked again after parsing, so a deadline that passes during the body read never
             // returns a value.
             deadline.Token.ThrowIfCancellationRequested();
-            return value2;
+            return result;
         }
         private static AlphaScrollInventory ReadScrollInventory(
             byte[] bytes, int length, Guid account
@@ -413,17 +413,17 @@ namespace IxlaLix.Tactics.Bootstrap
             );
         }
         private static void ScrollRules(
-            Dictionary<string, XElement> r,
+            Dictionary<string, XElement> fields,
             bool common = false
         )
         {
             // Rules revision 1 and this exact catalog hash are required. Any other catalog rejects
             // the reply.
-            if (Text(r["rulesId"]) != (common
+            if (Text(fields["rulesId"]) != (common
                     ? "dalverex.alpha.scrolls.elemental-common.v1"
                     : "dalverex.alpha.scrolls.v1") ||
-                Number(r["rulesRevision"]) != 1 ||
-                Text(r["catalogSha256"]) !=
+                Number(fields["rulesRevision"]) != 1 ||
+                Text(fields["catalogSha256"]) !=
                     "20B3AF223548E1AF04AC1B1E50806BD0A7118E3E4F2F18CD9C1B3" +
                         "307873B6CDA")
                 throw BadScroll();

@@ -446,14 +446,14 @@ namespace IxlaLix.Tactics.Bootstrap
                 CodeVerifier = codeVerifier,
                 InviteCode = inviteCode,
             }, token);
-            string token2 = Field(response, "accessToken");
+            string accessToken = Field(response, "accessToken");
             // Four fields: accessToken, simulated, accountId and expiresAt. A simulated session is
             // refused.
             if (response.Count != 4 || Field(response, "simulated") != "false"
                 || !Guid.TryParseExact(Field(response, "accountId"), "D", out Guid account)
-                || account == Guid.Empty || !IsSessionToken(token2))
+                || account == Guid.Empty || !IsSessionToken(accessToken))
                 throw new InvalidDataException("Invalid Alpha game session.");
-            return new AlphaSession(origin, account, token2, ReadExpiry(Field(response, "expiresAt")));
+            return new AlphaSession(origin, account, accessToken, ReadExpiry(Field(response, "expiresAt")));
         }
 
         private async Task<Dictionary<string, string>> PostAsync<TBody>(
@@ -516,9 +516,9 @@ namespace IxlaLix.Tactics.Bootstrap
                     int length = 0;
                     while (length < buffer.Length)
                     {
-                        int read0 = await stream.ReadAsync(buffer, length, buffer.Length - length, token);
-                        if (read0 == 0) break;
-                        length += read0;
+                        int bytesRead = await stream.ReadAsync(buffer, length, buffer.Length - length, token);
+                        if (bytesRead == 0) break;
+                        length += bytesRead;
                     }
                     token.ThrowIfCancellationRequested();
                     // An empty body is invalid too. The callback runs before the buffer is zeroed
