@@ -67,7 +67,7 @@ namespace IxlaLix.Tactics.Bootstrap
                 state = battleState; data = localPresentation; lease = localLease;
                 return true;
             }
-            catch (Exception error2) { error = "QA 5v5 could not initialize: " + error2.Message; return false; }
+            catch (Exception exception) { error = "QA 5v5 could not initialize: " + exception.Message; return false; }
         }
 
         /// <summary>Cancels only Home-prepared composition; no active lease, Battle, settlement, save or meta mutation.</summary>
