@@ -171,8 +171,8 @@ namespace IxlaLix.Tactics.Bootstrap
                 // RetryRequired.
                 var gold = checked(Meta.Gold + candidate.Summary.GoldGranted);
                 var nextMeta = new M5MetaState(Meta.ProfileId, gold, Meta.Crystals, Meta.MetaFlags);
-                string error2;
-                if (!Commit(candidate.Session, nextMeta, out error2)) return Fail("REWARD SAVE FAILED • " + error2);
+                string rewardSaveError;
+                if (!Commit(candidate.Session, nextMeta, out rewardSaveError)) return Fail("REWARD SAVE FAILED • " + rewardSaveError);
                 Session = candidate.Session;
                 Meta = nextMeta;
                 Status = new M6SettlementStatus(M6SettlementPhase.Committed, "REWARDS SAVED", candidate.Summary);
