@@ -1071,16 +1071,16 @@ namespace IxlaLix.Tactics.Items.Presentation
         private void ApplySelectedItem()
         {
             if (!selectedItemId.HasValue) return;
-            OwnedEquipmentId equipped = selectedItemId.Value;
+            OwnedEquipmentId itemId = selectedItemId.Value;
             // An unequipped item leaves previousOwner at its default, which is invalid, so the
             // Equip branch runs.
             OwnedUnitId previousOwner = default;
-            session.EquipmentState.TryGetEquippedUnit(equipped, out previousOwner);
-            session.EquipmentState.Inventory.TryGet(equipped, out OwnedEquipment owned);
+            session.EquipmentState.TryGetEquippedUnit(itemId, out previousOwner);
+            session.EquipmentState.Inventory.TryGet(itemId, out OwnedEquipment owned);
             session.EquipmentCatalog.TryGet(owned.DefinitionId, out EquipmentDefinition definition);
             EquipmentChangeResult result = previousOwner.IsValid && previousOwner == selectedUnitId
                 ? session.Unequip(selectedUnitId, definition.Slot)
-                : session.Equip(selectedUnitId, equipped);
+                : session.Equip(selectedUnitId, itemId);
             // Feedback is cleared before the result is read, so an accepted change removes the
             // message from any earlier rejection.
             equipmentActionFeedback = string.Empty;

@@ -482,16 +482,16 @@ public sealed class InventoryScreenView
         row.spacing = 8;
         row.childForceExpandWidth = true;
         var itemId = item.Item.Id;
-        var fav = EquipmentLabPresenter.CreateButton(flagRow, "Inventory Favorite",
+        var favoriteButton = EquipmentLabPresenter.CreateButton(flagRow, "Inventory Favorite",
             item.Favorite ? "FAVORITE: ON" : "FAVORITE: OFF",
             item.Favorite ? EquipmentUiTheme.GoldDark : EquipmentUiTheme.Purple,
             new Vector2(0, 48), Vector2.zero);
-        fav.onClick.AddListener(() => favorite(itemId));
-        var lck = EquipmentLabPresenter.CreateButton(flagRow, "Inventory Lock",
+        favoriteButton.onClick.AddListener(() => favorite(itemId));
+        var lockButton = EquipmentLabPresenter.CreateButton(flagRow, "Inventory Lock",
             item.Locked ? "LOCK: ON" : "LOCK: OFF",
             item.Locked ? EquipmentUiTheme.GoldDark : EquipmentUiTheme.Purple,
             new Vector2(0, 48), Vector2.zero);
-        lck.onClick.AddListener(() => locked(itemId));
+        lockButton.onClick.AddListener(() => locked(itemId));
         AddText(organization, "Inventory Prototype Notice",
             "FAVORITE / LOCK ARE LOCAL PROTOTYPE FLAGS — NOT SAVED",
             11f, EquipmentUiTheme.Cyan, 24, TextAlignmentOptions.Center);
@@ -500,13 +500,13 @@ public sealed class InventoryScreenView
             "COMPARISON", 256, EquipmentUiTheme.GoldDark);
         AddComparisonRow(comparison, "Inventory Comparison Header", "STAT",
             "BEFORE", "AFTER", "Δ", EquipmentUiTheme.Cyan, header: true);
-        foreach (var row2 in snapshot.Comparison)
+        foreach (var comparisonRow in snapshot.Comparison)
         {
-            var color = row2.Delta > 0 ? EquipmentUiTheme.Positive
-                : row2.Delta < 0 ? EquipmentUiTheme.Negative : EquipmentUiTheme.Ivory;
-            AddComparisonRow(comparison, "Inventory Comparison " + row2.Name,
-                row2.Name, row2.Before.ToString(), row2.After.ToString(),
-                row2.DeltaText, color, header: false);
+            var color = comparisonRow.Delta > 0 ? EquipmentUiTheme.Positive
+                : comparisonRow.Delta < 0 ? EquipmentUiTheme.Negative : EquipmentUiTheme.Ivory;
+            AddComparisonRow(comparison, "Inventory Comparison " + comparisonRow.Name,
+                comparisonRow.Name, comparisonRow.Before.ToString(), comparisonRow.After.ToString(),
+                comparisonRow.DeltaText, color, header: false);
         }
 
         var button = EquipmentLabPresenter.CreateButton(detailActions, "Inventory Equip Action",
