@@ -29,7 +29,7 @@ namespace IxlaLix.Tactics.Characters.Authoring
             }
             // These two arrays are index-aligned with the entries; reordering one without the
             // others makes every later check fail.
-            string[] wordings = { "fire", "water", "wind", "light", "dark" };
+            string[] idSuffixes = { "fire", "water", "wind", "light", "dark" };
             CharacterElement[] elements =
             {
                 CharacterElement.Fire, CharacterElement.Water, CharacterElement.Wind,
@@ -47,7 +47,7 @@ namespace IxlaLix.Tactics.Characters.Authoring
                 CharacterDefinition definition = asset.CreateDefinition();
                 // Ordinal match, so entry 0 must be exactly "character.legendary.oracle.fire".
                 if (!StringComparer.Ordinal.Equals(definition.Id.Value,
-                        "character.legendary.oracle." + wordings[index])
+                        "character.legendary.oracle." + idSuffixes[index])
                     || definition.Element != elements[index]
                     || definition.Family != CharacterFamily.Healer
                     || definition.NativeRarity != NativeRarity.FiveStar
