@@ -127,87 +127,87 @@ namespace IxlaLix.Tactics.OnlinePve02
             {
                 // Written first as a tag, so these bytes differ from any other encoding that
                 // happens to hold the same fields.
-                w.S("DALVEREX/F02/DEFINITION/V1");
-                w.I(definition.DefinitionVersion);
-                w.S(definition.StageId);
-                w.I(definition.StageRevision);
-                w.S(definition.RulesetVersion);
-                w.S(definition.KernelRevision);
-                w.S(definition.KernelInputArchiveSha256);
+                w.WriteString("DALVEREX/F02/DEFINITION/V1");
+                w.WriteInt32(definition.DefinitionVersion);
+                w.WriteString(definition.StageId);
+                w.WriteInt32(definition.StageRevision);
+                w.WriteString(definition.RulesetVersion);
+                w.WriteString(definition.KernelRevision);
+                w.WriteString(definition.KernelInputArchiveSha256);
                 F02Capabilities c = definition.Capabilities;
-                w.B(c.DynamicInitiativeEnabled);
-                w.B(c.PeriodicStatusesEnabled);
-                w.B(c.ElementalAffinityEnabled);
-                w.B(c.CooldownsSupported);
-                w.I(c.PlayerUnitCount);
-                w.I(c.ServerNpcCount);
-                w.Ids(c.EnabledCommands);
-                w.Ids(c.EnabledStatusIds);
+                w.WriteBoolean(c.DynamicInitiativeEnabled);
+                w.WriteBoolean(c.PeriodicStatusesEnabled);
+                w.WriteBoolean(c.ElementalAffinityEnabled);
+                w.WriteBoolean(c.CooldownsSupported);
+                w.WriteInt32(c.PlayerUnitCount);
+                w.WriteInt32(c.ServerNpcCount);
+                w.WriteIds(c.EnabledCommands);
+                w.WriteIds(c.EnabledStatusIds);
                 DynamicInitiativeOptions d = definition.InitiativeOptions;
-                w.I(d.Threshold);
-                w.I(d.QuantaPerLogicalUnit);
-                w.I(d.MaximumSpeedRatio);
-                w.I(d.MaximumEffectiveAgi);
+                w.WriteInt32(d.Threshold);
+                w.WriteInt32(d.QuantaPerLogicalUnit);
+                w.WriteInt32(d.MaximumSpeedRatio);
+                w.WriteInt32(d.MaximumEffectiveAgi);
                 EncounterSnapshot s = definition.Snapshot;
-                w.I(s.Grid.Width);
-                w.I(s.Grid.Depth);
-                w.N(s.Grid.Cells.Count);
+                w.WriteInt32(s.Grid.Width);
+                w.WriteInt32(s.Grid.Depth);
+                w.WriteCount(s.Grid.Cells.Count);
                 // Cells, abilities and units are written in a fixed order (cells by Z then X, the
                 // others by ordinal Id), so the order they were built in does not change the
                 // fingerprint.
                 foreach (GridCell cell in s.Grid.Cells.OrderBy(g => g.Coordinate.Z).ThenBy(g => g.Coordinate.X))
                 {
-                    w.I(cell.Coordinate.X);
-                    w.I(cell.Coordinate.Z);
-                    w.I(cell.Elevation);
-                    w.B(cell.Walkable);
-                    w.I(cell.MovementCost);
+                    w.WriteInt32(cell.Coordinate.X);
+                    w.WriteInt32(cell.Coordinate.Z);
+                    w.WriteInt32(cell.Elevation);
+                    w.WriteBoolean(cell.Walkable);
+                    w.WriteInt32(cell.MovementCost);
                 }
-                w.N(s.AbilityCatalog.Count);
+                w.WriteCount(s.AbilityCatalog.Count);
                 foreach (AbilitySpec ability in s.AbilityCatalog.Abilities
                     .OrderBy(a => a.Id, StringComparer.Ordinal))
                 {
-                    w.S(ability.Id);
-                    w.I(ability.MPCost);
-                    w.I(ability.MinimumRange);
-                    w.I(ability.MaximumRange);
-                    w.S(Relation(ability.TargetRelation));
+                    w.WriteString(ability.Id);
+                    w.WriteInt32(ability.MPCost);
+                    w.WriteInt32(ability.MinimumRange);
+                    w.WriteInt32(ability.MaximumRange);
+                    w.WriteString(Relation(ability.TargetRelation));
                     // Optional values get a presence flag first, so an absent value and a present
                     // zero encode differently.
-                    w.B(ability.MaximumAbsoluteTargetHeightDifference.HasValue);
+                    w.WriteBoolean(ability.MaximumAbsoluteTargetHeightDifference.HasValue);
                     if (ability.MaximumAbsoluteTargetHeightDifference.HasValue)
-                        w.I(ability.MaximumAbsoluteTargetHeightDifference.Value);
-                    w.S(Effect(ability.Effect.Kind));
-                    w.I(ability.Effect.Power);
-                    w.I(ability.EnemyPriority);
+                        w.WriteInt32(ability.MaximumAbsoluteTargetHeightDifference.Value);
+                    w.WriteString(Effect(ability.Effect.Kind));
+                    w.WriteInt32(ability.Effect.Power);
+                    w.WriteInt32(ability.EnemyPriority);
                     // Always false here, since the constructor rejects abilities that require
                     // casting; the other rejected features are not written at all.
-                    w.B(ability.RequiresCasting);
-                    w.B(ability.Root != null);
+                    w.WriteBoolean(ability.RequiresCasting);
+                    w.WriteBoolean(ability.Root != null);
                     if (ability.Root != null)
                     {
-                        w.S(ability.Root.Id);
-                        w.I(ability.Root.DurationActivations);
+                        w.WriteString(ability.Root.Id);
+                        w.WriteInt32(ability.Root.DurationActivations);
                     }
                 }
-                w.N(s.Units.Count);
+                w.WriteCount(s.Units.Count);
                 foreach (EncounterUnitSnapshot u in s.Units.OrderBy(x => x.Id, StringComparer.Ordinal))
                 {
-                    w.S(u.Id);
-                    w.S(Team(u.Team));
-                    w.I(u.StartingCoordinate.X);
-                    w.I(u.StartingCoordinate.Z);
-                    w.S(Direction(u.Facing));
+                    w.WriteString(u.Id);
+                    w.WriteString(Team(u.Team));
+                    w.WriteInt32(u.StartingCoordinate.X);
+                    w.WriteInt32(u.StartingCoordinate.Z);
+                    w.WriteString(Direction(u.Facing));
                     CombatStats st = u.Stats;
-                    w.I(st.MaxHP);
-                    w.I(st.MaxMP);
-                    w.I(st.PhysicalAttack);
-                    w.I(st.MagicAttack);
-                    w.I(st.PhysicalDefense);
-                    w.I(st.MagicDefense);
-                    w.I(st.AGI);
-                    w.I(st.Movement);
-                    w.Ids(u.AbilityIds);
+                    w.WriteInt32(st.MaxHP);
+                    w.WriteInt32(st.MaxMP);
+                    w.WriteInt32(st.PhysicalAttack);
+                    w.WriteInt32(st.MagicAttack);
+                    w.WriteInt32(st.PhysicalDefense);
+                    w.WriteInt32(st.MagicDefense);
+                    w.WriteInt32(st.AGI);
+                    w.WriteInt32(st.Movement);
+                    w.WriteIds(u.AbilityIds);
                 }
                 return w.Finish();
             }
@@ -287,7 +287,7 @@ namespace IxlaLix.Tactics.OnlinePve02
             /// Writes the value as four bytes, most significant first, whatever the platform's byte
             /// order; 258 becomes 00 00 01 02 and -1 becomes FF FF FF FF.
             /// </summary>
-            public void I(int value)
+            public void WriteInt32(int value)
             {
                 Reserve(4);
                 stream.WriteByte((byte)(value >> 24));
@@ -299,13 +299,13 @@ namespace IxlaLix.Tactics.OnlinePve02
             /// Counts above 65536 or below zero throw, which also caps string lengths and list
             /// sizes.
             /// </summary>
-            public void N(int count)
+            public void WriteCount(int count)
             {
                 if (count < 0 || count > 65536)
                     throw new ArgumentOutOfRangeException(nameof(count));
-                I(count);
+                WriteInt32(count);
             }
-            public void B(bool value)
+            public void WriteBoolean(bool value)
             {
                 Reserve(1);
                 stream.WriteByte(value ? (byte)1 : (byte)0);
@@ -314,7 +314,7 @@ namespace IxlaLix.Tactics.OnlinePve02
             /// The UTF-8 length is written before the bytes, so "ab","c" and "a","bc" encode
             /// differently.
             /// </summary>
-            public void S(string value)
+            public void WriteString(string value)
             {
                 if (value == null)
                     throw new ArgumentNullException(nameof(value));
@@ -324,18 +324,18 @@ namespace IxlaLix.Tactics.OnlinePve02
                 if (count > 4096)
                     throw new ArgumentOutOfRangeException(nameof(value), "String exceeds 4096 UTF8 bytes.");
                 Reserve(4 + count);
-                N(count);
+                WriteCount(count);
                 byte[] bytes = utf8.GetBytes(value);
                 stream.Write(bytes, 0, bytes.Length);
             }
-            public void Ids(IEnumerable<string> values)
+            public void WriteIds(IEnumerable<string> values)
             {
                 if (values == null)
                     throw new ArgumentNullException(nameof(values));
                 // Sorting ordinally makes the bytes independent of input order and puts any
                 // duplicates next to each other, so comparing neighbours finds them all.
                 string[] snapshot = values.OrderBy(x => x, StringComparer.Ordinal).ToArray();
-                N(snapshot.Length);
+                WriteCount(snapshot.Length);
                 for (int i = 0; i < snapshot.Length; i++)
                 {
                     if (string.IsNullOrEmpty(snapshot[i])
@@ -343,7 +343,7 @@ namespace IxlaLix.Tactics.OnlinePve02
                     {
                         throw new ArgumentException("IDs must be nonempty and ordinally unique.", nameof(values));
                     }
-                    S(snapshot[i]);
+                    WriteString(snapshot[i]);
                 }
             }
             public byte[] Finish() => stream.ToArray();
