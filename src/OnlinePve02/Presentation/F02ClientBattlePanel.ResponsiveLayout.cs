@@ -379,23 +379,23 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     if (!Place(readoutViewport, 3f, 3f, width, viewportHeight)) return;
                     // Unit row height is at most 78. Content is at least the viewport height.
                     // Example: 5 rows give 5 × (78 + 6) = 420.
-                    var unitWidth = Mathf.Min(78f, width + 10f);
-                    var unitDailyHeight = Mathf.Max(
-                        viewportHeight, unitRows.Count * (unitWidth + 6f));
+                    var unitRowHeight = Mathf.Min(78f, width + 10f);
+                    var unitContentHeight = Mathf.Max(
+                        viewportHeight, unitRows.Count * (unitRowHeight + 6f));
                     // Keeps the current scroll offset. offsetMax.y minus the viewport height is
                     // how far the content is scrolled, clamped to [0, content − viewport].
-                    var unitLive = layoutChanged
+                    var unitScrollTop = layoutChanged
                         ? 0f
                         : Mathf.Clamp(readoutContent.offsetMax.y - viewportHeight,
-                            0f, unitDailyHeight - viewportHeight);
+                            0f, unitContentHeight - viewportHeight);
                     // With the offset at 0 the content's top meets the viewport top. Example:
                     // viewport 300, content 420 gives y = −120.
                     if (!Place(readoutContent, 0f,
-                            viewportHeight - unitDailyHeight + unitLive, width, unitDailyHeight)
-                        || !Place(unitArea, 0f, 0f, width, unitDailyHeight)) return;
+                            viewportHeight - unitContentHeight + unitScrollTop, width, unitContentHeight)
+                        || !Place(unitArea, 0f, 0f, width, unitContentHeight)) return;
                     for (var i = 0; i < unitRows.Count; i++)
-                        if (!Place(unitRows[i], 0f, unitDailyHeight - (i + 1) * (unitWidth + 6f),
-                                width, unitWidth)) return;
+                        if (!Place(unitRows[i], 0f, unitContentHeight - (i + 1) * (unitRowHeight + 6f),
+                                width, unitRowHeight)) return;
                     SetButtonLabel(attack, "Atacar");
                     SetButtonLabel(end, "Finalizar turno");
                     return;
@@ -436,17 +436,17 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         if (!Normal(commands, 0f, 0f, 1f, 1f, 0f)) return;
                         // Five equal bottom buttons with four 4 px gaps. Example: width 494 gives
                         // (494 − 16) / 5 = 95.6. End takes the fifth slot.
-                        var inputWidth = (width - 16f) / 5f;
+                        var bottomButtonWidth = (width - 16f) / 5f;
                         for (var i = 0; i < facings.Count; i++)
                             if (!PlaceControl(facings[i],
-                                    3f + i * (inputWidth + 4f), 3f,
-                                    inputWidth, 30f)) return;
+                                    3f + i * (bottomButtonWidth + 4f), 3f,
+                                    bottomButtonWidth, 30f)) return;
                         if (!PlaceControl(end,
-                                3f + 4f * (inputWidth + 4f), 3f,
-                                inputWidth, 30f)) return;
+                                3f + 4f * (bottomButtonWidth + 4f), 3f,
+                                bottomButtonWidth, 30f)) return;
                         // The second row holds four commands with 4 px gaps. Slot i starts at 3 +
                         // i × (w + 4).
-                        var skillCommandWidth = (width - 12f) / 4f;
+                        var commandButtonWidth = (width - 12f) / 4f;
                         if (d1Interactive)
                         {
                             if (!PlaceControl(attack, 3f, 38f, width, 30f)) return;
@@ -454,13 +454,13 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         else
                         {
                             if (!PlaceControl(xInput, 3f, 38f,
-                                    skillCommandWidth, 30f)) return;
-                            if (!PlaceControl(zInput, 7f + skillCommandWidth, 38f,
-                                    skillCommandWidth, 30f)) return;
-                            if (!PlaceControl(move, 11f + 2f * skillCommandWidth, 38f,
-                                    skillCommandWidth, 30f)) return;
-                            if (!PlaceControl(attack, 15f + 3f * skillCommandWidth, 38f,
-                                    skillCommandWidth, 30f)) return;
+                                    commandButtonWidth, 30f)) return;
+                            if (!PlaceControl(zInput, 7f + commandButtonWidth, 38f,
+                                    commandButtonWidth, 30f)) return;
+                            if (!PlaceControl(move, 11f + 2f * commandButtonWidth, 38f,
+                                    commandButtonWidth, 30f)) return;
+                            if (!PlaceControl(attack, 15f + 3f * commandButtonWidth, 38f,
+                                    commandButtonWidth, 30f)) return;
                         }
                         // The skill strip sits at y 73, and the readout starts at 108, 5 px above
                         // the strip's top.
@@ -468,24 +468,24 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                         // Skills fill the width evenly but never narrower than 112. Example: width
                         // 494 with 6 skills gives 79, raised to 112, so the content is 692 wide
                         // and scrolls.
-                        var skillCommandValue = skillRows.Count == 0
+                        var skillWidth = skillRows.Count == 0
                             ? width
                             : Mathf.Max(112f, (width - 4 * (skillRows.Count - 1))
                                 / skillRows.Count);
-                        var skillDaily = Mathf.Max(
-                            width, skillRows.Count * (skillCommandValue + 4f) - 4f);
+                        var skillContentWidth = Mathf.Max(
+                            width, skillRows.Count * (skillWidth + 4f) - 4f);
                         var skillCurrent = skillContent.offsetMin;
                         if (!LayoutAlive()) return;
                         // offsetMin.x is zero or negative when the strip is scrolled. It is
                         // clamped to [width − content, 0].
-                        var skillLive = layoutChanged
+                        var skillScrollLeft = layoutChanged
                             ? 0f
-                            : Mathf.Clamp(skillCurrent.x, width - skillDaily, 0f);
-                        if (!Place(skillContent, skillLive, 0f, skillDaily, 30f))
+                            : Mathf.Clamp(skillCurrent.x, width - skillContentWidth, 0f);
+                        if (!Place(skillContent, skillScrollLeft, 0f, skillContentWidth, 30f))
                             return;
                         for (var i = 0; i < skillRows.Count; i++)
-                            if (!Place(skillRows[i], i * (skillCommandValue + 4f),
-                                    0f, skillCommandValue, 30f)) return;
+                            if (!Place(skillRows[i], i * (skillWidth + 4f),
+                                    0f, skillWidth, 30f)) return;
                     }
                     var stateY = d1ReadOnly ? 3f : 108f;
                     if (d1Interactive && !LayoutD1Dock(layoutChanged)) return;
@@ -502,48 +502,48 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     if (d1ReadOnly && eventText.gameObject.activeSelf)
                         lineTexts = System.Linq.Enumerable.ToArray(
                             System.Linq.Enumerable.Append(lineTexts, eventText));
-                    var lineDaily = new float[lineTexts.Length];
+                    var lineHeights = new float[lineTexts.Length];
                     for (var i = 0; i < lineTexts.Length; i++)
-                        if (!TryReadoutHeight(lineTexts[i], width, out lineDaily[i])) return;
-                    var unitDaily = new float[unitRows.Count];
-                    for (var i = 0; i < unitDaily.Length; i++)
+                        if (!TryReadoutHeight(lineTexts[i], width, out lineHeights[i])) return;
+                    var unitHeights = new float[unitRows.Count];
+                    for (var i = 0; i < unitHeights.Length; i++)
                     {
                         if (!LayoutAlive()) return;
                         TMP_Text rowText = unitRows[i].GetComponentInChildren<TMP_Text>();
                         if (!LayoutAlive()) return;
-                        if (!TryReadoutHeight(rowText, width, out unitDaily[i])) return;
+                        if (!TryReadoutHeight(rowText, width, out unitHeights[i])) return;
                     }
-                    var totalUnitDaily = System.Linq.Enumerable.Sum(unitDaily)
-                        + Mathf.Max(0, unitDaily.Length - 1) * 3;
+                    var unitBlockHeight = System.Linq.Enumerable.Sum(unitHeights)
+                        + Mathf.Max(0, unitHeights.Length - 1) * 3;
                     // 18 px covers the 3 px gaps of the five-line layout: five after lines plus
                     // one after the unit block.
-                    var daily = Mathf.Max(height,
-                        System.Linq.Enumerable.Sum(lineDaily) + totalUnitDaily + 18f);
-                    var current = readoutContent.offsetMax;
+                    var contentHeight = Mathf.Max(height,
+                        System.Linq.Enumerable.Sum(lineHeights) + unitBlockHeight + 18f);
+                    var readoutOffset = readoutContent.offsetMax;
                     if (!LayoutAlive()) return;
-                    var live = layoutChanged
+                    var scrollTop = layoutChanged
                         ? 0f
-                        : Mathf.Clamp(current.y - height, 0f, daily - height);
-                    if (!Place(readoutContent, 0f, height - daily + live, width, daily))
+                        : Mathf.Clamp(readoutOffset.y - height, 0f, contentHeight - height);
+                    if (!Place(readoutContent, 0f, height - contentHeight + scrollTop, width, contentHeight))
                         return;
                     // Boxes are stacked from the content's top downward.
-                    var yValue = daily;
+                    var yValue = contentHeight;
                     for (var i = 0; i < lineTexts.Length; i++)
                     {
                         if (!LayoutAlive()) return;
-                        yValue -= lineDaily[i];
-                        if (!Place(Box(lineTexts[i]), 0f, yValue, width, lineDaily[i]))
+                        yValue -= lineHeights[i];
+                        if (!Place(Box(lineTexts[i]), 0f, yValue, width, lineHeights[i]))
                             return;
                         yValue -= 3f;
                         if (i == (d1ReadOnly ? (d1Interactive ? 2 : 0) : 1))
                         {
-                            yValue -= totalUnitDaily;
-                            if (!Place(unitArea, 0f, yValue, width, totalUnitDaily)) return;
-                            var rowY = totalUnitDaily;
+                            yValue -= unitBlockHeight;
+                            if (!Place(unitArea, 0f, yValue, width, unitBlockHeight)) return;
+                            var rowY = unitBlockHeight;
                             for (var j = 0; j < unitRows.Count; j++)
                             {
-                                rowY -= unitDaily[j];
-                                if (!Place(unitRows[j], 0f, rowY, width, unitDaily[j]))
+                                rowY -= unitHeights[j];
+                                if (!Place(unitRows[j], 0f, rowY, width, unitHeights[j]))
                                     return;
                                 rowY -= 3f;
                             }
@@ -602,7 +602,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                 || sourceAtlases[0] == null)
                 throw new System.InvalidOperationException(
                     "The QA font must have an existing primary atlas.");
-            var sourceMaterial = ((TMP_Asset)source).material;
+            var sourceMaterial = source.material;
             RequireConstructionAlive();
             if (sourceMaterial == null)
                 throw new System.InvalidOperationException(
