@@ -48,7 +48,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 // Entry rules: a known definition and kit pair, revision 1, an uppercase SHA-256,
                 // HP of at least 1, MP of 0 or more, and 1 to 4 abilities. A null ability list
                 // counts as zero abilities and is rejected.
-                if (!IsKnownPair(definitionId, kitId) || revision != 1 || !IsSha256(sourceSha256)
+                if (!IsKnownPair(definitionId, kitId) || revision != SupportedRevision || !IsSha256(sourceSha256)
                     || maxHP < 1 || maxMP < 0 || count < 1 || count > 4)
                     throw new ArgumentException("Invalid Crossroads D1 catalogue entry.");
                 // The abilities are copied so that later changes to the caller's list cannot alter
@@ -90,22 +90,22 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 CrossroadsD1P2Library library, IReadOnlyList<ConfirmedUnit> confirmed,
                 IReadOnlyList<CrossroadsD1P2Library.Witness> captured, out Combat.CombatState opening)
             {
-                if (library == null || confirmed == null || confirmed.Count != 5
-                    || captured == null || captured.Count != 5)
+                if (library == null || confirmed == null || confirmed.Count != SlotCount
+                    || captured == null || captured.Count != SlotCount)
                     throw new ArgumentException("P2 requires the verified library and two complete formations.");
-                ConfirmedUnit[] exact = new ConfirmedUnit[5];
+                ConfirmedUnit[] exact = new ConfirmedUnit[SlotCount];
                 for (int i = 0; i < confirmed.Count; ++i)
                 {
                     ConfirmedUnit u = confirmed[i];
                     // A default ConfirmedUnit has an empty InstanceId, and empty ids are rejected.
                     // A non-empty id already in exact therefore means two units claimed the same
                     // slot.
-                    if (u.Slot < 0 || u.Slot >= 5 || u.InstanceId == Guid.Empty || exact[u.Slot].InstanceId != Guid.Empty)
+                    if (u.Slot < 0 || u.Slot >= SlotCount || u.InstanceId == Guid.Empty || exact[u.Slot].InstanceId != Guid.Empty)
                         throw new ArgumentException("Invalid confirmed P2 slot.");
                     exact[u.Slot] = u;
                 }
-                CrossroadsD1P2Library.Witness[] wits = new CrossroadsD1P2Library.Witness[5];
-                for (int i = 0; i < 5; ++i)
+                CrossroadsD1P2Library.Witness[] wits = new CrossroadsD1P2Library.Witness[SlotCount];
+                for (int i = 0; i < SlotCount; ++i)
                 {
                     CrossroadsD1P2Library.Witness w = captured[i]; ConfirmedUnit u = exact[i];
                     // Witnesses must arrive in slot order, matching PlacementIds, and each must
@@ -119,7 +119,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 // no opening is produced.
                 opening = library.CreateOpening(wits);
                 CrossroadsD1KitResolution result = new CrossroadsD1KitResolution();
-                for (int i = 0; i < 5; ++i)
+                for (int i = 0; i < SlotCount; ++i)
                 {
                     CrossroadsD1P2Library.Witness w = wits[i];
                     result.instances[i] = w.InstanceId;
@@ -192,8 +192,8 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
             internal string KitId { get; }
         }
 
-        private readonly Guid[] instances = new Guid[5];
-        private readonly Kit[] resolved = new Kit[5];
+        private readonly Guid[] instances = new Guid[SlotCount];
+        private readonly Kit[] resolved = new Kit[SlotCount];
 
         private CrossroadsD1KitResolution() { }
 
@@ -209,10 +209,10 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
             // The formation versions must match and be positive, so a default of zero never
             // passes.
             if (trustedCatalog == null || !capturedIdentity.IsSupported || confirmedFormationVersion <= 0
-                || capturedFormationVersion != confirmedFormationVersion || confirmedUnits == null || confirmedUnits.Count != 5
-                || capturedBindings == null || capturedBindings.Count != 5)
+                || capturedFormationVersion != confirmedFormationVersion || confirmedUnits == null || confirmedUnits.Count != SlotCount
+                || capturedBindings == null || capturedBindings.Count != SlotCount)
                 throw new ArgumentException("Catalogue or confirmed formation differs from the captured opening.");
-            ConfirmedUnit[] exact = new ConfirmedUnit[5];
+            ConfirmedUnit[] exact = new ConfirmedUnit[SlotCount];
             HashSet<Guid> ids = new HashSet<Guid>();
             for (int i = 0; i < SlotCount; ++i)
             {
@@ -228,7 +228,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Client
                 // Match either throws or returns a non-null kit, so a filled resolved entry means
                 // an earlier binding used this slot. Five bindings in five distinct slots fill
                 // every slot, and each is tied to the confirmed unit there.
-                if (slot < 0 || slot >= 5 || resolved[slot] != null || b.KernelActorId != PlacementIds[slot]
+                if (slot < 0 || slot >= SlotCount || resolved[slot] != null || b.KernelActorId != PlacementIds[slot]
                     || b.InstanceId != exact[slot].InstanceId || b.DefinitionId != exact[slot].DefinitionId
                     || b.Revision != exact[slot].Revision)
                     throw new ArgumentException("Invalid captured placement or owned instance.");
