@@ -96,7 +96,7 @@ namespace IxlaLix.Tactics.Combat.Presentation {
             phaseLabel.text = elapsed < .65f ? "TACTICAL BRIEFING"
                 : elapsed < 1.45f ? "FORMATION IN POSITION" : "BATTLE READY";
             // Fully opaque up to 1.7 s, then a linear fade to 0 at 2.0 s. At 1.85 s, alpha is 0.5.
-            group.alpha = elapsed <= 1.7f ? 1f : Mathf.Clamp01((2f - elapsed) / .3f);
+            group.alpha = elapsed <= 1.7f ? 1f : Mathf.Clamp01((DurationSeconds - elapsed) / .3f);
             if (elapsed >= DurationSeconds) { Complete(); }
         }
         internal void Skip() { Complete(); }
