@@ -232,8 +232,7 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
                     throw new InvalidOperationException("The Crossroads world could not establish a current rendered frame.");
                 // Bind free exploration only to this exact, fully rendered world and picture.
                 childWorld.EnableTurnCameraExploration(visual);
-                F02ClientWorldView result = new(owner, content, frame, childWorld, visual);
-                return result;
+                return new F02ClientWorldView(owner, content, frame, childWorld, visual);
             }
             catch
             {
