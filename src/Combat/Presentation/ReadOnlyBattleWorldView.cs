@@ -421,10 +421,9 @@ namespace IxlaLix.Tactics.Combat.Presentation
             if (source == null) return bindings;
             foreach (KeyValuePair<string, GameObject> pair in source)
             {
-                BattleViewUnit unused;
                 // A key is rejected if it is null, names no unit in the frame, or repeats under
                 // ordinal comparison. A null prefab is allowed and skips validation.
-                if (pair.Key == null || !frame.TryGetUnit(pair.Key, out unused) || !bindings.TryAdd(pair.Key, pair.Value))
+                if (pair.Key == null || !frame.TryGetUnit(pair.Key, out _) || !bindings.TryAdd(pair.Key, pair.Value))
                     throw new ArgumentException("Visual bindings must address unique bound render identities.", "source");
                 if (pair.Value != null) BattleVisualCatalog.ValidatePrefab(pair.Value);
             }
