@@ -278,7 +278,7 @@ internal Guid? D1SelectedTarget
                 // A click is ignored once the state this row was built for is no longer current.
                 Button button=MakeButton(row,label,()=>{if(ReferenceEquals(CurrentD1Frame?.State,state))PrepareD1Target(id);},dynamicClicks);StyleD1Control(button,FantasyUiTheme.DeepBlue);
                 // Long ability labels are scaled to fit their row instead of overlapping rows.
-                TMP_Text label0=button.GetComponentInChildren<TMP_Text>();label0.enableAutoSizing=true;label0.fontSizeMin=11;label0.fontSizeMax=15;
+                TMP_Text buttonLabel=button.GetComponentInChildren<TMP_Text>();buttonLabel.enableAutoSizing=true;buttonLabel.fontSizeMin=11;buttonLabel.fontSizeMax=15;
                 skills[id]=button;
             }
         }
