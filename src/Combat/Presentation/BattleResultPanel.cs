@@ -262,15 +262,15 @@ internal sealed class BattleResultPanel : IDisposable
         // Half the width minus gaps, clamped to 112..208. At width 500, (500-24)*0.5 = 238 gives
         // 208. Restart then sits at (500-416-8)/2 = 38 and home at 254, leaving an 8 px gap
         // centred on the middle.
-        float width2 = Mathf.Min(208f, Mathf.Max(112f, (width - 24f) * 0.5f));
+        float pairButtonWidth = Mathf.Min(208f, Mathf.Max(112f, (width - 24f) * 0.5f));
         float firstRow = stack ? 16f + actionHeight : 8f;
-        Place((RectTransform)restartButton.transform, (width - width2 * 2f - 8f) * 0.5f, firstRow, width2, actionHeight);
-        Place((RectTransform)returnHomeButton.transform, width * 0.5f + 4f, firstRow, width2, actionHeight);
-        float next = Mathf.Clamp(width - 16f, 112f, 208f);
-        Place((RectTransform)nextButton.transform, (width - next) * 0.5f, 8f, next, actionHeight);
+        Place((RectTransform)restartButton.transform, (width - pairButtonWidth * 2f - 8f) * 0.5f, firstRow, pairButtonWidth, actionHeight);
+        Place((RectTransform)returnHomeButton.transform, width * 0.5f + 4f, firstRow, pairButtonWidth, actionHeight);
+        float nextWidth = Mathf.Clamp(width - 16f, 112f, 208f);
+        Place((RectTransform)nextButton.transform, (width - nextWidth) * 0.5f, 8f, nextWidth, actionHeight);
         // Retry and next share one slot. Shown code never makes both active, because Build hides
         // both and the settlement path shows retry only when next is hidden.
-        Place((RectTransform)retryButton.transform, (width - next) * 0.5f, 8f, next, actionHeight);
+        Place((RectTransform)retryButton.transform, (width - nextWidth) * 0.5f, 8f, nextWidth, actionHeight);
         foreach (GreyboxTurnButton button in new[] { restartButton, returnHomeButton, retryButton, nextButton })
         { var label = button.GetComponentInChildren<TextMeshProUGUI>(true); SetNormalizedRect(label.rectTransform, Vector2.zero, Vector2.one, 4f / visualScale); label.fontSizeMin = 16f / visualScale; label.fontSizeMax = 18f / visualScale; label.fontSize = 18f / visualScale; }
         // The content size must be up to date before the saved scroll position is restored, or the
