@@ -339,8 +339,8 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             d1AutoButton.interactable = d1AutoOn || (!d1AutoLoading && frame != null &&
                 !frame.HasPendingCommand && frame.State.KitSnapshot != null && !d1ClickBusy);
             // Docks narrower than 760 use short labels and hide the details panel.
-            bool listDock = d1DockLayoutSize.x < 760f;
-            SetButtonLabel(d1AutoButton, d1AutoOn ? (listDock ? "Parar" : "Parar auto") : d1AutoLoading ? (listDock ? "…" : "Consultando…") : d1AutoLocked ? (listDock ? "Bloq." : "Auto bloqueado") : (listDock ? "Auto" : "Automático"));
+            bool narrowDock = d1DockLayoutSize.x < 760f;
+            SetButtonLabel(d1AutoButton, d1AutoOn ? (narrowDock ? "Parar" : "Parar auto") : d1AutoLoading ? (narrowDock ? "…" : "Consultando…") : d1AutoLocked ? (narrowDock ? "Bloq." : "Auto bloqueado") : (narrowDock ? "Auto" : "Automático"));
             d1Compass.gameObject.SetActive(!completed && endFullscreen);
             d1Details.gameObject.SetActive(!endFullscreen && d1DockLayoutSize.x >= 760f);
             foreach (var facing in facings) facing.gameObject.SetActive(!completed && endFullscreen);
@@ -367,12 +367,12 @@ namespace IxlaLix.Tactics.OnlinePve02.Presentation
             bool canRecover = pending && frame != null && d1LastRecoverAdmission &&
                 d1CanRecover(frame);
             d1RecoverButton.interactable = canRecover && !d1ClickBusy;
-            var actorU = visibleFrame?.State.Units.FirstOrDefault(unit =>
+            var activeUnit = visibleFrame?.State.Units.FirstOrDefault(unit =>
                 unit.EntityId == visibleFrame.State.ActiveEntityId);
             targetText.text = "Alvo: " + (target == null ? "—" : d1Names[target.Value]) +
                 "  ·  Direito gira · Meio move · Roda zoom";
-            d1DirectionStatus.text = actorU == null ? "Norte do mapa" :
-                "Atual:\n" + D1Direction(actorU.Facing) + (acting ? "\nProposta:\n" + D1Direction(chosenFacing) : "");
+            d1DirectionStatus.text = activeUnit == null ? "Norte do mapa" :
+                "Atual:\n" + D1Direction(activeUnit.Facing) + (acting ? "\nProposta:\n" + D1Direction(chosenFacing) : "");
             // Priority order: movement playback, then pending command, draft summary, lost write
             // admission, ability targeting, selected target, and finally move hints.
             feedback.text = d1MovementFeedbackBusy ? "Movimentando unidades... A câmera continua livre." :
