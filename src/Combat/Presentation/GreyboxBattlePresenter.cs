@@ -591,16 +591,16 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 inputLocked = false;
                 // After a rejected move: reopen move targeting if the same actor can still move,
                 // else its menu, else clear commands.
-                if (TryGetActivePlayer(out var actor2) && StringComparer.Ordinal.Equals(actor2.Id, actorId) &&
-                    CanActorMove(actor2))
+                if (TryGetActivePlayer(out var activePlayer) && StringComparer.Ordinal.Equals(activePlayer.Id, actorId) &&
+                    CanActorMove(activePlayer))
                 {
                     commands.ShowMoveTargeting(
-                        actor2.Id,
-                        MovementQuery.Calculate(state, actor2.Id));
+                        activePlayer.Id,
+                        MovementQuery.Calculate(state, activePlayer.Id));
                 }
-                else if (TryGetActivePlayer(out actor2) && StringComparer.Ordinal.Equals(actor2.Id, actorId))
+                else if (TryGetActivePlayer(out activePlayer) && StringComparer.Ordinal.Equals(activePlayer.Id, actorId))
                 {
-                    ShowCommandMenu(actor2);
+                    ShowCommandMenu(activePlayer);
                 }
                 else
                 {
