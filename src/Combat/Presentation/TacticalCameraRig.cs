@@ -362,9 +362,9 @@ internal sealed class TacticalCameraRig : System.IDisposable
         if (camera == null || !currentViewportIsValid || !followingTransition ||
             !IsFinite(unscaledDelta) || unscaledDelta <= 0f) return;
         followElapsed = Mathf.Min(FollowDuration, followElapsed + unscaledDelta);
-        float phase2 = Mathf.SmoothStep(0f, 1f, followElapsed / FollowDuration);
-        followOffset = Vector3.Lerp(startOffset, targetOffset, phase2);
-        followZoom = Mathf.Lerp(startZoom, targetZoom, phase2);
+        float followPhase = Mathf.SmoothStep(0f, 1f, followElapsed / FollowDuration);
+        followOffset = Vector3.Lerp(startOffset, targetOffset, followPhase);
+        followZoom = Mathf.Lerp(startZoom, targetZoom, followPhase);
         followingTransition = followElapsed < FollowDuration;
         Refit(activeViewport, screenWidth, screenHeight);
     }
