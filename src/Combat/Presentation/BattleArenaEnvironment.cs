@@ -173,9 +173,9 @@ namespace IxlaLix.Tactics.Combat.Presentation
             }
         }
 
-        private static void GardenCell(Geometry[] b, GridCell cell, Vector3 surface, float size, float floor)
+        private static void GardenCell(Geometry[] batches, GridCell cell, Vector3 surface, float size, float floor)
         {
-            Block(b[0], b[6], surface, size * 0.94f, size * 0.94f, floor, surface.y, size * 0.025f);
+            Block(batches[0], batches[6], surface, size * 0.94f, size * 0.94f, floor, surface.y, size * 0.025f);
             // Slate bands wrap the column every 0.24 × size, starting 0.18 above the floor and
             // stopping 0.06 below the top. With size 1, floor 0 and surface 1, that gives bands at
             // 0.18, 0.42, 0.66 and 0.90.
@@ -189,12 +189,12 @@ namespace IxlaLix.Tactics.Combat.Presentation
                 {
                     Vector3 a = new Vector3(surface.x, drum, surface.z) + offsets[index];
                     Vector3 c = new Vector3(surface.x, drum, surface.z) + offsets[(index + 1) % 4];
-                    b[3].Quad(a - Vector3.up * size * 0.012f, c - Vector3.up * size * 0.012f, c + Vector3.up * size * 0.012f, a + Vector3.up * size * 0.012f);
+                    batches[3].Quad(a - Vector3.up * size * 0.012f, c - Vector3.up * size * 0.012f, c + Vector3.up * size * 0.012f, a + Vector3.up * size * 0.012f);
                 }
             }
             // Plain walkable cells alternate moss and meadow by the parity of X + Z, giving a
             // checkerboard.
-            Geometry cap = !cell.Walkable ? b[3] : cell.MovementCost > 1 ? b[2] : (cell.Coordinate.X + cell.Coordinate.Z) % 2 == 0 ? b[1] : b[5];
+            Geometry cap = !cell.Walkable ? batches[3] : cell.MovementCost > 1 ? batches[2] : (cell.Coordinate.X + cell.Coordinate.Z) % 2 == 0 ? batches[1] : batches[5];
             float inlay = size * 0.435f;
             // The inlay is lifted a thousandth of a cell above the block top it covers, so the two
             // coplanar faces don't flicker against each other.
@@ -202,35 +202,35 @@ namespace IxlaLix.Tactics.Combat.Presentation
             cap.Quad(center + new Vector3(-inlay, 0f, -inlay), center + new Vector3(-inlay, 0f, inlay), center + new Vector3(inlay, 0f, inlay), center + new Vector3(inlay, 0f, -inlay));
             if (!cell.Walkable)
             {
-                Block(b[0], b[6], surface + new Vector3(-0.24f, 0, 0.23f) * size, size * 0.19f, size * 0.22f, surface.y, surface.y + size * 0.17f, size * 0.02f);
-                Block(b[3], b[0], surface + new Vector3(0.26f, 0, -0.23f) * size, size * 0.16f, size * 0.21f, surface.y, surface.y + size * 0.12f, size * 0.018f);
+                Block(batches[0], batches[6], surface + new Vector3(-0.24f, 0, 0.23f) * size, size * 0.19f, size * 0.22f, surface.y, surface.y + size * 0.17f, size * 0.02f);
+                Block(batches[3], batches[0], surface + new Vector3(0.26f, 0, -0.23f) * size, size * 0.16f, size * 0.21f, surface.y, surface.y + size * 0.12f, size * 0.018f);
             }
         }
 
-        private static void GardenEdge(Geometry[] b, GridCell cell, Vector3 outward, int index, float size, float step)
+        private static void GardenEdge(Geometry[] batches, GridCell cell, Vector3 outward, int index, float size, float step)
         {
             Vector3 surface = GreyboxViewLayout.SurfacePosition(cell, size, step);
             // The tangent is outward turned a quarter turn about the vertical. For example, back
             // (0,0,-1) gives (-1,0,0).
             Vector3 tangent = new Vector3(outward.z, 0f, -outward.x);
             Vector3 curb = surface + outward * (size * 0.66f);
-            AlignedBlock(b[3], b[0], curb, tangent, size, 0.98f, 0.36f, surface.y - size * 0.34f, surface.y - size * 0.12f, 0.025f);
-            AlignedBlock(b[0], b[6], curb, tangent, size, 0.92f, 0.30f, surface.y - size * 0.12f, surface.y - size * 0.025f, 0.018f);
+            AlignedBlock(batches[3], batches[0], curb, tangent, size, 0.98f, 0.36f, surface.y - size * 0.34f, surface.y - size * 0.12f, 0.025f);
+            AlignedBlock(batches[0], batches[6], curb, tangent, size, 0.92f, 0.30f, surface.y - size * 0.12f, surface.y - size * 0.025f, 0.018f);
             // The pattern repeats every three cells: 1 gets a tree with a flower, 0 a bush of two
             // stones, and 2 is left bare.
             if (index % 3 == 1)
             {
                 Vector3 tree = surface + outward * (size * 0.76f);
-                AlignedBlock(b[0], b[1], tree, tangent, size, 0.52f, 0.30f, surface.y - size * 0.025f, surface.y + size * 0.025f, 0.016f);
-                Canopy(b[1], tree + Vector3.up * size * 0.07f, size * 0.15f, size * 0.13f);
-                Canopy(b[5], tree + tangent * (size * 0.16f) + Vector3.up * size * 0.07f, size * 0.12f, size * 0.16f);
-                Flower(b, tree - tangent * (size * 0.13f) + Vector3.up * size * 0.025f, size * 0.8f);
+                AlignedBlock(batches[0], batches[1], tree, tangent, size, 0.52f, 0.30f, surface.y - size * 0.025f, surface.y + size * 0.025f, 0.016f);
+                Canopy(batches[1], tree + Vector3.up * size * 0.07f, size * 0.15f, size * 0.13f);
+                Canopy(batches[5], tree + tangent * (size * 0.16f) + Vector3.up * size * 0.07f, size * 0.12f, size * 0.16f);
+                Flower(batches, tree - tangent * (size * 0.13f) + Vector3.up * size * 0.025f, size * 0.8f);
             }
             else if (index % 3 == 0)
             {
                 Vector3 bush = surface + outward * (size * 0.71f);
-                AlignedBlock(b[0], b[6], bush, tangent, size, 0.32f, 0.29f, surface.y - size * 0.01f, surface.y + size * 0.20f, 0.025f);
-                AlignedBlock(b[3], b[0], bush + tangent * (size * 0.23f), tangent, size, 0.14f, 0.19f, surface.y - size * 0.01f, surface.y + size * 0.09f, 0.014f);
+                AlignedBlock(batches[0], batches[6], bush, tangent, size, 0.32f, 0.29f, surface.y - size * 0.01f, surface.y + size * 0.20f, 0.025f);
+                AlignedBlock(batches[3], batches[0], bush + tangent * (size * 0.23f), tangent, size, 0.14f, 0.19f, surface.y - size * 0.01f, surface.y + size * 0.09f, 0.014f);
             }
         }
 
