@@ -593,11 +593,11 @@ public sealed class F02ClientRecoveryControls : MonoBehaviour, IDisposable
 
     private bool ApplyLayout(RefreshStamp stamp)
     {
-        var l = stamp.Geometry;
-        var width = l.Slot.width;
-        var height = l.Slot.height;
-        var xScale = l.XScale;
-        var yScale = l.YScale;
+        var geometry = stamp.Geometry;
+        var width = geometry.Slot.width;
+        var height = geometry.Slot.height;
+        var xScale = geometry.XScale;
+        var yScale = geometry.YScale;
         // Screen-pixel rows measured from the bottom: buttons 12–48, notice 56–92, status 96 up to
         // 12 below the top. At the minimum height of 192, status is 84 pixels tall.
         if (!Place(status!.rectTransform, 12, 96, width - 24, height - 108, stamp)
@@ -649,18 +649,18 @@ public sealed class F02ClientRecoveryControls : MonoBehaviour, IDisposable
 
     private bool OwnedFits(RefreshStamp stamp)
     {
-        var l = stamp.Geometry;
+        var geometry = stamp.Geometry;
         foreach (var control in new[] { stamp.Retry, stamp.Refresh, stamp.Cancel })
         {
             if (!ScreenRect((RectTransform)control.transform, out var rect)
-                || !Inside(rect, l.Slot) || rect.width < 111.9f || rect.height < 35.9f) return false;
+                || !Inside(rect, geometry.Slot) || rect.width < 111.9f || rect.height < 35.9f) return false;
         }
-        var scale = Math.Min(l.XScale, l.YScale);
+        var scale = Math.Min(geometry.XScale, geometry.YScale);
         foreach (var label in stamp.Labels)
         {
             var rect = label.rectTransform;
             var owned = rect.rect;
-            if (!ScreenRect(rect, out var screen) || !Inside(screen, l.Slot)
+            if (!ScreenRect(rect, out var screen) || !Inside(screen, geometry.Slot)
                 || label.fontSize * scale < 13.99f) return false;
             var preferred = label.GetPreferredValues(label.text, owned.width, float.PositiveInfinity);
             if (!Check(stamp)) return false;
@@ -668,8 +668,8 @@ public sealed class F02ClientRecoveryControls : MonoBehaviour, IDisposable
             // Text must fit the label's height within 0.1 local units. Its bounds may exceed the
             // rect by at most 0.2 screen pixels on any side.
             if (!Finite(preferred.x) || !Finite(preferred.y) || preferred.y > owned.height + .1f
-                || bounds.min.x < owned.xMin - .2f / l.XScale || bounds.max.x > owned.xMax + .2f / l.XScale
-                || bounds.min.y < owned.yMin - .2f / l.YScale || bounds.max.y > owned.yMax + .2f / l.YScale) return false;
+                || bounds.min.x < owned.xMin - .2f / geometry.XScale || bounds.max.x > owned.xMax + .2f / geometry.XScale
+                || bounds.min.y < owned.yMin - .2f / geometry.YScale || bounds.max.y > owned.yMax + .2f / geometry.YScale) return false;
         }
         return true;
     }
